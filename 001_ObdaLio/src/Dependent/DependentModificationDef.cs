@@ -1,0 +1,5 @@
+using ObdaLio.Dependent;
+
+namespace ObdaLio.Dependent
+{
+}

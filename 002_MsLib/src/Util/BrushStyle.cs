@@ -1,0 +1,11 @@
+namespace MsLib.Util
+{
+    /// <summary>
+    /// Fill style for drawing.
+    /// </summary>
+    public enum BrushStyle
+    {
+        Gradient,
+        Brush
+    }
+}

@@ -1,0 +1,12 @@
+namespace MsLib.Util
+{
+    /// <summary>
+    /// Kind of molecules the data holds.
+    /// </summary>
+    public enum MsDataType
+    {
+        Peptides,
+        Metabolites,
+        Unknown
+    }
+}
