@@ -13,8 +13,8 @@ xvfb-run -a mono "$runner" $dlls -noshadow -nologo -xml TestResults.xml || rc=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 t = ET.parse("TestResults.xml").getroot()
-p = sum(int(a.get("passed")) for a in t.iter("assembly"))
-f = sum(int(a.get("failed")) + int(a.get("errors", 0)) for a in t.iter("assembly"))
+p = sum(int(a.get("passed", 0)) for a in t.iter("assembly"))
+f = sum(int(a.get("failed", 0)) + int(a.get("errors", 0)) for a in t.iter("assembly"))
 print(f"{p} passed, {f} failed")
 PY
 exit $rc
