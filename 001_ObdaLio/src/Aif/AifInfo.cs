@@ -5,7 +5,6 @@ using BaseLib.Mol;
 using BaseLib.Num;
 using BaseLib.Param;
 using BaseLib.Util;
-using ObdaLio.Utils;
 using Utils.Num.OldRegression;
 
 namespace ObdaLio.Aif {

@@ -8,13 +8,7 @@ using MsLib.Search;
 using MsLib.Decoy;
 using MsLib.Data.Protein;
 using System.Windows.Forms;
-using ObdaLio.Weights;
-using ObdaLio.Chimeras;
 using ObdaLio.Features;
-using ObdaLio.Distributions;
-using ObdaLio.Score;
-using ObdaLio.Quantitation;
-using ObdaLio.Recalibration;
 using MsLib.Quant;
 using MsLib.Search.Andromeda;
 using BaseLib.Util;
@@ -27,12 +21,9 @@ using BaseLib.Physics;
 using System.Threading;
 using MsLib.Prot;
 using MsLib.Groups;
-using ObdaLio.Numeric;
 using MsLib.Filters;
 using MsLib.Res;
-using ObdaLio.Audit;
 using MsLib.Scans;
-using ObdaLio.SpecLib;
 
 namespace ObdaLio.Basic
 {

@@ -19,7 +19,6 @@ using ObdaLio.Search;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
-using ObdaLio.Util;
 
 namespace ObdaLio.Data
 {

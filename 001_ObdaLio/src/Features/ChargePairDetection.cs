@@ -8,7 +8,6 @@ using MsLib;
 using MsLib.Quant;
 using MsLib.Search;
 using MsLib.Spec;
-using ObdaLio.Utils;
 using BaseLib.Mol;
 using MsLib.Raw;
 

@@ -6,7 +6,6 @@ using BaseLib.Mol;
 using BaseLib.Data;
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using ObdaLio.Param;
 using MsLib;
 using System.IO;
 using MsLib.Raw;

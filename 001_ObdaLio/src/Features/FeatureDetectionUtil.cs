@@ -1,6 +1,5 @@
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using ObdaLio.Databases;
 using ObdaLio.Common;
 using ObdaLio.Search;
 using System;
@@ -12,7 +11,6 @@ using MsLib;
 using BaseLib.Num;
 using BaseLib.Util;
 using BaseLib.Param;
-using ObdaLio.Param;
 using BaseLib.SPI;
 using BaseLib.Misc; using System.Threading;
 using MsLib.Masses; using BaseLib.Cluster; using BaseLib.Datasets; using MsLib.Raw; using MsLib.Modifications;
@@ -345,7 +343,7 @@ namespace ObdaLio.Features
             for (int i = 0; i < x.Length; i++)
                 x[i] = 0.1*ran.NextGaussian();
             double c0 = 0;
-            NumUtils.FitNonlin(mzs, intens, null, x, null, null, ref c0, ark, 5e-5, 1);
+            NumUtils.FitNonlin(mzs, intens, null, x, null, null, out c0, ark, 5e-5, 1);
 
             double[] a = new double[npoints];
             a[0] = 1;

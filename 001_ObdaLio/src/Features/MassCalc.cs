@@ -470,7 +470,7 @@ namespace ObdaLio.Features
                 {
                     // FitNonlin is expected to refine initPar in place; the normalization is then
                     // built from the same array.
-                    NumUtils.FitNonlin(xtmp, ytmp, w, initPar, null, null, ref temp, arm, epsilon, nthreads);
+                    NumUtils.FitNonlin(xtmp, ytmp, w, initPar, null, null, out temp, arm, epsilon, nthreads);
                     res = new AutocorrFitfunc(errsX, initPar);
                 }
                 catch (Exception)
@@ -549,7 +549,7 @@ namespace ObdaLio.Features
                 double temp = 0;
                 try
                 {
-                    NumUtils.FitNonlin(xtmp, ytmp, w, initPar, null, null, ref temp, arn, epsilon, nthreads);
+                    NumUtils.FitNonlin(xtmp, ytmp, w, initPar, null, null, out temp, arn, epsilon, nthreads);
                     res = new AutocorrFitfunc(errsX, initPar);
                 }
                 catch (Exception)

@@ -27,7 +27,7 @@ namespace ObdaLio.Matching
       var gps = p.GetGroupParamsForFile(fileIndex);
       // Files that only donate matches or take part in no matching get no error estimate.
       var mt = p.GetGroupParamsForFile(fileIndex).GetMatchType();
-      if (mt == MatchType.NoMatch || mt == MatchType.MatchFrom)
+      if (mt == MatchType.NoMatching || mt == MatchType.MatchFrom)
         return;
 
 

@@ -7,7 +7,6 @@ using ObdaLio.Basic;
 using MsLib.Raw;
 using BaseLib.Variance;
 using MsLib.Util;
-using ObdaLio.DiaMs;
 using BaseLib.Param;
 using BaseLib.Num;
 using BaseLib.Num.Fitting;

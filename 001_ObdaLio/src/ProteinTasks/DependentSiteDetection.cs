@@ -11,7 +11,6 @@ using MsLib.Data.Peptide;
 using BaseLib.Num;
 using System;
 using BaseLib.Util;
-using ObdaLio.Services;
 using MsLib.Data.ModPep;
 using MsLib.Data.Sites;
 using MsLib.Data.Evidence;

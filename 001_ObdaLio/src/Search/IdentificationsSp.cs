@@ -7,8 +7,6 @@ using BaseLib.Util;
 using MsLib.Raw;
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using ObdaLio.Tasks;
-using ObdaLio.Misc;
 using MsLib.Data.Peptide;
 using ObdaLio.Features;
 using MsLib.Search;
@@ -19,7 +17,6 @@ using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;
 using MsLib.Util;
 using MsLib.Data.Protein;
-using ObdaLio.Search.Mods;
 using MsLib.Fragment;
 
 

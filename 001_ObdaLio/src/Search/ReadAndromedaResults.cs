@@ -7,7 +7,6 @@ using BaseLib.Param;
 using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using ObdaLio.Param;
 using MsLib;
 using MsLib.Filenames;
 using MsLib.Data.Protein;
@@ -17,6 +16,7 @@ using MsLib.Util;
 using ArrayUtils = BaseLib.Util.ArrayUtils;
 using FileUtils = BaseLib.Util.FileUtils;
 using StringUtils = BaseLib.Util.StringUtils;
+using Util = MsLib.Util;
 
 namespace ObdaLio.Search
 {

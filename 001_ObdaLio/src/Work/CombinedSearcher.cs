@@ -1,7 +1,6 @@
 using System;
 using ObdaLio.Basic;
 using MsLib.Search;
-using Utils = ObdaLio.Basic.Utils;
 
 namespace ObdaLio.Work
 {

@@ -1,5 +1,4 @@
 using ObdaLio.Basic;
-using Utils = ObdaLio.Basic.Utils;
 
 namespace ObdaLio.Work
 {

@@ -1,6 +1,5 @@
 using ObdaLio.Basic;
 using ObdaLio.Denovo;
-using Utils = ObdaLio.Basic.Utils;
 
 namespace ObdaLio.Work
 {

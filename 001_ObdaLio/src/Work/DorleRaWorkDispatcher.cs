@@ -1,6 +1,5 @@
 using System;
 using BaseLib.Util;
-using Utils = ObdaLio.Basic.Utils;
 
 namespace ObdaLio.Work
 {

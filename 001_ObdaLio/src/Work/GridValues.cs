@@ -2,7 +2,6 @@ using BaseLib.Util;
 using ObdaLio.Data;
 using System;
 using System.IO;
-using Utils = ObdaLio.Basic.Utils;
 
 namespace ObdaLio.Work
 {

@@ -1063,6 +1063,4 @@ namespace ObdaLio.Viewer.Forms
         }
     }
 
-    public delegate void ViewZoom2DChangeHandler(HeatMapView heatMapView1, int modelX1, int modelX2, int modelY1, int modelY2, bool relativeToVisibleAxis);
-    public delegate void InvalidateDependantsHandler(HeatMapView heatMapView1, EventArgs e);
 }

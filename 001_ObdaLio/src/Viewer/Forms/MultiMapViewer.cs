@@ -10,10 +10,6 @@ using BaseLib.Param;
 using BaseLib.Geom;
 using BaseLib.Graphic;
 using BaseLib.Util;
-using ObdaLio.Chromatography;
-using ObdaLio.MsMs;
-using ObdaLio.MsmsAnal;
-using ObdaLio.DataAccess;
 using BaseLib.Forms.Label;
 using System.Drawing;
 

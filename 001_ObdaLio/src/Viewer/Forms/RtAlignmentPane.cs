@@ -7,8 +7,6 @@ using BaseLib.Num.Integrate;
 using BaseLib.Num;
 using BaseLib.Param;
 using BaseLib.Util;
-using ObdaLio.MsMs;
-using ObdaLio.Param;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -12,7 +12,6 @@ using ObdaLio.Basic;
 using ObdaLio.Data;
 using ObdaLio.Features;
 using ObdaLio.Realtime;
-using ObdaLio.Viewer.Base;
 using ObdaLio.Work;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;

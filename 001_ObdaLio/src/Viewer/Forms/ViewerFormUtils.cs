@@ -4,7 +4,6 @@ using System.Drawing;
 using BaseLib.Forms.Base;
 using BaseLib.Forms.Scatter;
 using BaseLib.Graphic;
-using ObdaLio.Ms;
 
 namespace ObdaLio.Viewer.Forms
 {

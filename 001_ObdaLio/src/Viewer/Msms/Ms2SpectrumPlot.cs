@@ -9,7 +9,6 @@ using BaseLib.Forms.Base;
 using BaseLib.Graphic;
 using ObdaLio.Data;
 using ObdaLio.Viewer.Forms;
-using ObdaLio.Viewer.Util;
 using Utils.Util;
 using Application = System.Windows.Forms.Application;
 
