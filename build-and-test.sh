@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build DorleRa.sln -nologo -v q -clp:NoSummary
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
-dlls=$(ls tests/*/bin/*.Tests.dll 2>/dev/null || true)
+dlls=$(ls bin/*.Tests.dll 2>/dev/null || true)
 if [ -z "$dlls" ]; then echo "no test assemblies built"; exit 1; fi
 export MONO_IOMAP=all
 rc=0

@@ -1,0 +1,34 @@
+using BaseLib.Forms.Base;
+
+namespace BaseLib.Forms.Axis
+{
+    /// <summary>
+    /// WinForms control showing a NumericAxisView; Text is the axis title.
+    /// </summary>
+    public class NumericAxis : BasicControl
+    {
+        public NumericAxis()
+        {
+            view = new NumericAxisView();
+            view.Activate(this);
+        }
+
+        public new NumericAxisView GetView()
+        {
+            return (NumericAxisView)view;
+        }
+
+        public override string Text
+        {
+            get { return GetView()?.Text; }
+            set
+            {
+                if (view != null)
+                {
+                    GetView().Text = value;
+                    Invalidate();
+                }
+            }
+        }
+    }
+}

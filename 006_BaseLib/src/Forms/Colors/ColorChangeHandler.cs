@@ -1,0 +1,4 @@
+namespace BaseLib.Forms.Colors
+{
+    public delegate void ColorChangeHandler();
+}

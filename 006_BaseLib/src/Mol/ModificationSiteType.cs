@@ -1,0 +1,9 @@
+namespace BaseLib.Mol
+{
+    public enum ModificationSiteType
+    {
+        SingleAa,
+        NTerm,
+        CTerm
+    }
+}

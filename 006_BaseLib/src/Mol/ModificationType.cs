@@ -1,0 +1,11 @@
+namespace BaseLib.Mol
+{
+    public enum ModificationType
+    {
+        Standard,
+        Normal = Standard,
+        Label,
+        IsobaricLabel,
+        ReporterAa
+    }
+}

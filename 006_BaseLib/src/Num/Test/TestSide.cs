@@ -1,0 +1,9 @@
+namespace BaseLib.Num.Test
+{
+    public enum TestSide
+    {
+        Both,
+        Left,
+        Right
+    }
+}

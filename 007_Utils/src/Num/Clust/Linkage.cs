@@ -1,0 +1,7 @@
+namespace Utils.Num.Clust
+{
+    public enum Linkage
+    {
+        Average
+    }
+}

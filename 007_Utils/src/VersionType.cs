@@ -1,0 +1,11 @@
+namespace Utils
+{
+    public enum VersionType
+    {
+        Release,
+        StandardBuild,
+        LIMITED,
+        LEADING_EDGE,
+        Free
+    }
+}

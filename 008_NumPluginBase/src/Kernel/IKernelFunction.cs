@@ -1,0 +1,9 @@
+using BaseLib.Num.Vector;
+
+namespace NumPluginBase.Kernel
+{
+    public interface IKernelFunction
+    {
+        double Evaluate(FloatArrayVector x, FloatArrayVector y);
+    }
+}

@@ -1,0 +1,7 @@
+namespace NumPluginSvm.Svm
+{
+    public enum SvmType
+    {
+        EPSILON_SVR
+    }
+}
