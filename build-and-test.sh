@@ -9,7 +9,7 @@ dlls=$(ls bin/*.Tests.dll 2>/dev/null || true)
 if [ -z "$dlls" ]; then echo "no test assemblies built"; exit 1; fi
 export MONO_IOMAP=all
 rc=0
-xvfb-run -a mono "$runner" $dlls -noshadow -nologo -xml TestResults.xml || rc=$?
+xvfb-run -a mono "$runner" $dlls -noshadow -appdomains denied -nologo -xml TestResults.xml || rc=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 t = ET.parse("TestResults.xml").getroot()

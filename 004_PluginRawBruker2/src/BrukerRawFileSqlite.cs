@@ -345,7 +345,7 @@ namespace PluginRawBruker2
                             var acquisitionMode = acquisitionKeyMap[acquisitionKey].acquisitionMode;
                             var msLevel = acquisitionKeyMap[acquisitionKey].msLevel;
                             // MsLevel 0 is MS1; every other value is treated as MS2.
-                            var level = msLevel == 0 ? MsLevel.MS1 : MsLevel.MS2;
+                            var level = msLevel == 0 ? MsLevel.Ms1 : MsLevel.Ms2;
                             // Polarity 0 counts as positive mode.
                             polarityIsPositive.Add(polarity == 0);
                             levels.Add(level);
@@ -638,18 +638,18 @@ namespace PluginRawBruker2
                 isSim = false,
                 ms2IsolationMin = isolationMzsMin[indexNumber],
                 ms2IsolationMax = isolationMzsMax[indexNumber],
-                analyzer = MsmsMassAnalyzerEnum.TOF,
+                analyzer = MsmsMassAnalyzerEnum.Tof,
                 resolution = float.NaN,
                 basepeakIntensity = (float) maxIntensities[indexNumber],
                 intenseCompFactor = double.NaN,
                 emIntenseComp = double.NaN,
                 rawOvFtT = double.NaN,
-                ms2FragType = FragmentationTypeEnum.Unknown,
+                ms2FragType = FragmentationTypeEnum.unknown,
                 summations = digitSummations[indexNumber],
                 ionInjectionTime = 1.0F,
             };
             // Collision energy is set only for MS2; MS1 leaves the ScanInfo default.
-            if (d.msLevel == MsLevel.MS2)
+            if (d.msLevel == MsLevel.Ms2)
             {
                 d.energy = collisionEnergies[indexNumber];
             }

@@ -218,7 +218,7 @@ namespace PluginRawThermo
             scanInfo.isSim = IsSim(filter);
             scanInfo.isSim = false;
 
-            if (signalType == SignalType.profile)
+            if (signalType == SignalType.Profile)
             {
                 scanInfo.hasProfile = true;
                 scanInfo.hasCentroid = false;
@@ -238,7 +238,7 @@ namespace PluginRawThermo
 
             // Only ms2 scans get a precursor and fragmentation. ms3 scans take the else branch, so
             // their parent m/z is NaN.
-            if (scanInfo.msLevel == MsLevel.ms2)
+            if (scanInfo.msLevel == MsLevel.Ms2)
             {
                 GetMs2ParentMass(filter, out scanInfo.ms2ParentMz);
                 GetMs2FragmentationType(filter, out scanInfo.energy, out scanInfo.ms2FragType);
@@ -247,7 +247,7 @@ namespace PluginRawThermo
             else
             {
                 scanInfo.ms2ParentMz = double.NaN;
-                scanInfo.ms2FragType = FragmentationTypeEnum.none;
+                scanInfo.ms2FragType = FragmentationTypeEnum.unknown;
                 scanInfo.energy = 0.0f;
             }
 
@@ -440,14 +440,14 @@ namespace PluginRawThermo
 
             if (etd && hcd)
             {
-                return FragmentationTypeEnum.etd_hcd;
+                return FragmentationTypeEnum.ethcd;
             }
 
             cid = ft.Contains("cid");
 
             if (etd && cid)
             {
-                return FragmentationTypeEnum.etd_cid;
+                return FragmentationTypeEnum.etcid;
             }
 
             if (etd)
@@ -467,7 +467,7 @@ namespace PluginRawThermo
             {
                 return FragmentationTypeEnum.pqd;
             }
-            return FragmentationTypeEnum.none;
+            return FragmentationTypeEnum.unknown;
         }
 
         /// <summary>
@@ -624,15 +624,15 @@ namespace PluginRawThermo
         {
             if (filter.IndexOf(" ms ", System.StringComparison.InvariantCulture) != -1)
             {
-                return MsLevel.ms1;
+                return MsLevel.Ms1;
             }
             if (filter.IndexOf(" ms2 ", System.StringComparison.InvariantCulture) != -1)
             {
-                return MsLevel.ms2;
+                return MsLevel.Ms2;
             }
             if (filter.IndexOf(" ms3 ", System.StringComparison.InvariantCulture) != -1)
             {
-                return MsLevel.ms3;
+                return MsLevel.Ms3;
             }
             else
             {
@@ -692,11 +692,11 @@ namespace PluginRawThermo
         {
             if (filter.IndexOf(" p ", System.StringComparison.InvariantCulture) != -1)
             {
-                return SignalType.profile;
+                return SignalType.Profile;
             }
             if (filter.IndexOf(" c ", System.StringComparison.InvariantCulture) != -1)
             {
-                return SignalType.centroid;
+                return SignalType.Centroid;
             }
             else
             {
@@ -711,15 +711,15 @@ namespace PluginRawThermo
         {
             if (filter.IndexOf("FTMS", System.StringComparison.InvariantCulture) != -1)
             {
-                return MsmsMassAnalyzerEnum.fticr;
+                return MsmsMassAnalyzerEnum.Ftms;
             }
             if (filter.IndexOf("ITMS", System.StringComparison.InvariantCulture) != -1)
             {
-                return MsmsMassAnalyzerEnum.iontrap;
+                return MsmsMassAnalyzerEnum.Itms;
             }
             else
             {
-                return MsmsMassAnalyzerEnum.any;
+                return MsmsMassAnalyzerEnum.Unknown;
             }
         }
 

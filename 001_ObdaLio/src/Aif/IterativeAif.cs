@@ -113,9 +113,9 @@ namespace ObdaLio.Aif
 
         IPeakListLayer peakList = new PeakListFullScan(pl);
         IPeakListLayer peakListFrag = new PeakListAif(pl);
-        var aifParentMultipletInds = pl.GetParentMultiplets(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms1), param.msInstrument.CentroidMatchTolInPpmDefault);
-        var aifParentIsotopeClusters = pl.GetParentIsotopeClusters(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms1), param.msInstrument.CentroidMatchTolInPpmDefault);
-        var aifParentPeaks = pl.GetParentPeaks(ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms1), param.msInstrument.CentroidMatchTolInPpmDefault);
+        var aifParentMultipletInds = pl.GetParentMultiplets(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param.msInstrument.CentroidMatchTolInPpmDefault);
+        var aifParentIsotopeClusters = pl.GetParentIsotopeClusters(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param.msInstrument.CentroidMatchTolInPpmDefault);
+        var aifParentPeaks = pl.GetParentPeaks(ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param.msInstrument.CentroidMatchTolInPpmDefault);
         var isoAifRtMin = new float[pl.IsotopeClusterCountAif];
         var isoAifRtMax = new float[pl.IsotopeClusterCountAif];
         for (int i = 0; i < pl.IsotopeClusterCountAif; i++)

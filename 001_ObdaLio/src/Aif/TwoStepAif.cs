@@ -94,11 +94,11 @@ namespace ObdaLio.Aif
 			// All three parent lookups use the same 0.55 threshold and the default centroid match
 			// tolerance for high-resolution MS1. The two passes must see identical parent
 			// assignments.
-			var parentMultiplets = pl.GetParentMultiplets(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.HighResMs1),
+			var parentMultiplets = pl.GetParentMultiplets(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides),
 				param.msInstrument.CentroidMatchTolInPpmDefault);
-			var parentIsotopeClusters = pl.GetParentIsotopeClusters(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.HighResMs1),
+			var parentIsotopeClusters = pl.GetParentIsotopeClusters(peakList, peakListFrag, ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides),
 				param.msInstrument.CentroidMatchTolInPpmDefault);
-			var parentPeaks = pl.GetParentPeaks(ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.HighResMs1),
+			var parentPeaks = pl.GetParentPeaks(ms2IndToMs1Ind, 0.55, param.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides),
 				param.msInstrument.CentroidMatchTolInPpmDefault);
 			// These are the retention-time bounds for each AIF isotope cluster, computed once here
 			// and shared by both passes.
@@ -200,7 +200,7 @@ namespace ObdaLio.Aif
 			double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod)
         {
             FragmentationType frag = FragmentationType.FromName(sp.FragType);
-            Tolerance tol = new Tolerance(ap.aifMsmsTol, Unit.ppm);
+            Tolerance tol = new Tolerance(ap.aifMsmsTol, Unit.Ppm);
             PeakAnnotation[] annot;
             int[] matchIndices;
             var mods = PeptideModificationState.FillFixedModifications(sequence, fmods);

@@ -355,11 +355,11 @@ namespace ObdaLio.Basic
             switch (s.ToLower())
             {
                 case "revert":
-                    return DecoyMode.revert;
+                    return DecoyMode.Revert;
                 case "randomize":
-                    return DecoyMode.randomize;
+                    return DecoyMode.Randomize;
                 case "reward":
-                    return DecoyMode.reward;
+                    return DecoyMode.Reward;
             }
             throw new System.Exception("Never get here.");
         }
@@ -368,11 +368,11 @@ namespace ObdaLio.Basic
         {
             switch (mode)
             {
-                case DecoyMode.revert:
+                case DecoyMode.Revert:
                     return "revert";
-                case DecoyMode.randomize:
+                case DecoyMode.Randomize:
                     return "randomize";
-                case DecoyMode.reward:
+                case DecoyMode.Reward:
                     return "reward";
             }
             throw new System.Exception("Never get here.");

@@ -355,17 +355,17 @@ namespace ObdaLio.Basic
             RunLayer runLayer = run.GetPosLayer();
             string basePath = runLayer.BasePath;
 
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.Dep(QueryType.Normal));
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.Dep(QueryType.Match));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.Dep(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.Dep(QueryType.Isotope));
 
             FileUtils.DeleteFile(basePath + Filenames.Suffix.Requant);
 
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Normal));
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Match));
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Psm));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Isotope));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.Iden(QueryType.Peak));
 
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.IdenFrf(QueryType.Normal));
-            FileUtils.DeleteFile(basePath + Filenames.Suffix.IdenFrf(QueryType.Match));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.IdenFrf(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + Filenames.Suffix.IdenFrf(QueryType.Isotope));
 
             FileUtils.DeleteFile(basePath + Filenames.Suffix.IdenSp);
             runLayer.Dispose();

@@ -1398,13 +1398,13 @@ namespace ObdaLio.Basic
             switch (param.Value2)
             {
                 case 0:
-                    return IntensityDetermination.ValueAtMaximum;
+                    return IntensityDetermination.Maximum;
                 case 1:
-                    return IntensityDetermination.Totalsum;
+                    return IntensityDetermination.SumTotal;
                 case 2:
-                    return IntensityDetermination.FwhmSum;
+                    return IntensityDetermination.SumFwhm;
                 case 3:
-                    return IntensityDetermination.SmoothedSum;
+                    return IntensityDetermination.SumSmoothFwhm;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -1607,13 +1607,13 @@ namespace ObdaLio.Basic
         {
             switch (intensityDetermination)
             {
-                case IntensityDetermination.ValueAtMaximum:
+                case IntensityDetermination.Maximum:
                     return 0;
-                case IntensityDetermination.Totalsum:
+                case IntensityDetermination.SumTotal:
                     return 1;
-                case IntensityDetermination.FwhmSum:
+                case IntensityDetermination.SumFwhm:
                     return 2;
-                case IntensityDetermination.SmoothedSum:
+                case IntensityDetermination.SumSmoothFwhm:
                     return 3;
                 default:
                     throw new Exception("Never get here.");
@@ -2064,13 +2064,13 @@ namespace ObdaLio.Basic
             SingleChoiceParam useBestPeptides = parameters.GetSingleChoiceParam("Peptides for quantification");
             switch (value)
             {
-                case QuantMode.AllPeptides:
+                case QuantMode.All:
                     useBestPeptides.Value = 0;
                     break;
-                case QuantMode.BestPeptides:
+                case QuantMode.Razor:
                     useBestPeptides.Value = 1;
                     break;
-                case QuantMode.UniquePeptides:
+                case QuantMode.Unique:
                     useBestPeptides.Value = 2;
                     break;
                 default:
@@ -2790,11 +2790,11 @@ namespace ObdaLio.Basic
             switch (useBestPeptides.Value2)
             {
                 case 0:
-                    return QuantMode.AllPeptides;
+                    return QuantMode.All;
                 case 1:
-                    return QuantMode.BestPeptides;
+                    return QuantMode.Razor;
                 case 2:
-                    return QuantMode.UniquePeptides;
+                    return QuantMode.Unique;
                 default:
                     throw new Exception("Impossible.");
             }

@@ -13,7 +13,7 @@ namespace ObdaLio.Common
     [XmlRoot(ElementName = "BasicGroupParams", IsNullable = false)]
     public class BasicGroupParams
     {
-        [XmlIgnore] public MsInstrument msInstrument = MsInstrument.thermoOrbi;
+        [XmlIgnore] public MsInstrument msInstrument = MsLib.Instrument.MsInstrument.thermoOrbi;
         /// <summary>
         /// Only the instrument index is serialised. An index outside MsInstrument.AllInstruments
         /// throws during deserialisation.
@@ -28,7 +28,7 @@ namespace ObdaLio.Common
         /// The enum is stored as an int. Deserialisation casts the int without a range check.
         /// </summary>
         [XmlElement(ElementName = "intensityDetermination")] public int IntensityDetermination { get { return (int)intensityDetermination; } set { intensityDetermination = (MsLib.Util.IntensityDetermination)value; } }
-        [XmlIgnore] public MsLib.Util.IntensityDetermination intensityDetermination = MsLib.Util.IntensityDetermination.maximum;
+        [XmlIgnore] public MsLib.Util.IntensityDetermination intensityDetermination = MsLib.Util.IntensityDetermination.Maximum;
         /// <summary>
         /// NaN means no bound is set on that side of the time range.
         /// </summary>

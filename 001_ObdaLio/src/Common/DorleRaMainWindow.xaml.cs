@@ -204,7 +204,7 @@ namespace ObdaLio.Common {
                 }
                 // For NanoFlow data, every row gets experiment names derived from file names and
                 // the no-fraction value.
-                if (wmodel.DataType == MsDataType.NanoFlow) {
+                if (wmodel.DataType == MsDataType.Peptides) {
                     NoFractions();
                 }
             }
@@ -1080,7 +1080,7 @@ namespace ObdaLio.Common {
 
         private void LoadButton_OnClick(object sender, RoutedEventArgs e) {
             OpenFiles();
-            if (wmodel.DataType == MsDataType.NanoFlow) {
+            if (wmodel.DataType == MsDataType.Peptides) {
                 NoFractions();
             }
         }
@@ -1241,7 +1241,7 @@ namespace ObdaLio.Common {
 
         private void LoadFolderButton_OnClick(object sender, RoutedEventArgs e) {
             OpenFolder();
-            if (wmodel.DataType == MsDataType.NanoFlow) {
+            if (wmodel.DataType == MsDataType.Peptides) {
                 NoFractions();
             }
         }

@@ -3429,7 +3429,7 @@ namespace ObdaLio.Data
             {
                 ReadIsotopeClusters();
             }
-            chargePairs = ChargePairDetection.FindChargePairs(par.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms), par.msInstrument.CentroidMatchTolInPpmDefault, 0.55,
+            chargePairs = ChargePairDetection.FindChargePairs(par.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), par.msInstrument.CentroidMatchTolInPpmDefault, 0.55,
                 Multiplets, IsotopeClusters, new PeakListFullScan(this), Intensities, CenterMz);
             
         }
@@ -4740,9 +4740,9 @@ namespace ObdaLio.Data
             IPeakListLayer peakl1 = new PeakListFullScan(this);
             IPeakListLayer peakl2 = new PeakListAif(this);
            
-            var parentMultipletSilInds = GetParentMultiplets(peakl1, peakl2, ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms), param1.msInstrument.CentroidMatchTolInPpmDefault);
-            var parentMultipletIsoClustInds = GetParentIsotopeClusters(peakl1, peakl2, ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms), param1.msInstrument.CentroidMatchTolInPpmDefault);
-            var parentMultipletPeakInds = GetParentPeaks(ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Ms), param1.msInstrument.CentroidMatchTolInPpmDefault);
+            var parentMultipletSilInds = GetParentMultiplets(peakl1, peakl2, ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param1.msInstrument.CentroidMatchTolInPpmDefault);
+            var parentMultipletIsoClustInds = GetParentIsotopeClusters(peakl1, peakl2, ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param1.msInstrument.CentroidMatchTolInPpmDefault);
+            var parentMultipletPeakInds = GetParentPeaks(ms2IndToMs1Ind, 0.55, param1.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides), param1.msInstrument.CentroidMatchTolInPpmDefault);
             var minRt = new float[IsotopeClusterCountAif];
             var maxRt = new float[IsotopeClusterCountAif];
             for (int i = 0; i < IsotopeClusterCountAif; ++i)

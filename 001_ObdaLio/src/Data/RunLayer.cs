@@ -193,14 +193,14 @@ namespace ObdaLio.Data
                 Directory.CreateDirectory(Path.GetDirectoryName(BasePath));
             }
 
-            MultiIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.Normal));
-            IsotopeIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.IsotopeTriggered));
-            PeakIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.PeakTriggered));
-            MultiIdentificationsAif = new IdentificationsAif(BasePath + Filenames.Suffix.IdenFrf(QueryType.Normal));
-            IsotopeIdentificationsAif = new IdentificationsAif(BasePath + Filenames.Suffix.IdenFrf(QueryType.IsotopeTriggered));
+            MultiIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.Multiplet));
+            IsotopeIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.Isotope));
+            PeakIdentifications = new Identifications(BasePath + Filenames.Suffix.Iden(QueryType.Peak));
+            MultiIdentificationsAif = new IdentificationsAif(BasePath + Filenames.Suffix.IdenFrf(QueryType.Multiplet));
+            IsotopeIdentificationsAif = new IdentificationsAif(BasePath + Filenames.Suffix.IdenFrf(QueryType.Isotope));
 			MultiIdentificationsSp = new IdentificationsSp(BasePath + Filenames.Suffix.IdenSp);
-	        MultiDpi = new DependentIdentifications(BasePath + Filenames.Suffix.Dep(QueryType.Normal));
-			IsoDpi = new DependentIdentifications(BasePath + Filenames.Suffix.Dep(QueryType.IsotopeTriggered));
+	        MultiDpi = new DependentIdentifications(BasePath + Filenames.Suffix.Dep(QueryType.Multiplet));
+			IsoDpi = new DependentIdentifications(BasePath + Filenames.Suffix.Dep(QueryType.Isotope));
 			DenovoIdentifications = new DenovoIdentifications(BasePath + Filenames.Suffix.Tags);
 	        MassDiffIdentifications = new MassDiffIdentifications(BasePath + Filenames.Suffix.MDiff);
 		    Results = new Results(BasePath + Filenames.Suffix.Res);
@@ -597,11 +597,11 @@ namespace ObdaLio.Data
         /// </summary>
         internal Identifications GetIdentifications(QueryType type) {
             switch (type) {
-                case QueryType.Normal:
+                case QueryType.Multiplet:
                     return MultiIdentifications;
-                case QueryType.IsotopeTriggered:
+                case QueryType.Isotope:
                     return IsotopeIdentifications;
-                case QueryType.PeakTriggered:
+                case QueryType.Peak:
                     return PeakIdentifications;
                 default:
                     return null;
@@ -614,9 +614,9 @@ namespace ObdaLio.Data
         /// </summary>
         internal IdentificationsAif GetIdentificationsAif(QueryType type) {
             switch (type) {
-                case QueryType.Normal:
+                case QueryType.Multiplet:
                     return MultiIdentificationsAif;
-                case QueryType.IsotopeTriggered:
+                case QueryType.Isotope:
                     return IsotopeIdentificationsAif;
                 default:
                     return null;
@@ -1202,11 +1202,11 @@ namespace ObdaLio.Data
 
         public AndromedaPeptide[] GetPeptidesByScanNumber(QueryType type, int scanNumber) {
             switch (type) {
-                case QueryType.Normal:
+                case QueryType.Multiplet:
                     return MultiIdentifications.GetPeptidesByScanNumber(scanNumber);
-                case QueryType.IsotopeTriggered:
+                case QueryType.Isotope:
                     return IsotopeIdentifications.GetPeptidesByScanNumber(scanNumber);
-                case QueryType.PeakTriggered:
+                case QueryType.Peak:
                     return PeakIdentifications.GetPeptidesByScanNumber(scanNumber);
                 default:
                     return null;

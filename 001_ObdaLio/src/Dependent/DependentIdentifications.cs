@@ -802,7 +802,7 @@ namespace ObdaLio.Dependent {
 				ObdaLio.Features.Multiplet multiplet = null;
 				ObdaLio.Features.IsotopeCluster isotopeCluster = null;
 				switch (type) {
-					case MsLib.Util.QueryType.Ms1:
+					case MsLib.Util.QueryType.Multiplet:
 						int[] multMult = peakList.GetMultipletInfoForMsmsScanNumber(scanNumber);
 						// For MS1 queries the scan maps to a multiplet id at index 0 and its state
 						// at index 1.
@@ -810,7 +810,7 @@ namespace ObdaLio.Dependent {
 						multipletState = multMult[1];
 						multiplet = peakList.GetMultiplet(multipletId);
 						break;
-					case MsLib.Util.QueryType.IsolatedIsotopeCluster:
+					case MsLib.Util.QueryType.Isotope:
 						isotopeId = peakList.GetIsotopeIndexForMsmsScanNumber(scanNumber);
 						isotopeCluster = peakList.GetIsotopeCluster(isotopeId);
 						break;

@@ -326,6 +326,49 @@ namespace ObdaLio.Dependent
             }
             return massBinSize;
         }
+        /// <summary>
+        /// Clusters the mass differences of the dependent peptides of all runs and gives every row
+        /// its cluster with the cluster's mean, spread, forward and reverse counts and known name.
+        /// </summary>
+        internal static void CalcMassHistogram(string mqparFile, int nThreads)
+        {
+            DorleRaParams para = DorleRaParams.Read(mqparFile);
+            IList<string> rawFiles = para.FilePaths;
+            List<int>[] pos1 = rawFiles.Select(f => new List<int>()).ToArray();
+            List<double>[] massDiffs1 = rawFiles.Select(f => new List<double>()).ToArray();
+            List<bool>[] decoy1 = rawFiles.Select(f => new List<bool>()).ToArray();
+            List<string>[] baseSequence1 = rawFiles.Select(f => new List<string>()).ToArray();
+            new ThreadDistributor(nThreads, rawFiles.Count,
+                delegate(int j) { CalcMassHistogram1(rawFiles[j], pos1[j], massDiffs1[j], decoy1[j], baseSequence1[j]); }).Start();
+            // Block starts: the multiplet block of file i at 2i, its isotope block at 2i + 1.
+            List<int> pos = new List<int>();
+            int start = 0;
+            foreach (int count in pos1.SelectMany(p => p))
+            {
+                pos.Add(start);
+                start += count;
+            }
+            double[] massDiffs = massDiffs1.SelectMany(x => x).ToArray();
+            bool[] decoy = decoy1.SelectMany(x => x).ToArray();
+            MassCluster[] clusters = Clustering(massDiffs, para.dependentPeptideMassBin, nThreads);
+            double[] mean = new double[clusters.Length];
+            double[] err = new double[clusters.Length];
+            int[] forwardCount = new int[clusters.Length];
+            int[] reverseCount = new int[clusters.Length];
+            string[] modName = new string[clusters.Length];
+            for (int j = 0; j < clusters.Length; j++)
+            {
+                double[] x = clusters[j].Members.Select(k => massDiffs[k]).ToArray();
+                double m = mean[j] = x.Average();
+                err[j] = x.Length > 1 ? Math.Sqrt(x.Select(v => (v - m) * (v - m)).Average()) : Double.NaN;
+                reverseCount[j] = clusters[j].Members.Count(k => decoy[k]);
+                forwardCount[j] = x.Length - reverseCount[j];
+                DependentComposition known = DependentCompositions.compositions.FirstOrDefault(c => IsMatch(c, c.Mass, m));
+                modName[j] = known != null ? known.Name : GetSpecialName(m);
+            }
+            new ThreadDistributor(nThreads, rawFiles.Count,
+                delegate(int i) { CalcMassHistogram2(i, rawFiles[i], clusters, pos, mean, err, forwardCount, reverseCount, modName); }).Start();
+        }
         private static void CalcMassHistogram2(int i, string rawFile,
             IList<MassCluster> clusters, List<int> pos, IList<double> mean, IList<double> err,
             IList<int> forwardCount, IList<int> reverseCount, IList<string> modName)

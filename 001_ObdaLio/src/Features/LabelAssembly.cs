@@ -543,10 +543,10 @@ namespace ObdaLio.Features
                 // distribution, so both patterns describe the same total composition and can be
                 // compared directly.
                 Molecule.ConvoluteWithoutErrors(pattern1[0], pattern1[1], dp2[0], dp2[1], 1, 1,
-                    ref m1, ref w1);
+                    out m1, out w1);
 
                 Molecule.ConvoluteWithoutErrors(pattern2[0], pattern2[1], dp1[0], dp1[1], 1, 1,
-                    ref m2, ref w2);
+                    out m2, out w2);
                 
                 // Filter the mass1.
                 int[] is1 = ArrayUtils.GetTopN(w1, n1);
@@ -2168,7 +2168,7 @@ namespace ObdaLio.Features
 		{
 			// Simulated data uses a fixed 2 ppm isotope-match tolerance; otherwise the instrument
 			// defaults apply.
-			Tolerance isoMatchTol = sim ? new Tolerance(2, Unit.PpmUnit) : new Tolerance((double)param.msInstrument.IsotopeMatchTolDefault, param.msInstrument.IsotopeMatchTolInPpmDefault ? Unit.PpmUnit : Unit.DaUnit);
+			Tolerance isoMatchTol = sim ? new Tolerance(2, Unit.Ppm) : new Tolerance((double)param.msInstrument.IsotopeMatchTolDefault, param.msInstrument.IsotopeMatchTolInPpmDefault ? Unit.Ppm : Unit.Dalton);
 
 			switch (param.multiplicity)
 			{

@@ -465,7 +465,7 @@ namespace ObdaLio.Features
             {
                 // Fragments within 20 ppm of the precursor m/z count as remaining precursor
                 // signal.
-                var tol = new Tolerance(20, Unit.ppm);
+                var tol = new Tolerance(20, Unit.Ppm);
                 MsLib.Search.Spectrum spectrum = rawFile.GetMs2Spectrum(i, false);
                 double mass = rawFile.GetMs2ParentMz(i);
                 float int1 = 0;

@@ -29,9 +29,9 @@ namespace ObdaLio.MassDiff
             // Tolerance is the instrument's default centroid tolerance, in ppm or absolute units
             // as that default specifies.
             Tolerance tol = new Tolerance(
-                gparam.msInstrument.GetCentroidMatchTolDefault(MsDataType.Raw),
+                gparam.msInstrument.GetCentroidMatchTolDefault(MsDataType.Peptides),
                 gparam.msInstrument.CentroidMatchTolInPpmDefault
-                ? Unit.Ppm : Unit.MassAbsolute);
+                ? Unit.Ppm : Unit.Dalton);
             string[] mods = param.massDifferenceMods;
 
             peaklist.ReadCalibration();

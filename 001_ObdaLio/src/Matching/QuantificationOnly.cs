@@ -44,7 +44,7 @@ namespace ObdaLio.Matching {
             var masses_Theoretical = GetTheoreticalMasses(800);
             // The time-dependent correction is applied and written before the mass-dependent
             // spline recalibration, so the spline acts on time-corrected masses.
-            SetTimeDepCalibration(timeCorr, raw, pl, true, IntensityDetermination.ValueAtMaximum);
+            SetTimeDepCalibration(timeCorr, raw, pl, true, IntensityDetermination.Maximum);
             pl.Recalibrate2(1, mzSplineCorr);
             pl.WriteCalibration();
             pos.Dispose();

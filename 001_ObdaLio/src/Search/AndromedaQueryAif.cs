@@ -28,10 +28,10 @@ namespace ObdaLio.Search
 			switch (regex0.Match(line).Groups[3].Value)
 			{
 				case "_multi_":
-					queryType = QueryType.Multi;
+					queryType = QueryType.Multiplet;
 					break;
 				case "_iso_":
-					queryType = QueryType.Iso;
+					queryType = QueryType.Isotope;
 					break;
 				case "_peak_":
 					queryType = QueryType.Peak;

@@ -29,10 +29,10 @@ namespace ObdaLio.Search
 			var type = regex0.Match(line).Groups[4].Value;
 			switch (type) {
 				case "_multi_":
-					QueryType = QueryType.Multi;
+					QueryType = QueryType.Multiplet;
 					break;
 				case "_iso_":
-					QueryType = QueryType.Iso;
+					QueryType = QueryType.Isotope;
 					break;
 				case "_peak_":
 					QueryType = QueryType.Peak;

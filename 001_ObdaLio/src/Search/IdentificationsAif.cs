@@ -248,10 +248,10 @@ namespace ObdaLio.Search
 				switch (b)
 				{
 					case 0:
-						type = QueryType.Singlet;
+						type = QueryType.Peak;
 						break;
 					case 1:
-						type = QueryType.IsotopeCluster;
+						type = QueryType.Isotope;
 						break;
 					case 2:
 						type = QueryType.Multiplet;
@@ -283,10 +283,10 @@ namespace ObdaLio.Search
 				}
 				switch (type)
 				{
-					case QueryType.Singlet:
+					case QueryType.Peak:
 						writer.Write((byte)0);
 						break;
-					case QueryType.IsotopeCluster:
+					case QueryType.Isotope:
 						writer.Write((byte)1);
 						break;
 					case QueryType.Multiplet:
@@ -509,12 +509,12 @@ namespace ObdaLio.Search
                 // type the charge stays 0 and no multiplet or cluster is looked up.
                 switch (type)
                 {
-                    case QueryType.Singlet:
+                    case QueryType.Peak:
                         multipletInd = ind;
                         multiplet = peakList.GetMultiplet(multipletInd);
                         charge = peakList.GetMultipletCharge(multipletInd);
                         break;
-                    case QueryType.IsotopeCluster:
+                    case QueryType.Isotope:
                         isotopeInd = ind;
                         isotopeCluster = peakList.GetIsotopeCluster(isotopeInd);
                         charge = isotopeCluster.Charge;
@@ -587,7 +587,7 @@ namespace ObdaLio.Search
 		{
 			switch (type)
 			{
-				case QueryType.Singlet:
+				case QueryType.Peak:
 					float elutionTime = peakList.GetCalibratedRtFromRt(multiplet.RetentionTime);
                     MultipletAifEvidence et = new MultipletAifEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId), elutionTime,
 						pep, score, msmsHit, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax,
@@ -596,7 +596,7 @@ namespace ObdaLio.Search
 						multiplet.HighestPeakMzs, multiplet.Npoints, multiplet.Niso, multiplet.Nscans);
 					msp.Evidence.Add(et);
 					break;
-				case QueryType.IsotopeCluster:
+				case QueryType.Isotope:
 					float intensity = isotopeCluster.Intensity;
 					elutionTime = peakList.GetCalibratedRtFromRt(isotopeCluster.RetentionTime);
 					// Number of label pairs, n(n-1)/2: multiplicity 2 gives 1, and 3 gives 3.

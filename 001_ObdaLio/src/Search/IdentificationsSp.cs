@@ -523,7 +523,7 @@ namespace ObdaLio.Search
 
                 MsmsMassAnalyzer massAnalyzer = MsmsMassAnalyzer.FromName(massAnalyzerString);
 
-                MsmsHit msmsHit = new MsmsHit(p, scanNumber, scanEventNumber, fileIndex, QueryType.TargetTarget, -1,
+                MsmsHit msmsHit = new MsmsHit(p, scanNumber, scanEventNumber, fileIndex, QueryType.Multiplet, -1,
                     parInF, parInt, preMonoMz,
                     this.FixedModifications[i], param.multiplicity, param.Labels, fragType.Index, massAnalyzer.Index,
                     parInFWindow, parInFTotal, parBpFraction, ppParCharge, ppParInt, ppParOri, ppParMz, ppParLoss, ms2Ind);

@@ -1044,7 +1044,7 @@ namespace ObdaLio.Search
             int charge = sortKey.Charge;
             double mz = sortKey.Mz;
             // Precursor peaks are removed only in HCD spectra.
-            bool rmpk = sortKey.FragType == FragmentationTypeEnum.HCD;
+            bool rmpk = sortKey.FragType == FragmentationTypeEnum.hcd;
             int topX = count * ftd.Topx;
             bool deisotope = ftd.Deisotope;
             double deisotopeTolerance = ftd.DeisotopeTolerance;

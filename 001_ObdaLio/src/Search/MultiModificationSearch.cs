@@ -44,7 +44,7 @@ namespace ObdaLio.Search
                 {
                     // The id is capture group 1 of the parse rule; a header that does not match
                     // gives an empty name, which is only written if that empty id is in the set.
-                    string name = nameRegex1.Match(header).Groups[1].ToString();
+                    string name = nameRegex1.Match(">" + header).Groups[1].ToString();
                     if (allProteinIds.Contains(name))
                     {
                         // The header is cut down to the parsed id, so the output keeps no

@@ -464,7 +464,7 @@ namespace ObdaLio.Search
             // The first search reads its own FASTA list and always uses reversed decoys, whatever
             // the main-search decoy mode is.
             AddProteinSet(mqpar.FastaFilesFirstSearch,
-                          ProteinSet.GetDecoyStrategy(DecoyMode.revert, mqpar.specialAas), mqpar.includeContamiants,
+                          ProteinSet.GetDecoyStrategy(DecoyMode.Revert, mqpar.specialAas), mqpar.includeContamiants,
                           mqpar.equalIl);
 
             // Walks raw files rather than groups, so a group is visited once per file. Repeats
@@ -491,7 +491,7 @@ namespace ObdaLio.Search
                 if (gp.lcmsRunType == Data.LcmsRunType.AllIonFragmentation)
                 {
                     AddPeptideSet(mqpar.FastaFilesFirstSearch,
-                                  ProteinSet.GetDecoyStrategy(DecoyMode.revert, mqpar.specialAas), mqpar.includeContamiants,
+                                  ProteinSet.GetDecoyStrategy(DecoyMode.Revert, mqpar.specialAas), mqpar.includeContamiants,
                                   mqpar.equalIl, enzymes,
                                   enzymeMode, gp.maxMissedCleavages,
                                   mqpar.fixedModifications, mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch);
@@ -501,7 +501,7 @@ namespace ObdaLio.Search
                     {
                         labels = label;
                         AddPeptideSet(mqpar.FastaFilesFirstSearch,
-                                      ProteinSet.GetDecoyStrategy(DecoyMode.revert, mqpar.specialAas), mqpar.includeContamiants,
+                                      ProteinSet.GetDecoyStrategy(DecoyMode.Revert, mqpar.specialAas), mqpar.includeContamiants,
                                       mqpar.equalIl, enzymes,
                                       enzymeMode, gp.maxMissedCleavages,
                                       ArrayUtils.Concat(mqpar.fixedModifications, labels), mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch);
@@ -511,7 +511,7 @@ namespace ObdaLio.Search
                 if (gp.lcmsRunType == Data.LcmsRunType.AllIonFragmentation)
                 {
                     AddModPeptideSet(mqpar.FastaFilesFirstSearch,
-                                     ProteinSet.GetDecoyStrategy(DecoyMode.revert, mqpar.specialAas), mqpar.includeContamiants,
+                                     ProteinSet.GetDecoyStrategy(DecoyMode.Revert, mqpar.specialAas), mqpar.includeContamiants,
                                      mqpar.equalIl, enzymes, enzymeMode, gp.maxMissedCleavages,
                                      mqpar.fixedModifications, variableModifications, gp.Labels, false, new string[0][], new string[0][], Math.Min(4000, mqpar.maxPeptideMass), Math.Min(gp.maxNmods,2),
                                      mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch);
@@ -522,7 +522,7 @@ namespace ObdaLio.Search
                     {
                         labels = label;
                         AddModPeptideSet(mqpar.FastaFilesFirstSearch,
-                                         ProteinSet.GetDecoyStrategy(DecoyMode.revert, mqpar.specialAas), mqpar.includeContamiants,
+                                         ProteinSet.GetDecoyStrategy(DecoyMode.Revert, mqpar.specialAas), mqpar.includeContamiants,
                                          mqpar.equalIl, enzymes, enzymeMode, gp.maxMissedCleavages,
                                          ArrayUtils.Concat(mqpar.fixedModifications, labels), variableModifications,
                                          new string[0][], false, new string[0][], new string[0][], Math.Min(4000, mqpar.maxPeptideMass), Math.Min(gp.maxNmods,2),

@@ -33,8 +33,8 @@ namespace ObdaLio.Search
             var N = parts.Length;
 
             var file = mqpar.FilePaths[index];
-            CollectFilesAif(file, Util.QueryType.Unknown, N);
-            CollectFilesAif(file, Util.QueryType.Forward, N);
+            CollectFilesAif(file, Util.QueryType.Multiplet, N);
+            CollectFilesAif(file, Util.QueryType.Isotope, N);
         }
 
         public static void FinishSearchEngineResultsNormal(String mqparFile, String combinedFolder, int index)
@@ -46,9 +46,9 @@ namespace ObdaLio.Search
             var N = parts.Length;
 
             var file = mqpar.FilePaths[index];
-            CollectFiles(file, Util.QueryType.Unknown, N);
-            CollectFiles(file, Util.QueryType.Forward, N);
-            CollectFiles(file, Util.QueryType.Reverse, N);
+            CollectFiles(file, Util.QueryType.Multiplet, N);
+            CollectFiles(file, Util.QueryType.Isotope, N);
+            CollectFiles(file, Util.QueryType.Peak, N);
         }
 
         public static void FinishSearchEngineResultsSp(String mqparFile, String combinedFolder, int index)
@@ -300,7 +300,7 @@ namespace ObdaLio.Search
                     // Only target hits are used for calibration; empty queries and decoy (reverse)
                     // queries are skipped.
                     if (query.Count <= 0 ||
-                        (query.QueryType != Util.QueryType.Unknown && query.QueryType != Util.QueryType.Forward))
+                        (query.QueryType != Util.QueryType.Multiplet && query.QueryType != Util.QueryType.Isotope))
                         continue;
 
                     var pep = query.GetBestPeptide();

@@ -114,17 +114,17 @@ namespace ObdaLio.Search
             ProteinSet proteinSet)
         {
             var queries = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>>();
-            queries[QueryType.norm] = new Dictionary<string, List<AndromedaQueryStandard>>();
-            queries[QueryType.frac] = new Dictionary<string, List<AndromedaQueryStandard>>();
-            queries[QueryType.sipr] = new Dictionary<string, List<AndromedaQueryStandard>>();
+            queries[QueryType.Multiplet] = new Dictionary<string, List<AndromedaQueryStandard>>();
+            queries[QueryType.Isotope] = new Dictionary<string, List<AndromedaQueryStandard>>();
+            queries[QueryType.Peak] = new Dictionary<string, List<AndromedaQueryStandard>>();
             // Every raw file gets an empty list under each of the three types, so later lookups by
             // type and base name always find a key. Two raw files with the same base name make Add
             // throw, even if they are in different folders.
             foreach (string baseName in rawFiles.Select(GetBaseName))
             {
-                queries[QueryType.norm].Add(baseName, new List<AndromedaQueryStandard>());
-                queries[QueryType.frac].Add(baseName, new List<AndromedaQueryStandard>());
-                queries[QueryType.sipr].Add(baseName, new List<AndromedaQueryStandard>());
+                queries[QueryType.Multiplet].Add(baseName, new List<AndromedaQueryStandard>());
+                queries[QueryType.Isotope].Add(baseName, new List<AndromedaQueryStandard>());
+                queries[QueryType.Peak].Add(baseName, new List<AndromedaQueryStandard>());
             }
 
             foreach (var queryArray in resFiles.Select(resFile => ParseRes(resFile, minPepLen, proteinSet)))
@@ -199,12 +199,12 @@ namespace ObdaLio.Search
             // All-ion-fragmentation results are grouped only as norm or frac. A query of any other
             // type has no dictionary here and makes the lookup fail.
             var queries = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryAif>>>();
-            queries[QueryType.norm] = new Dictionary<string, List<AndromedaQueryAif>>();
-            queries[QueryType.frac] = new Dictionary<string, List<AndromedaQueryAif>>();
+            queries[QueryType.Multiplet] = new Dictionary<string, List<AndromedaQueryAif>>();
+            queries[QueryType.Isotope] = new Dictionary<string, List<AndromedaQueryAif>>();
             foreach (var baseName in rawFiles.Select(GetBaseName))
             {
-                queries[QueryType.norm].Add(baseName, new List<AndromedaQueryAif>());
-                queries[QueryType.frac].Add(baseName, new List<AndromedaQueryAif>());
+                queries[QueryType.Multiplet].Add(baseName, new List<AndromedaQueryAif>());
+                queries[QueryType.Isotope].Add(baseName, new List<AndromedaQueryAif>());
             }
 
             var qu = ParseResAif(resFile, minPepLen, proteinSet);
@@ -225,12 +225,12 @@ namespace ObdaLio.Search
                 var baseName = GetBaseName(rawFile);
                 var basePathPos = MsUtil.CalcBasePathPos(rawFile);
                 // normal
-                var type = QueryType.norm;
+                var type = QueryType.Multiplet;
                 var outPathNPos = basePathPos + Suffix.IdenFrf(type);
                 var qn = queries[type][baseName].ToArray();
                 WriteIdentificationsAif(outPathNPos + "_" + splitIndex, qn, type, proteinSet);
                 // fractional
-                type = QueryType.frac;
+                type = QueryType.Isotope;
                 var outPathFpos = basePathPos + Suffix.IdenFrf(type);
                 var qf = queries[type][baseName].ToArray();
                 WriteIdentificationsAif(outPathFpos + "_" + splitIndex, qf, type, proteinSet);

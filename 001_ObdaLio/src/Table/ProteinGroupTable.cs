@@ -1584,9 +1584,9 @@ namespace ObdaLio.Table
                     return "Linear";
                 case RatioEstimation.Plateau:
                     return "Plateau";
-                case RatioEstimation.LeaveOutRequant:
+                case RatioEstimation.LeaveOutIso:
                     return "Leave out requantified";
-                case RatioEstimation.Median:
+                case RatioEstimation.Normal:
                 default:
                     return "Median";
             }

@@ -1,4 +1,3 @@
-using BaseLib.Extension;
 using BaseLib.Mol;
 using MsLib.Annot;
 using MsLib.Data.Peptide;

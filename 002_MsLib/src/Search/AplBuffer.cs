@@ -3,7 +3,6 @@ namespace MsLib.Search {
 	using System.IO;
 	using BaseLib.Util;
 	using BaseLib.Mol;
-	using MsLib.Mass;
 	using MsLib.Fragment;
 	using BaseLib.Parse;
 	using BaseLib.Num;

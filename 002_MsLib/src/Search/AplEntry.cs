@@ -6,7 +6,6 @@ namespace MsLib.Search {
 	using BaseLib.Util;
 	using BaseLib.Mol;
 	using System.Text.RegularExpressions;
-	using MsLib.Mass;
 	using MsLib.Fragment;
 	using BaseLib.Parse;
 	using BaseLib.Num;

@@ -6,7 +6,6 @@ namespace MsLib.Search
 	using System.IO;
 	using BaseLib.Util;
 	using BaseLib.Mol;
-	using MsLib.Mass;
 	using MsLib.Fragment;
 	using BaseLib.Parse;
 	using BaseLib.Num;

@@ -2,8 +2,6 @@ using BaseLib.Param;
 using BaseLib.Util;
 using MsLib.Annot;
 using MsLib.Data.Peptide;
-using MsLib.Frag;
-using MsLib.Mod;
 
 #pragma warning disable 1591
 namespace MsLib.Search

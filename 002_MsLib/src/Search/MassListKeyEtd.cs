@@ -1,12 +1,6 @@
-using MsLib.BasicClasses;
 using MsLib.Data;
 using MsLib.Data.Peptide;
-using MsLib.Math.Statistic;
 using MsLib.Search;
-using MsLib.Sequest;
-using MsLib.Spectra;
-using MsLib.Spectra.Features;
-using MsLib.Spectra.MassLists;
 using BaseLib.Util;
 
 namespace MsLib.Search {

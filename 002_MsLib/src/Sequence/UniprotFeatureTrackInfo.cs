@@ -1,4 +1,3 @@
-using BaseLib.Graph;
 using BaseLib.Parse.Uniprot;
 
 namespace MsLib.Sequence {

@@ -45,33 +45,34 @@ namespace BaseLib.Mol
         }
 
         /// <summary>
-        /// True if the enzyme cuts before <paramref name="aa"/> for some preceding residue.
+        /// True if the enzyme cuts before <paramref name="aa"/> whatever residue precedes it, allowing
+        /// exceptions (as "not after P"): for more than half of the amino acids.
         /// </summary>
         public bool CleavesAnyNterm(char aa)
         {
-            foreach (string s in specificity)
-            {
-                if (s[1] == aa)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return CountPartners(aa, 1) > AminoAcids.SingleLetterAas.Length / 2;
         }
 
         /// <summary>
-        /// True if the enzyme cuts after <paramref name="aa"/> for some following residue.
+        /// True if the enzyme cuts after <paramref name="aa"/> whatever residue follows it, allowing
+        /// exceptions (as "not before P"): for more than half of the amino acids.
         /// </summary>
         public bool CleavesAnyCterm(char aa)
         {
+            return CountPartners(aa, 0) > AminoAcids.SingleLetterAas.Length / 2;
+        }
+
+        private int CountPartners(char aa, int side)
+        {
+            int n = 0;
             foreach (string s in specificity)
             {
-                if (s[0] == aa)
+                if (s[side] == aa)
                 {
-                    return true;
+                    n++;
                 }
             }
-            return false;
+            return n;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace BaseLib.Mol
     {
         private static readonly string[] positionNames =
             {"Anywhere", "AnyCterm", "AnyNterm", "ProteinCterm", "ProteinNterm", "NotCterm", "NotNterm", "NotTerm"};
-        private static readonly string[] typeNames = {"Standard", "Label", "IsobaricLabel", "ReporterAa"};
+        private static readonly string[] typeNames = {"Standard", "Label", "IsobaricLabel"};
         private static readonly string[] terminusNames = {"None", "Nterm", "Cterm"};
         private string composition;
         private double deltaMass = double.NaN;
@@ -114,6 +114,33 @@ namespace BaseLib.Mol
         public bool IsInternal
         {
             get { return !IsNterminal && !IsCterminal; }
+        }
+
+        /// <summary>
+        /// True if the modification applies to the first residue from the N-terminus, whatever the residue.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsNterminalStep
+        {
+            get { return IsNterminal; }
+        }
+
+        [XmlIgnore]
+        public bool IsCterminalStep
+        {
+            get { return IsCterminal; }
+        }
+
+        public bool HasAa(char aa)
+        {
+            foreach (ModificationSite site in Sites)
+            {
+                if (site.Aa == aa)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         [XmlIgnore]

@@ -1,11 +1,15 @@
 namespace BaseLib.Mol
 {
+    /// <summary>
+    /// Kind of a modification. Normal and ReporterAa are the spellings of the configuration editor
+    /// for Standard and Label.
+    /// </summary>
     public enum ModificationType
     {
         Standard,
-        Normal = Standard,
         Label,
         IsobaricLabel,
-        ReporterAa
+        Normal = Standard,
+        ReporterAa = Label
     }
 }

@@ -121,7 +121,8 @@ namespace BaseLib.Mol
         }
 
         /// <summary>
-        /// Reads modifications.xml anew; each Index is set to the position in the file.
+        /// Reads modifications.xml anew; each Index is set to the position in the file, and missing
+        /// sites, neutral losses and diagnostic peaks become empty arrays.
         /// </summary>
         public static IList<Modification> ReadModificationList()
         {
@@ -132,6 +133,11 @@ namespace BaseLib.Mol
             {
                 mods[i].Index = (ushort) i;
                 mods[i].Sites = mods[i].Sites ?? new ModificationSite[0];
+                foreach (ModificationSite site in mods[i].Sites)
+                {
+                    site.neutralloss_collection = site.neutralloss_collection ?? new NeutralLoss[0];
+                    site.diagnostic_collection = site.diagnostic_collection ?? new DiagnosticPeak[0];
+                }
             }
             return mods;
         }
@@ -214,6 +220,19 @@ namespace BaseLib.Mol
         public static Modification[] FromStrings(this string[] names)
         {
             return ToModifications(names);
+        }
+
+        /// <summary>
+        /// The modifications of all the name lists, one after the other.
+        /// </summary>
+        public static Modification[] FromStrings(string[][] names)
+        {
+            var result = new List<Modification>();
+            foreach (string[] n in names)
+            {
+                result.AddRange(ToModifications(n));
+            }
+            return result.ToArray();
         }
 
         public static Modification[] FromIndices(ushort[] indices)

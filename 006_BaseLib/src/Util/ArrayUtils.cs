@@ -334,7 +334,7 @@ namespace BaseLib.Util
             }
         }
 
-        public static double Sum(IList<double> x)
+        public static double Sum(this IList<double> x)
         {
             double sum = 0;
             foreach (double v in x)
@@ -344,17 +344,20 @@ namespace BaseLib.Util
             return sum;
         }
 
-        public static double Sum(IList<float> x)
+        /// <summary>
+        /// Summed in double precision, returned as float.
+        /// </summary>
+        public static float Sum(this IList<float> x)
         {
             double sum = 0;
             foreach (float v in x)
             {
                 sum += v;
             }
-            return sum;
+            return (float)sum;
         }
 
-        public static int Sum(IList<int> x)
+        public static int Sum(this IList<int> x)
         {
             int sum = 0;
             foreach (int v in x)
@@ -381,7 +384,7 @@ namespace BaseLib.Util
 
         public static double Mean(this IList<float> x)
         {
-            return Sum(x) / x.Count;
+            return Sum(ToDoubles(x)) / x.Count;
         }
 
         /// <summary>

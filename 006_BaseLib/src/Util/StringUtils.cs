@@ -20,7 +20,7 @@ namespace BaseLib.Util
         /// The values joined with <paramref name="separator"/>; values that are arrays are joined
         /// element by element with the same separator.
         /// </summary>
-        public static string Concat<T>(string separator, IList<T> values)
+        public static string Concat<T>(string separator, IEnumerable<T> values)
         {
             StringBuilder sb = new StringBuilder();
             Append(sb, separator, values);

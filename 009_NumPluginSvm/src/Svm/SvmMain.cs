@@ -7,212 +7,133 @@ namespace NumPluginSvm.Svm
 {
     public static class SvmMain
     {
-        private const double tau = 1e-12;
-
         /// <summary>
-        /// Epsilon support vector regression solved by SMO with second-order working set
-        /// selection: minimizes 1/2 a'Qa + p'a over the 2l variables (alpha+, alpha-), 0 &lt;= a &lt;= C.
+        /// Epsilon support vector regression, solved in the dual by coordinate descent:
+        /// minimizes 1/2 b'Qb - y'b + p |b|_1 with -C &lt;= b &lt;= C, Q(i, j) = k(x_i, x_j) + 1 (the
+        /// constant carries the bias). For the linear kernel the weight vector is kept explicitly.
         /// </summary>
         public static SvmModel SvmTrain(SvmProblem prob, SvmParameter param)
         {
             int l = prob.x.Length;
-            int l2 = 2 * l;
-            double c = param.c;
-            IKernelFunction kernel = param.kernelFunction;
             FloatArrayVector[] x = prob.x;
-            float[][] krows = new float[l][];
-            float[] GetK(int i)
-            {
-                if (krows[i] == null)
-                {
-                    krows[i] = new float[l];
-                    for (int j = 0; j < l; j++)
-                    {
-                        krows[i][j] = (float)kernel.Evaluate(x[i], x[j]);
-                    }
-                }
-                return krows[i];
-            }
-            sbyte[] y = new sbyte[l2];
-            double[] alpha = new double[l2];
-            double[] g = new double[l2];
-            double[] qd = new double[l2];
+            IKernelFunction kernel = param.kernelFunction;
+            double c = param.c;
+            int dim = l > 0 ? x[0].Length : 0;
+            double[] w = kernel is LinearKernelFunction ? new double[dim + 1] : null;
+            double[] q = w == null ? new double[l] : null;
+            double[] qd = new double[l];
+            double[] beta = new double[l];
+            int[] order = new int[l];
             for (int i = 0; i < l; i++)
             {
-                y[i] = 1;
-                y[i + l] = -1;
-                g[i] = param.p - prob.y[i];
-                g[i + l] = param.p + prob.y[i];
-                qd[i] = qd[i + l] = kernel.Evaluate(x[i], x[i]);
+                qd[i] = kernel.Evaluate(x[i], x[i]) + 1;
+                order[i] = i;
             }
-            double Q(int i, float[] ki, int j) => y[i] * y[j] * ki[j % l];
-            int maxIter = Math.Max(10000000, 100 * l);
-            for (int iter = 0; iter < maxIter && l > 0; iter++)
+            float[][] krows = new float[l][];
+            Random random = new Random(1);
+            for (int epoch = 0; epoch < 1000; epoch++)
             {
-                double gmax = double.NegativeInfinity;
-                int wi = -1;
-                for (int t = 0; t < l2; t++)
+                for (int i = l - 1; i > 0; i--)
                 {
-                    if (y[t] == 1 ? alpha[t] < c : alpha[t] > 0)
+                    int j = random.Next(i + 1);
+                    int t = order[i];
+                    order[i] = order[j];
+                    order[j] = t;
+                }
+                double maxViolation = 0;
+                foreach (int i in order)
+                {
+                    double g = (w == null ? q[i] : Dot(w, x[i]) + w[dim]) - prob.y[i];
+                    double gp = g + param.p, gn = g - param.p, b = beta[i];
+                    double violation = b == 0 ? Math.Max(0, Math.Max(-gp, gn)) :
+                        b >= c ? Math.Max(0, gp) :
+                        b <= -c ? Math.Max(0, -gn) : Math.Abs(b > 0 ? gp : gn);
+                    maxViolation = Math.Max(maxViolation, violation);
+                    if (violation == 0)
                     {
-                        double v = -y[t] * g[t];
-                        if (v >= gmax)
-                        {
-                            gmax = v;
-                            wi = t;
-                        }
+                        continue;
                     }
-                }
-                if (wi < 0)
-                {
-                    break;
-                }
-                float[] ki = GetK(wi % l);
-                double gmax2 = double.NegativeInfinity;
-                double objMin = double.PositiveInfinity;
-                int wj = -1;
-                for (int t = 0; t < l2; t++)
-                {
-                    if (y[t] == 1 ? alpha[t] > 0 : alpha[t] < c)
+                    double h = qd[i];
+                    double z = gp < h * b ? -gp / h : gn > h * b ? -gn / h : -b;
+                    double delta = Math.Min(Math.Max(b + z, -c), c) - b;
+                    if (delta == 0)
                     {
-                        double v = y[t] * g[t];
-                        gmax2 = Math.Max(gmax2, v);
-                        double gradDiff = gmax + v;
-                        if (gradDiff > 0)
+                        continue;
+                    }
+                    beta[i] += delta;
+                    if (w != null)
+                    {
+                        float[] xi = x[i].values;
+                        for (int j = 0; j < dim; j++)
                         {
-                            double quad = qd[wi] + qd[t] - 2 * ki[t % l];
-                            double obj = -gradDiff * gradDiff / (quad > 0 ? quad : tau);
-                            if (obj <= objMin)
+                            w[j] += delta * xi[j];
+                        }
+                        w[dim] += delta;
+                    }
+                    else
+                    {
+                        if (krows[i] == null)
+                        {
+                            krows[i] = new float[l];
+                            for (int j = 0; j < l; j++)
                             {
-                                objMin = obj;
-                                wj = t;
+                                krows[i][j] = (float)kernel.Evaluate(x[i], x[j]);
                             }
                         }
+                        for (int j = 0; j < l; j++)
+                        {
+                            q[j] += delta * (krows[i][j] + 1);
+                        }
                     }
                 }
-                if (gmax + gmax2 < param.eps || wj < 0)
+                if (maxViolation < param.eps)
                 {
                     break;
                 }
-                float[] kj = GetK(wj % l);
-                double oldI = alpha[wi], oldJ = alpha[wj];
-                double qij = Q(wi, ki, wj);
-                if (y[wi] != y[wj])
+            }
+            List<FloatArrayVector> sv = new List<FloatArrayVector>();
+            List<double> coef = new List<double>();
+            double sum = 0;
+            for (int i = 0; i < l; i++)
+            {
+                if (beta[i] != 0)
                 {
-                    double quad = qd[wi] + qd[wj] + 2 * qij;
-                    double delta = (-g[wi] - g[wj]) / (quad > 0 ? quad : tau);
-                    double diff = alpha[wi] - alpha[wj];
-                    alpha[wi] += delta;
-                    alpha[wj] += delta;
-                    if (diff > 0 && alpha[wj] < 0)
-                    {
-                        alpha[wj] = 0;
-                        alpha[wi] = diff;
-                    }
-                    else if (diff <= 0 && alpha[wi] < 0)
-                    {
-                        alpha[wi] = 0;
-                        alpha[wj] = -diff;
-                    }
-                    if (diff > 0 && alpha[wi] > c)
-                    {
-                        alpha[wi] = c;
-                        alpha[wj] = c - diff;
-                    }
-                    else if (diff <= 0 && alpha[wj] > c)
-                    {
-                        alpha[wj] = c;
-                        alpha[wi] = c + diff;
-                    }
+                    sv.Add(x[i]);
+                    coef.Add(beta[i]);
+                    sum += beta[i];
                 }
-                else
-                {
-                    double quad = qd[wi] + qd[wj] - 2 * qij;
-                    double delta = (g[wi] - g[wj]) / (quad > 0 ? quad : tau);
-                    double sum = alpha[wi] + alpha[wj];
-                    alpha[wi] -= delta;
-                    alpha[wj] += delta;
-                    if (sum > c && alpha[wi] > c)
-                    {
-                        alpha[wi] = c;
-                        alpha[wj] = sum - c;
-                    }
-                    else if (sum <= c && alpha[wj] < 0)
-                    {
-                        alpha[wj] = 0;
-                        alpha[wi] = sum;
-                    }
-                    if (sum > c && alpha[wj] > c)
-                    {
-                        alpha[wj] = c;
-                        alpha[wi] = sum - c;
-                    }
-                    else if (sum <= c && alpha[wi] < 0)
-                    {
-                        alpha[wi] = 0;
-                        alpha[wj] = sum;
-                    }
-                }
-                double dai = alpha[wi] - oldI, daj = alpha[wj] - oldJ;
-                for (int t = 0; t < l2; t++)
-                {
-                    g[t] += Q(wi, ki, t) * dai + Q(wj, kj, t) * daj;
-                }
+            }
+            if (w != null)
+            {
+                Array.Resize(ref w, dim);
             }
             return new SvmModel
             {
-                rho = CalcRho(y, g, alpha, c),
+                sv = sv.ToArray(),
+                coef = coef.ToArray(),
+                rho = -sum,
                 kernelFunction = kernel,
-                sv = Support(x, alpha, l, out double[] coef),
-                coef = coef
+                linearWeights = w
             };
         }
 
-        private static double CalcRho(IList<sbyte> y, IList<double> g, IList<double> alpha, double c)
+        private static double Dot(double[] w, FloatArrayVector x)
         {
-            double ub = double.PositiveInfinity, lb = double.NegativeInfinity, sumFree = 0;
-            int nFree = 0;
-            for (int i = 0; i < y.Count; i++)
+            double sum = 0;
+            float[] v = x.values;
+            for (int i = 0; i < v.Length; i++)
             {
-                double yg = y[i] * g[i];
-                if (alpha[i] >= c)
-                {
-                    if (y[i] == -1) ub = Math.Min(ub, yg);
-                    else lb = Math.Max(lb, yg);
-                }
-                else if (alpha[i] <= 0)
-                {
-                    if (y[i] == 1) ub = Math.Min(ub, yg);
-                    else lb = Math.Max(lb, yg);
-                }
-                else
-                {
-                    nFree++;
-                    sumFree += yg;
-                }
+                sum += w[i] * v[i];
             }
-            return nFree > 0 ? sumFree / nFree : (ub + lb) / 2;
-        }
-
-        private static FloatArrayVector[] Support(FloatArrayVector[] x, IList<double> alpha, int l, out double[] coef)
-        {
-            List<FloatArrayVector> sv = new List<FloatArrayVector>();
-            List<double> cf = new List<double>();
-            for (int i = 0; i < l; i++)
-            {
-                double a = alpha[i] - alpha[i + l];
-                if (a != 0)
-                {
-                    sv.Add(x[i]);
-                    cf.Add(a);
-                }
-            }
-            coef = cf.ToArray();
-            return sv.ToArray();
+            return sum;
         }
 
         public static double SvmPredict(SvmModel model, FloatArrayVector x)
         {
+            if (model.linearWeights != null)
+            {
+                return Dot(model.linearWeights, x) - model.rho;
+            }
             double sum = -model.rho;
             for (int i = 0; i < model.sv.Length; i++)
             {

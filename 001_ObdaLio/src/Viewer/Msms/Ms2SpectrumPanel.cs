@@ -381,7 +381,7 @@ namespace ObdaLio.Viewer.Msms
             if (spectrumInfo1 != null)
             {
                 annotations.AddRange(spectrumInfo1.AllAnnotations);
-                tolerance = new Tolerance(spectrumInfo1.FragmentSpectrumSettings.MatchTolerance, spectrumInfo1.FragmentSpectrumSettings.MatchToleranceInPpm ? Unit.PPM : Unit.Dalton);
+                tolerance = new Tolerance(spectrumInfo1.FragmentSpectrumSettings.MatchTolerance, spectrumInfo1.FragmentSpectrumSettings.MatchToleranceInPpm ? Unit.Ppm : Unit.Dalton);
             }
             return Run(annotations, graph, tolerance);
         }
@@ -511,7 +511,7 @@ namespace ObdaLio.Viewer.Msms
             int[] indices;
             // Without variable modifications, an empty state sized sequence length + 1 is used.
             var varMods = peptide.VarMods ?? new MsLib.Data.Peptide.PeptideModificationState(peptide.Sequence.Length + 1);
-            var conflictingModMasses = MolUtil.GetConflictingModMasses(Tables.FromIndices(peptide.FixedMods.GetAllInternalModifications()));
+            var conflictingModMasses = MolUtil.GetConflictingModMasses(Tables.FromIndices(peptide.FixMods.GetAllInternalModifications()));
             var conflictingAas = BaseLib.Util.ArrayUtils.GetKeys(conflictingModMasses);
             // The keys are sorted so each mass at index i belongs to the amino acid at the same
             // index.
@@ -523,10 +523,10 @@ namespace ObdaLio.Viewer.Msms
             }
             Modification nTermModification;
             Modification cTermModification;
-            MolUtil.GetTerminalModifications(Tables.FromIndices(peptide.FixedMods.GetAllModifications()), out nTermModification, out cTermModification);
+            MolUtil.GetTerminalModifications(Tables.FromIndices(peptide.FixMods.GetAllModifications()), out nTermModification, out cTermModification);
             var place = fragmentation.GetQueryMasses(
                         peptide.Sequence,
-                        peptide.FixedMods,
+                        peptide.FixMods,
                         varMods,
                         peptide.Charge,
                         out pa,
@@ -572,7 +572,7 @@ namespace ObdaLio.Viewer.Msms
                     massanalyzer,
                     fragmentation,
                     peptide.Sequence,
-                    new Tolerance(settings.MatchTolerance, settings.MatchToleranceInPpm ? Unit.PPM : Unit.Dalton)
+                    new Tolerance(settings.MatchTolerance, settings.MatchToleranceInPpm ? Unit.Ppm : Unit.Dalton)
                     );
                 // The working memory is cleared before Run so results start empty.
                 ms2Runner.Clear();

@@ -229,7 +229,7 @@ namespace ObdaLio.Viewer.Msms
             panel1.BackColor = Color.White;
             panel1.Dock = DockStyle.Fill;
             panel1.Graph = null;
-            panel1.HorizontalGrid = GridType.None;
+            panel1.HorizontalGrid = BaseLib.Forms.Scatter.GridType.None;
             panel1.HorizontalGridColor = Color.Empty;
             panel1.HorizontalGridWidth = 0;
             panel1.HorizontalZeroColor = Color.Empty;
@@ -240,7 +240,7 @@ namespace ObdaLio.Viewer.Msms
             panel1.ShowSecondPeptide = false;
             panel1.Size = new System.Drawing.Size(579, 363);
             panel1.TabIndex = 3;
-            panel1.VerticalGrid = GridType.None;
+            panel1.VerticalGrid = BaseLib.Forms.Scatter.GridType.None;
             panel1.VerticalGridColor = Color.Empty;
             panel1.VerticalGridWidth = 0;
             panel1.VerticalZeroColor = Color.Empty;

@@ -233,7 +233,7 @@ namespace ObdaLio.Viewer.Msms
         private PeakAnnotation GetPeakAnnotation(IonType iontype, int index, bool loss)
         {
             PeakAnnotation[] pas;
-            IonType.GetSeries(iontype, Peptide.Sequence, Peptide.FixedMods, Peptide.VarMods, loss, out pas);
+            IonType.GetSeries(iontype, Peptide.Sequence, Peptide.FixMods, Peptide.VarMods, loss, out pas);
             return index >= pas.Length ? null : pas[index];
         }
 
@@ -244,7 +244,7 @@ namespace ObdaLio.Viewer.Msms
         private void GetSeries(string sequence, IonType iontype, bool neutralLoss)
         {
             PeakAnnotation[] pas;
-            IonType.GetSeries(iontype, sequence, Peptide.FixedMods, Peptide.VarMods, false, out pas);
+            IonType.GetSeries(iontype, sequence, Peptide.FixMods, Peptide.VarMods, false, out pas);
             if (pas != null)
             {
                 foreach (var pa in pas.Where(x => x != null))
@@ -254,7 +254,7 @@ namespace ObdaLio.Viewer.Msms
             }
             if (neutralLoss)
             {
-                IonType.GetSeries(iontype, sequence, Peptide.FixedMods, Peptide.VarMods, true, out pas);
+                IonType.GetSeries(iontype, sequence, Peptide.FixMods, Peptide.VarMods, true, out pas);
                 if (pas != null)
                 {
                     foreach (var pa in pas.Where(x => x != null))
@@ -301,9 +301,9 @@ namespace ObdaLio.Viewer.Msms
                     {
                         aas[i] = AminoAcids.FromLetter(sequence[j + 1]);
                         mass += aas[i].MonoIsotopicMass;
-                        if (Peptide.FixedMods.GetModificationAt(j + 1) != ushort.MaxValue)
+                        if (Peptide.FixMods.GetModificationAt(j + 1) != ushort.MaxValue)
                         {
-                            mods[i] = Tables.ModificationList[Peptide.FixedMods.GetModificationAt(j + 1)];
+                            mods[i] = Tables.ModificationList[Peptide.FixMods.GetModificationAt(j + 1)];
                             mass += mods[i].DeltaMass;
                             modified = true;
                         }
@@ -336,9 +336,9 @@ namespace ObdaLio.Viewer.Msms
                     {
                         aas[i] = AminoAcids.FromLetter(sequence[j]);
                         mass += aas[i].MonoIsotopicMass;
-                        if (Peptide.FixedMods.GetModificationAt(endOffset + j) != ushort.MaxValue)
+                        if (Peptide.FixMods.GetModificationAt(endOffset + j) != ushort.MaxValue)
                         {
-                            mods[i] = Tables.ModificationList[Peptide.FixedMods.GetModificationAt(endOffset + j)];
+                            mods[i] = Tables.ModificationList[Peptide.FixMods.GetModificationAt(endOffset + j)];
                             mass += mods[i].DeltaMass;
                             modified = true;
                         }
@@ -420,7 +420,7 @@ namespace ObdaLio.Viewer.Msms
                 if (pa.IonType is ParentIon)
                 {
                     varMods.Modifications = Peptide.VarMods.Modifications;
-                    fixedMods.Modifications = Peptide.FixedMods.Modifications;
+                    fixedMods.Modifications = Peptide.FixMods.Modifications;
                 }
                 else if (pa.IsCTerminal)
                 {
@@ -429,7 +429,7 @@ namespace ObdaLio.Viewer.Msms
                         // A C-terminal fragment of length ind covers the last ind residues, so for
                         // a peptide of 10 residues and ind 3 peptide positions 7 to 9 are copied.
                         varMods.Modifications[i] = Peptide.VarMods.Modifications[i + Peptide.Sequence.Length - ind];
-                        fixedMods.Modifications[i] = Peptide.FixedMods.Modifications[i + Peptide.Sequence.Length - ind];
+                        fixedMods.Modifications[i] = Peptide.FixMods.Modifications[i + Peptide.Sequence.Length - ind];
                     }
                 }
                 else
@@ -437,7 +437,7 @@ namespace ObdaLio.Viewer.Msms
                     for (int i = 0; i < ind; i++)
                     {
                         varMods.Modifications[i] = Peptide.VarMods.Modifications[i];
-                        fixedMods.Modifications[i] = Peptide.FixedMods.Modifications[i];
+                        fixedMods.Modifications[i] = Peptide.FixMods.Modifications[i];
                     }
                 }
             }
@@ -449,7 +449,7 @@ namespace ObdaLio.Viewer.Msms
                 for (int i = 0; i < seq.Length; i++)
                 {
                     varMods.Modifications[i] = Peptide.VarMods.Modifications[i + ind];
-                    fixedMods.Modifications[i] = Peptide.FixedMods.Modifications[i + ind];
+                    fixedMods.Modifications[i] = Peptide.FixMods.Modifications[i + ind];
                 }
             }
             return ModificationAtAa(aa, seq, varMods, fixedMods);
@@ -457,7 +457,7 @@ namespace ObdaLio.Viewer.Msms
 
         private IList<string> ModificationAtAa(char aa)
         {
-            return ModificationAtAa(aa, Peptide.Sequence, Peptide.VarMods, Peptide.FixedMods);
+            return ModificationAtAa(aa, Peptide.Sequence, Peptide.VarMods, Peptide.FixMods);
         }
 
         private bool ContainsModificationAtAa(char aa, PeakAnnotation pa, string modification)
@@ -568,7 +568,7 @@ namespace ObdaLio.Viewer.Msms
         /// </summary>
         internal void Run()
         {
-            if (MassAnalyzerType == MsmsMassAnalyzerEnum.ITMS)
+            if (MassAnalyzerType == MsmsMassAnalyzerEnum.Itms)
             {
                 immonium = true;
                 sidechain = true;
@@ -814,7 +814,7 @@ namespace ObdaLio.Viewer.Msms
         private void ApplySimpleSeriesRule(IonType ionType)
         {
             // For CID spectra no A, B, C, X, Y or parent series are generated at all.
-            if (FragmentationType == FragmentationTypeEnum.CID) return;
+            if (FragmentationType == FragmentationTypeEnum.cid) return;
             #region A B C X Y Z
             GetSeries(Peptide.Sequence, ionType, true);
             #endregion

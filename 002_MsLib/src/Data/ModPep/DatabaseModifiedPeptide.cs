@@ -9,9 +9,6 @@ namespace MsLib.Data.ModPep {
 	using BaseLib.Num;
 
 	using MsLib.Data.Peptide;
-	using MsLib.IO.Mgf;
-	using MsLib.Mass;
-	using MsLib.Modi;
 	using MsLib.Fragment;
 	using System.IO.MemoryMappedFiles;
 

@@ -351,9 +351,9 @@ namespace MsLib.Data.Peptide
 					// always rebuilt there and then moved into modPeptidePath.
 					if (tmpFolder == null)
 					{
-						ModifiedPeptideSet modifiedPeptideSet = new ModifiedPeptideSet(modPeptidePath, "tmpModPeptides");
-						modifiedPeptideSet.Init();
-						return modifiedPeptideSet;
+						ModifiedPeptideSet modifiedPeptideSet1 = new ModifiedPeptideSet(modPeptidePath, "tmpModPeptides");
+						modifiedPeptideSet1.Init();
+						return modifiedPeptideSet1;
 					}
 				}
 				catch (Exception ex)

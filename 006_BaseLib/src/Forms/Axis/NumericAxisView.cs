@@ -41,7 +41,7 @@ namespace BaseLib.Forms.Axis
         public bool IsLogarithmic { get; set; }
 
         /// <summary>
-        /// Value marked by a tick across the whole axis depth; NaN for none.
+        /// Value marked by a double-length tick; NaN for none.
         /// </summary>
         public double ZeroPoint { get; set; } = 0;
 
@@ -316,7 +316,7 @@ namespace BaseLib.Forms.Axis
                 if (!double.IsNaN(ZeroPoint) && ZeroPoint >= ZoomMin && ZeroPoint <= ZoomMax)
                 {
                     int p = ModelToView(ZeroPoint, length);
-                    AxisLine(g, linePen, p, 0, p, IsHorizontal ? height : width, width, height);
+                    AxisLine(g, linePen, p, 0, p, 2 * MajorTickLength, width, height);
                 }
                 string format = NumberFormat(tics[0]);
                 SizeF maxNumberSize = SizeF.Empty;
@@ -329,19 +329,22 @@ namespace BaseLib.Forms.Axis
                     maxNumberSize = IsHorizontal ? new SizeF(0, Math.Max(maxNumberSize.Height, size.Height)) :
                         new SizeF(Math.Max(maxNumberSize.Width, size.Width), 0);
                     float d = MajorTickLength + 1;
+                    // Numbers stay inside the control, also at its ends.
+                    float x = Math.Max(0, Math.Min(width - size.Width, p - size.Width / 2));
+                    float y = Math.Max(0, Math.Min(height - size.Height, p - size.Height / 2));
                     switch (Positioning)
                     {
                         case AxisPositioning.Bottom:
-                            g.DrawString(s, numbersFont, brush, p - size.Width / 2, d);
+                            g.DrawString(s, numbersFont, brush, x, d);
                             break;
                         case AxisPositioning.Top:
-                            g.DrawString(s, numbersFont, brush, p - size.Width / 2, height - d - size.Height);
+                            g.DrawString(s, numbersFont, brush, x, height - d - size.Height);
                             break;
                         case AxisPositioning.Left:
-                            g.DrawString(s, numbersFont, brush, width - d - size.Width, p - size.Height / 2);
+                            g.DrawString(s, numbersFont, brush, width - d - size.Width, y);
                             break;
                         default:
-                            g.DrawString(s, numbersFont, brush, d, p - size.Height / 2);
+                            g.DrawString(s, numbersFont, brush, d, y);
                             break;
                     }
                 }

@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace BaseLib.Forms.Table
 {
     /// <summary>
@@ -10,6 +8,11 @@ namespace BaseLib.Forms.Table
         string Description { get; set; }
         void AddColumn(string name, int width, ColumnType type);
         void AddColumn(string name, int width, ColumnType type, string description);
-        void AddColumn(string name, int width, ColumnType type, string description, Visibility visibility);
+
+        /// <summary>
+        /// The form with System.Windows.Visibility is the extension method in TableExtensions,
+        /// so that the table classes load under Mono, which has no WPF.
+        /// </summary>
+        void AddColumn(string name, int width, ColumnType type, string description, bool visible);
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
 
 namespace BaseLib.Forms.Table
 {
@@ -36,15 +35,10 @@ namespace BaseLib.Forms.Table
             AddColumn(name, width, type, description, true);
         }
 
-        public void AddColumn(string name, int width, ColumnType type, string description, Visibility visibility)
-        {
-            AddColumn(name, width, type, description, visibility == Visibility.Visible);
-        }
-
         /// <summary>
         /// A repeated name keeps pointing at its first column.
         /// </summary>
-        private void AddColumn(string name, int width, ColumnType type, string description, bool visible)
+        public void AddColumn(string name, int width, ColumnType type, string description, bool visible)
         {
             if (!columnIndex.ContainsKey(name))
             {

@@ -1,0 +1,25 @@
+namespace ObdaLio.MaxQb
+{
+	/// <summary>
+	/// Result of the asynchronous login web-service call: the first entry of the returned values.
+	/// </summary>
+	public class loginCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs
+	{
+		private readonly object[] results;
+
+		internal loginCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState)
+			: base(exception, cancelled, userState)
+		{
+			this.results = results;
+		}
+
+		public object Result
+		{
+			get
+			{
+				RaiseExceptionIfNecessary();
+				return results[0];
+			}
+		}
+	}
+}

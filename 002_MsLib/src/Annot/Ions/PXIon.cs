@@ -1,0 +1,23 @@
+namespace MsLib.Annot.Ions
+{
+    /// <summary>
+    /// The precursor after the neutral losses of its variable modifications.
+    /// </summary>
+    public class PXIon : IonType
+    {
+        protected override string Name { get { return "M-X"; } }
+        protected override string Name2 { get { return "M-X"; } }
+        public override bool IsNTerminal { get { return false; } }
+        public override bool IsCTerminal { get { return false; } }
+
+        protected override double[] GetSeries(string sequence, Data.Peptide.PeptideModificationState fixedMods, Data.Peptide.PeptideModificationState varMods, bool neutralLoss, out PeakAnnotation[] des)
+        {
+            return Fragment.FragmentSeries.GetSeries(this, sequence, fixedMods, varMods, neutralLoss, out des);
+        }
+
+        protected override double CalcMass(double mass, int charge)
+        {
+            return (mass + BaseLib.Mol.Molecule.massProton * (charge - 1)) / charge;
+        }
+    }
+}

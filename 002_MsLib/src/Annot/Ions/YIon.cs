@@ -1,0 +1,20 @@
+namespace MsLib.Annot.Ions
+{
+    public class YIon : IonType
+    {
+        protected override string Name { get { return "y"; } }
+        protected override string Name2 { get { return "y"; } }
+        public override bool IsNTerminal { get { return false; } }
+        public override bool IsCTerminal { get { return true; } }
+
+        protected override double[] GetSeries(string sequence, Data.Peptide.PeptideModificationState fixedMods, Data.Peptide.PeptideModificationState varMods, bool neutralLoss, out PeakAnnotation[] des)
+        {
+            return Fragment.FragmentSeries.GetSeries(this, sequence, fixedMods, varMods, neutralLoss, out des);
+        }
+
+        protected override double CalcMass(double mass, int charge)
+        {
+            return (mass + BaseLib.Mol.Molecule.massProton * (charge - 1)) / charge;
+        }
+    }
+}

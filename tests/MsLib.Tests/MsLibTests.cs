@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BaseLib.Mol;
+using MsLib.Annot;
+using MsLib.Data.Peptide;
+using MsLib.Data.Protein;
+using MsLib.Decoy;
+using MsLib.Fragment;
+using Xunit;
+
+namespace MsLib.Tests
+{
+    public class MsLibTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "MsLibTests" + Guid.NewGuid().ToString("N"));
+        private const string sequence = "ELVISLIVESKPEPTIDERGGGGGGGGK";
+
+        public MsLibTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ProteinSetReadsFastaAddsDecoysAndDigests()
+        {
+            string fasta = Path.Combine(folder, "test.fasta");
+            File.WriteAllText(fasta, ">sp|P1|TEST_HUMAN Test protein GN=TST\nELVISLIVESK\nPEPTIDERGGGGGGGGK\n");
+            string psFolder = Path.Combine(folder, "ps");
+            DecoyStrategy decoy = ProteinSet.GetDecoyStrategy(DecoyMode.Revert, "KR");
+            using (ProteinSet ps = new ProteinSet(psFolder, new[] {fasta}, new[] {">.*\\|(.*)\\|"}, new[] {"9606"}, null, null, decoy, false, false))
+            {
+                Assert.Equal(2, ps.Count);
+            }
+            List<string> peptides = new List<string>();
+            using (ProteinSet ps = new ProteinSet(psFolder))
+            {
+                Protein target = ps.Get("P1");
+                Protein reverse = ps.Get(ps.GetIndex("REV__P1"));
+                Assert.Equal(sequence, target.Sequence);
+                Assert.False(target.Decoy);
+                Assert.True(reverse.Decoy);
+                Assert.Equal(decoy.ProcessProtein(sequence), reverse.Sequence);
+                target.Digest(EnzymeMode.Specific, 7, 30, 1, Tables.ToEnzymes(new[] {"Trypsin/P"}), (s, n, c, o) => peptides.Add(s));
+                Assert.Equal(new[] {"ELVISLIVESK", "ELVISLIVESKPEPTIDER", "GGGGGGGGK", "PEPTIDER", "PEPTIDERGGGGGGGGK"}, peptides.OrderBy(s => s));
+                reverse.Digest(EnzymeMode.Specific, 7, 30, 1, Tables.ToEnzymes(new[] {"Trypsin/P"}), (s, n, c, o) => peptides.Add(s));
+            }
+            PeptideSet set = ProteinSet.Digest(new[] {fasta}, decoy, false, false, new[] {"Trypsin/P"}, EnzymeMode.Specific, 1,
+                Path.Combine(folder, "peptides"), 7, 30, new string[0], 2, folder, folder, false);
+            string[] indexed = Enumerable.Range(0, (int)set.Count).Select(i => set.GetPeptide(i).Sequence).ToArray();
+            set.Dispose();
+            Assert.Equal(peptides.Distinct().OrderBy(s => s), indexed.OrderBy(s => s));
+        }
+
+        [Fact]
+        public void CidFragmentsOfPeptide()
+        {
+            PeakAnnotation[] annot;
+            int[] dependent;
+            double[] masses = FragmentSeriesCid.GetCidQueryMasses("PEPTIDE", new PeptideModificationState(7), new PeptideModificationState(7), 2,
+                out annot, out dependent, false, false, false, true, false, true, new double[0], new char[0], null, null);
+            Dictionary<string, double> byName = new Dictionary<string, double>();
+            for (int i = 0; i < masses.Length; i++)
+            {
+                byName[annot[i].ToString()] = masses[i];
+            }
+            Assert.Equal(227.10263, byName["b2"], 4);
+            Assert.Equal(148.06043, byName["y1"], 4);
+            Assert.Equal(703.31448, byName["y6"], 4);
+            int loss = Array.FindIndex(annot, a => a.ToString() == "y1-H2O");
+            Assert.Equal(byName["y1"] - Molecule.massWater, masses[loss], 6);
+            Assert.Equal("y1", annot[dependent[loss]].ToString());
+        }
+
+        [Fact]
+        public void VariableModificationFormsRespectMaxMods()
+        {
+            DatabasePeptide dp = new DatabasePeptide("PEPMMK", 0, false, false);
+            dp.ApplyFixedModifications(0, 0, new Dictionary<char, double>(), dp.Sequence);
+            Modification[] ox = {Tables.Modifications["Oxidation (M)"]};
+            double[] two = dp.ApplyVariableModifications(ox, new Modification[0][], false, null, 5, 2, new Dictionary<char, double>(), null, null)
+                .Select(m => m.mass - dp.MonoisotopicMass).OrderBy(m => m).ToArray();
+            Assert.Equal(new[] {0, ox[0].DeltaMass, 2 * ox[0].DeltaMass}, two, new DoubleComparer());
+            Assert.Equal(2, dp.ApplyVariableModifications(ox, new Modification[0][], false, null, 5, 1, new Dictionary<char, double>(), null, null).Count);
+            PeptideModificationState state = new PeptideModificationState(6);
+            state.SetModificationAt(3, ox[0].Index);
+            Assert.Equal(state, new PeptideModificationState(state.ToString()));
+        }
+
+        private class DoubleComparer : IEqualityComparer<double>
+        {
+            public bool Equals(double x, double y)
+            {
+                return Math.Abs(x - y) < 1e-9;
+            }
+
+            public int GetHashCode(double x)
+            {
+                return 0;
+            }
+        }
+    }
+}
