@@ -8,6 +8,7 @@ using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Decoy;
 using MsLib.Fragment;
+using MsLib.Search;
 using Xunit;
 
 namespace MsLib.Tests
@@ -91,6 +92,54 @@ namespace MsLib.Tests
             PeptideModificationState state = new PeptideModificationState(6);
             state.SetModificationAt(3, ox[0].Index);
             Assert.Equal(state, new PeptideModificationState(state.ToString()));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SearchFileNamesTheSpectraPeptidesAsBestHits(bool externalCalculations)
+        {
+            string fasta = Path.Combine(folder, "db.fasta");
+            File.WriteAllText(fasta, ">P1 one\nMKWVTFISLLLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQQCPFDEHVK\n" +
+                ">P2 two\nLVNELTEFAKTCVADESHAGCEKSLHTLFGDELCKVASLRETYGDMADCCEKQEPERNECFLSHK\n>P3 three\nMAMTSLQKAEDHLMSGTK\n");
+            string[] peptides = {"LVNELTEFAK", "DLGEEHFK", "GLVLIAFSQYLQQCPFDEHVK", "AEDHLMSGTK"};
+            Modification cam = Tables.Modifications["Carbamidomethyl (C)"], ox = Tables.Modifications["Oxidation (M)"];
+            var apl = new System.Text.StringBuilder();
+            int index = 0;
+            foreach (string pep in peptides.OrderBy(AminoAcids.CalcMonoisotopicMass))
+            {
+                var fixedMods = new PeptideModificationState(pep.Length);
+                fixedMods.ApplyFixedModifications(new[] {cam}, pep, false, false);
+                var varMods = new PeptideModificationState(pep.Length);
+                if (pep.Contains("M"))
+                {
+                    varMods.SetModificationAt(pep.IndexOf('M'), ox.Index);
+                }
+                double[] masses = FragmentSeriesCid.GetCidQueryMasses(pep, fixedMods, varMods, 2, out PeakAnnotation[] _, out int[] _, false, false, false, false, false, false, new double[0], new char[0], null, null);
+                double mass = AminoAcids.CalcMonoisotopicMass(pep) + fixedMods.GetDeltaMass() + varMods.GetDeltaMass();
+                apl.AppendLine("peaklist start\nmz=" + (mass / 2 + Molecule.massProton) + "\nfragmentation=HCD\ncharge=2");
+                apl.AppendLine("header=RawFile: test Index: " + index++ + " Precursor: 0 _multi_");
+                foreach (double x in masses.OrderBy(x => x))
+                {
+                    apl.AppendLine(x + "\t1000");
+                }
+                apl.AppendLine("peaklist end\n");
+            }
+            string aplFile = Path.Combine(folder, "test.apl");
+            File.WriteAllText(aplFile, apl.ToString());
+            var param = new AndromedaParams(new[] {"Trypsin/P"}, EnzymeMode.Specific, 2, new[] {"Oxidation (M)"}, new[] {"Carbamidomethyl (C)"},
+                new[] {fasta}, DecoyMode.Revert, false, false, "KR", 20, true, 256, false, new string[0][], new string[0][], 100, 4600, 5, false, 8, 25, 7)
+            {
+                FragType = "HCD", FragmentIonTol = 20, FragmentIonTolUnit = "ppm", Topx = 12
+            };
+            string search = Path.Combine(folder, "search");
+            Directory.CreateDirectory(search);
+            AndromedaAnalysis.SearchFile(search, param, aplFile, 0, false, externalCalculations);
+            string res = File.ReadAllText(Path.Combine(folder, "test.res"));
+            foreach (string pep in peptides)
+            {
+                Assert.Contains(pep, res);
+            }
         }
 
         private class DoubleComparer : IEqualityComparer<double>

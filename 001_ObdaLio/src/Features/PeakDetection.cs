@@ -194,7 +194,7 @@ namespace ObdaLio.Features
             List<int[]> parts = new List<int[]>();
             if (param.slicePeaks)
             {
-                Split(smooth, 0, orig.Length - 1, param.valleyFactor, parts);
+                Split(smooth, param.valleyFactor, parts);
             }
             else
             {
@@ -225,34 +225,34 @@ namespace ObdaLio.Features
         }
 
         /// <summary>
-        /// Splits the profile range [lo, hi] recursively at its deepest local minimum whose lower
-        /// side maximum exceeds valleyFactor times the minimum.
+        /// Splits the profile in one pass at each valley that both the maximum before it (in the
+        /// current part) and a later point exceed by valleyFactor; the valley ends the left part.
         /// </summary>
-        private static void Split(float[] s, int lo, int hi, double valleyFactor, List<int[]> result)
+        private static void Split(float[] s, double valleyFactor, List<int[]> result)
         {
-            int best = -1;
-            double bestRatio = double.MaxValue;
-            for (int m = lo + 1; m < hi; m++)
+            int lo = 0, valley = 0;
+            float max = s[0], min = s[0];
+            for (int i = 1; i < s.Length; i++)
             {
-                if (s[m] > s[m - 1] || s[m] > s[m + 1])
+                if (s[i] > valleyFactor * min && max > valleyFactor * min)
                 {
-                    continue;
+                    result.Add(new[] {lo, valley});
+                    lo = valley + 1;
+                    max = min = s[i];
+                    valley = i;
                 }
-                float side = Math.Min(s.SubArray(lo, m).Max(), s.SubArray(m + 1, hi + 1).Max());
-                double ratio = s[m] / side;
-                if (side > valleyFactor * s[m] && ratio < bestRatio)
+                else if (s[i] > max)
                 {
-                    bestRatio = ratio;
-                    best = m;
+                    max = min = s[i];
+                    valley = i;
+                }
+                else if (s[i] < min)
+                {
+                    min = s[i];
+                    valley = i;
                 }
             }
-            if (best < 0)
-            {
-                result.Add(new[] {lo, hi});
-                return;
-            }
-            Split(s, lo, best, valleyFactor, result);
-            Split(s, best + 1, hi, valleyFactor, result);
+            result.Add(new[] {lo, s.Length - 1});
         }
 
         private static Ms1CentroidList GetCentroids(IRawFileLayer rawFile, int j, GroupParams param, double minMz, double maxMz)

@@ -1,12 +1,7 @@
 using System.Collections.Generic;
-using BaseLib.Sys;
-using BaseLib.Def;
-using BaseLib.Wpf.Util;
 using ObdaLio.Basic;
-using BaseLib.Genetic;
 using MsLib.Data.Protein;
 using ObdaLio.Data;
-using BaseLib.Num.Fit;
 using MsLib.Data.Peptide;
 using BaseLib.Num;
 using System;

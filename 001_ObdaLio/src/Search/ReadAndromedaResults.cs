@@ -10,7 +10,6 @@ using ObdaLio.Data;
 using MsLib;
 using MsLib.Filenames;
 using MsLib.Data.Protein;
-using MsLib.Data.Spec.Mass;
 using MsLib.Search;
 using MsLib.Util;
 using ArrayUtils = BaseLib.Util.ArrayUtils;

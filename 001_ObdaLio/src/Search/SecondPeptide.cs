@@ -1,4 +1,3 @@
-using BaseLib.IO.Parsers;
 using BaseLib.Mol;
 using BaseLib.Param;
 using BaseLib.Util;
@@ -6,25 +5,19 @@ using ObdaLio.Basic;
 using ObdaLio.Data;
 using ObdaLio.Features;
 using MsLib.Analyzer;
-using MsLib.AminoAcid;
 using MsLib.Annot;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Filenames;
 using MsLib.Fragment;
-using MsLib.Mass;
 using MsLib.Raw;
 using MsLib.Search;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BaseLib.Util.Interval;
-using MsLib.Data.Genomics;
 using ObdaLio.Search;
 using BaseLib.Num;
-using BaseLib.Util.TempFilePath;
-using BaseLib.Num.Fitting;
 
 namespace ObdaLio.Search {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BaseLib.Arr;
 using ObdaLio.Basic;
 using BaseLib.Data;
 using BaseLib.Forms.Table;

@@ -6,7 +6,6 @@ using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Common;
 using ObdaLio.Data;
-using MsLib.Data.Feature;
 using MsLib.Data.Protein;
 
 namespace ObdaLio.Table

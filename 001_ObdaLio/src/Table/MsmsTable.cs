@@ -9,7 +9,6 @@ using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
 using MsLib.Annot;
-using MsLib.Data.AdvMat;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;

@@ -14,9 +14,6 @@ using MsLib.Data.Protein;
 using ObdaLio.Lfq;
 using MsLib.Data.Evidence;
 using MsLib.Search;
-using MsLib.Normalization;
-using MsLib.Mass;
-using MsLib.Num;
 using BaseLib.Data;
 
 namespace ObdaLio.Table

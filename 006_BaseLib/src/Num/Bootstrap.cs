@@ -8,12 +8,9 @@ namespace BaseLib.Num
         public static int[] GetBootstrapIndices(int n)
         {
             int[] result = new int[n];
-            lock (random)
+            for (int i = 0; i < n; i++)
             {
-                for (int i = 0; i < n; i++)
-                {
-                    result[i] = random.Next(n);
-                }
+                result[i] = random.Next(n);
             }
             return result;
         }

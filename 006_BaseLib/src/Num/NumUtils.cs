@@ -109,48 +109,58 @@ namespace BaseLib.Num
             }
             double lambda = 1e-3;
             double[,] dyda = new double[ma, n];
+            double[,] alpha = new double[ma, ma];
+            double[] beta = new double[ma];
             double[] atry = new double[ma];
             double[] fTry = new double[n];
+            bool changed = true;
             for (int iter = 0; iter < 1000 && lambda < 1e10 && chisq > 0; iter++)
             {
-                for (int j = 0; j < ma; j++)
+                if (changed)
                 {
-                    double h = 1e-6 * Math.Max(Math.Abs(a[j]), 1e-2);
-                    double[] ah = (double[])a.Clone();
-                    ah[j] += h;
-                    int j1 = j;
-                    For(n, nthreads, i => dyda[j1, i] = (f(x[i], ah) - fa[i]) / h);
-                }
-                double[,] covar = new double[ma, ma];
-                double[,] beta = new double[ma, 1];
-                for (int j = 0; j < ma; j++)
-                {
-                    for (int i = 0; i < n; i++)
+                    for (int j = 0; j < ma; j++)
                     {
-                        beta[j, 0] += w[i] * (y[i] - fa[i]) * dyda[j, i];
+                        double h = 1e-6 * Math.Max(Math.Abs(a[j]), 1e-2);
+                        double[] ah = (double[])a.Clone();
+                        ah[j] += h;
+                        int j1 = j;
+                        For(n, nthreads, i => dyda[j1, i] = (f(x[i], ah) - fa[i]) / h);
+                    }
+                    for (int j = 0; j < ma; j++)
+                    {
+                        beta[j] = 0;
                         for (int k = 0; k <= j; k++)
                         {
-                            covar[j, k] += w[i] * dyda[j, i] * dyda[k, i];
+                            double sum = 0;
+                            for (int i = 0; i < n; i++)
+                            {
+                                sum += w[i] * dyda[j, i] * dyda[k, i];
+                            }
+                            alpha[j, k] = alpha[k, j] = sum;
+                        }
+                        for (int i = 0; i < n; i++)
+                        {
+                            beta[j] += w[i] * (y[i] - fa[i]) * dyda[j, i];
                         }
                     }
                 }
+                double[,] covar = (double[,])alpha.Clone();
+                double[,] da = new double[ma, 1];
                 for (int j = 0; j < ma; j++)
                 {
-                    for (int k = 0; k < j; k++)
-                    {
-                        covar[k, j] = covar[j, k];
-                    }
-                    covar[j, j] = covar[j, j] == 0 ? lambda : covar[j, j] * (1 + lambda);
+                    covar[j, j] = alpha[j, j] == 0 ? lambda : alpha[j, j] * (1 + lambda);
+                    da[j, 0] = beta[j];
                 }
-                Gaussj(covar, ma, beta, 1);
+                Gaussj(covar, ma, da, 1);
                 for (int j = 0; j < ma; j++)
                 {
-                    atry[j] = a[j] + beta[j, 0];
+                    atry[j] = a[j] + da[j, 0];
                     if (amin != null && atry[j] < amin[j]) atry[j] = amin[j];
                     if (amax != null && atry[j] > amax[j]) atry[j] = amax[j];
                 }
                 double chiTry = ChiSquare(x, y, w, atry, f, fTry, nthreads);
-                if (chiTry < chisq)
+                changed = chiTry < chisq;
+                if (changed)
                 {
                     bool converged = chisq - chiTry <= epsilon * chiTry;
                     chisq = chiTry;

@@ -2,16 +2,36 @@ using System;
 
 namespace BaseLib.Num
 {
-    public class Random2 : Random
+    /// <summary>Random numbers; an instance may be shared between threads.</summary>
+    public class Random2
     {
+        private readonly Random random;
         private double storedGaussian = double.NaN;
 
         public Random2()
         {
+            random = new Random();
         }
 
-        public Random2(int seed) : base(seed)
+        public Random2(int seed)
         {
+            random = new Random(seed);
+        }
+
+        public int Next(int maxValue)
+        {
+            lock (random)
+            {
+                return random.Next(maxValue);
+            }
+        }
+
+        public double NextDouble()
+        {
+            lock (random)
+            {
+                return random.NextDouble();
+            }
         }
 
         /// <summary>A random order of 0..n-1 (Fisher-Yates).</summary>
@@ -35,6 +55,14 @@ namespace BaseLib.Num
         /// <summary>A standard normal deviate (Box-Muller, polar form).</summary>
         public double NextGaussian()
         {
+            lock (random)
+            {
+                return NextGaussianImpl();
+            }
+        }
+
+        private double NextGaussianImpl()
+        {
             if (!double.IsNaN(storedGaussian))
             {
                 double g = storedGaussian;
@@ -44,8 +72,8 @@ namespace BaseLib.Num
             double v1, v2, rsq;
             do
             {
-                v1 = 2 * NextDouble() - 1;
-                v2 = 2 * NextDouble() - 1;
+                v1 = 2 * random.NextDouble() - 1;
+                v2 = 2 * random.NextDouble() - 1;
                 rsq = v1 * v1 + v2 * v2;
             } while (rsq >= 1 || rsq == 0);
             double fac = Math.Sqrt(-2 * Math.Log(rsq) / rsq);

@@ -64,10 +64,15 @@ namespace BaseLib.Util
 
         /// <summary>
         /// Splits at <paramref name="separator1"/> into groups and each group at
-        /// <paramref name="separator2"/>; an empty string gives no group, an empty group an empty array.
+        /// <paramref name="separator2"/>; an empty string gives no group, an empty group an empty array,
+        /// and the literal "null" (how the writers mark a missing array) gives null.
         /// </summary>
         public static string[][] Split(char separator1, char separator2, string s)
         {
+            if (s == "null")
+            {
+                return null;
+            }
             if (s.Length == 0)
             {
                 return new string[0][];

@@ -10,7 +10,7 @@ namespace NumPluginSvm.Svm
         public double c = 1;
         /// <summary>Half width of the epsilon tube of the regression.</summary>
         public double p = 0.1;
-        /// <summary>Stopping tolerance of the solver.</summary>
+        /// <summary>Stopping tolerance of the dual solver (kernels other than the linear one).</summary>
         public double eps = 0.001;
     }
 }
