@@ -75,7 +75,9 @@ namespace ObdaLio.Tests
             for (int s = 0; s < 15; s++) run.Add(s, 600.0, 1e3 + 1e5 * (Math.Exp(-(s - 3) * (s - 3) / 2.0) + Math.Exp(-(s - 11) * (s - 11) / 2.0)));
             run.Add(2, 700.0, 1e5);
             var param = new GroupParams {useMs1Centroids = false};
-            List<Peak> peaks = PeakDetection.TracePeaks(run, param, 0, 1e4).OrderBy(p => Math.Round(p.MzCentroidAvg, 3)).ThenBy(p => p.FirstScanIndex).ToList();
+            var peaks = new List<Peak>();
+            PeakDetection.TracePeaks(run, param, 0, 1e4, peaks.Add);
+            peaks = peaks.OrderBy(p => Math.Round(p.MzCentroidAvg, 3)).ThenBy(p => p.FirstScanIndex).ToList();
             Assert.Equal(4, peaks.Count);
             Assert.Equal(new[] {1, 2, 3, 4, 6, 7, 8}, peaks[0].ScanIndex);
             Assert.Equal(500.0, peaks[0].MzCentroidAvg, 6);

@@ -8,7 +8,6 @@ using MsLib.Fragment;
 using System;
 using System.Collections.Generic;
 using MsLib.Raw;
-using MsLib.Mass;
 using MsLib.Util;
 using MsLib.Annot;
 using MsLib.Search;

@@ -8,7 +8,6 @@ using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Decoy;
 using MsLib.Fragment;
-using BaseLib.Extensions;
 using BaseLib.Util;
 using System.IO;
 using ObdaLio.Lfq;

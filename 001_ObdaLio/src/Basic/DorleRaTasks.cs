@@ -9,21 +9,13 @@ using MsLib.Decoy;
 using MsLib.Data.Protein;
 using System.Windows.Forms;
 using ObdaLio.Features;
-using MsLib.Quant;
-using MsLib.Search.Andromeda;
 using BaseLib.Util;
 using BaseLib.Mol;
 using BaseLib.Data;
 using Utils;
 using MsLib.Raw;
 using MsLib.Util;
-using BaseLib.Physics;
 using System.Threading;
-using MsLib.Prot;
-using MsLib.Groups;
-using MsLib.Filters;
-using MsLib.Res;
-using MsLib.Scans;
 
 namespace ObdaLio.Basic
 {

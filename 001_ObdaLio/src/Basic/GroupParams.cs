@@ -12,7 +12,6 @@ using System.Windows;
 using System.Xml.Serialization;
 using MsLib.Util;
 using MsLib.Data;
-using MsLib.Spec;
 using MsLib.Decoy;
 
 namespace ObdaLio.Basic

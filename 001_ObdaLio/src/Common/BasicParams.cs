@@ -274,7 +274,7 @@ namespace ObdaLio.Common
         public string IndexFilePath(int fileIndex)
         {
             // Same path with the raw file's extension replaced by the index suffix.
-            return Path.ChangeExtension(FilePaths[fileIndex], Filenames.Suffix.Index);
+            return Path.ChangeExtension(FilePaths[fileIndex], MsLib.Filenames.Suffix.Index);
         }
 
 
@@ -294,7 +294,7 @@ namespace ObdaLio.Common
 
         public string TempIndexFilePath(int fileIndex)
         {
-            return HasTempFolder() ? Path.ChangeExtension(TempRawFilePath(fileIndex), Filenames.Suffix.Index) : null;
+            return HasTempFolder() ? Path.ChangeExtension(TempRawFilePath(fileIndex), MsLib.Filenames.Suffix.Index) : null;
         }
 
         public void Write(string filename)

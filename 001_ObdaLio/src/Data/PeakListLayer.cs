@@ -13,7 +13,6 @@ using Filenames = MsLib.Filenames;
 using System.IO;
 using BaseLib;
 using BaseLib.Data;
-using BaseLib.Exceptions;
 using BaseLib.Graphic;
 using ObdaLio.Search;
 using MsLib.Raw;

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.IO;
 using BaseLib.Num;
-using BaseLib.Num.Stat;
 using ObdaLio.Matching;
 using BaseLib.Param;
 using BaseLib.Mol;

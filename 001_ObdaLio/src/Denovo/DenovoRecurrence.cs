@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using BaseLib.Mol;
-using MsLib.Mol;
-using MsLib.Spec;
 
 namespace ObdaLio.Denovo
 {

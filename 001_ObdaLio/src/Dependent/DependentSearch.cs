@@ -1192,7 +1192,7 @@ namespace ObdaLio.Dependent
         {
             double[] massList1 = fragType.GetQueryMasses(pep.Sequence, pep.FixedModifications, modifications, charge,
                 out PeakAnnotation[] annotations1, out int[] dependent1, true, true,
-                higherCharges, includeWater, includeAmmonia, dependentLosses);
+                higherCharges, includeWater, includeAmmonia, dependentLosses, new double[0], new char[0], null, null);
             Score(massList1, annotations1, dependent1, specMasses, specIntensities, specTopx, tolerance, inPpm, out PeakAnnotation[] description1, topx, mass, 0, 0, false, 1);
             return description1;
         }
@@ -1292,7 +1292,7 @@ namespace ObdaLio.Dependent
             ModifiedPeptide modPep = pep.SetVariableModifications(varMods, 0);
             parentMass = modPep.mass;
             double[] queryMasses = fragType.GetQueryMasses(sequence, pep.FixedModifications, varMods, charge,
-                out PeakAnnotation[] annotations2, out int[] _, true, true, higherCharges, includeWater, includeAmmonia, dependentLosses);
+                out PeakAnnotation[] annotations2, out int[] _, true, true, higherCharges, includeWater, includeAmmonia, dependentLosses, new double[0], new char[0], null, null);
             // The fragment masses are returned in the order of the given annotations. Each slot
             // therefore lines up with peakAnnotations, which Shift and Shift0 rely on.
             double[] ret = new double[annotations.Count];

@@ -5,9 +5,7 @@ using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
 using MsLib;
-using MsLib.Quant;
 using MsLib.Search;
-using MsLib.Spec;
 using BaseLib.Mol;
 using MsLib.Raw;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MsLib.Quant;
 using BaseLib.Num;
 using BaseLib.Mol;
 using BaseLib.Data;
@@ -12,7 +11,6 @@ using MsLib.Raw;
 using BaseLib;
 using MsLib.Search;
 using BaseLib.Util;
-using MsLib.Search.Digestion;
 
 namespace ObdaLio.Features
 {

@@ -11,9 +11,8 @@ using MsLib;
 using BaseLib.Num;
 using BaseLib.Util;
 using BaseLib.Param;
-using BaseLib.SPI;
-using BaseLib.Misc; using System.Threading;
-using MsLib.Masses; using BaseLib.Cluster; using BaseLib.Datasets; using MsLib.Raw; using MsLib.Modifications;
+using System.Threading;
+using MsLib.Raw;
 using System.Windows.Forms;
 
 namespace ObdaLio.Features

@@ -7,8 +7,6 @@ using BaseLib.Num;
 using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using MsLib.Native;
-using MsLib.Peptides;
 using MsLib.Raw;
 using MsLib.Util;
 

@@ -56,30 +56,42 @@ namespace ObdaLio.Features
             return Centroid(spectrum.masses, spectrum.intensities, centroidPosition == CentroidPosition.gaussian);
         }
 
+        /// <summary>
+        /// The traced peaks go to a temporary file first and are then written in ascending m/z.
+        /// </summary>
         internal static void DetectPeaks(IRawFileLayer rawFile, GroupParams param, double minMz, double maxMz,
             string dataPath, string indexPath, string slimPath)
         {
-            List<Peak> peaks = TracePeaks(rawFile, param, minMz, maxMz);
-            double[] mz = new double[peaks.Count];
-            for (int i = 0; i < mz.Length; i++)
+            string tmpPath0 = dataPath + Filenames.Suffix.Tmp1;
+            string tmpPath1 = dataPath + Filenames.Suffix.T1;
+            List<double> mz = new List<double>();
+            List<long> filePos = new List<long>();
+            BinaryWriter tmpWriter0 = FileUtils.GetBinaryWriter(tmpPath0);
+            TracePeaks(rawFile, param, minMz, maxMz, p =>
             {
-                mz[i] = peaks[i].MzCentroidAvg;
-            }
-            string tmpPath = dataPath + Filenames.Suffix.T1;
+                mz.Add(p.MzCentroidAvg);
+                filePos.Add(tmpWriter0.BaseStream.Position);
+                p.Write(tmpWriter0);
+            });
+            tmpWriter0.Close();
+            BinaryReader reader = FileUtils.GetBinaryReader(tmpPath0);
             BinaryWriter writer = FileUtils.GetBinaryWriter(dataPath);
             BinaryWriter helpWriter = FileUtils.GetBinaryWriter(indexPath);
-            BinaryWriter tmpWriter1 = FileUtils.GetBinaryWriter(tmpPath);
+            BinaryWriter tmpWriter1 = FileUtils.GetBinaryWriter(tmpPath1);
             BinaryWriter tmpWriter2 = FileUtils.GetBinaryWriter(slimPath);
-            helpWriter.Write(peaks.Count);
+            helpWriter.Write(mz.Count);
             foreach (int i in mz.Order())
             {
-                new WritablePeak(peaks[i], rawFile).WritePeak(writer, helpWriter, tmpWriter1, tmpWriter2);
+                reader.BaseStream.Seek(filePos[i], SeekOrigin.Begin);
+                new WritablePeak(new Peak(reader), rawFile).WritePeak(writer, helpWriter, tmpWriter1, tmpWriter2);
             }
+            reader.Close();
             writer.Close();
             helpWriter.Close();
             tmpWriter1.Close();
             tmpWriter2.Close();
-            File.Delete(tmpPath);
+            File.Delete(tmpPath0);
+            File.Delete(tmpPath1);
         }
 
         /// <summary>
@@ -88,9 +100,8 @@ namespace ObdaLio.Features
         /// ended in the previous scan, then to those that ended further back, each trace taking its
         /// closest centroid in m/z; the rest start new traces.
         /// </summary>
-        public static List<Peak> TracePeaks(IRawFileLayer rawFile, GroupParams param, double minMz, double maxMz)
+        public static void TracePeaks(IRawFileLayer rawFile, GroupParams param, double minMz, double maxMz, Action<Peak> add)
         {
-            List<Peak> result = new List<Peak>();
             int missing = rawFile.MissingScans;
             for (int r = 0; r < Math.Max(1, rawFile.MassRangeCount); r++)
             {
@@ -108,16 +119,15 @@ namespace ObdaLio.Features
                     if (active.TryGetValue(pos - missing - 1, out List<Trace> finished))
                     {
                         active.Remove(pos - missing - 1);
-                        finished.ForEach(tr => AddPeaks(tr, rawFile, param, r, result));
+                        finished.ForEach(tr => AddPeaks(tr, rawFile, param, r, add));
                     }
                     pos++;
                 }
                 foreach (List<Trace> trs in active.Values)
                 {
-                    trs.ForEach(tr => AddPeaks(tr, rawFile, param, r, result));
+                    trs.ForEach(tr => AddPeaks(tr, rawFile, param, r, add));
                 }
             }
-            return result;
         }
 
         private static void Grow(Dictionary<int, List<Trace>> active, Ms1CentroidList c, int scanIndex, int pos, int missing,
@@ -187,7 +197,7 @@ namespace ObdaLio.Features
         /// Smooths the trace, splits it at valleys (when peak slicing is on) and keeps the parts
         /// with at least MinPeaks scans.
         /// </summary>
-        private static void AddPeaks(Trace tr, IRawFileLayer rawFile, GroupParams param, int massRange, List<Peak> result)
+        private static void AddPeaks(Trace tr, IRawFileLayer rawFile, GroupParams param, int massRange, Action<Peak> add)
         {
             float[] orig = tr.intens.ToArray();
             float[] smooth = param.msInstrument.SmoothIntensityProfile(orig);
@@ -218,7 +228,7 @@ namespace ObdaLio.Features
                         sf += orig[i] * tr.fwhm[i];
                     }
                 }
-                result.Add(new Peak(tr.scans.SubArray(lo, hi), tr.mz.SubArray(lo, hi), tr.min.SubArray(lo, hi),
+                add(new Peak(tr.scans.SubArray(lo, hi), tr.mz.SubArray(lo, hi), tr.min.SubArray(lo, hi),
                     tr.max.SubArray(lo, hi), intens, smooth.SubArray(lo, hi), sw > 0 ? (float)(sf / sw) : float.NaN,
                     (byte)massRange, param.intensityDetermination));
             }

@@ -4,7 +4,6 @@ using BaseLib.Param;
 using BaseLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
-using MsLib.Chem.Pept;
 using MsLib.Search;
 using NumPluginSvm.Svm;
 using System;

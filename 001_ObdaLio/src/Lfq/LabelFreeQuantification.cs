@@ -15,8 +15,6 @@ using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Data.Sites;
 using MsLib.Search;
-using MsLib.WorkFlow;
-using Utils.Db;
 using Utils.Util;
 
 namespace ObdaLio.Lfq

@@ -5,8 +5,6 @@ using System.IO;
 using ObdaLio.Data;
 using BaseLib.Util;
 using BaseLib.Num;
-using BaseLib.Num.Fit;
-using BaseLib.Num.Spec;
 
 namespace ObdaLio.MassDiff
 {

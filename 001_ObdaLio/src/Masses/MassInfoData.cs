@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BaseLib.IO;
 using BaseLib.Util;
 
 namespace ObdaLio.Masses

@@ -5,7 +5,6 @@ using MsLib.Search;
 using ObdaLio.Features;
 using ObdaLio.Data;
 using ObdaLio.Search;
-using BaseLib.Mass;
 using MsLib.Fragment;
 using ObdaLio.Work;
 using BaseLib.Util;

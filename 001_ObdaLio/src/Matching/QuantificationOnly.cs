@@ -5,14 +5,11 @@ using ObdaLio.Features;
 using BaseLib.Mol;
 using ObdaLio.Basic;
 using MsLib.Raw;
-using BaseLib.Variance;
 using MsLib.Util;
 using BaseLib.Param;
 using BaseLib.Num;
-using BaseLib.Num.Fitting;
 using BaseLib.Util;
 using Utils.Num;
-using BaseLib.Type;
 
 namespace ObdaLio.Matching {
     public class QuantificationOnly {

@@ -169,7 +169,7 @@ namespace ObdaLio.ProteinTasks
         /// </summary>
         private static UnidentifiedPeptide[] CreateUnidentifiedPeptides(BasicCombinedData cdata)
         {
-            string tmpMassListsFile = Path.Combine(cdata.Folder, Filenames.Suffix.TmpMassLists + "_unidentified");
+            string tmpMassListsFile = Path.Combine(cdata.Folder, MsLib.Filenames.Suffix.TmpMassLists + "_unidentified");
             string matchesFilePosFile = cdata.Folder + "\\" + "matchesFilePosU";
 
             if (!File.Exists(tmpMassListsFile) || !File.Exists(matchesFilePosFile))
@@ -548,7 +548,7 @@ namespace ObdaLio.ProteinTasks
             {
                 return;
             }
-            string tmpFileName = Path.Combine(combinedFolder, Filenames.Suffix.TmpMassLists + "_unidentified");
+            string tmpFileName = Path.Combine(combinedFolder, MsLib.Filenames.Suffix.TmpMassLists + "_unidentified");
             string matchesFilePosFile = combinedFolder + "\\" + "matchesFilePosU";
             BinaryReader bReader = FileUtils.GetBinaryReader(matchesFilePosFile);
             long[] matchesFilePos = FileUtils.ReadInt64Array(bReader);
@@ -595,11 +595,11 @@ namespace ObdaLio.ProteinTasks
             TmpProteinGroup[] tmpProteinGroups = ReadTmpProteinGroups(combinedFolder);
             ProteinSet proteinSet = mqpar.GetProteinSet();
 
-            string tmpFileName = Path.Combine(combinedFolder, Filenames.Suffix.TmpMassLists);
+            string tmpFileName = Path.Combine(combinedFolder, MsLib.Filenames.Suffix.TmpMassLists);
             long[] matchesFilePos = null;
             if (mqpar.matchBetweenRuns)
             {
-                string matchesFilePosFile = Path.Combine(combinedFolder, Filenames.Suffix.MatchesFilePos);
+                string matchesFilePosFile = Path.Combine(combinedFolder, MsLib.Filenames.Suffix.MatchesFilePos);
                 BinaryReader bReader = FileUtils.GetBinaryReader(matchesFilePosFile);
                 matchesFilePos = FileUtils.ReadInt64Array(bReader);
                 bReader.Close();

@@ -152,7 +152,8 @@ namespace ObdaLio.Search
             double mean = classValues.Average();
             for (int i = 0; i < n; i++)
             {
-                if (mean > 0)
+                // A class without decoys gives no evidence for a lower error rate.
+                if (mean > 0 && classValues[i] > 0)
                 {
                     peps[i] = Math.Min(1, peps[i] * classValues[i] / mean);
                 }
@@ -188,8 +189,8 @@ namespace ObdaLio.Search
             }
             double[,] c = cov.GetCovariance();
             double scott = Math.Pow(Math.Max(n, 2), -1.0 / 6);
-            double hs = Math.Max(1, Math.Sqrt(Math.Max(c[0, 0], 0)) * scott);
-            double hl = Math.Max(0.5, Math.Sqrt(Math.Max(c[1, 1], 0)) * scott);
+            double hs = c[0, 0] > 0 && c[0, 0] < 1e6 ? Math.Max(1, Math.Sqrt(c[0, 0]) * scott) : 1;
+            double hl = c[1, 1] > 0 && c[1, 1] < 1e6 ? Math.Max(0.5, Math.Sqrt(c[1, 1]) * scott) : 0.5;
             int ns = (int) Math.Max(0, scores.Max()) + 2;
             int nl = lengths.Max() + 1;
             double[,] t = new double[ns, nl];

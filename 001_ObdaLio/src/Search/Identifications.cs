@@ -467,7 +467,7 @@ namespace ObdaLio.Search
             float fraction = reporter.GetReporterFractionFromScanNumber(scanNumber);
             if (intens == null || fraction < mqpar.reporterFraction || bpf < mqpar.reporterBasePeakRatio) return;
             if (ev.ReporterIntensities != null && !(pif > ev.ReporterPif)) return;
-            ev.ReporterIntensities = ModificationSpecificPeptide.Mult(intens, bpf, false);
+            ev.ReporterIntensities = intens;
             ev.ReporterIntensitiesNoCorrection = reporter.GetIntensitiesNotCorrectedFromScanNumber(scanNumber);
             ev.ReporterPif = pif;
             ev.ReporterFraction = fraction;

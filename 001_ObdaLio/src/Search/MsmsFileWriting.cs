@@ -1006,7 +1006,7 @@ namespace ObdaLio.Search
             }
             int peakInd = peakList.GetPeakIndexForMsmsScanNumber(scanNumber);
             charge = -1;
-            double mz = peakInd != -1 ? peakList.GetMz(peakInd) : simpleMz;
+            double mz = peakInd != -1 ? peakList.GetMz(peakInd, peakList.Intensities[peakInd]) : simpleMz;
             return mz;
         }
 
@@ -1029,7 +1029,7 @@ namespace ObdaLio.Search
             }
             int peakInd = peakList.GetPeakIndexForMsmsScanNumber(scanNumber);
             charge = -1;
-            return peakInd != -1 ? peakList.GetMz(peakInd) : simpleMz;
+            return peakInd != -1 ? peakList.GetMz(peakInd, peakList.Intensities[peakInd]) : simpleMz;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using ObdaLio.Basic;
 using ObdaLio.Matching;
-using MsLib.Quantitation;
 using Utils;
 
 namespace ObdaLio.Work

@@ -3,14 +3,10 @@ using System.Windows.Forms;
 using BaseLib.Forms.Axis;
 using BaseLib.Forms.Base;
 using BaseLib.Forms.Scatter;
-using BaseLib.Forms.Menu;
-using BaseLib.Forms.Tree;
 using BaseLib.Num;
 using BaseLib.Param;
-using BaseLib.Geom;
 using BaseLib.Graphic;
 using BaseLib.Util;
-using BaseLib.Forms.Label;
 using System.Drawing;
 
 namespace ObdaLio.Viewer.Forms

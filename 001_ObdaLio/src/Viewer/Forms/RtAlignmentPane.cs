@@ -1,9 +1,7 @@
 using BaseLib.Forms.Base;
 using BaseLib.Forms.Scatter;
-using BaseLib.Geom;
 using BaseLib.Graphic;
 using BaseLib.Mol;
-using BaseLib.Num.Integrate;
 using BaseLib.Num;
 using BaseLib.Param;
 using BaseLib.Util;

@@ -6,7 +6,6 @@ using BaseLib.Forms.Base;
 using BaseLib.Forms.Colors;
 using BaseLib.Graphic;
 using BaseLib.Util;
-using MsLib.Masses;
 using MsLib.Raw;
 using UnsafeBitmap = BaseLib.Forms.Base.UnsafeBitmap;
 

@@ -9,6 +9,7 @@ using BaseLib.Mol;
 using BaseLib.Util;
 using MsLib.Analyzer;
 using MsLib.Annot;
+using MsLib.Data.Peptide;
 using MsLib.Fragment;
 using MsLib.Util;
 

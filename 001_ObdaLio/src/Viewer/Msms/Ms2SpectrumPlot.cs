@@ -9,6 +9,7 @@ using BaseLib.Forms.Base;
 using BaseLib.Graphic;
 using ObdaLio.Data;
 using ObdaLio.Viewer.Forms;
+using MsLib.Data.Peptide;
 using Utils.Util;
 using Application = System.Windows.Forms.Application;
 
