@@ -5,6 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BaseLib.Mol;
+using MsLib.Fragment;
 
 namespace MsLib.Tests
 {
@@ -17,6 +19,8 @@ namespace MsLib.Tests
         public int Charge;
         public double ApexRt;
         public double Intensity;
+        public bool Oxidized;
+        public bool NoMs2;
     }
 
     public class SimScan
@@ -32,85 +36,117 @@ namespace MsLib.Tests
 
     /// <summary>
     /// Simulates small LC-MS/MS runs of tryptic peptides (MS1 isotope envelopes over elution
-    /// profiles, MS2 scans with singly charged b and y ions) and writes them in the formats of the
+    /// profiles, MS2 scans with b and y ions) and writes them in the formats of the
     /// raw-file stand-ins: the Thermo text format (stubs/ThermoMsFileReader) and a Bruker .d folder
     /// (analysis.baf array file of stubs/baf2sql plus the analysis.sqlite cache).
     /// </summary>
     public static class RawFileWriter
     {
-        public const double Proton = 1.00727646688;
-        public const double Water = 18.0105646863;
-        public const double IsotopeSpacing = 1.0033548378;
         public const double ElutionSigma = 0.12;
+        private static readonly Molecule water = new Molecule("H2O");
+        private static readonly Molecule carbamidomethyl = new Molecule("C2H3NO");
+        private static readonly Molecule oxygen = new Molecule("O");
 
-        private static readonly Dictionary<char, double> residues = new Dictionary<char, double>
+        /// <summary>
+        /// Elemental composition of the peptide with carbamidomethylated cysteines and, when
+        /// oxidized, oxidized methionines.
+        /// </summary>
+        public static Molecule Composition(string sequence, bool oxidized = false)
         {
-            {'G', 57.02146}, {'A', 71.03711}, {'S', 87.03203}, {'P', 97.05276}, {'V', 99.06841},
-            {'T', 101.04768}, {'L', 113.08406}, {'I', 113.08406}, {'N', 114.04293}, {'D', 115.02694},
-            {'Q', 128.05858}, {'K', 128.09496}, {'E', 129.04259}, {'M', 131.04049}, {'H', 137.05891},
-            {'F', 147.06841}, {'R', 156.10111}, {'Y', 163.06333}, {'W', 186.07931}
-        };
+            Molecule m = water;
+            foreach (char c in sequence)
+            {
+                m = Molecule.Sum(m, AminoAcids.FromLetter(c));
+                if (c == 'C') m = Molecule.Sum(m, carbamidomethyl);
+                if (c == 'M' && oxidized) m = Molecule.Sum(m, oxygen);
+            }
+            return m;
+        }
 
-        public static double Mz(string sequence, int charge)
+        public static double Mz(string sequence, int charge, bool oxidized = false)
         {
-            return (sequence.Sum(c => residues[c]) + Water) / charge + Proton;
+            return Molecule.ConvertToMz(Composition(sequence, oxidized).MonoIsotopicMass, charge);
         }
 
         /// <summary>
-        /// Singly charged b and y ions (b2.., y1..), ascending.
+        /// b and y ions (doubly charged too for precursors above charge 2) in [100, 2000], ascending.
         /// </summary>
-        public static double[] Fragments(string sequence)
+        public static double[] Fragments(string sequence, int charge, bool oxidized)
         {
-            var result = new List<double>();
-            for (int i = 1; i < sequence.Length; i++)
-            {
-                if (i > 1) result.Add(sequence.Substring(0, i).Sum(c => residues[c]) + Proton);
-                result.Add(sequence.Substring(i).Sum(c => residues[c]) + Water + Proton);
-            }
-            result.Sort();
-            return result.ToArray();
+            double[] deltas = {carbamidomethyl.MonoIsotopicMass, oxygen.MonoIsotopicMass};
+            FragmentSeriesCid.GetCidQueryMassesNoDiagnosticNoAnnot(sequence, null, null, charge, out double[] masses, out int[] _, false, false, true,
+                false, false, false, oxidized ? deltas : new[] {deltas[0]}, oxidized ? new[] {'C', 'M'} : new[] {'C'}, null, null);
+            return masses.Where(m => m >= 100 && m <= 2000).OrderBy(m => m).ToArray();
         }
 
         /// <summary>
         /// Cycles of one MS1 scan over [300, 1600] followed by one MS2 scan for every peptide
-        /// eluting at more than a third of its apex; the isotope envelope follows a Poisson
-        /// distribution with mean mass/1800. Scans are numbered from 1.
+        /// eluting at more than a third of its apex (unless NoMs2); the isotope envelope is the
+        /// peptide's isotope distribution down to 1 % of the total. Scans are numbered from 1.
         /// </summary>
         public static List<SimScan> Simulate(SimPeptide[] peptides, double rtStart, double rtEnd, double cycle, int seed)
         {
             var random = new Random(seed);
             var scans = new List<SimScan>();
+            var isotopes = peptides.Select(p => Composition(p.Sequence, p.Oxidized).GetIsotopeDistribution(0.1)).ToArray();
             for (double rt = rtStart; rt < rtEnd; rt += cycle)
             {
                 var peaks = new SortedDictionary<double, double>();
                 for (int k = 0; k < 10; k++) peaks[Math.Round(300 + random.NextDouble() * 1300, 4)] = 1e4 * (1 + random.NextDouble());
                 var selected = new List<SimPeptide>();
-                foreach (SimPeptide p in peptides)
+                for (int i = 0; i < peptides.Length; i++)
                 {
+                    SimPeptide p = peptides[i];
                     double elution = Math.Exp(-(rt - p.ApexRt) * (rt - p.ApexRt) / (2 * ElutionSigma * ElutionSigma));
                     if (elution < 0.01) continue;
-                    double mz = Mz(p.Sequence, p.Charge);
-                    double lambda = (mz - Proton) * p.Charge / 1800;
-                    double poisson = Math.Exp(-lambda);
-                    for (int iso = 0; iso < 4; iso++)
+                    for (int iso = 0; iso < isotopes[i][0].Length; iso++)
                     {
-                        peaks[Math.Round(mz + iso * IsotopeSpacing / p.Charge, 4)] = p.Intensity * elution * poisson;
-                        poisson *= lambda / (iso + 1);
+                        if (isotopes[i][1][iso] < 0.01) continue;
+                        peaks[Math.Round(Molecule.ConvertToMz(isotopes[i][0][iso], p.Charge), 4)] = p.Intensity * elution * isotopes[i][1][iso];
                     }
-                    if (elution > 0.33) selected.Add(p);
+                    if (elution > 0.33 && !p.NoMs2) selected.Add(p);
                 }
                 scans.Add(new SimScan {Number = scans.Count + 1, Level = 1, Rt = Math.Round(rt, 4),
                     Mz = peaks.Keys.ToArray(), Intensity = peaks.Values.Select(x => Math.Round(x)).ToArray()});
                 for (int k = 0; k < selected.Count; k++)
                 {
                     SimPeptide p = selected[k];
-                    double[] fragments = Fragments(p.Sequence).Select(x => Math.Round(x, 4)).ToArray();
+                    double[] fragments = Fragments(p.Sequence, p.Charge, p.Oxidized).Select(x => Math.Round(x, 4)).ToArray();
                     scans.Add(new SimScan {Number = scans.Count + 1, Level = 2, Rt = Math.Round(rt + 0.004 * (k + 1), 4),
-                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge), 4), Charge = p.Charge, Mz = fragments,
+                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge, p.Oxidized), 4), Charge = p.Charge, Mz = fragments,
                         Intensity = fragments.Select(x => (double) random.Next(20000, 30000)).ToArray()});
                 }
             }
             return scans;
+        }
+
+        /// <summary>
+        /// The peptides of example/: sequence, charge, apex in run A [min], intensity in run A and
+        /// the amount of their protein in run B relative to run A (horse cytochrome c 2, horse
+        /// myoglobin 0.5, bovine beta-lactoglobulin 1). The second EETLMEYLENPK is the oxidized one.
+        /// </summary>
+        public static readonly (string Sequence, int Charge, double Rt, double Intensity, double Ratio)[] ExamplePeptides =
+        {
+            ("IDALNENK", 2, 10.4, 4e6, 1), ("TGQAPGFTYTDANK", 2, 11.0, 6e6, 2), ("TPEVDDEALEK", 2, 11.6, 8e6, 1),
+            ("TGPNLHGLFGR", 2, 12.2, 1e7, 2), ("VEADIAGHGQEVLIR", 3, 12.8, 6e6, 0.5), ("EETLMEYLENPK", 2, 13.3, 1.5e6, 2),
+            ("LFTGHPETLEK", 2, 13.9, 8e6, 0.5), ("EDLIAYLK", 2, 14.5, 5e6, 2), ("VLVLDTDYK", 2, 15.1, 1.2e7, 1),
+            ("EETLMEYLENPK", 2, 15.7, 7e6, 2), ("HGTVVLTALGGILK", 2, 16.3, 9e6, 0.5), ("LSFNPTQLEEQCHI", 2, 16.9, 5e6, 1),
+            ("YLEFISDAIIHVLHSK", 3, 17.5, 7e6, 0.5)
+        };
+
+        /// <summary>
+        /// Writes sampleA.raw and sampleB.raw of example/: run B elutes 0.15 min plus 2 % later and
+        /// has no MS2 scans of LFTGHPETLEK, which only matching between runs can identify there.
+        /// </summary>
+        public static void WriteExample(string folder)
+        {
+            for (int run = 0; run < 2; run++)
+            {
+                SimPeptide[] peptides = ExamplePeptides.Select((p, i) => new SimPeptide {Sequence = p.Sequence, Charge = p.Charge,
+                    ApexRt = run == 0 ? p.Rt : p.Rt + 0.15 + 0.02 * (p.Rt - 10), Intensity = run == 0 ? p.Intensity : p.Intensity * p.Ratio,
+                    Oxidized = i == 5, NoMs2 = run == 1 && p.Sequence == "LFTGHPETLEK"}).ToArray();
+                WriteThermo(Path.Combine(folder, run == 0 ? "sampleA.raw" : "sampleB.raw"), Simulate(peptides, 9.5, 18.5, 0.05, run + 1));
+            }
         }
 
         private static string F(double x)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MsLib.Search;
 using ObdaLio.ProteinTasks;
 using ObdaLio.Search;
 using Xunit;
@@ -53,6 +54,31 @@ namespace ObdaLio.Tests
             }
             Assert.True(pep[scores.IndexOf(10)] > 0.3);
             Assert.True(pep[scores.IndexOf(190)] < 0.01);
+        }
+
+        [Fact]
+        public void MsmsDataReadsBackBufferedSpectraByScanNumber()
+        {
+            string bin = Path.GetTempFileName(), ind = Path.GetTempFileName();
+            var buffer = new SpecBuffer();
+            buffer.Add(new MsmsSpectrum(new[] {200.1, 300.2}, new[] {5f, 7f}, new[] {1, 2}, "", ""), "FTMS", "HCD");
+            buffer.Add(new MsmsSpectrum(new[] {150.0}, new[] {3f}, new[] {0}, "", ""), "ITMS", "CID");
+            var positions = new List<long>();
+            using (var w = new BinaryWriter(File.Create(bin)))
+            {
+                buffer.Flush(w, positions);
+            }
+            new MsmsData(bin, ind, positions.ToArray(), new[] {42, 17}).Dispose();
+            var data = new MsmsData(bin, ind);
+            MsmsSpectrum s = data.GetSpectrumFromScanNumber(17);
+            Assert.Equal(new[] {150.0}, s.masses);
+            Assert.Equal("ITMS", s.massAnalyzer);
+            Assert.Equal(2, data.GetSpectrumPeakCountFromScanNumber(42));
+            Assert.Null(data.GetSpectrumFromScanNumber(5));
+            data.InitReader();
+            Assert.Equal("HCD", data.Next().fragType);
+            Assert.Equal(new[] {42, 17}, data.ScanNumbers);
+            data.Dispose();
         }
 
         [Fact]

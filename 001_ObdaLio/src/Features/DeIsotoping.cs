@@ -308,7 +308,9 @@ namespace ObdaLio.Features
         /// </summary>
         public static bool FitsMassDifference(double dm, double tolSquared, int minCharge, int maxCharge, double mass)
         {
-            for (int charge = minCharge; charge <= maxCharge; charge++)
+            // Only the charges whose step is nearest to dm can fit.
+            int z = (int)Math.Round(Molecule.c13C12Diff / dm);
+            for (int charge = Math.Max(minCharge, z - 1); charge <= Math.Min(maxCharge, z + 1); charge++)
             {
                 double dev = SpacingDeviation(dm, charge, mass);
                 if (dev * dev <= tolSquared)

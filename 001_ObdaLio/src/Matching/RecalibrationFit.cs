@@ -44,8 +44,8 @@ namespace ObdaLio.Matching
 
         /// <summary>
         /// y = f(x) + g(z) + h(w) with h a polynomial without constant whose degree is the number of
-        /// start values beyond those of SmoothCurves2D; fitted by backfitting: the 2D part on y - h,
-        /// then h on the residual, iterations times.
+        /// start values beyond those of SmoothCurves2D; all terms are fitted together, the fit being
+        /// restarted from its result iterations times.
         /// </summary>
         public static void SmoothCurves3D(double[] x, double[] z, double[] w, double[] y, out double[] fittedX,
             out double[] fittedZ, out double[] fittedW, out LinearInterpolator curveX, out LinearInterpolator curveZ,
@@ -55,30 +55,17 @@ namespace ObdaLio.Matching
             Basis bz = new Basis(zGrid, z);
             int nx = xGrid.Length, n = y.Length;
             int n2 = nx + zGrid.Length - 1;
-            double[] a = new double[n2];
-            Array.Copy(init, a, n2);
-            double[] c = new double[init.Length - n2];
-            Array.Copy(init, n2, c, 0, c.Length);
-            fittedW = new double[n];
-            double[] r = new double[n];
+            double[] a = (double[])init.Clone();
             for (int it = 0; it < iterations; it++)
             {
-                for (int i = 0; i < n; i++)
-                {
-                    r[i] = y[i] - Poly(c, w[i]);
-                }
-                Fit(r, a, (i, p) => bx.Get(i, p, 0, 0) + bz.Get(i, p, nx, 1));
-                for (int i = 0; i < n; i++)
-                {
-                    r[i] = y[i] - bx.Get(i, a, 0, 0) - bz.Get(i, a, nx, 1);
-                }
-                Fit(r, c, (i, p) => Poly(p, w[i]));
+                Fit(y, a, (i, p) => bx.Get(i, p, 0, 0) + bz.Get(i, p, nx, 1) + Poly(p, n2, w[i]));
             }
+            fittedW = new double[n];
             Finish2D(bx, bz, a, n, out fittedX, out fittedZ, out curveX, out curveZ);
             double min = double.MaxValue, max = double.MinValue;
             for (int i = 0; i < n; i++)
             {
-                fittedW[i] = Poly(c, w[i]);
+                fittedW[i] = Poly(a, n2, w[i]);
                 min = Math.Min(min, w[i]);
                 max = Math.Max(max, w[i]);
             }
@@ -87,9 +74,9 @@ namespace ObdaLio.Matching
             for (int k = 0; k <= steps; k++)
             {
                 gx[k] = min + (max - min) * k / steps;
-                gy[k] = Poly(c, gx[k]);
+                gy[k] = Poly(a, n2, gx[k]);
             }
-            curveW = max > min ? new LinearInterpolator(gx, gy) : new LinearInterpolator(Poly(c, min));
+            curveW = max > min ? new LinearInterpolator(gx, gy) : new LinearInterpolator(Poly(a, n2, min));
         }
 
         private static void Finish2D(Basis bx, Basis bz, double[] a, int n, out double[] fittedX, out double[] fittedZ,
@@ -111,13 +98,14 @@ namespace ObdaLio.Matching
             curveZ = new LinearInterpolator(bz.grid, az);
         }
 
-        private static double Poly(double[] c, double x)
+        /// <summary>Sum of c[start + k] x^(k + 1) over the coefficients from start on.</summary>
+        private static double Poly(double[] c, int start, double x)
         {
             double s = 0, p = 1;
-            foreach (double ck in c)
+            for (int k = start; k < c.Length; k++)
             {
                 p *= x;
-                s += ck * p;
+                s += c[k] * p;
             }
             return s;
         }

@@ -194,6 +194,7 @@ namespace MsLib.Parse {
                 switch (reader.NodeType) {
                     case XmlNodeType.Element:
                         var qName = reader.Name;
+                        bool empty = reader.IsEmptyElement;
                         var attrs = new Dictionary<string, string>();
                         if (reader.HasAttributes) {
                             for (int i = 0; i < reader.AttributeCount; i++) {
@@ -201,9 +202,11 @@ namespace MsLib.Parse {
                                 attrs.Add(reader.Name, reader.Value);
                             }
                         }
-                        // A self-closing element yields only this Element node and no EndElement.
-                        // Its end-tag handling, such as attaching a specificity, does not run.
+                        // A self-closing element yields no EndElement node, so its end-tag handling
+                        // (e.g. attaching a specificity) runs here.
                         StartElement(qName, attrs);
+                        if (empty)
+                            EndElement(qName, handle);
                         break;
                     case XmlNodeType.EndElement:
                         EndElement(reader.Name, handle);

@@ -73,9 +73,8 @@ namespace MsLib.Parse
                 default:
                     throw new Exception("Unknown classification: " + classification);
             }
-            // bool.Parse accepts "true" or "false" in any case, with surrounding whitespace; other
-            // text throws FormatException and null throws ArgumentNullException.
-            this.hidden = bool.Parse(hidden);
+            // Takes the xs:boolean forms "0", "1", "true" and "false"; other text throws FormatException.
+            this.hidden = System.Xml.XmlConvert.ToBoolean(hidden);
             switch (position)
             {
                 case "Anywhere":

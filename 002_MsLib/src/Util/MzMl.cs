@@ -317,7 +317,7 @@ namespace MsLib.Util
                         header.Polarity = "positive";
                     }
                     else if (accession == "MS:1000579") {
-                        header.ScanType = ScanType.Ms2;
+                        header.ScanType = ScanType.FullScan;
                     }
                     else if (accession == "MS:1000580") {
                         header.ScanType = ScanType.Ms2;

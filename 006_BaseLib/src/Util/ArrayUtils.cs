@@ -552,12 +552,9 @@ namespace BaseLib.Util
             {
                 histY[Math.Min(nbins - 1, (int)((v - min) / width))]++;
             }
-            for (int i = 0; i < nbins; i++)
+            for (int i = 1; i < nbins && cumulative; i++)
             {
-                if (cumulative && i > 0)
-                {
-                    histY[i] += histY[i - 1];
-                }
+                histY[i] += histY[i - 1];
             }
             if (density)
             {

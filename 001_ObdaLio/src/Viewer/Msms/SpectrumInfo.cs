@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using MsLib.Analyzer;
@@ -11,7 +12,7 @@ namespace ObdaLio.Viewer.Msms
     /// One MS/MS spectrum in the viewer: where it comes from, how it was recorded, its peptide
     /// hits and the annotations drawn on it.
     /// </summary>
-    public class SpectrumInfo
+    public class SpectrumInfo : IDisposable
     {
         public int ScanNumber { get; set; }
         public string RawFileName { get; set; }
@@ -41,6 +42,14 @@ namespace ObdaLio.Viewer.Msms
         public double MaxMass()
         {
             return spectrum == null || spectrum.Count == 0 ? double.NaN : spectrum.masses.Max();
+        }
+
+        /// <summary>Frees the spectrum; the annotations are dropped with it.</summary>
+        public void Dispose()
+        {
+            spectrum?.Dispose();
+            spectrum = null;
+            AllAnnotations.Clear();
         }
     }
 }

@@ -837,7 +837,7 @@ namespace MsLib.Data.Protein {
             return ProteinRatiosAndSignificance.GetIntensity(this.GetMultipletEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap).Cast<MsLib.Data.Evidence.AbstractEvidence>().ToArray(), this.GetIsotopeMsmsEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap).Cast<MsLib.Data.Evidence.AbstractEvidence>().ToArray(), which);
         }
 
-        public double GetIbaq(MsLib.Search.BasicCombinedData combinedData, System.Collections.Generic.HashSet<int> rawFileIndices, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap, bool enhanced) {
+        public double GetIbaq(MsLib.Search.BasicCombinedData combinedData, System.Collections.Generic.HashSet<int> rawFileIndices, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap, bool enhanced = false) {
             return ProteinRatiosAndSignificance.GetIbaq(GetMultipletEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap), GetIsotopeMsmsEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap), which, pepCount, a, b, logFit, enhanced);
         }
 
@@ -847,7 +847,7 @@ namespace MsLib.Data.Protein {
             return ProteinRatiosAndSignificance.GetIntensity(multipletEvidence.Cast<MsLib.Data.Evidence.AbstractEvidence>().ToArray(), isotopeMsmsEvidence.Cast<MsLib.Data.Evidence.AbstractEvidence>().ToArray(), which);
         }
 
-        public double GetIbaq(MsLib.Search.BasicCombinedData combinedData, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap, bool enhanced) {
+        public double GetIbaq(MsLib.Search.BasicCombinedData combinedData, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap, bool enhanced = false) {
             MsLib.Data.Evidence.MultipletEvidence[] multipletEvidence = this.GetMultipletEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             MsLib.Data.Evidence.IsotopeMsmsEvidence[] isotopeMsmsEvidence = this.GetIsotopeMsmsEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             return ProteinRatiosAndSignificance.GetIbaq(multipletEvidence, isotopeMsmsEvidence, which, pepCount, a, b, logFit, enhanced);

@@ -130,6 +130,17 @@ namespace BaseLib.Forms.Table
             Invalidate();
         }
 
+        /// <summary>
+        /// Selects only the row at this position on screen (after sorting) and raises
+        /// SelectionChanged.
+        /// </summary>
+        public void SetSetectedViewIndex(int viewRow)
+        {
+            state.SelectAt(viewRow, false, false);
+            Invalidate();
+            FireSelectionChange();
+        }
+
         public bool HasSelectedRows()
         {
             return state.GetSelectedRows().Length > 0;
