@@ -21,6 +21,7 @@ using System.IO;
 using Utils;
 using Utils.Num.OldRegression;
 using MolTables = BaseLib.Mol.Tables;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Aif
 {

@@ -16,6 +16,7 @@ using Utils;
 using MsLib.Raw;
 using MsLib.Util;
 using System.Threading;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Basic
 {

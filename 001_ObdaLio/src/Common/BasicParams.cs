@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using BaseLib.Util;
 using BaseLib.Param;
 using MsLib;
+using Filenames = MsLib.Filenames;
 
 // this code is for processing parameters which are passed from the application to processes
 

@@ -20,6 +20,7 @@ using MsLib.Data.Evidence;
 using ObdaLio.Common;
 using ObdaLio.Matching;
 using MsLib.Data;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Data
 {

@@ -10,6 +10,7 @@ using ObdaLio.Search;
 using ObdaLio.Work;
 using MsLib.Fragment;
 using MsLib.Raw;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Denovo
 {

@@ -39,16 +39,20 @@ namespace ObdaLio.Features
             int maxCharge = param.maxCharge;
             var clusters = new List<int[]>();
             var charges = new List<byte>();
-            float[] centerTimes = new float[n];
+            float[] centerTimes = null, peakIntens = null, peakMinTimes = null, peakMaxTimes = null;
+            double[] peakMz = null;
             if (n > 0)
             {
                 centerTimes = ReadCenterTimes(indexPath);
-                double[] mzUnsorted = layer.CenterMz;
-                int[] order = mzUnsorted.Order();
-                double[] mz = mzUnsorted.SubArray(order);
-                float[] minTimes = layer.MinTimes.SubArray(order);
-                float[] maxTimes = layer.MaxTimes.SubArray(order);
-                float[] intens = layer.Intensities.SubArray(order);
+                peakMz = layer.CenterMz;
+                peakIntens = layer.Intensities;
+                peakMinTimes = layer.MinTimes;
+                peakMaxTimes = layer.MaxTimes;
+                int[] order = peakMz.Order();
+                double[] mz = peakMz.SubArray(order);
+                float[] minTimes = peakMinTimes.SubArray(order);
+                float[] maxTimes = peakMaxTimes.SubArray(order);
+                float[] intens = peakIntens.SubArray(order);
                 long[] filePos = layer.FilePos.SubArray(order);
                 var tols = new double[n];
                 for (int i = 0; i < n; i++)
@@ -150,16 +154,16 @@ namespace ObdaLio.Features
                 {
                     int k = members[j];
                     clusterIndices[k] = i;
-                    intensities[j] = layer.Intensities[k];
-                    sum += layer.Intensities[k];
-                    rtMin = Math.Min(rtMin, layer.MinTimes[k]);
-                    rtMax = Math.Max(rtMax, layer.MaxTimes[k]);
-                    if (layer.Intensities[k] > layer.Intensities[apex])
+                    intensities[j] = peakIntens[k];
+                    sum += peakIntens[k];
+                    rtMin = Math.Min(rtMin, peakMinTimes[k]);
+                    rtMax = Math.Max(rtMax, peakMaxTimes[k]);
+                    if (peakIntens[k] > peakIntens[apex])
                     {
                         apex = k;
                     }
                 }
-                double monoMass = charge * (layer.CenterMz[members[0]] - Molecule.massProton);
+                double monoMass = charge * (peakMz[members[0]] - Molecule.massProton);
                 int start = MolUtil.GetAverageIsotopePattern(monoMass, true)[1].Fit(intensities, out double _);
                 result[i] = new IsotopeCluster(members, charge, start, sum, centerTimes[apex], rtMin, rtMax);
                 byCharge[charge - minCharge].Add(i);

@@ -14,6 +14,7 @@ using BaseLib.Param;
 using System.Threading;
 using MsLib.Raw;
 using System.Windows.Forms;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Features
 {

@@ -26,10 +26,13 @@ namespace ObdaLio.Features
             if (param.multiplicity > 1)
             {
                 Identifications ids = runLayer.IsotopeIdentifications;
-                var items = new List<Tuple<int, AndromedaPeptide>>();
+                char[] aas = AminoAcids.GetSingleLetters(param.GetAllAas());
+                var items = new List<Tuple<int, string, int>>();
                 for (int i = 0; i < ids.Count; i++)
                 {
-                    items.Add(new Tuple<int, AndromedaPeptide>(ids.IdentificationIndex[i].ScanNumber, ids.GetPeptidesAt(i)[0]));
+                    AndromedaPeptide pep = ids.GetPeptidesAt(i)[0];
+                    items.Add(new Tuple<int, string, int>(ids.IdentificationIndex[i].ScanNumber, pep.Sequence,
+                        pep.CalcLabelIndex(aas, param.multiplicity, param.Labels)));
                 }
                 Calculate(items, param, mqpar.rtShift, runLayer.PeakListLayer, out Dictionary<int, float[][]> ratioInfo,
                     out Dictionary<int, float[]> intensityInfo);
@@ -47,14 +50,15 @@ namespace ObdaLio.Features
             DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
             GroupParams param = mqpar.GetGroupParamsForFile(fileIndex);
             RunLayer runLayer = new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
-            if (param.multiplicity > 1 && runLayer.IsoDpi != null)
+            if (param.multiplicity > 1)
             {
-                var items = new List<Tuple<int, AndromedaPeptide>>();
-                for (int i = 0; i < runLayer.IsoDpi.Count; i++)
+                var dpi = runLayer.IsoDpi;
+                var items = new List<Tuple<int, string, int>>();
+                for (int i = 0; i < dpi.Count; i++)
                 {
-                    if (!runLayer.IsoDpi.GetDecoy(i))
+                    if (!dpi.GetDecoy(i))
                     {
-                        items.Add(new Tuple<int, AndromedaPeptide>(runLayer.IsoDpi.GetModScanNumber(i), runLayer.IsoDpi.GetPeptide(i)));
+                        items.Add(new Tuple<int, string, int>(dpi.GetModScanNumber(i), dpi.GetBaseSequence(i), dpi.GetLabelIndex(i)));
                     }
                 }
                 Calculate(items, param, mqpar.rtShift, runLayer.PeakListLayer, out Dictionary<int, float[][]> ratioInfo,
@@ -67,11 +71,11 @@ namespace ObdaLio.Features
         }
 
         /// <summary>
-        /// For each (MS/MS scan number, peptide), the isotope cluster of the scan is taken as the
-        /// peptide's label state; the other states are built from the peaks found at the
+        /// For each (MS/MS scan number, sequence, label state), the isotope cluster of the scan is
+        /// taken as that label state; the other states are built from the peaks found at the
         /// label-shifted m/z of each member within the cluster's time range.
         /// </summary>
-        private static void Calculate(IEnumerable<Tuple<int, AndromedaPeptide>> items, GroupParams param, bool rtShift,
+        private static void Calculate(IEnumerable<Tuple<int, string, int>> items, GroupParams param, bool rtShift,
             PeakListLayer peakList, out Dictionary<int, float[][]> ratioInfo, out Dictionary<int, float[]> intensityInfo)
         {
             ratioInfo = new Dictionary<int, float[][]>();
@@ -95,21 +99,17 @@ namespace ObdaLio.Features
             double[] centerMz = peakList.CenterMz;
             int[] order = centerMz.Order();
             double[] sortedMz = centerMz.SubArray(order);
-            foreach (Tuple<int, AndromedaPeptide> item in items)
+            foreach (Tuple<int, string, int> item in items)
             {
                 int clusterId = peakList.GetIsotopeIndexForMsmsScanNumber(item.Item1);
-                AndromedaPeptide pep = item.Item2;
-                if (clusterId < 0 || pep == null || ratioInfo.ContainsKey(clusterId))
-                {
-                    continue;
-                }
-                int state = pep.CalcLabelIndex(aas, param.multiplicity, labels);
-                if (state < 0)
+                string sequence = item.Item2;
+                int state = item.Item3;
+                if (clusterId < 0 || state < 0 || ratioInfo.ContainsKey(clusterId))
                 {
                     continue;
                 }
                 IsotopeCluster c = peakList.GetIsotopeCluster(clusterId);
-                double[] deltas = CalcDeltasForNplets(state, CalcDeltaMasses(labels, pep.Sequence));
+                double[] deltas = CalcDeltasForNplets(state, CalcDeltaMasses(labels, sequence));
                 double maxDelta = deltas.Max();
                 var states = new RatioCalculation.StateData[n];
                 var distributions = new double[n][][];
@@ -131,8 +131,9 @@ namespace ObdaLio.Features
                 int[] counts = new int[aas.Length];
                 for (int a = 0; a < aas.Length; a++)
                 {
-                    counts[a] = labelled.Contains(aas[a]) ? GetAaCount(aas[a], pep.Sequence) : 0;
+                    counts[a] = labelled.Contains(aas[a]) ? GetAaCount(aas[a], sequence) : 0;
                 }
+                float total = intensities.Sum();
                 int pairs = n * (n - 1) / 2;
                 float[][] data = {new float[pairs], new float[pairs], new float[pairs]};
                 for (int i = 1; i < n; i++)
@@ -142,18 +143,17 @@ namespace ObdaLio.Features
                         int p = ArrayUtils.TriangleToLinearIndex(i, j);
                         float r = (float)RatioCalculation.CalcRatio(states, distributions, i, j, 0, rtShift, out int shift);
                         float rnorm = r;
-                        float intens = intensities[i] + intensities[j];
                         if (i == 1 && j == 0)
                         {
-                            peakList.GetRatioNorm10(r, intens, out rnorm, counts, param.maxLabeledAa);
+                            peakList.GetRatioNorm10(r, total, out rnorm, counts, param.maxLabeledAa);
                         }
                         else if (i == 2 && j == 0)
                         {
-                            peakList.GetRatioNorm20(r, intens, out rnorm, counts, param.maxLabeledAa);
+                            peakList.GetRatioNorm20(r, total, out rnorm, counts, param.maxLabeledAa);
                         }
                         else if (i == 2 && j == 1)
                         {
-                            peakList.GetRatioNorm21(r, intens, out rnorm, counts, param.maxLabeledAa);
+                            peakList.GetRatioNorm21(r, total, out rnorm, counts, param.maxLabeledAa);
                         }
                         data[0][p] = r;
                         data[1][p] = rnorm;

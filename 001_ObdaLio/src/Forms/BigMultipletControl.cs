@@ -12,8 +12,8 @@ namespace ObdaLio.Forms
     {
         /// <summary>
         /// For each label the indices of the other labels it excludes within one labelling state:
-        /// those on a common amino acid (e.g. Lys4 and Lys8), or terminal labels on the same
-        /// terminus. Labels without such partners have no entry.
+        /// those on a common site (e.g. Lys4 and Lys8, or two N-terminal labels). Labels without
+        /// such partners have no entry.
         /// </summary>
         public static Dictionary<int, int[]> CreateDeselectionMap(LabelModification[] labels)
         {
@@ -32,11 +32,8 @@ namespace ObdaLio.Forms
 
         private static bool Conflict(Modification a, Modification b)
         {
-            if (a.AaCount == 0 || b.AaCount == 0)
-            {
-                return a.AaCount == b.AaCount && (a.IsNterminal && b.IsNterminal || a.IsCterminal && b.IsCterminal);
-            }
-            return Enumerable.Range(0, a.AaCount).Any(k => b.HasAa(a.GetAaAt(k)));
+            return a.IsNterminal == b.IsNterminal && a.IsCterminal == b.IsCterminal &&
+                   Enumerable.Range(0, a.AaCount).Any(k => b.HasAa(a.GetAaAt(k)));
         }
     }
 }

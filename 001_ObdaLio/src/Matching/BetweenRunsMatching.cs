@@ -14,6 +14,7 @@ using Utils.Num;
 using System.IO;
 using System.Threading;
 using MsLib;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Matching {
 

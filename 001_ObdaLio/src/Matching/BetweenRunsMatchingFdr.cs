@@ -12,6 +12,7 @@ using MsLib;
 using NumPluginBase.Regression;
 using NumPluginSvm;
 using Run = ObdaLio.Data.Run;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Matching
 {

@@ -7,6 +7,7 @@ using ObdaLio.Basic;
 using ObdaLio.Data;
 using ObdaLio.Features;
 using MsLib;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Matching
 {

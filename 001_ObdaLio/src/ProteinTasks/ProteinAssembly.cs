@@ -24,6 +24,7 @@ using BaseLib.Util;
 using ObdaLio.Matching;
 using ObdaLio.Reporter;
 using Utils.Num;
+using Filenames = MsLib.Filenames;
 
 
 namespace ObdaLio.ProteinTasks

@@ -15,6 +15,7 @@ using MsLib.Search;
 using MsLib.Util;
 using System.Collections.Generic;
 using System.IO;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Search
 {

@@ -18,6 +18,7 @@ using System.IO;
 using System.Linq;
 using ObdaLio.Search;
 using BaseLib.Num;
+using Filenames = MsLib.Filenames;
 
 namespace ObdaLio.Search {
     /// <summary>

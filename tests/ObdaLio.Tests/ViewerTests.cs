@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BaseLib.Mol;
+using MsLib.Search;
+using ObdaLio.Forms;
+using ObdaLio.Masses;
+using ObdaLio.Viewer.Forms;
+using Xunit;
+
+namespace ObdaLio.Tests
+{
+    public class ViewerTests
+    {
+        [Fact]
+        public void SmallMoleculeTablesAreSortedAndHoldTheIonMz()
+        {
+            double[] pos1 = SmallMolecules.GetData(1, true, out SmallMolecule[] mols1);
+            Assert.Equal(pos1.OrderBy(x => x), pos1);
+            int g = Array.FindIndex(mols1, m => m.Name == "Glucose");
+            Assert.Equal(181.07066, pos1[g], 4);
+            Assert.Equal("Glucose H13C6O6+", mols1[g].GetComposition(1, true));
+            double[] neg1 = SmallMolecules.GetData(1, false, out SmallMolecule[] negMols);
+            Assert.Equal(179.05611, neg1[Array.FindIndex(negMols, m => m.Name == "Glucose")], 4);
+            // Only molecules declared with charge 2 appear in the charge-2 table, at (M + 2H)/2.
+            double[] pos2 = SmallMolecules.GetData(2, true, out SmallMolecule[] mols2);
+            Assert.DoesNotContain(mols2, m => m.Name == "Glucose");
+            Assert.Equal(154.54920, pos2[Array.FindIndex(mols2, m => m.Name == "Glutathione")], 4);
+            Assert.Equal(pos1.Length + pos2.Length, SmallMolecules.GetData(true, out _, out byte[] charges).Length);
+            Assert.Equal(pos2.Length, charges.Count(c => c == 2));
+        }
+
+        [Fact]
+        public void Ms2SelectionReplacesAddsAndToggles()
+        {
+            var sel = new Ms2Selection();
+            Func<int[], List<Tuple<int, byte>>> pairs = a => a.Select(i => Tuple.Create(i, (byte)0)).ToList();
+            Assert.True(sel.Select(pairs(new[] {5, 2}), false, false, null));
+            Assert.Equal(new[] {2, 5}, sel.GetSelection().Select(p => p.Item1));
+            Assert.False(sel.Select(pairs(new[] {2}), true, false, null));
+            Assert.True(sel.Select(pairs(new[] {2, 7}), false, true, null));
+            Assert.Equal(new[] {5, 7}, sel.GetSelection().Select(p => p.Item1));
+            Assert.True(sel.Select(pairs(new[] {1}), false, false, null));
+            Assert.Equal(new[] {1}, sel.GetSelection().Select(p => p.Item1));
+            sel.ClearSelection();
+            Assert.False(sel.Any());
+        }
+
+        [Fact]
+        public void LabelsOnTheSameSiteExcludeEachOther()
+        {
+            Func<string, ModificationPosition, char, LabelModification> label = (name, pos, aa) =>
+                new LabelModification(new Modification {Name = name, Position = pos, Sites = new[] {new ModificationSite {Aa = aa}}});
+            var labels = new[]
+            {
+                label("Lys4", ModificationPosition.Anywhere, 'K'), label("Arg10", ModificationPosition.Anywhere, 'R'),
+                label("Lys8", ModificationPosition.Anywhere, 'K'), label("DimethNter4", ModificationPosition.AnyNterm, '-'),
+                label("DimethNter8", ModificationPosition.AnyNterm, '-')
+            };
+            Dictionary<int, int[]> map = BigMultipletControl.CreateDeselectionMap(labels);
+            Assert.Equal(new[] {2}, map[0]);
+            Assert.Equal(new[] {0}, map[2]);
+            Assert.Equal(new[] {4}, map[3]);
+            Assert.False(map.ContainsKey(1));
+        }
+    }
+}
