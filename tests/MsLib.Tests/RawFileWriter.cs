@@ -123,12 +123,12 @@ namespace MsLib.Tests
         /// <summary>
         /// The peptides of example/: sequence, charge, apex in run A [min], intensity in run A and
         /// the amount of their protein in run B relative to run A (horse cytochrome c 2, horse
-        /// myoglobin 0.5, bovine beta-lactoglobulin 1). The second EETLMEYLENPK is the oxidized one.
+        /// myoglobin 0.5, bovine beta-lactoglobulin 1). ALPMHIR is the one with oxidized methionine.
         /// </summary>
         public static readonly (string Sequence, int Charge, double Rt, double Intensity, double Ratio)[] ExamplePeptides =
         {
             ("IDALNENK", 2, 10.4, 4e6, 1), ("TGQAPGFTYTDANK", 2, 11.0, 6e6, 2), ("TPEVDDEALEK", 2, 11.6, 8e6, 1),
-            ("TGPNLHGLFGR", 2, 12.2, 1e7, 2), ("VEADIAGHGQEVLIR", 3, 12.8, 6e6, 0.5), ("EETLMEYLENPK", 2, 13.3, 1.5e6, 2),
+            ("TGPNLHGLFGR", 2, 12.2, 1e7, 2), ("VEADIAGHGQEVLIR", 3, 12.8, 6e6, 0.5), ("ALPMHIR", 2, 13.3, 2e6, 1),
             ("LFTGHPETLEK", 2, 13.9, 8e6, 0.5), ("EDLIAYLK", 2, 14.5, 5e6, 2), ("VLVLDTDYK", 2, 15.1, 1.2e7, 1),
             ("EETLMEYLENPK", 2, 15.7, 7e6, 2), ("HGTVVLTALGGILK", 2, 16.3, 9e6, 0.5), ("LSFNPTQLEEQCHI", 2, 16.9, 5e6, 1),
             ("YLEFISDAIIHVLHSK", 3, 17.5, 7e6, 0.5)
@@ -142,9 +142,9 @@ namespace MsLib.Tests
         {
             for (int run = 0; run < 2; run++)
             {
-                SimPeptide[] peptides = ExamplePeptides.Select((p, i) => new SimPeptide {Sequence = p.Sequence, Charge = p.Charge,
+                SimPeptide[] peptides = ExamplePeptides.Select(p => new SimPeptide {Sequence = p.Sequence, Charge = p.Charge,
                     ApexRt = run == 0 ? p.Rt : p.Rt + 0.15 + 0.02 * (p.Rt - 10), Intensity = run == 0 ? p.Intensity : p.Intensity * p.Ratio,
-                    Oxidized = i == 5, NoMs2 = run == 1 && p.Sequence == "LFTGHPETLEK"}).ToArray();
+                    Oxidized = p.Sequence == "ALPMHIR", NoMs2 = run == 1 && p.Sequence == "LFTGHPETLEK"}).ToArray();
                 WriteThermo(Path.Combine(folder, run == 0 ? "sampleA.raw" : "sampleB.raw"), Simulate(peptides, 9.5, 18.5, 0.05, run + 1));
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BaseLib.Mol;
 using MsLib.Search;
+using ObdaLio.Data;
 using ObdaLio.Forms;
 using ObdaLio.Masses;
 using ObdaLio.Viewer.Forms;
@@ -62,6 +63,17 @@ namespace ObdaLio.Tests
             Assert.Equal(new[] {0}, map[2]);
             Assert.Equal(new[] {4}, map[3]);
             Assert.False(map.ContainsKey(1));
+        }
+
+        [Fact]
+        public void ScanPeaksFillTheCellsOfTheirTimeSpanAndMz()
+        {
+            // Rows of 0.5 min from 10, columns of 1 m/z from 400.
+            var grid = new float[4, 3];
+            MsUtil.AddScan(grid, 10.2, 11.1, new[] {399.5, 400.2, 400.7, 402.9, 403.1}, new[] {9f, 5f, 7f, 3f, 8f}, 10, 0.5, 400, 1);
+            // A scan of zero width (first or last scan of a run) still reaches its own row.
+            MsUtil.AddScan(grid, 11.7, 11.7, new[] {401.5}, new[] {2f}, 10, 0.5, 400, 1);
+            Assert.Equal(new[,] {{7f, 0, 3}, {7f, 0, 3}, {7f, 0, 3}, {0, 2f, 0}}, grid);
         }
     }
 }

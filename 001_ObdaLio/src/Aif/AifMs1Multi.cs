@@ -368,7 +368,7 @@ namespace ObdaLio.Aif
             {
                 PeptideModificationState mto = mto3;
 
-                PeakAnnotation[] matches;
+                MsLib.Annot.PeakAnnotation[] matches;
                 float[] massesExp;
                 float[] massesThe;
                 double[] masses;

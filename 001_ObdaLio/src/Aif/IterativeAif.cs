@@ -370,7 +370,7 @@ namespace ObdaLio.Aif
           if (!ms2Peak.ContainsKey(ii2))
           {
             int indsMapping2;
-            var m = pl.GetMzAif(ii2, out indsMapping2);
+            var m = pl.GetMzAif(ii2, out indsMapping2, double.NaN);
             float intens = pl.IntensitiesAif[ii2];
             var nscans = GetNscans(pl.MinTimesAif[ii2], pl.MaxTimesAif[ii2], ms1Rts);
             ms2Peak.Add(ii2, new AifMs2IsoPeak(m, intens, ii2, nscans));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BaseLib.Data;
 using BaseLib.Mol;
 using BaseLib.Num;
@@ -127,10 +128,13 @@ namespace ObdaLio.Features
                         DorleRaConstants.isotopeValleyFactor, tols, null);
                 });
                 reader.Close();
-                foreach (int[] chain in chains)
+                // Clusters in the m/z order of their lightest member.
+                int[] byMz = chains.Select(c => c[0]).ToArray().Order();
+                foreach (int k in byMz)
                 {
-                    clusters.Add(order.SubArray(chain));
+                    clusters.Add(order.SubArray(chains[k]));
                 }
+                charges = charges.SubArray(byMz).ToList();
             }
             var result = new IsotopeCluster[clusters.Count];
             int[] clusterIndices = new int[n];

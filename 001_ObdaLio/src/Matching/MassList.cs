@@ -498,7 +498,7 @@ namespace ObdaLio.Matching
 				modNum, specMasses, specIntensities, specWeights, specLabelState, specAacounts, null, specCorrelation,
 				charge, out var dummyBool1, out var dummyMTAndScan1, out var dummyInt1, out var dummyScore1, out var dummyMatches1,
 				out var dummy2, out var dummy7, out var dummy8, out var dummy9,
-				out var dummy10, out modProb,
+				out modProb,
 				out var dummy3, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, lmodShifts, allIonFrag,
 						mass, nTerm, semi, out var dummy4,
 						false,

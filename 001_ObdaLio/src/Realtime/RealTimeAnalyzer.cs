@@ -1606,7 +1606,7 @@ namespace ObdaLio.Realtime
                 Molecule.ConvoluteWithoutErrors(pattern2[0], pattern2[1], heavy[0], heavy[1], 1, 1, out theor2Loop, out res2Loop);
                 double correlation;
                 if (LabelAssembly.IsotopePatternsMatch(theor1Loop, res1Loop, theor2Loop, res2Loop, silacIsotopeCorrelationThreshold,
-                                                       out correlation, new Tolerance(1)))
+                                                       out correlation, new Tolerance(1, Unit.Ppm)))
                 {
                     int[] inds = { isoId1, isoId2 };
                     var prop = new[] { light, heavy };

@@ -80,6 +80,9 @@ namespace BaseLib.Param
             return null;
         }
 
+        /// <summary>The parameter of that name, null when there is none.</summary>
+        public Parameter FindParameter(string name) { return GetParam(name); }
+
         public BoolParam GetBoolParam(string name) { return GetParam(name) as BoolParam; }
         public IntParam GetIntParam(string name) { return GetParam(name) as IntParam; }
         public DoubleParam GetDoubleParam(string name) { return GetParam(name) as DoubleParam; }

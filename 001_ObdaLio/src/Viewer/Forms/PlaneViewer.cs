@@ -100,7 +100,6 @@ namespace ObdaLio.Viewer.Forms
             massStrip = strip;
             strip.Dock = DockStyle.Fill;
             strip.Margin = new Padding(0);
-            strip.GetView().StripWidth = stripWidth / 2;
             layout.Controls.Add(strip, 2, 2);
         }
 
