@@ -37,7 +37,7 @@ namespace ObdaLio.Data
         /// The prefix of the positive layer's intermediate files, as RunLayer.BasePath forms it:
         /// folder\name\p0\name for folder\name.raw.
         /// </summary>
-        public static string CalcBasePathPos(string rawFilePath)
+        public static string CalcBasePathPos(this string rawFilePath)
         {
             string name = Path.GetFileNameWithoutExtension(rawFilePath);
             return Path.Combine(Path.GetDirectoryName(rawFilePath), name, "p0", name);

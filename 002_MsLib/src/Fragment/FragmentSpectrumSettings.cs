@@ -8,6 +8,13 @@ namespace MsLib.Fragment
     /// </summary>
     public class FragmentSpectrumSettings : ICloneable
     {
+        /// <summary>
+        /// For the XML serializer, which reads these settings from the parameter file.
+        /// </summary>
+        public FragmentSpectrumSettings()
+        {
+        }
+
         public FragmentSpectrumSettings(string name, int topx, double matchTolerance, bool matchToleranceInPpm, double deNovoTolerance,
             bool deNovoToleranceInPpm, double deisotopeTolerance, bool deisotopeToleranceInPpm, bool deisotope, bool higherCharges,
             bool includeWater, bool includeAmmonia, bool dependentLosses, bool recalibration)
