@@ -10,3 +10,13 @@ namespace System.Windows
     {
     }
 }
+
+namespace System.Windows
+{
+    public enum Visibility
+    {
+        Visible,
+        Hidden,
+        Collapsed
+    }
+}
