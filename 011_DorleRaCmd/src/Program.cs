@@ -21,6 +21,20 @@ namespace DorleRaCmd
             }
             var wmodel = new WorkflowModel();
             wmodel.ReadParameterFile(args[0]);
+            // the Start button's checks of the raw-file table
+            if (wmodel.BasicParams.FilePaths.Length == 0)
+            {
+                Console.Error.WriteLine("Please specify some raw files.");
+                return 1;
+            }
+            foreach (string file in wmodel.BasicParams.FilePaths)
+            {
+                if (!File.Exists(file) && !Directory.Exists(file))
+                {
+                    Console.Error.WriteLine("Some of the specified raw files do not exist.");
+                    return 1;
+                }
+            }
             string infoFolder = wmodel.BasicParams.ProcessFolder;
             if (Directory.Exists(infoFolder))
             {

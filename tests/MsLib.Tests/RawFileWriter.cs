@@ -21,6 +21,8 @@ namespace MsLib.Tests
         public double Intensity;
         public bool Oxidized;
         public bool NoMs2;
+        /// <summary>Lys8 and Arg10 (13C, 15N) in MS1 and the precursor m/z; fragments stay light.</summary>
+        public bool Heavy;
     }
 
     public class SimScan
@@ -46,12 +48,14 @@ namespace MsLib.Tests
         private static readonly Molecule water = new Molecule("H2O");
         private static readonly Molecule carbamidomethyl = new Molecule("C2H3NO");
         private static readonly Molecule oxygen = new Molecule("O");
+        private static readonly Molecule lys8 = new Molecule("Cx6Nx2C(-6)N(-2)");
+        private static readonly Molecule arg10 = new Molecule("Cx6Nx4C(-6)N(-4)");
 
         /// <summary>
         /// Elemental composition of the peptide with carbamidomethylated cysteines and, when
-        /// oxidized, oxidized methionines.
+        /// oxidized, oxidized methionines, when heavy, Lys8 and Arg10.
         /// </summary>
-        public static Molecule Composition(string sequence, bool oxidized = false)
+        public static Molecule Composition(string sequence, bool oxidized = false, bool heavy = false)
         {
             Molecule m = water;
             foreach (char c in sequence)
@@ -59,13 +63,14 @@ namespace MsLib.Tests
                 m = Molecule.Sum(m, AminoAcids.FromLetter(c));
                 if (c == 'C') m = Molecule.Sum(m, carbamidomethyl);
                 if (c == 'M' && oxidized) m = Molecule.Sum(m, oxygen);
+                if (heavy && (c == 'K' || c == 'R')) m = Molecule.Sum(m, c == 'K' ? lys8 : arg10);
             }
             return m;
         }
 
-        public static double Mz(string sequence, int charge, bool oxidized = false)
+        public static double Mz(string sequence, int charge, bool oxidized = false, bool heavy = false)
         {
-            return Molecule.ConvertToMz(Composition(sequence, oxidized).MonoIsotopicMass, charge);
+            return Molecule.ConvertToMz(Composition(sequence, oxidized, heavy).MonoIsotopicMass, charge);
         }
 
         /// <summary>
@@ -88,7 +93,7 @@ namespace MsLib.Tests
         {
             var random = new Random(seed);
             var scans = new List<SimScan>();
-            var isotopes = peptides.Select(p => Composition(p.Sequence, p.Oxidized).GetIsotopeDistribution(0.1)).ToArray();
+            var isotopes = peptides.Select(p => Composition(p.Sequence, p.Oxidized, p.Heavy).GetIsotopeDistribution(0.1)).ToArray();
             for (double rt = rtStart; rt < rtEnd; rt += cycle)
             {
                 var peaks = new SortedDictionary<double, double>();
@@ -113,7 +118,7 @@ namespace MsLib.Tests
                     SimPeptide p = selected[k];
                     double[] fragments = Fragments(p.Sequence, p.Charge, p.Oxidized).Select(x => Math.Round(x, 4)).ToArray();
                     scans.Add(new SimScan {Number = scans.Count + 1, Level = 2, Rt = Math.Round(rt + 0.004 * (k + 1), 4),
-                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge, p.Oxidized), 4), Charge = p.Charge, Mz = fragments,
+                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge, p.Oxidized, p.Heavy), 4), Charge = p.Charge, Mz = fragments,
                         Intensity = fragments.Select(x => (double) random.Next(20000, 30000)).ToArray()});
                 }
             }

@@ -21,6 +21,7 @@ namespace ObdaLio.Features
     {
         private const double maxIsotopeGap = 1.1;
         private const int maxSplitSize = 100;
+        private const double sulfurStep = (33.96786701 - Molecule.massS) / 2;
 
         private class Profile
         {
@@ -330,15 +331,16 @@ namespace ObdaLio.Features
         }
 
         /// <summary>
-        /// Distance of dm from the isotope steps possible at this charge: between the averagine
-        /// spacing of the mass and the 13C-12C difference.
+        /// Distance of dm from the isotope steps possible at this charge: from half the 34S-32S
+        /// difference (34S pulls the higher steps of sulfur-containing peptides down towards it)
+        /// up to the larger of the averagine spacing of the mass and the 13C-12C difference.
         /// </summary>
         private static double SpacingDeviation(double dm, int charge, double mz)
         {
             double mass = Math.Round(charge * (mz - Molecule.massProton) / 100) * 100;
             double s1 = MolUtil.GetAverageDifferenceToMonoisotope(mass, 1) / charge;
             double s2 = Molecule.c13C12Diff / charge;
-            double lo = Math.Min(s1, s2), hi = Math.Max(s1, s2);
+            double lo = Math.Min(sulfurStep / charge, Math.Min(s1, s2)), hi = Math.Max(s1, s2);
             return dm < lo ? lo - dm : dm > hi ? dm - hi : 0;
         }
 

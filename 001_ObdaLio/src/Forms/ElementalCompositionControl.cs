@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
+using BaseLib.Forms.Table;
 using BaseLib.Mol;
 
 namespace ObdaLio.Forms
@@ -37,6 +39,12 @@ namespace ObdaLio.Forms
         private ToolStripLabel toolStripLabel5;
         private ToolStripTextBox massToleranceTextBox;
         private ToolStripComboBox toleranceComboBox;
+        private readonly List<Element> elements = new List<Element>
+        {
+            new Element {Symbol = "C", Valence = 4, Max = 100}, new Element {Symbol = "H", Valence = 1, Max = 200},
+            new Element {Symbol = "N", Valence = 3, Max = 10}, new Element {Symbol = "O", Valence = 2, Max = 20},
+            new Element {Symbol = "S", Valence = 2, Max = 3}
+        };
 
         /// <summary>
         /// Required designer variable.
@@ -53,6 +61,28 @@ namespace ObdaLio.Forms
         public ElementalCompositionControl()
         {
             InitializeComponent();
+            toleranceComboBox.Items.AddRange(Enum.GetNames(typeof(BoundUnit)));
+            toleranceComboBox.SelectedIndex = (int) BoundUnit.ppm;
+            massToleranceTextBox.Text = "5";
+            nitrogenRuleComboBox.SelectedIndex = 0;
+            elementsTableView.TableModel = CreateTable("Elements", new[] {"Element", "Mass", "Valence", "Min", "Max"},
+                elements.Select(e => new object[] {e.Symbol, e.IsotopicMass, e.Valence, e.Min, e.Max}));
+        }
+
+        private static DataTable2 CreateTable(string name, string[] columns, IEnumerable<object[]> rows)
+        {
+            DataTable2 table = new DataTable2(name);
+            for (int i = 0; i < columns.Length; i++)
+            {
+                table.AddColumn(columns[i], i == 0 ? 150 : 80, i == 0 ? ColumnType.String : ColumnType.Double);
+            }
+            foreach (object[] items in rows)
+            {
+                DataRow2 row = table.NewRow();
+                row.ItemArray = items;
+                table.AddRow(row);
+            }
+            return table;
         }
 
         #endregion
@@ -61,6 +91,13 @@ namespace ObdaLio.Forms
 
         private void CalculateButtonClick(object sender, EventArgs e)
         {
+            ElementalComposition ec = new ElementalComposition(elements, double.Parse(massToleranceTextBox.Text),
+                (BoundUnit) toleranceComboBox.SelectedIndex, (NitrogenRule) nitrogenRuleComboBox.SelectedIndex,
+                new[] {-0.5, 100}, int.Parse(chargeTextBox.Text));
+            ec.Calc(double.Parse(massTextBox.Text));
+            resultsTableView.TableModel = CreateTable("Results",
+                new[] {"Composition", "Mass", "Deviation [" + toleranceComboBox.Text + "]", "RDBE"},
+                ec.Results.Take(int.Parse(maxResultsTextBox.Text)).Select(c => new object[] {c.Name, c.Mass, c.Diff, c.Unsaturation}));
         }
         #endregion
 

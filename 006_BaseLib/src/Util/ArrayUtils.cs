@@ -660,11 +660,11 @@ namespace BaseLib.Util
 
         /// <summary>
         /// Splits the list into consecutive parts of <paramref name="size"/> elements (the last one
-        /// may be shorter).
+        /// may be shorter); an empty list gives one empty part, so that each chunked task still writes its output.
         /// </summary>
         public static T[][] Split<T>(IList<T> x, int size)
         {
-            T[][] result = new T[(x.Count + size - 1) / size][];
+            T[][] result = new T[Math.Max(1, (x.Count + size - 1) / size)][];
             for (int i = 0; i < result.Length; i++)
             {
                 result[i] = SubArray(x, i * size, Math.Min(x.Count, (i + 1) * size));

@@ -32,6 +32,8 @@ namespace BaseLib.Forms.Base
                 base.OnPaintBackground(e);
                 return;
             }
+            // Views may paint a transparent or partial background over the double buffer.
+            e.Graphics.Clear(BackColor);
             view.PaintBackground(new CGraphics(e.Graphics), Width, Height);
         }
 
