@@ -16,7 +16,7 @@ namespace ObdaLio.Work
         private readonly ExecutionParams epar;
 
         public CombinedSearcher(ExecutionParams epar, string searchFolder, bool firstSearch)
-            : base(epar.Nthreads, epar.Nfiles, epar.InfoFolder)
+            : base(epar.Nthreads, Math.Max(epar.Nfiles, epar.Nthreads), epar.InfoFolder)
         {
             this.searchFolder = searchFolder;
             this.firstSearch = firstSearch;

@@ -27,10 +27,10 @@ namespace ObdaLio.Work
 
         protected override object[] GetArguments(int taskIndex)
         {
-            // The count is at least nThreads, and the offset is 100 times the thread slot, so
-            // tasks running together get distinct offsets; with 4 threads task 5 gets 100.
+            // The count is the number of tasks (one per raw file), and the offset is 100 times the
+            // thread slot, so tasks running together get distinct offsets.
             return new object[] { searchFolder, epar.CombinedFolder, taskIndex,
-                                  Math.Max(epar.Filenames.Length, nThreads), 100 * (taskIndex % nThreads),
+                                  epar.Filenames.Length, 100 * (taskIndex % nThreads),
                                   BuildType.externalCalculations};
         }
 

@@ -104,6 +104,17 @@ namespace MsLib.Annot
             return MemberwiseClone();
         }
 
+        /// <summary>The same kind of ion (type, losses and charge, as ToString names them).</summary>
+        public override bool Equals(object obj)
+        {
+            return obj != null && obj.GetType() == GetType() && obj.ToString() == ToString();
+        }
+
+        public override int GetHashCode()
+        {
+            return ToString().GetHashCode();
+        }
+
         /// <summary>One plus the occurrences of the given residues in the ion's sequence.</summary>
         public virtual int GetProtonationSites(char[] aas, bool hasNTermModification, string peptideSequence, int parentCharge)
         {

@@ -11,6 +11,8 @@ namespace BaseLib.Forms.Axis
         {
             view = new NumericAxisView();
             view.Activate(this);
+            // The viewers put their axes into table cells without docking them.
+            Dock = System.Windows.Forms.DockStyle.Fill;
         }
 
         public new NumericAxisView GetView()
