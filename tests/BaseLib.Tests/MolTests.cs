@@ -63,7 +63,7 @@ namespace BaseLib.Tests
             Assert.DoesNotContain("Arg10", Tables.GetNonlabelModifications());
             Modification tmt = Tables.IsobaricLabelModifications["TMT6plex-Lys126"];
             Assert.Equal(229.162932, tmt.DeltaMass, 5);
-            Assert.Equal(126.1283, tmt.Sites[0].diagnostic_collection[0].Mass, 4);
+            Assert.Equal(126.1277, tmt.Sites[0].diagnostic_collection[0].Mass + Molecule.massProton, 4); // reporter ion m/z
             Enzyme[] e = new[] {"Trypsin", "Trypsin/P", "AspN"}.ToEnzymes();
             Assert.True(e[0].Cleaves('K', 'A'));
             Assert.False(e[0].Cleaves('K', 'P'));

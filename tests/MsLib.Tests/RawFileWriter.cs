@@ -23,6 +23,8 @@ namespace MsLib.Tests
         public bool NoMs2;
         /// <summary>Lys8 and Arg10 (13C, 15N) in MS1 and the precursor m/z; fragments stay light.</summary>
         public bool Heavy;
+        /// <summary>TMT6plex on the N-terminus and every lysine; MS2 scans carry the reporter ions 126..131 with these intensities.</summary>
+        public double[] Tmt;
     }
 
     public class SimScan
@@ -50,37 +52,53 @@ namespace MsLib.Tests
         private static readonly Molecule oxygen = new Molecule("O");
         private static readonly Molecule lys8 = new Molecule("Cx6Nx2C(-6)N(-2)");
         private static readonly Molecule arg10 = new Molecule("Cx6Nx4C(-6)N(-4)");
+        private static readonly Molecule tmt = new Molecule("C8Cx4H20NNxO2");
+        /// <summary>m/z of the TMT6plex reporter ions 126..131.</summary>
+        public static readonly double[] TmtReporterMz = {126.127726, 127.124761, 128.134436, 129.131471, 130.141145, 131.138180};
 
         /// <summary>
         /// Elemental composition of the peptide with carbamidomethylated cysteines and, when
-        /// oxidized, oxidized methionines, when heavy, Lys8 and Arg10.
+        /// oxidized, oxidized methionines, when heavy, Lys8 and Arg10, with tmt, TMT6plex on the
+        /// N-terminus and the lysines.
         /// </summary>
-        public static Molecule Composition(string sequence, bool oxidized = false, bool heavy = false)
+        public static Molecule Composition(string sequence, bool oxidized = false, bool heavy = false, bool tmt = false)
         {
-            Molecule m = water;
+            Molecule m = tmt ? Molecule.Sum(water, RawFileWriter.tmt) : water;
             foreach (char c in sequence)
             {
                 m = Molecule.Sum(m, AminoAcids.FromLetter(c));
                 if (c == 'C') m = Molecule.Sum(m, carbamidomethyl);
                 if (c == 'M' && oxidized) m = Molecule.Sum(m, oxygen);
                 if (heavy && (c == 'K' || c == 'R')) m = Molecule.Sum(m, c == 'K' ? lys8 : arg10);
+                if (tmt && c == 'K') m = Molecule.Sum(m, RawFileWriter.tmt);
             }
             return m;
         }
 
-        public static double Mz(string sequence, int charge, bool oxidized = false, bool heavy = false)
+        public static double Mz(string sequence, int charge, bool oxidized = false, bool heavy = false, bool tmt = false)
         {
-            return Molecule.ConvertToMz(Composition(sequence, oxidized, heavy).MonoIsotopicMass, charge);
+            return Molecule.ConvertToMz(Composition(sequence, oxidized, heavy, tmt).MonoIsotopicMass, charge);
         }
 
         /// <summary>
         /// b and y ions (doubly charged too for precursors above charge 2) in [100, 2000], ascending.
         /// </summary>
-        public static double[] Fragments(string sequence, int charge, bool oxidized)
+        public static double[] Fragments(string sequence, int charge, bool oxidized, bool tmt = false)
         {
-            double[] deltas = {carbamidomethyl.MonoIsotopicMass, oxygen.MonoIsotopicMass};
+            var deltas = new List<double> {carbamidomethyl.MonoIsotopicMass};
+            var aas = new List<char> {'C'};
+            if (oxidized)
+            {
+                deltas.Add(oxygen.MonoIsotopicMass);
+                aas.Add('M');
+            }
+            if (tmt)
+            {
+                deltas.Add(RawFileWriter.tmt.MonoIsotopicMass);
+                aas.Add('K');
+            }
             FragmentSeriesCid.GetCidQueryMassesNoDiagnosticNoAnnot(sequence, null, null, charge, out double[] masses, out int[] _, false, false, true,
-                false, false, false, oxidized ? deltas : new[] {deltas[0]}, oxidized ? new[] {'C', 'M'} : new[] {'C'}, null, null);
+                false, false, false, deltas.ToArray(), aas.ToArray(), tmt ? Tables.Modifications["TMT6plex-Nter126"] : null, null);
             return masses.Where(m => m >= 100 && m <= 2000).OrderBy(m => m).ToArray();
         }
 
@@ -93,7 +111,7 @@ namespace MsLib.Tests
         {
             var random = new Random(seed);
             var scans = new List<SimScan>();
-            var isotopes = peptides.Select(p => Composition(p.Sequence, p.Oxidized, p.Heavy).GetIsotopeDistribution(0.1)).ToArray();
+            var isotopes = peptides.Select(p => Composition(p.Sequence, p.Oxidized, p.Heavy, p.Tmt != null).GetIsotopeDistribution(0.1)).ToArray();
             for (double rt = rtStart; rt < rtEnd; rt += cycle)
             {
                 var peaks = new SortedDictionary<double, double>();
@@ -116,10 +134,17 @@ namespace MsLib.Tests
                 for (int k = 0; k < selected.Count; k++)
                 {
                     SimPeptide p = selected[k];
-                    double[] fragments = Fragments(p.Sequence, p.Charge, p.Oxidized).Select(x => Math.Round(x, 4)).ToArray();
+                    double[] fragments = Fragments(p.Sequence, p.Charge, p.Oxidized, p.Tmt != null).Select(x => Math.Round(x, 4)).ToArray();
+                    double[] intensities = fragments.Select(x => (double) random.Next(20000, 30000)).ToArray();
+                    if (p.Tmt != null)
+                    {
+                        fragments = TmtReporterMz.Concat(fragments).ToArray();
+                        intensities = p.Tmt.Concat(intensities).ToArray();
+                        Array.Sort(fragments, intensities);
+                    }
                     scans.Add(new SimScan {Number = scans.Count + 1, Level = 2, Rt = Math.Round(rt + 0.004 * (k + 1), 4),
-                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge, p.Oxidized, p.Heavy), 4), Charge = p.Charge, Mz = fragments,
-                        Intensity = fragments.Select(x => (double) random.Next(20000, 30000)).ToArray()});
+                        PrecursorMz = Math.Round(Mz(p.Sequence, p.Charge, p.Oxidized, p.Heavy, p.Tmt != null), 4), Charge = p.Charge, Mz = fragments,
+                        Intensity = intensities});
                 }
             }
             return scans;

@@ -247,11 +247,9 @@ namespace ObdaLio.Data
                     continue;
                 bool notIsotope = peakList.IsotopeClusterIndices[k] == -1;
                 peakLengthX[indexTtime] += pl;
-                // Counts are scaled by 1/18 per time bin and 0.05 per mass bin; the total peak
-                // mass histogram is incremented by 1 instead, unlike every other mass histogram
-                // here.
+                // Counts are scaled by 1/18 per time bin (per second) and 0.05 per mass bin (per Da).
                 peakHistFrf[indexTtime] += 1.0 / 18;
-                peakHist[indexTmz]++;
+                peakHist[indexTmz] += 0.05;
                 if (notIsotope)
                 {
                     peakNoIsoHistFrf[indexTtime] += 1.0/18;
@@ -286,7 +284,7 @@ namespace ObdaLio.Data
                 bool notMultiplet = itp.MultipletIndex == -1;
                 isoLengthX[indexTtime] += pl;
                 isoHistFrf[indexTtime] += 1.0 / 18;
-                isoHist[indexTmz]++;
+                isoHist[indexTmz] += 0.05;
                 if (notMultiplet)
                 {
                     isoNoSilHistFrf[indexTtime] += 1.0/18;

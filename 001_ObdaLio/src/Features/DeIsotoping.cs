@@ -313,15 +313,15 @@ namespace ObdaLio.Features
 
         /// <summary>
         /// True if dm fits the isotope spacing of a charge in minCharge..maxCharge within the
-        /// squared tolerance; mass is the m/z of the lighter peak.
+        /// squared tolerance; mass is the m/z of the lighter peak. sulfur allows the 34S steps.
         /// </summary>
-        public static bool FitsMassDifference(double dm, double tolSquared, int minCharge, int maxCharge, double mass)
+        public static bool FitsMassDifference(double dm, double tolSquared, int minCharge, int maxCharge, double mass, bool sulfur = true)
         {
             // Only the charges whose step is nearest to dm can fit.
             int z = (int)Math.Round(Molecule.c13C12Diff / dm);
             for (int charge = Math.Max(minCharge, z - 1); charge <= Math.Min(maxCharge, z + 1); charge++)
             {
-                double dev = SpacingDeviation(dm, charge, mass);
+                double dev = SpacingDeviation(dm, charge, mass, sulfur);
                 if (dev * dev <= tolSquared)
                 {
                     return true;
@@ -333,14 +333,16 @@ namespace ObdaLio.Features
         /// <summary>
         /// Distance of dm from the isotope steps possible at this charge: from half the 34S-32S
         /// difference (34S pulls the higher steps of sulfur-containing peptides down towards it)
-        /// up to the larger of the averagine spacing of the mass and the 13C-12C difference.
+        /// up to the larger of the averagine spacing of the mass and the 13C-12C difference. Without
+        /// sulfur (MS/MS spectra: no elution profiles to tell a 34S step from the 15N step between
+        /// two reporter ions) the lower end is the smaller of the latter two.
         /// </summary>
-        private static double SpacingDeviation(double dm, int charge, double mz)
+        private static double SpacingDeviation(double dm, int charge, double mz, bool sulfur)
         {
             double mass = Math.Round(charge * (mz - Molecule.massProton) / 100) * 100;
             double s1 = MolUtil.GetAverageDifferenceToMonoisotope(mass, 1) / charge;
             double s2 = Molecule.c13C12Diff / charge;
-            double lo = Math.Min(sulfurStep / charge, Math.Min(s1, s2)), hi = Math.Max(s1, s2);
+            double lo = Math.Min(sulfur ? sulfurStep / charge : s2, Math.Min(s1, s2)), hi = Math.Max(s1, s2);
             return dm < lo ? lo - dm : dm > hi ? dm - hi : 0;
         }
 
@@ -381,7 +383,7 @@ namespace ObdaLio.Features
                         {
                             break;
                         }
-                        double dev = SpacingDeviation(dm, charge, Math.Min(mz[k], mz[cur]));
+                        double dev = SpacingDeviation(dm, charge, Math.Min(mz[k], mz[cur]), corr != null);
                         if (dev > t || dev >= bestDev)
                         {
                             continue;

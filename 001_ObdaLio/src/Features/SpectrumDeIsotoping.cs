@@ -30,7 +30,7 @@ namespace ObdaLio.Features
                 for (int j = i - 1; j >= 0 && masses[i] - masses[j] < 1.1; j--)
                 {
                     if (DeIsotoping.FitsMassDifference(masses[i] - masses[j], tols[i] * tols[i] + tols[j] * tols[j],
-                        minCharge, maxCharge, masses[j]))
+                        minCharge, maxCharge, masses[j], false))
                     {
                         nl.Add(j, i);
                     }

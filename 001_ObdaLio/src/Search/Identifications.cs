@@ -351,6 +351,9 @@ namespace ObdaLio.Search
                 reporter = new ReporterQuantResult(basePath + ".repQuant");
                 reporter.Read();
             }
+            // the search took the lightest reporter labels as fixed modifications (GetSearchEngineParams)
+            string[] fixedMods = reporter == null ? mqpar.fixedModifications
+                : ArrayUtils.Concat(mqpar.fixedModifications, Modification.ToStrings(param.GetLightestReporterMods()));
             Dictionary<int, AbstractEvidence> featureEvidence = new Dictionary<int, AbstractEvidence>();
             for (int i = 0; i < peptides.Length; i++)
             {
@@ -395,7 +398,7 @@ namespace ObdaLio.Search
                 MsmsHit hit = new MsmsHit(p, scanNumber, scanEventNumber, fileIndex, type, multipletState, rt, mz, monoMz,
                     fixedModifications[i], param.multiplicity, param.Labels, fragType.Index, MsmsMassAnalyzer.FromName(ms2.massAnalyzer).Index,
                     pif, tif, bpf, preScanNumber, preIntensity, apexFraction, apexOffset, apexOffsetTime, ms2Ind);
-                hit.CalcAndromedaScore(ess.MatchTolerance, ess.MatchToleranceInPpm, ess.Topx, mqpar.topxWindow, mqpar.fixedModifications,
+                hit.CalcAndromedaScore(ess.MatchTolerance, ess.MatchToleranceInPpm, ess.Topx, mqpar.topxWindow, fixedMods,
                     ms2.masses, ms2.intensities, fragType, ess.HigherCharges, ess.IncludeWater, ess.IncludeAmmonia, ess.DependentLosses,
                     enzymes, param.enzymeMode, 3, false);
                 if (!ValidMatch(hit, mqpar)) continue;

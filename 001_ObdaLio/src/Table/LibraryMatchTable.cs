@@ -102,7 +102,7 @@ namespace ObdaLio.Table
                     {
                         double massSh = lmData.labelPartnerMultipletMz[j];
                         row["m/z (label)"] = massSh;
-                        row["m/z (label) error [mDa]"] = (massSh - massDiff) / 1000;
+                        row["m/z (label) error [mDa]"] = (massSh - massMp - massDiff) * 1000;
                         double rtSh = lmData.labelPartnerMultipletRt[j];
                         row["Retention time (label)"] = rtSh;
                         row["Retention time difference (label)"] = rtSh - rtMp;

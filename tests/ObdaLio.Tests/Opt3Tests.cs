@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BaseLib.Util;
+using MsLib.Tests;
+using ObdaLio.Basic;
+using ObdaLio.Common;
+using ObdaLio.Data;
+using Xunit;
+
+namespace ObdaLio.Tests
+{
+    /// <summary>
+    /// One workflow run (each step in a DorleRaTask child) with iBAQ, AVALON, match between runs with
+    /// its FDR and a library file on, over two runs of six cytochrome c (1.5e7) and six myoglobin
+    /// (1e7) peptides; run B has no MS2 of LFTGHPETLEK, which only matching can identify there.
+    /// </summary>
+    public class Opt3Tests : IClassFixture<Opt3Tests.Workflow>
+    {
+        private static readonly string[] cytc = {"TGQAPGFTYTDANK", "TGPNLHGLFGR", "EDLIAYLK", "EETLMEYLENPK", "MIFAGIK", "CAQCHTVEK"};
+        private static readonly string[] myo = {"VEADIAGHGQEVLIR", "LFTGHPETLEK", "HGTVVLTALGGILK", "GHHEAELK", "PLAQSHATK", "YLEFISDAIIHVLHSK"};
+
+        public class Workflow : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "opt3" + Guid.NewGuid().ToString("N"));
+
+            public Workflow()
+            {
+                Directory.CreateDirectory(Dir);
+                string[] seqs = cytc.Concat(myo).ToArray();
+                for (int run = 0; run < 2; run++)
+                {
+                    SimPeptide[] sim = seqs.Select((s, k) => new SimPeptide {Sequence = s, Charge = s.Length > 14 ? 3 : 2,
+                        ApexRt = 10 + 0.45 * k + 0.1 * run, Intensity = k < cytc.Length ? 1.5e7 : 1e7,
+                        NoMs2 = run == 1 && s == "LFTGHPETLEK"}).ToArray();
+                    RawFileWriter.WriteThermo(Path.Combine(Dir, run == 0 ? "sampleA.raw" : "sampleB.raw"),
+                        RawFileWriter.Simulate(sim, 9.5, 10.5 + 0.45 * sim.Length, 0.05, run + 1));
+                }
+                // a feature of run A (GHHEAELK at 14.05 min) with a zero label shift, and an entry matching nothing
+                File.WriteAllText(Path.Combine(Dir, "library.txt"), "run_name\tprecursor_mz\tMS2 retention time\tprecursor_charge\tCross-linker\tNumber of cross-linker\n" +
+                    "sampleA\t" + RawFileWriter.Mz("GHHEAELK", 2).ToString(CultureInfo.InvariantCulture) + "\t14.0\t2\tbs3\t0\nsampleA\t700\t12\t2\tbs3\t0\n");
+                string example = Path.Combine(FileUtils.executablePath, "..", "example");
+                File.Copy(Path.Combine(example, "proteins.fasta"), Path.Combine(Dir, "proteins.fasta"));
+                string win = Dir.Replace('/', '\\') + "\\";
+                DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(example, "mqpar.xml"));
+                mqpar.FilePaths = new[] {win + "sampleA.raw", win + "sampleB.raw"};
+                mqpar.fastaFiles = new[] {win + "proteins.fasta"};
+                mqpar.groups[0].lfqMode = Lfq.LfqMode.None;
+                mqpar.secondPeptide = false;
+                mqpar.ibaq = mqpar.avalon = mqpar.matchBetweenRuns = mqpar.matchBetweenRunsFdr = true;
+                GroupParams g = mqpar.groups[0];
+                g.matchLibraryFromFile = true;
+                g.libraryFile = Path.Combine(Dir, "library.txt");
+                g.matchLibraryMassTolPpm = 10;
+                g.matchLibraryTimeTolMin = g.matchLabelTimeTolMin = 1;
+                mqpar.Write(Path.Combine(Dir, "mqpar.xml"));
+                var wmodel = new WorkflowModel();
+                wmodel.ReadParameterFile(Path.Combine(Dir, "mqpar.xml"));
+                Directory.CreateDirectory(wmodel.BasicParams.ProcessFolder);
+                var workspace = new DorleRaWorkspace();
+                workspace.SetJobs(wmodel.GetAllJobs(wmodel.BasicParams.numThreads, Path.Combine(Dir, "mqpar.xml")));
+                workspace.Work(wmodel.BasicParams.ProcessFolder);
+            }
+
+            /// <summary>The rows of a table in combined/txt as column name to value.</summary>
+            public List<Dictionary<string, string>> Table(string name)
+            {
+                string[][] rows = File.ReadAllLines(Path.Combine(Dir, "combined", "txt", name)).Select(l => l.Split('\t')).ToArray();
+                return rows.Skip(1).Select(r => rows[0].Select((c, i) => (c, i)).ToDictionary(x => x.c, x => r[x.i])).ToList();
+            }
+
+            public void Dispose()
+            {
+                Directory.Delete(Dir, true);
+            }
+        }
+
+        private readonly Workflow wf;
+
+        public Opt3Tests(Workflow wf)
+        {
+            this.wf = wf;
+        }
+
+        private static double D(string s)
+        {
+            return double.Parse(s, CultureInfo.InvariantCulture);
+        }
+
+        private Dictionary<string, string> Group(string protein)
+        {
+            return wf.Table("proteinGroups.txt").Single(r => r["Majority protein IDs"].Split(';')[0] == protein);
+        }
+
+        /// <summary>
+        /// No standard of conf/ibaq.txt is in the sample, so the log fit is the identity and iBAQ is
+        /// the intensity over the tryptic peptides of 7 to 30 residues (cytochrome c 6, myoglobin 8).
+        /// </summary>
+        [Fact]
+        public void IbaqDividesIntensityByTheoreticalPeptides()
+        {
+            Assert.Equal(6, D(Group("P00004")["Intensity"]) / D(Group("P00004")["iBAQ"]), 2);
+            Assert.Equal(8, D(Group("P68082")["Intensity"]) / D(Group("P68082")["iBAQ"]), 2);
+        }
+
+        /// <summary>
+        /// AVALON values sum to 3e9 and lie between the peptide amounts (1.5 : 1) and the iBAQ ratio (2 : 1).
+        /// </summary>
+        [Fact]
+        public void AvalonFollowsAmounts()
+        {
+            double c = D(Group("P00004")["AVALON"]), m = D(Group("P68082")["AVALON"]);
+            Assert.InRange(c + m, 2.999e9, 3.001e9);
+            Assert.InRange(c / m, 1.3, 2.2);
+        }
+
+        /// <summary>The FDR step gives the feature matched into run B a q-value.</summary>
+        [Fact]
+        public void MatchedFeatureGetsQValue()
+        {
+            Dictionary<string, string> match = wf.Table("evidence.txt").Single(r => r["Type"] == "MULTI-MATCH");
+            Assert.Equal("LFTGHPETLEK", match["Sequence"]);
+            Assert.InRange(D(match["Match q-value"]), 0, 1);
+        }
+
+        /// <summary>
+        /// The library entry of GHHEAELK matches its feature in run A (its zero-shift label partner is
+        /// the feature itself); the entry matching nothing gives no row.
+        /// </summary>
+        [Fact]
+        public void LibraryEntryMatchesItsFeature()
+        {
+            Dictionary<string, string> row = wf.Table("libraryMatch.txt").Single();
+            Assert.Equal("sampleA", row["Raw file"]);
+            Assert.InRange(D(row["Mass error [ppm]"]), -2, 2);
+            Assert.InRange(D(row["Retention time (feature)"]), 14.0, 14.1);
+            Assert.Equal(0, D(row["m/z (label) error [mDa]"]), 3);
+            Assert.Equal(1, D(row["Ratio"]), 3);
+        }
+
+        /// <summary>
+        /// The m/z complexity profiles are densities per Da: summed over 1-Da steps, the isotope
+        /// pattern profile gives the number of isotope patterns, and single peaks never exceed peaks.
+        /// </summary>
+        [Fact]
+        public void ComplexityProfilesArePerDa()
+        {
+            PeakListLayer layer = new Run(Path.Combine(wf.Dir, "sampleA.raw")).GetLayer(true).PeakListLayer;
+            layer.GetIsotopeCluster(-1); // reads the clusters
+            var cd = new ComplexityData(Path.Combine(wf.Dir, "sampleA", "p0", "sampleA.compl"));
+            double sum = 0;
+            for (int mz = 200; mz <= 1600; mz++)
+            {
+                sum += cd.isoHistMInt.Get(mz);
+                Assert.True(cd.peakNoIsoHistMInt.Get(mz) <= cd.peakHistMInt.Get(mz) + 1e-9);
+            }
+            Assert.InRange(sum, 0.8 * layer.IsotopeClusters.Length, 1.2 * layer.IsotopeClusters.Length);
+        }
+    }
+}
