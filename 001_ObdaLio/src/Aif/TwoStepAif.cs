@@ -132,6 +132,7 @@ namespace ObdaLio.Aif
 			// Thresholds must exist before Process, because the second pass filters candidates
 			// with them and uses their retention-time prediction data.
 			AifThresholds thres = aifInfo.CalculateThresholds(fdrThresh);
+			System.IO.File.AppendAllText("/tmp/opt1/aifdbg.txt", "seqs " + sequenceInfo.Count + " " + string.Join(",", sequenceInfo.Sequences) + "\n" + aifInfo.Dbg() + "\n");
 
 			Process(aa, sp, proteinSet, peptideSet, modifiedPeptideSet, mqpar.aifCorrelation, run, mqpar.aifMinMass, singlet, useDeltaScore, pl,
 				mqpar, thres, lMods, hasDependentMods, dependentMods, vmods0, fmods, sp, ntermMod, ctermMod, lmodShifts,
@@ -281,7 +282,7 @@ namespace ObdaLio.Aif
             AifSequenceInfo sequenceInfo = new AifSequenceInfo(ms1Sils.Count);
             var inactive = new bool[ms1Sils.Count];
             var nNormal = 0; var nReverse = 0;
-            for (var i = 0; i < ms1Sils.Count; i++)
+            for (var i = 0; i < inactive.Length; i++)
             {
                 // The inactive flags stop the same multiplet from being picked twice. Each loop
                 // iteration retires exactly one.
@@ -417,13 +418,14 @@ namespace ObdaLio.Aif
 			var enzMode = sp.EnzymeModeEnum;
 
 			var inactive = new bool[ms1Sils.Count];
-			for (int i = 0; i < ms1Sils.Count; i++)
+			for (int i = 0; i < inactive.Length; i++)
 			{
 				int ind = IterativeAif.GetBestInd2(ms1Sils, inactive, useDeltaScore);
 				inactive[ind] = true;
 				AifMs1Multi ms1Sil = ms1Sils[ind];
 
 				HashSet<int> indReval = new HashSet<int>();
+				System.IO.File.AppendAllText("/tmp/opt1/aifdbg.txt", "ms1 " + ind + " count " + ms1Sil.Count + "\n");
 				if (ms1Sil.Count > 0)
 				{
 					ms1Sil.Remove(indReval, peptideSet, aa, ap, singlet,

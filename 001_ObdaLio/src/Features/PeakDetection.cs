@@ -51,9 +51,14 @@ namespace ObdaLio.Features
             return Centroid(masses, intensities, true);
         }
 
+        /// <summary>
+        /// Centroids a profile or a centroid spectrum: points more than 0.05 apart in m/z (wider
+        /// than the sampling of a profile peak, narrower than isotope spacings up to charge 10)
+        /// belong to different peaks, so each point of a centroid spectrum stays a centroid.
+        /// </summary>
         public static Ms1CentroidList DetectPeaksSimple(Spectrum spectrum, CentroidPosition centroidPosition)
         {
-            return Centroid(spectrum.masses, spectrum.intensities, centroidPosition == CentroidPosition.gaussian);
+            return Centroid(spectrum.masses, spectrum.intensities, centroidPosition == CentroidPosition.gaussian, 0.05);
         }
 
         /// <summary>
@@ -334,8 +339,9 @@ namespace ObdaLio.Features
         /// width come from a parabola through the logarithms of the apex and its two neighbours,
         /// else the centre is the intensity-weighted mean of the span and the height the apex.
         /// </summary>
-        private static Ms1CentroidList Centroid(double[] masses, float[] intens, bool gaussian)
+        private static Ms1CentroidList Centroid(double[] masses, float[] intens, bool gaussian, double maxGap = double.MaxValue)
         {
+            bool Near(int k) => masses[k + 1] - masses[k] <= maxGap;
             List<double> center = new List<double>();
             List<float> min = new List<float>();
             List<float> max = new List<float>();
@@ -344,17 +350,18 @@ namespace ObdaLio.Features
             int n = masses.Length;
             for (int i = 0; i < n; i++)
             {
-                if (intens[i] <= 0 || (i > 0 && intens[i - 1] >= intens[i]) || (i < n - 1 && intens[i + 1] > intens[i]))
+                if (intens[i] <= 0 || (i > 0 && Near(i - 1) && intens[i - 1] >= intens[i]) ||
+                    (i < n - 1 && Near(i) && intens[i + 1] > intens[i]))
                 {
                     continue;
                 }
                 int lo = i;
-                while (lo > 0 && intens[lo - 1] > 0 && intens[lo - 1] < intens[lo])
+                while (lo > 0 && Near(lo - 1) && intens[lo - 1] > 0 && intens[lo - 1] < intens[lo])
                 {
                     lo--;
                 }
                 int hi = i;
-                while (hi < n - 1 && intens[hi + 1] > 0 && intens[hi + 1] <= intens[hi])
+                while (hi < n - 1 && Near(hi) && intens[hi + 1] > 0 && intens[hi + 1] <= intens[hi])
                 {
                     hi++;
                 }

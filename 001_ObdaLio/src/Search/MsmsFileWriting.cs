@@ -382,7 +382,7 @@ namespace ObdaLio.Search
         private static CombinedAplWriteData WriteCombinedFilesAif(IEnumerable<string> names, string baseName, long maxSize)
         {
             string outPath = baseName + MsLib.Filenames.Suffix.FullUnderscore;
-            string aparFile = baseName + MsLib.Filenames.Suffix.FullApl;
+            string aparFile = baseName + MsLib.Filenames.Suffix.FullApar;
             List<string> inFiles = names.Select(name => LayerBase(name) + MsLib.Filenames.Suffix.FullApl).ToList();
             return new CombinedAplWriteData(outPath, aparFile, inFiles, maxSize);
         }
