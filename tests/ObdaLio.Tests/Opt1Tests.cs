@@ -37,6 +37,8 @@ namespace ObdaLio.Tests
             mqpar.Fractions = new[] {short.MaxValue};
             mqpar.ParamGroupIndices = new[] {0};
             mqpar.matchBetweenRuns = false;
+            mqpar.ibaq = false;
+            mqpar.groups[0].LfqMode = 0;
             setParams(mqpar);
             string path = Path.Combine(dir, "mqpar.xml");
             mqpar.Write(path);
@@ -127,6 +129,44 @@ namespace ObdaLio.Tests
                     Assert.Equal(c < 3 ? 1 : ratio, D(g["Reporter intensity " + c]) / D(g["Reporter intensity 0"]), 2);
                 }
             }
+        }
+
+        /// <summary>
+        /// All-ion fragmentation: each MS1 scan is followed by one MS2 scan without isolation that
+        /// holds the b and y ions (and four unexplained fragments) of every eluting peptide, each
+        /// following its peptide's elution profile. An AIF group must identify the peptides from these
+        /// scans and list them in aifMsms.txt.
+        /// </summary>
+        [Fact]
+        public void AifScansIdentifyTheCoElutingPeptides()
+        {
+            SimPeptide[] peptides = RawFileWriter.ExamplePeptides.Where(p => p.Ratio != 1).Take(6).Select((p, k) => new SimPeptide
+                {Sequence = p.Sequence, Charge = p.Charge, ApexRt = 10 + 0.5 * k, Intensity = p.Intensity, NoMs2 = true}).ToArray();
+            var random = new Random(3);
+            double[][] fragments = peptides.Select(p => RawFileWriter.Fragments(p.Sequence, p.Charge, false).Select(x => Math.Round(x, 4))
+                .Concat(Enumerable.Range(0, 4).Select(k => Math.Round(150 + random.NextDouble() * 1000, 4))).ToArray()).ToArray();
+            double[][] shares = fragments.Select(f => f.Select(x => 0.05 + 0.1 * random.NextDouble()).ToArray()).ToArray();
+            var scans = new List<SimScan>();
+            foreach (SimScan ms1 in RawFileWriter.Simulate(peptides, 9.5, 10.5 + 0.5 * peptides.Length, 0.05, 1))
+            {
+                ms1.Number = scans.Count + 1;
+                scans.Add(ms1);
+                var peaks = new SortedDictionary<double, double>();
+                for (int i = 0; i < peptides.Length; i++)
+                {
+                    double e = Math.Exp(-Math.Pow(ms1.Rt - peptides[i].ApexRt, 2) / (2 * RawFileWriter.ElutionSigma * RawFileWriter.ElutionSigma));
+                    for (int j = 0; j < fragments[i].Length && e > 0.01; j++)
+                    {
+                        peaks.TryGetValue(fragments[i][j], out double y);
+                        peaks[fragments[i][j]] = y + Math.Round(peptides[i].Intensity * e * shares[i][j]);
+                    }
+                }
+                scans.Add(new SimScan {Number = scans.Count + 1, Level = 2, Rt = ms1.Rt + 0.01, PrecursorMz = 950, Mz = peaks.Keys.ToArray(),
+                    Intensity = peaks.Values.ToArray()});
+            }
+            var aifMsms = RunWorkflow(scans, p => p.groups[0].lcmsRunType = LcmsRunType.AllIonFragmentation, "aifMsms.txt");
+            Assert.True(peptides.Count(p => aifMsms.Any(r => r["Sequence"] == p.Sequence)) >= 5);
+            Assert.All(aifMsms, r => Assert.Contains(r["Sequence"], peptides.Select(p => p.Sequence)));
         }
     }
 }

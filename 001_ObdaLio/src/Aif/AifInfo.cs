@@ -34,7 +34,6 @@ namespace ObdaLio.Aif {
             corrs.Add(corr);
         }
 
-        internal string Dbg() { return "int " + intensityScores.Count + " len " + logFragmentLengths.Count + " lr " + logRatios.Count + " lrthr " + CalculateLratioThreshold(0.01) + " ints " + string.Join(",", CalculateThreshold(0.01, out double a, out double b, intensityScores).Take(5)) + " corrs " + string.Join(",", corrs.SelectMany(c => c).Take(20)); }
         internal AifThresholds CalculateThresholds(double fdr) {
             double xmin;
             double xStep;

@@ -132,7 +132,6 @@ namespace ObdaLio.Aif
 			// Thresholds must exist before Process, because the second pass filters candidates
 			// with them and uses their retention-time prediction data.
 			AifThresholds thres = aifInfo.CalculateThresholds(fdrThresh);
-			System.IO.File.AppendAllText("/tmp/opt1/aifdbg.txt", "seqs " + sequenceInfo.Count + " " + string.Join(",", sequenceInfo.Sequences) + "\n" + aifInfo.Dbg() + "\n");
 
 			Process(aa, sp, proteinSet, peptideSet, modifiedPeptideSet, mqpar.aifCorrelation, run, mqpar.aifMinMass, singlet, useDeltaScore, pl,
 				mqpar, thres, lMods, hasDependentMods, dependentMods, vmods0, fmods, sp, ntermMod, ctermMod, lmodShifts,
@@ -425,7 +424,6 @@ namespace ObdaLio.Aif
 				AifMs1Multi ms1Sil = ms1Sils[ind];
 
 				HashSet<int> indReval = new HashSet<int>();
-				System.IO.File.AppendAllText("/tmp/opt1/aifdbg.txt", "ms1 " + ind + " count " + ms1Sil.Count + "\n");
 				if (ms1Sil.Count > 0)
 				{
 					ms1Sil.Remove(indReval, peptideSet, aa, ap, singlet,

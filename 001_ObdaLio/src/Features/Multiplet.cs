@@ -45,8 +45,8 @@ namespace ObdaLio.Features
             IsotopePatternStarts = new int[n];
             MassDiffs = new double[n];
             Intensities = new float[n];
-            Ratios = NanArray(n * (n - 1) / 2);
-            NormalizedRatios = NanArray(n * (n - 1) / 2);
+            Ratios = ArrayUtils.FillArray(float.NaN, n * (n - 1) / 2);
+            NormalizedRatios = ArrayUtils.FillArray(float.NaN, n * (n - 1) / 2);
             Shifts = new int[n * (n - 1) / 2];
             Mass = double.NaN;
             UncalibratedMass = double.NaN;
@@ -191,16 +191,6 @@ namespace ObdaLio.Features
                 }
             }
             counts = counts ?? new int[0];
-            return result;
-        }
-
-        private static float[] NanArray(int n)
-        {
-            float[] result = new float[n];
-            for (int i = 0; i < n; i++)
-            {
-                result[i] = float.NaN;
-            }
             return result;
         }
 

@@ -1,25 +1,13 @@
 namespace ObdaLio.MaxQb
 {
 	/// <summary>
-	/// Result of the asynchronous login web-service call: the first entry of the returned values.
+	/// Event data of the asynchronous login web-service call.
 	/// </summary>
 	public class loginCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs
 	{
-		private readonly object[] results;
-
-		internal loginCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState)
+		internal loginCompletedEventArgs(System.Exception exception, bool cancelled, object userState)
 			: base(exception, cancelled, userState)
 		{
-			this.results = results;
-		}
-
-		public object Result
-		{
-			get
-			{
-				RaiseExceptionIfNecessary();
-				return results[0];
-			}
 		}
 	}
 }

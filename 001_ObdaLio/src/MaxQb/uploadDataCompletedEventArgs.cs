@@ -1,25 +1,13 @@
 namespace ObdaLio.MaxQb
 {
 	/// <summary>
-	/// Result of the asynchronous uploadData web-service call: the first entry of the returned values.
+	/// Event data of the asynchronous uploadData web-service call.
 	/// </summary>
 	public class uploadDataCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs
 	{
-		private readonly object[] results;
-
-		internal uploadDataCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState)
+		internal uploadDataCompletedEventArgs(System.Exception exception, bool cancelled, object userState)
 			: base(exception, cancelled, userState)
 		{
-			this.results = results;
-		}
-
-		public object Result
-		{
-			get
-			{
-				RaiseExceptionIfNecessary();
-				return results[0];
-			}
 		}
 	}
 }

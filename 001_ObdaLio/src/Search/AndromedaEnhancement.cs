@@ -6,6 +6,7 @@ using MsLib.Search;
 using MsLib.Util;
 using ObdaLio.Basic;
 using ObdaLio.Data;
+using Utils.Num;
 
 namespace ObdaLio.Search
 {
@@ -40,6 +41,9 @@ namespace ObdaLio.Search
             List<Run> runs = new List<Run>();
             List<Identifications> sources = new List<Identifications>();
             List<Psm> psms = new List<Psm>();
+            // the all-ion-fragmentation identifications get their PEP and FDR among themselves
+            List<IdentificationsAif> aifSources = new List<IdentificationsAif>();
+            List<Psm> aifPsms = new List<Psm>();
             for (int f = 0; f < mqpar.FilePaths.Length; f++)
             {
                 Run run = new Run(mqpar.FilePaths[f]);
@@ -55,12 +59,32 @@ namespace ObdaLio.Search
                     }
                     sources.Add(ids);
                 }
+                if (mqpar.GetGroupParamsForFile(f).lcmsRunType != LcmsRunType.AllIonFragmentation)
+                {
+                    continue;
+                }
+                foreach (QueryType type in new[] {QueryType.Multiplet, QueryType.Isotope})
+                {
+                    IdentificationsAif ids = run.GetPosLayer().GetIdentificationsAif(type);
+                    for (int i = 0; i < ids.Count; i++)
+                    {
+                        aifPsms.Add(CreatePsm(aifSources.Count, i, ids.GetPeptidesAt(i)[0], !ids.IsHighestScoringCorrect(i), enzymes,
+                            (short) type));
+                    }
+                    aifSources.Add(ids);
+                }
             }
             bool[] keep = Threshold(psms, mqpar.peptideFdr);
             for (int s = 0; s < sources.Count; s++)
             {
                 sources[s].Extract(KeptRows(psms, keep, s));
                 sources[s].Write();
+            }
+            bool[] keepAif = Threshold(aifPsms, mqpar.peptideFdr);
+            for (int s = 0; s < aifSources.Count; s++)
+            {
+                aifSources[s].Extract(KeptRows(aifPsms, keepAif, s));
+                aifSources[s].Write();
             }
             foreach (Run run in runs)
             {
@@ -174,78 +198,13 @@ namespace ObdaLio.Search
         }
 
         /// <summary>
-        /// PEP of each hit as the fraction of decoys among the target hits of its score and length:
-        /// the counts of decoy and target hits over score (bins of 1) and length are smoothed with a
-        /// Gaussian kernel whose widths follow the covariance of score and length (Scott's rule),
-        /// and the ratio is made non-increasing with the score at each length.
+        /// PEP of each hit from the decoy to target density of its score and length.
         /// </summary>
         public static double[] CalcPeps(double[] scores, int[] lengths, bool[] decoy)
         {
-            int n = scores.Length;
-            CovarianceCollector cov = new CovarianceCollector();
-            for (int i = 0; i < n; i++)
-            {
-                cov.Add(scores[i], lengths[i]);
-            }
-            double[,] c = cov.GetCovariance();
-            double scott = Math.Pow(Math.Max(n, 2), -1.0 / 6);
-            double hs = c[0, 0] > 0 && c[0, 0] < 1e6 ? Math.Max(1, Math.Sqrt(c[0, 0]) * scott) : 1;
-            double hl = c[1, 1] > 0 && c[1, 1] < 1e6 ? Math.Max(0.5, Math.Sqrt(c[1, 1]) * scott) : 0.5;
-            int ns = (int) Math.Max(0, scores.Max()) + 2;
-            int nl = lengths.Max() + 1;
-            double[,] t = new double[ns, nl];
-            double[,] d = new double[ns, nl];
-            int[] sBin = scores.Select(s => Math.Min(ns - 1, Math.Max(0, (int) s))).ToArray();
-            for (int i = 0; i < n; i++)
-            {
-                (decoy[i] ? d : t)[sBin[i], lengths[i]]++;
-            }
-            t = Smooth(t, hs, hl);
-            d = Smooth(d, hs, hl);
-            double[,] pep = new double[ns, nl];
-            for (int l = 0; l < nl; l++)
-            {
-                double running = 0;
-                for (int s = ns - 1; s >= 0; s--)
-                {
-                    double ratio = t[s, l] > 0 ? Math.Min(1, d[s, l] / t[s, l]) : d[s, l] > 0 ? 1 : 0;
-                    running = Math.Max(running, ratio);
-                    pep[s, l] = running;
-                }
-            }
-            return Enumerable.Range(0, n).Select(i => pep[sBin[i], lengths[i]]).ToArray();
-        }
-
-        /// <summary>
-        /// Separable Gaussian smoothing of a count matrix, with widths in bins, cut at four widths.
-        /// </summary>
-        private static double[,] Smooth(double[,] x, double h0, double h1)
-        {
-            return Smooth1(Smooth1(x, h0, 0), h1, 1);
-        }
-
-        private static double[,] Smooth1(double[,] x, double h, int dim)
-        {
-            int n0 = x.GetLength(0), n1 = x.GetLength(1);
-            int w = (int) Math.Ceiling(4 * h);
-            double[] k = Enumerable.Range(-w, 2 * w + 1).Select(j => Math.Exp(-0.5 * j * j / (h * h))).ToArray();
-            double[,] y = new double[n0, n1];
-            for (int i = 0; i < n0; i++)
-            {
-                for (int j = 0; j < n1; j++)
-                {
-                    if (x[i, j] == 0) continue;
-                    for (int m = -w; m <= w; m++)
-                    {
-                        int a = dim == 0 ? i + m : i, b = dim == 0 ? j : j + m;
-                        if (a >= 0 && a < n0 && b >= 0 && b < n1)
-                        {
-                            y[a, b] += x[i, j] * k[m + w];
-                        }
-                    }
-                }
-            }
-            return y;
+            BayesianInversion2D bi = new BayesianInversion2D(scores.ToList(), lengths.Select(l => (double) l).ToList(),
+                decoy.Select(d => !d).ToList(), 1);
+            return Enumerable.Range(0, scores.Length).Select(i => bi.GetValue(scores[i], lengths[i])).ToArray();
         }
 
         /// <summary>

@@ -505,11 +505,11 @@ namespace ObdaLio.Search
                 Multiplet multiplet = null;
                 IsotopeCluster isotopeCluster = null;
                 int charge = 0;
-                // Only Singlet and IsotopeCluster set the feature and the charge. For any other
+                // Only Multiplet and Isotope set the feature and the charge. For any other
                 // type the charge stays 0 and no multiplet or cluster is looked up.
                 switch (type)
                 {
-                    case QueryType.Peak:
+                    case QueryType.Multiplet:
                         multipletInd = ind;
                         multiplet = peakList.GetMultiplet(multipletInd);
                         charge = peakList.GetMultipletCharge(multipletInd);
@@ -587,7 +587,7 @@ namespace ObdaLio.Search
 		{
 			switch (type)
 			{
-				case QueryType.Peak:
+				case QueryType.Multiplet:
 					float elutionTime = peakList.GetCalibratedRtFromRt(multiplet.RetentionTime);
                     MultipletAifEvidence et = new MultipletAifEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(multipletId), elutionTime,
 						pep, score, msmsHit, multiplet.RetentionTime, multiplet.RetentionTimeMin, multiplet.RetentionTimeMax,

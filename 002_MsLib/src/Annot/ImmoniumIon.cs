@@ -4,7 +4,7 @@ using BaseLib.Mol;
 namespace MsLib.Annot
 {
     /// <summary>
-    /// Immonium ion of a residue (residue - CO + H, protonated); modified forms carry the
+    /// Immonium ion of a residue (residue - CO, protonated: 86.096 for L); modified forms carry the
     /// modification's composition.
     /// </summary>
     public class ImmoniumIon
@@ -19,7 +19,7 @@ namespace MsLib.Annot
         {
             Name = name;
             Aa = aa;
-            Mz = AminoAcids.FromLetter(aa).MonoIsotopicMass - Molecule.massC - Molecule.massO + Molecule.massH + Molecule.massProton +
+            Mz = AminoAcids.FromLetter(aa).MonoIsotopicMass - Molecule.massC - Molecule.massO + Molecule.massProton +
                  (modComposition == null ? 0 : new Molecule(modComposition).MonoIsotopicMass);
         }
 

@@ -50,20 +50,15 @@ namespace MsLib.Fragment
         public bool DependentLosses { get; set; }
         public bool Recalibration { get; set; }
 
-        private static bool Match(double m1, double m2, double tol, bool inPpm)
-        {
-            return Math.Abs(m1 - m2) <= (inPpm ? tol * 1e-6 * Math.Abs(m1) : tol);
-        }
-
         public bool MassMatch(double m1, double m2)
         {
-            return Match(m1, m2, MatchTolerance, MatchToleranceInPpm);
+            return MolUtil.MassMatch(m1, m2, MatchTolerance, MatchToleranceInPpm);
         }
 
         /// <summary>With considerResolution (neighbouring peaks interfere) the tolerance is doubled.</summary>
         public bool DeNovoMassMatch(double m1, double m2, bool considerResolution)
         {
-            return Match(m1, m2, considerResolution ? 2 * DeNovoTolerance : DeNovoTolerance, DeNovoToleranceInPpm);
+            return MolUtil.MassMatch(m1, m2, considerResolution ? 2 * DeNovoTolerance : DeNovoTolerance, DeNovoToleranceInPpm);
         }
 
         /// <summary>Measured minus theoretical, in Da or in ppm of the theoretical value.</summary>

@@ -379,27 +379,16 @@ namespace MsLib.Raw
         /// <summary>
         /// Index of the scan closest in time; -1 when there are no scans.
         /// </summary>
-        public int GetMs1IndexFromRt(float rt) { return ClosestIndex(ms1Rt, rt); }
-        public int GetMs2IndexFromRt(float rt) { return ClosestIndex(ms2Rt, rt); }
-        public int GetSimIndexFromRt(float rt) { return ClosestIndex(simRt, rt); }
-
-        private static int ClosestIndex(float[] rts, float rt)
-        {
-            if (rts.Length == 0) return -1;
-            int ind = Array.BinarySearch(rts, rt);
-            if (ind >= 0) return ind;
-            ind = ~ind;
-            if (ind == 0) return 0;
-            if (ind == rts.Length) return rts.Length - 1;
-            return rt - rts[ind - 1] <= rts[ind] - rt ? ind - 1 : ind;
-        }
+        public int GetMs1IndexFromRt(float rt) { return ms1Rt.ClosestIndex(rt); }
+        public int GetMs2IndexFromRt(float rt) { return ms2Rt.ClosestIndex(rt); }
+        public int GetSimIndexFromRt(float rt) { return simRt.ClosestIndex(rt); }
 
         public int GetPreviousMs1IndForMs2Ind(int ms2Ind) { return ms2PrevMs1[ms2Ind]; }
 
         /// <summary>
         /// The MS1 scan nearest in time, which may come after the MS2 scan.
         /// </summary>
-        public int GetClosestMs1IndForMs2Ind(int ms2Ind) { return ClosestIndex(ms1Rt, ms2Rt[ms2Ind]); }
+        public int GetClosestMs1IndForMs2Ind(int ms2Ind) { return ms1Rt.ClosestIndex(ms2Rt[ms2Ind]); }
 
         /// <summary>
         /// The MS1 scan whose cycle the MS2 scan belongs to; the first one for MS2 scans acquired

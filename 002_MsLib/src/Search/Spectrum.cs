@@ -1,4 +1,5 @@
 using System;
+using BaseLib.Util;
 
 namespace MsLib.Search
 {
@@ -42,21 +43,7 @@ namespace MsLib.Search
             {
                 return -1;
             }
-            int i = Array.BinarySearch(masses, mz);
-            if (i >= 0)
-            {
-                return i;
-            }
-            i = ~i;
-            if (i == 0)
-            {
-                return 0;
-            }
-            if (i == n)
-            {
-                return n - 1;
-            }
-            return mz - masses[i - 1] <= masses[i] - mz ? i - 1 : i;
+            return masses.ClosestIndex(mz);
         }
 
         public virtual void Dispose()

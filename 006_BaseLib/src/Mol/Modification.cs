@@ -117,7 +117,7 @@ namespace BaseLib.Mol
         }
 
         /// <summary>
-        /// True if the modification applies to the first residue from the N-terminus, whatever the residue.
+        /// True for the N-terminal modifications (peptide or protein N-terminus, with or without residues).
         /// </summary>
         [XmlIgnore]
         public bool IsNterminalStep

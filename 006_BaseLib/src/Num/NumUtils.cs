@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using BaseLib.Num.Test;
+using BaseLib.Util;
 
 namespace BaseLib.Num
 {
@@ -54,7 +55,7 @@ namespace BaseLib.Num
                 double[] m = new double[len];
                 Array.Copy(pattern, 0, t, -lo, pattern.Length);
                 Array.Copy(measured, 0, m, s - lo, n);
-                double c = Correlation(t, m);
+                double c = ArrayUtils.Correlation(t, m);
                 if (!double.IsNaN(c) && (double.IsNaN(score) || c > score))
                 {
                     score = c;
@@ -62,27 +63,6 @@ namespace BaseLib.Num
                 }
             }
             return best;
-        }
-
-        private static double Correlation(IList<double> x, IList<double> y)
-        {
-            int n = x.Count;
-            double mx = 0, my = 0;
-            for (int i = 0; i < n; i++)
-            {
-                mx += x[i];
-                my += y[i];
-            }
-            mx /= n;
-            my /= n;
-            double sxy = 0, sxx = 0, syy = 0;
-            for (int i = 0; i < n; i++)
-            {
-                sxy += (x[i] - mx) * (y[i] - my);
-                sxx += (x[i] - mx) * (x[i] - mx);
-                syy += (y[i] - my) * (y[i] - my);
-            }
-            return sxy / Math.Sqrt(sxx * syy);
         }
 
         /// <summary>
@@ -373,22 +353,11 @@ namespace BaseLib.Num
                     v[i - start] = y[o[i]];
                 }
                 Array.Sort(v);
-                means[b] = Quantile(v, 0.5);
-                lows[b] = side == TestSide.Right ? means[b] : Quantile(v, 0.15865525393);
-                highs[b] = side == TestSide.Left ? means[b] : Quantile(v, 0.84134474607);
+                means[b] = ArrayUtils.QuantileOfSorted(v, 0.5);
+                lows[b] = side == TestSide.Right ? means[b] : ArrayUtils.QuantileOfSorted(v, 0.15865525393);
+                highs[b] = side == TestSide.Left ? means[b] : ArrayUtils.QuantileOfSorted(v, 0.84134474607);
                 nums[b] = v.Length;
             }
-        }
-
-        private static double Quantile(double[] sorted, double q)
-        {
-            if (sorted.Length == 0)
-            {
-                return double.NaN;
-            }
-            double pos = q * (sorted.Length - 1);
-            int i = (int)Math.Floor(pos);
-            return i + 1 < sorted.Length ? sorted[i] + (pos - i) * (sorted[i + 1] - sorted[i]) : sorted[i];
         }
 
         /// <summary>

@@ -6,11 +6,6 @@ namespace BaseLib.Param
     [Serializable]
     public class StringParam : ValueParam<string>
     {
-        public StringParam(string name)
-            : this(name, "")
-        {
-        }
-
         public StringParam(string name, string value)
             : base(name, value)
         {

@@ -458,7 +458,7 @@ namespace BaseLib.Util
             return result;
         }
 
-        private static double QuantileOfSorted(double[] a, double q)
+        internal static double QuantileOfSorted(double[] a, double q)
         {
             if (a.Length == 0)
             {

@@ -7,7 +7,6 @@ namespace BaseLib.Forms.Axis
     {
         Top = 0,
         TOP = Top,
-        top = Top,
         Bottom = 1,
         BOTTOM = Bottom,
         bottom = Bottom,
@@ -15,7 +14,6 @@ namespace BaseLib.Forms.Axis
         LEFT = Left,
         left = Left,
         Right = 3,
-        RIGHT = Right,
-        right = Right
+        RIGHT = Right
     }
 }

@@ -172,10 +172,6 @@ namespace BaseLib.Forms.Scroll
             {
                 OnMouseDownMainView(e.X - rowHeaderWidth + visibleX, e.Y - columnHeaderHeight + visibleY, e);
             }
-            else if (e.Y >= columnHeaderHeight)
-            {
-                OnMouseDownRowHeader(e.Y - columnHeaderHeight + visibleY, e);
-            }
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -198,13 +194,6 @@ namespace BaseLib.Forms.Scroll
         /// Mouse pressed on the main view at area coordinates (x, y).
         /// </summary>
         protected virtual void OnMouseDownMainView(int x, int y, MouseEventArgs e)
-        {
-        }
-
-        /// <summary>
-        /// Mouse pressed on the row header at area coordinate y.
-        /// </summary>
-        protected virtual void OnMouseDownRowHeader(int y, MouseEventArgs e)
         {
         }
 

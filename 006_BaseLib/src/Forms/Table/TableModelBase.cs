@@ -11,7 +11,6 @@ namespace BaseLib.Forms.Table
         private readonly List<string> columnNames = new List<string>();
         private readonly List<string> columnDescriptions = new List<string>();
         private readonly List<int> columnWidths = new List<int>();
-        private readonly List<ColumnType> columnTypes = new List<ColumnType>();
         private readonly List<bool> columnVisible = new List<bool>();
 
         protected TableModelBase(string name, string description)
@@ -46,7 +45,6 @@ namespace BaseLib.Forms.Table
             }
             columnNames.Add(name);
             columnWidths.Add(width);
-            columnTypes.Add(type);
             columnDescriptions.Add(description ?? "");
             columnVisible.Add(visible);
         }
@@ -54,7 +52,6 @@ namespace BaseLib.Forms.Table
         public string GetColumnName(int col) => columnNames[col];
         public string GetColumnDescription(int col) => columnDescriptions[col];
         public int GetColumnWidth(int col) => columnWidths[col];
-        public ColumnType GetColumnType(int col) => columnTypes[col];
         public bool IsColumnVisible(int col) => columnVisible[col];
 
         /// <summary>
