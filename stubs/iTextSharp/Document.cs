@@ -79,12 +79,10 @@ namespace iTextSharp.text
 
         public Font(FontFamily family, float size, int style)
         {
-            Family = family;
             Size = size;
             Style = style;
         }
 
-        public FontFamily Family { get; }
         public float Size { get; set; }
         public int Style { get; }
         internal bool Bold => (Style & BOLD) != 0;

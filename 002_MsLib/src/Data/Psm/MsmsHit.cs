@@ -61,7 +61,7 @@ namespace MsLib.Data.Psm
             int n = peptides.Length;
             sequencesArray = peptides.Select(p => p.Sequence).ToArray();
             scoresArray = peptides.Select(p => p.Score).ToArray();
-            ChargeArray = peptides.Select(p => (int)Math.Round(p.Mass / mz)).ToArray();
+            ChargeArray = peptides.Select(p => p.Charge).ToArray();
             MassErrorPpmArray = peptides.Select(p => p.MassErrorPpm).ToArray();
             labelModificationArray = peptides.Select(p => p.Modifications.GetLabelModifications(fixedMods, p.Sequence)).ToArray();
             TrueModificationArray = peptides.Select(p => p.Modifications.GetTrueModifications()).ToArray();
