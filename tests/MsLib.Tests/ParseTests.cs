@@ -89,9 +89,9 @@ namespace MsLib.Tests
             Assert.Equal("K", k.Site);
             Assert.Equal(ModificationPosition.Anywhere, k.Position);
             Assert.Null(nterm.Site);
-            Assert.Equal(ModificationPosition.ProteinNTerm, nterm.Position);
+            Assert.Equal(ModificationPosition.ProteinNterm, nterm.Position);
             Assert.Equal("M", entries[1].Specificities[1][0].Site);
-            Assert.Equal(ModificationPosition.ProteinCTerm, entries[2].Specificities[1][0].Position);
+            Assert.Equal(ModificationPosition.ProteinCterm, entries[2].Specificities[1][0].Position);
         }
 
         private static string Zlib(double[] values)

@@ -174,7 +174,7 @@ namespace ObdaLio.Aif
                 bool consecutiveCleave = false;
                 // Cleavage counts only matter for specific enzyme digestion; in other modes
                 // ncleave stays 0 and consecutiveCleave stays false.
-                int ncleave = enzymeMode != EnzymeMode.SpecificEnzyme ? 0 : DigestionUtil.GetNcleave(enzymes, sequences[rn], out consecutiveCleave);
+                int ncleave = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, sequences[rn], out consecutiveCleave);
 
                 // check n mods
                 PeptideModificationCounts mc = mp.modifications.ProjectToCounts();
@@ -314,7 +314,7 @@ namespace ObdaLio.Aif
 
             // cleavage properties
             bool consecutiveCleave = false;
-            int ncleave = enzymeMode != EnzymeMode.SpecificEnzyme ? 0 : DigestionUtil.GetNcleave(enzymes, sequence, out consecutiveCleave);
+            int ncleave = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, sequence, out consecutiveCleave);
 
             PeptideModificationCounts mc = mp.modifications.ProjectToCounts();
             ushort[] mtypes = mc.ModificationTypes;

@@ -872,8 +872,8 @@ namespace ObdaLio.AndromedaConf {
       switch (s) {
         // "Label" maps to ReporterAa. The display name and the enum name differ, so both switch
         // statements must change together.
-        case "Standard": return ModificationType.Normal;
-        case "Label": return ModificationType.ReporterAa;
+        case "Standard": return ModificationType.Standard;
+        case "Label": return ModificationType.Label;
         case "Isobaric label": return ModificationType.IsobaricLabel;
       }
       throw new Exception("Never get here.");
@@ -881,8 +881,8 @@ namespace ObdaLio.AndromedaConf {
 
     private static string ModificationTypeToString(ModificationType type) {
       switch (type) {
-        case ModificationType.Normal: return "Standard";
-        case ModificationType.ReporterAa: return "Label";
+        case ModificationType.Standard: return "Standard";
+        case ModificationType.Label: return "Label";
         case ModificationType.IsobaricLabel: return "Isobaric label";
       }
       throw new Exception("Never get here.");

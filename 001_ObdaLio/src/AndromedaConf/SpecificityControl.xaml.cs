@@ -440,26 +440,26 @@ namespace ObdaLio.AndromedaConf
         private static DataTable2 CreateDiagnosticPeakTable()
         {
             DataTable2 table = new DataTable2("Neutral losses");
-            table.AddColumn("Name", 79, ColumnType.TEXT);
-            table.AddColumn("Short name", 79, ColumnType.TEXT);
-            table.AddColumn("Composition", 80, ColumnType.TEXT);
-            table.AddColumn("Neutral mass", 79, ColumnType.DOUBLE);
-            table.AddColumn("M + H+", 79, ColumnType.DOUBLE);
+            table.AddColumn("Name", 79, ColumnType.String);
+            table.AddColumn("Short name", 79, ColumnType.String);
+            table.AddColumn("Composition", 80, ColumnType.String);
+            table.AddColumn("Neutral mass", 79, ColumnType.Double);
+            table.AddColumn("M + H+", 79, ColumnType.Double);
             return table;
         }
         private static DataTable2 CreateNeutralLossTable()
         {
             DataTable2 table = new DataTable2("Neutral losses");
-            table.AddColumn("Name", 79, ColumnType.TEXT);
-            table.AddColumn("Short name", 79, ColumnType.TEXT);
-            table.AddColumn("Composition", 80, ColumnType.TEXT);
-            table.AddColumn("Mass", 79, ColumnType.DOUBLE);
+            table.AddColumn("Name", 79, ColumnType.String);
+            table.AddColumn("Short name", 79, ColumnType.String);
+            table.AddColumn("Composition", 80, ColumnType.String);
+            table.AddColumn("Mass", 79, ColumnType.Double);
             return table;
         }
         private static DataTable2 CreateAminoAcidsTable()
         {
             DataTable2 table = new DataTable2("AAs");
-            table.AddColumn("AA", 36, ColumnType.TEXT);
+            table.AddColumn("AA", 36, ColumnType.String);
             return table;
         }
 

@@ -392,9 +392,9 @@ namespace ObdaLio.Basic
                 var mod = mods[i];
                 switch (mod.Position)
                 {
-                    case ModificationPosition.Internal:
-                    case ModificationPosition.Nterminal:
-                    case ModificationPosition.Cterminal:
+                    case ModificationPosition.Anywhere:
+                    case ModificationPosition.AnyNterm:
+                    case ModificationPosition.AnyCterm:
                         break;
                     default:
                         throw new Exception("Illegal isobaric label: " + mod.Name);
@@ -558,9 +558,9 @@ namespace ObdaLio.Basic
             // which makes a label's site independent of its mass.
             switch (label.Position)
             {
-                case ModificationPosition.Nterminal:
+                case ModificationPosition.AnyNterm:
                     return "-N";
-                case ModificationPosition.Cterminal:
+                case ModificationPosition.AnyCterm:
                     return "-C";
                 default:
                     var ms = label.Sites[0];

@@ -555,7 +555,7 @@ namespace ObdaLio.Common {
             mytable.AddColumn("Experiment", 110, ColumnType.String, "", Visibility.Visible);
             // Fraction is an Int32 column, but rows store short values. ReadTable casts the cell
             // to short, so any value written must be a boxed short.
-            mytable.AddColumn("Fraction", 110, ColumnType.Int32, "", Visibility.Visible);
+            mytable.AddColumn("Fraction", 110, ColumnType.Integer, "", Visibility.Visible);
             return mytable;
         }
         

@@ -75,7 +75,7 @@ namespace ObdaLio.Forms {
 
         static ITableModel CreateTable() {
             DataTable2 table = new DataTable2("Species", "List of species for which at least one protein sequence is present in the uniprot fasta files.");
-            table.AddColumn("Species", 160, ColumnType.Text, "File path of the raw file.", System.Windows.Visibility.Visible);
+            table.AddColumn("Species", 160, ColumnType.String, "File path of the raw file.", System.Windows.Visibility.Visible);
             table.AddColumn("Swiss-Prot", 80, ColumnType.Integer, "Number of proteins in Swiss-Prot.", System.Windows.Visibility.Visible);
             table.AddColumn("TrEMBL", 80, ColumnType.Integer, "Number of proteins in TrEMBL.", System.Windows.Visibility.Visible);
             table.AddColumn("Splice variants", 80, ColumnType.Integer, "Number of splice variants.", System.Windows.Visibility.Visible);

@@ -466,7 +466,7 @@ namespace ObdaLio.Matching
 			bool semi = false;
 			// The cleavage count is computed only in Normal enzyme mode; otherwise it is 0 and
 			// semi stays false.
-			var nTerm = enzymeMode != EnzymeMode.Normal ? 0 : DigestionUtil.GetNcleave(enzymes, pep.Sequence, out semi);
+			var nTerm = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, pep.Sequence, out semi);
 			var mods = new List<string>();
 			foreach (var mod in fixedModificatis)
 				mods.Add(mod);

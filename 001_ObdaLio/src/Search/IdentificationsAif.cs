@@ -343,7 +343,7 @@ namespace ObdaLio.Search
 				PeptideModificationState state = pe.Modifications.GetTrueModifications();
 				FragmentationType fragType = FragmentationType.hcd;
 				bool consecutiveCleave = false;
-				int ncleave = enzymeMode == EnzymeMode.search ? DigestionUtil.GetNcleave(enzymes, sequence, out consecutiveCleave) : 0;
+				int ncleave = enzymeMode == EnzymeMode.Specific ? DigestionUtil.GetNcleave(enzymes, sequence, out consecutiveCleave) : 0;
 				// Scores are recomputed against the spectrum rather than taken from the stored
 				// Score, so the thresholds apply to the rescored values.
 				double score = CalcAndromedaScoreAif(pe, mqpar.aifMsmsTol, true, mqpar.aifTopx, mqpar.topxWindow, mqpar.fixedModifications,
@@ -547,7 +547,7 @@ namespace ObdaLio.Search
                 string scoringSequence = peps[0].Sequence;
 				MsmsHitAif hit = new MsmsHitAif(peps, fileIndex, type, charge);
                 bool consecutiveCleave = false;
-                int ncleave = enzymeMode == EnzymeMode.search ? DigestionUtil.GetNcleave(enzymes, scoringSequence, out consecutiveCleave) : 0;
+                int ncleave = enzymeMode == EnzymeMode.Specific ? DigestionUtil.GetNcleave(enzymes, scoringSequence, out consecutiveCleave) : 0;
                 hit.CalcAndromedaScore(mqpar.aifMsmsTol, true, mqpar.aifTopx, mqpar.topxWindow,
 					mqpar.fixedModifications, scoringSequence,
 					specMasses, specIntensities, specSilInds, specWeights, specAaCounts, specCorr,

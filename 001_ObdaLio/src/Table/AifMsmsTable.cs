@@ -51,15 +51,15 @@ namespace ObdaLio.Table
 
 			// Fill the columns with their names and tooltips
 			table.AddColumn("id", 45, ColumnType.Integer, "A unique (consecutive) identifier for each row in the AIF MS/MS table, which is used to cross-link the information in this file with the information stored in the other files.");
-			table.AddColumn("Protein group IDs", 100, ColumnType.StringComplex, "The identifier of the protein group this redundant peptide sequence is associated with, which can be used to look up the extended protein information in the file 'proteinGroups.txt'.\nAs a single peptide can be linked to multiple proteins (e.g. in the case of razor-proteins), multiple id's can be stored here separated by a semicolon.\nAs a protein can be identified by multiple peptides, the same id can be found in different rows.");
+			table.AddColumn("Protein group IDs", 100, ColumnType.String, "The identifier of the protein group this redundant peptide sequence is associated with, which can be used to look up the extended protein information in the file 'proteinGroups.txt'.\nAs a single peptide can be linked to multiple proteins (e.g. in the case of razor-proteins), multiple id's can be stored here separated by a semicolon.\nAs a protein can be identified by multiple peptides, the same id can be found in different rows.");
 			table.AddColumn("Peptide ID", 45, ColumnType.Integer, "The identifier of the non-redundant peptide sequence.");
 			table.AddColumn("Mod. peptide ID", 45, ColumnType.Integer, "Identifier of the associated modification summary stored in the file 'modificationSpecificPeptides.txt'.");
 			table.AddColumn("Evidence ID", 45, ColumnType.Integer, "Identifier for analyzed peptide evidence associated with the protein group referenced against the evidences table.");
 			// One site-ID column is added per internal modification, in the same order that Fill
 			// pairs names with IDs.
-			foreach (string name in selectedNames) table.AddColumn(name + " site IDs", 45, ColumnType.StringComplex);
+			foreach (string name in selectedNames) table.AddColumn(name + " site IDs", 45, ColumnType.String);
 			table.AddColumn("Raw file", 120, ColumnType.String, "Name of the RAW file the spectral data was extracted from, which led to the identification of this peptide.");
-			table.AddColumn("Sequence", 200, ColumnType.StringComplex, "The identified AA sequence of the peptide.");
+			table.AddColumn("Sequence", 200, ColumnType.String, "The identified AA sequence of the peptide.");
 			table.AddColumn("Length", 80, ColumnType.Integer, "The length of the sequence stored in the column \"Sequence\".");
 			// With several enzymes, each gets its own missed-cleavage column named by its joined
 			// enzyme names.
@@ -71,12 +71,12 @@ namespace ObdaLio.Table
 			} else {
 				table.AddColumn("Missed Cleavages", 45, ColumnType.Integer, "Number of missed enzymatic cleavages.");
 			}
-			table.AddColumn("Modifications", 120, ColumnType.StringComplex, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to 'unmodified'. Note: This column only set when this MS/MS spectrum has been identified.");
-			table.AddColumn("Modified Sequence", 200, ColumnType.StringComplex, "Sequence representation of the peptide including location(s) of modified AAs.\nNote: This column only set when this MS/MS spectrum has been identified.");
-			foreach (ushort index in selectedInternalInds) 	table.AddColumn(Tables.ModificationList[index].Name + " Probabilities", 200, ColumnType.StringComplex);
-			foreach (ushort index in selectedInternalInds) 	table.AddColumn(Tables.ModificationList[index].Name + " Score Diffs", 200, ColumnType.StringComplex);
+			table.AddColumn("Modifications", 120, ColumnType.String, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to 'unmodified'. Note: This column only set when this MS/MS spectrum has been identified.");
+			table.AddColumn("Modified Sequence", 200, ColumnType.String, "Sequence representation of the peptide including location(s) of modified AAs.\nNote: This column only set when this MS/MS spectrum has been identified.");
+			foreach (ushort index in selectedInternalInds) 	table.AddColumn(Tables.ModificationList[index].Name + " Probabilities", 200, ColumnType.String);
+			foreach (ushort index in selectedInternalInds) 	table.AddColumn(Tables.ModificationList[index].Name + " Score Diffs", 200, ColumnType.String);
 			foreach (ushort index in selectedInds) 	table.AddColumn(Tables.ModificationList[index].Name, 45, ColumnType.Integer);
-			table.AddColumn("Proteins", 100, ColumnType.StringComplex, "The IPI identifiers of the proteins the identified peptide is associated with.");
+			table.AddColumn("Proteins", 100, ColumnType.String, "The IPI identifiers of the proteins the identified peptide is associated with.");
 			table.AddColumn("Charge", 70, ColumnType.Integer, "The charge of the precursor ion.");
 			table.AddColumn("m/z", 70, ColumnType.Double, "The mass-over-charge of the precursor ion.");
 			table.AddColumn("Mass", 70, ColumnType.Double, "The charge corrected mass of the precursor ion.");
@@ -86,12 +86,12 @@ namespace ObdaLio.Table
 			table.AddColumn("Score", 70, ColumnType.Double, "Andromeda identification score for the MS/MS spectrum.");
 			table.AddColumn("Delta score", 70, ColumnType.Double, "Score difference to the second best identified peptide.");
 			table.AddColumn("Combinatorics", 70, ColumnType.Integer, "Number of possible distributions of the modifications over the peptide sequence.");
-			table.AddColumn("Matches", 200, ColumnType.StringComplex);
-			table.AddColumn("Intensities", 200, ColumnType.StringComplex, "The intensities of the peaks in the fragmentation spectrum after top-N filtering.");
-			table.AddColumn("Mass Deviations", 200, ColumnType.StringComplex, "The search engine allowed mass deviations of the peaks in the fragmentation spectrum.");
-			table.AddColumn("Masses", 200, ColumnType.StringComplex, "The masses-over-charge of the peaks in the fragmentation spectrum.");
-			table.AddColumn("Charges", 200, ColumnType.StringComplex);
-			table.AddColumn("Correlations", 200, ColumnType.StringComplex);
+			table.AddColumn("Matches", 200, ColumnType.String);
+			table.AddColumn("Intensities", 200, ColumnType.String, "The intensities of the peaks in the fragmentation spectrum after top-N filtering.");
+			table.AddColumn("Mass Deviations", 200, ColumnType.String, "The search engine allowed mass deviations of the peaks in the fragmentation spectrum.");
+			table.AddColumn("Masses", 200, ColumnType.String, "The masses-over-charge of the peaks in the fragmentation spectrum.");
+			table.AddColumn("Charges", 200, ColumnType.String);
+			table.AddColumn("Correlations", 200, ColumnType.String);
 			table.AddColumn("Number of Matches", 70, ColumnType.Integer);
 			table.AddColumn("Reverse", 50, ColumnType.String, "When marked with '+', this particular peptide was found to be part of a protein derived from the reversed part of the decoy database. These should be removed for further data analysis.");
 

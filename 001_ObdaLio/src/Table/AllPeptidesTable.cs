@@ -45,12 +45,12 @@ namespace ObdaLio.Table
         {
             bool hasProteinNames = cdata.HasProteinNames;
             bool hasGeneNames = cdata.HasGeneNames;
-            table.AddColumn("Raw file", 120, ColumnType.str, 
+            table.AddColumn("Raw file", 120, ColumnType.String, 
                 "Name of the raw file the spectral data was extracted from.");
-            table.AddColumn("Type", 120, ColumnType.str, 
+            table.AddColumn("Type", 120, ColumnType.String, 
                 "The type of detection for the peptide. SILAC – A SILAC pair was detected.\n" +
                 "ISO – An isotope pattern was detected.");
-            table.AddColumn("Charge", 70, ColumnType.Int,
+            table.AddColumn("Charge", 70, ColumnType.Integer,
                 "The charge state of the peptide.");
             table.AddColumn("m/z", 70, ColumnType.Double, 
                 "The mass divided by the charge of the charged peptide.");
@@ -60,11 +60,11 @@ namespace ObdaLio.Table
                 "m/z before recalibrations have been applied.");
             table.AddColumn("Resolution", 70, ColumnType.Double, 
                 "The resolution of the peak detected for the peptide measured in Full Width at Half Maximum (FWHM).");
-            table.AddColumn("Number of data points", 70, ColumnType.Int, 
+            table.AddColumn("Number of data points", 70, ColumnType.Integer, 
                 "The number of data points (peak centroids) collected for this peptide feature.");
-            table.AddColumn("Number of scans", 70, ColumnType.Int,
+            table.AddColumn("Number of scans", 70, ColumnType.Integer,
                 "The number of MS scans that the 3d peaks of this peptide feature are overlapping with.");
-            table.AddColumn("Number of isotopic peaks", 70, ColumnType.Int,
+            table.AddColumn("Number of isotopic peaks", 70, ColumnType.Integer,
                 "The number of isotopic peaks contained in this peptide feature.");
             table.AddColumn("PIF", 70, ColumnType.Double,
                 "Short for Parent Ion Fraction; indicates the fraction the target peak makes up of the total intensity in the inclusion window.");
@@ -107,18 +107,18 @@ namespace ObdaLio.Table
                 "The total retention time width of the peak (last timepoint – first timepoint) in seconds.");
             table.AddColumn("Retention Length (FWHM)", 70, ColumnType.Double,
                 "The full width at half maximum value retention time width of the peak in seconds.");
-            table.AddColumn("Min scan number", 70, ColumnType.Int,
+            table.AddColumn("Min scan number", 70, ColumnType.Integer,
                 "The first scan-number at which the peak was encountered.");
-            table.AddColumn("Max scan number", 70, ColumnType.Int,
+            table.AddColumn("Max scan number", 70, ColumnType.Integer,
                 "The last scan-number at which the peak was encountered.");
 
-            table.AddColumn("Identified", 50, ColumnType.str,
+            table.AddColumn("Identified", 50, ColumnType.String,
                 "When marked with '+' this particular MS/MS scan was identified as a peptide; when marked with ‘-‘ no identification was made.");
-            table.AddColumn("MS/MS IDs", 50, ColumnType.Int,
+            table.AddColumn("MS/MS IDs", 50, ColumnType.Integer,
                  "Unique identifier linking this identification to the MS/MS scans.");
             table.AddColumn("Sequence", 200, ColumnType.String,
                  "The identified AA sequence of the peptide.");
-            table.AddColumn("Length", 80, ColumnType.Int, 
+            table.AddColumn("Length", 80, ColumnType.Integer, 
                 "The length of the sequence stored in the column “Sequence”.");
             table.AddColumn("Modifications", 120, ColumnType.String,
                 "Post-translational modifications contained within the sequence. When no modifications exist, this is set to ‘unmodified’.\n\n" +
@@ -139,7 +139,7 @@ namespace ObdaLio.Table
             {
                 foreach (AminoAcid aa in allAas)
                 {
-                    table.AddColumn(aa.Abbreviation + " Count", 70, ColumnType.Int,
+                    table.AddColumn(aa.Abbreviation + " Count", 70, ColumnType.Integer,
                         "The number of instances of " + aa.Abbreviation + 
                         " contained within the sequence. The value for this can reliably be determined in the case of SILAC partners, based on the distance between the partners. These counts are used to solidify the peptide identification process.");
                 }
@@ -148,23 +148,23 @@ namespace ObdaLio.Table
             switch (cdata.MaxMultiplicity)
             {
                 case 2:
-                    table.AddColumn("Ratio H/L", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                         "The ratio between two heavy and light multiplet members.");
-                    table.AddColumn("Ratio H/L normalized", 70, ColumnType.RatioNormalized,
+                    table.AddColumn("Ratio H/L normalized", 70, ColumnType.Double,
                         "Normalized ratio between two heavy and light multiplet members. The median of the total ratio population was shifted to 1.");
                     break;
                 case 3:
-                    table.AddColumn("Ratio M/L", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Ratio M/L", 70, ColumnType.Double,
                         "The ratio between two medium and light multiplet members.");
-                    table.AddColumn("Ratio M/L normalized", 70, ColumnType.RatioNormalized,
+                    table.AddColumn("Ratio M/L normalized", 70, ColumnType.Double,
                         "Normalized ratio between two medium and light multiplet members. The median of the total ratio population was shifted to 1.");
-                    table.AddColumn("Ratio H/L", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                         "The ratio between two heavy and light multiplet members.");
-                    table.AddColumn("Ratio H/L normalized", 70, ColumnType.RatioNormalized,
+                    table.AddColumn("Ratio H/L normalized", 70, ColumnType.Double,
                         "Normalized ratio between two heavy and light multiplet members. The median of the total ratio population was shifted to 1.");
-                    table.AddColumn("Ratio H/M", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Ratio H/M", 70, ColumnType.Double,
                         "The ratio between two heavy and medium multiplet members.");
-                    table.AddColumn("Ratio H/M normalized", 70, ColumnType.RatioNormalized,
+                    table.AddColumn("Ratio H/M normalized", 70, ColumnType.Double,
                         "Normalized ratio between two heavy and medium multiplet members. The median of the total ratio population was shifted to 1.");
                     break;
             }
@@ -172,25 +172,25 @@ namespace ObdaLio.Table
             switch (cdata.MaxMultiplicity)
             {
                 case 1:
-                    table.AddColumn("Intensity", 70, ColumnType.RatioNormalized,
+                    table.AddColumn("Intensity", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
                     break;
                 case 2:
-                    table.AddColumn("Intensity", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                    table.AddColumn("Intensity L", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity L", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
-                    table.AddColumn("Intensity H", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity H", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
                     break;
                 case 3:
-                    table.AddColumn("Intensity", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                    table.AddColumn("Intensity L", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity L", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
-                    table.AddColumn("Intensity M", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity M", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium label partner.");
-                    table.AddColumn("Intensity H", 70, ColumnType.Ratio2Digits,
+                    table.AddColumn("Intensity H", 70, ColumnType.Double,
                         "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
                     break;
             }
@@ -217,7 +217,7 @@ namespace ObdaLio.Table
                     break;
             }
 
-            table.AddColumn("MS/MS Count", 50, ColumnType.Int,
+            table.AddColumn("MS/MS Count", 50, ColumnType.Integer,
                 "The number of MS/MS spectra recorded for the peptide.");
             table.AddColumn("MSMS Scan Numbers", 70, ColumnType.String,
                 "The scan numbers where the MS/MS spectra were recorded.");
@@ -234,23 +234,23 @@ namespace ObdaLio.Table
                 table.AddColumn("DP Mass Difference", 70, ColumnType.Double, "");
                 table.AddColumn("DP Time Difference", 70, ColumnType.Double, "");
                 table.AddColumn("DP Score", 70, ColumnType.Double, "");
-                table.AddColumn("DP PEP", 70, ColumnType.Ratio2Digits, "");
+                table.AddColumn("DP PEP", 70, ColumnType.Double, "");
                 table.AddColumn("DP Positional Probability", 70, ColumnType.Double, "");
                 table.AddColumn("DP Base Sequence", 70, ColumnType.String, "");
                 table.AddColumn("DP Probabilities", 70, ColumnType.String, "");
-                table.AddColumn("DP AA", 70, ColumnType.str, "");
-                table.AddColumn("DP Base Scan Number", 70, ColumnType.Int, "");
-                table.AddColumn("DP Mod Scan Number", 70, ColumnType.Int, "");
-                table.AddColumn("DP Decoy", 70, ColumnType.str, "");
+                table.AddColumn("DP AA", 70, ColumnType.String, "");
+                table.AddColumn("DP Base Scan Number", 70, ColumnType.Integer, "");
+                table.AddColumn("DP Mod Scan Number", 70, ColumnType.Integer, "");
+                table.AddColumn("DP Decoy", 70, ColumnType.String, "");
                 table.AddColumn("DP Proteins", 100, ColumnType.String, "");
-                table.AddColumn("DP Cluster Index", 70, ColumnType.Int, "");
+                table.AddColumn("DP Cluster Index", 70, ColumnType.Integer, "");
                 table.AddColumn("DP Cluster Mass", 70, ColumnType.Double, "");
                 table.AddColumn("DP Cluster Mass SD", 70, ColumnType.Double, "");
-                table.AddColumn("DP Cluster Size Total", 70, ColumnType.Int, "");
-                table.AddColumn("DP Cluster Size Forward", 70, ColumnType.Int, "");
-                table.AddColumn("DP Cluster Size Reverse", 70, ColumnType.Int, "");
+                table.AddColumn("DP Cluster Size Total", 70, ColumnType.Integer, "");
+                table.AddColumn("DP Cluster Size Forward", 70, ColumnType.Integer, "");
+                table.AddColumn("DP Cluster Size Reverse", 70, ColumnType.Integer, "");
                 table.AddColumn("DP Modification", 70, ColumnType.String, "");
-                table.AddColumn("DP Peptide Length Difference", 70, ColumnType.Int, "");
+                table.AddColumn("DP Peptide Length Difference", 70, ColumnType.Integer, "");
 
                 if (hasGeneNames)
                 {
@@ -264,23 +264,23 @@ namespace ObdaLio.Table
                 switch (cdata.MaxMultiplicity)
                 {
                     case 1:
-                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Ratio2Digits, "");
+                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Double, "");
                         break;
                     case 2:
-                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/L", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/L Normalized", 70, ColumnType.Ratio2Digits, "");
+                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/L", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/L Normalized", 70, ColumnType.Double, "");
                         table.AddColumn("DP Occupancy L", 70, ColumnType.Double, "");
                         table.AddColumn("DP Occupancy H", 70, ColumnType.Double, "");
                         break;
                     case 3:
-                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio M/L", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio M/L Normalized", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/L", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/L Normalized", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/M", 70, ColumnType.Ratio2Digits, "");
-                        table.AddColumn("DP Base Ratio H/M Normalized", 70, ColumnType.Ratio2Digits, "");
+                        table.AddColumn("DP Ratio mod/base", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio M/L", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio M/L Normalized", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/L", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/L Normalized", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/M", 70, ColumnType.Double, "");
+                        table.AddColumn("DP Base Ratio H/M Normalized", 70, ColumnType.Double, "");
                         table.AddColumn("DP Occupancy L", 70, ColumnType.Double, "");
                         table.AddColumn("DP Occupancy M", 70, ColumnType.Double, "");
                         table.AddColumn("DP Occupancy H", 70, ColumnType.Double, "");
@@ -293,7 +293,7 @@ namespace ObdaLio.Table
                 table.AddColumn("MD mass error", 70, ColumnType.Double, "");
                 table.AddColumn("MD time difference", 70, ColumnType.Double, "");
                 table.AddColumn("MD sequence", 70, ColumnType.String, "");
-                table.AddColumn("MD base scan number", 70, ColumnType.Int, "");
+                table.AddColumn("MD base scan number", 70, ColumnType.Integer, "");
                 table.AddColumn("MD proteins", 100, ColumnType.String, "");
 
                 if (hasGeneNames)
@@ -307,13 +307,13 @@ namespace ObdaLio.Table
             }
             if (mqpar.showCentroidMassDifferences)
             {
-                table.AddColumn("Centroid mass differences [Da]", 70, ColumnType.Decimals3, "");
-                table.AddColumn("Centroid mass differences [ppm]", 70, ColumnType.Decimals3, "");
+                table.AddColumn("Centroid mass differences [Da]", 70, ColumnType.Double, "");
+                table.AddColumn("Centroid mass differences [ppm]", 70, ColumnType.Double, "");
             }
             if (mqpar.showIsotopeMassDifferences)
             {
-                table.AddColumn("Isotope mass differences [Da]", 70, ColumnType.Decimals3, "");
-                table.AddColumn("Isotope mass differences [ppm]", 70, ColumnType.Decimals3, "");
+                table.AddColumn("Isotope mass differences [Da]", 70, ColumnType.Double, "");
+                table.AddColumn("Isotope mass differences [ppm]", 70, ColumnType.Double, "");
             }
         }
 

@@ -54,7 +54,7 @@ namespace ObdaLio.Table
             "and normally is the only file required for processing the results. Additional information about the peptides, " +
             "modifications, proteins, etc. can be found in the other files by unique identifier linkage.";
 
-            table.AddColumn("Sequence", 200, ColumnType.Annotation, "The identified AA sequence of the peptide.");
+            table.AddColumn("Sequence", 200, ColumnType.String, "The identified AA sequence of the peptide.");
             table.AddColumn("Length", 45, ColumnType.Integer, "The length of the sequence stored in the column 'Sequence'.");
             foreach (char aa in aas)
                 table.AddColumn(aa + " Count", 45, ColumnType.Integer, "The number of instances of " + aa +
@@ -62,8 +62,8 @@ namespace ObdaLio.Table
                     "The value for this can reliably be determined in the case of labeling partners based on the distance between the partners. " +
                     "These counts are used to solidify the peptide identification process.");
 
-            table.AddColumn("Modifications", 120, ColumnType.Annotation, "Post-translational modifications contained within the identified peptide sequence.");
-            table.AddColumn("Modified sequence", 200, ColumnType.Annotation, "Sequence representation including " +
+            table.AddColumn("Modifications", 120, ColumnType.String, "Post-translational modifications contained within the identified peptide sequence.");
+            table.AddColumn("Modified sequence", 200, ColumnType.String, "Sequence representation including " +
                 "the post-translational modifications (abbreviation of the modification in brackets before the modified AA). The sequence is always surrounded by underscore characters ('_').");
             string mod;
             // Internal modifications get a probability column and a score-diff column. Fill writes
@@ -71,14 +71,14 @@ namespace ObdaLio.Table
             foreach (string intMod in intModInds.Select(t => Tables.ModificationList[t].Name))
             {
                 mod = intMod;
-                table.AddColumn(mod + " Probabilities", 200, ColumnType.Annotation, "Sequence representation of the peptide" +
+                table.AddColumn(mod + " Probabilities", 200, ColumnType.String, "Sequence representation of the peptide" +
                                                                                     " including PTM positioning probabilities ([0..1], where 1 is best match) for '" + mod + "'.");
             }
 
             foreach (string intMod in intModInds.Select(t => Tables.ModificationList[t].Name))
             {
                 mod = intMod;
-                table.AddColumn(mod + " Score Diffs", 200, ColumnType.Annotation, "Sequence representation for each of the possible PTM positions in each possible configuration,"
+                table.AddColumn(mod + " Score Diffs", 200, ColumnType.String, "Sequence representation for each of the possible PTM positions in each possible configuration,"
                                                                                   +" the difference is calculated between the identification score with the PTM added "
                                                                                   +"to that position and the best scoring identification where no PTM is added to that position."
                                                                                   + " When this value is negative, it is unlikely that the particular modification is located at this position.");
@@ -102,21 +102,21 @@ namespace ObdaLio.Table
             else
                 table.AddColumn("Missed cleavages", 45, ColumnType.Integer, "Number of missed enzymatic cleavages.");
 
-            table.AddColumn("Proteins", 100, ColumnType.Annotation, "The identifiers of the proteins this particular peptide is associated with.");
-            table.AddColumn("Leading Proteins", 100, ColumnType.Annotation, "The identifiers of the proteins in the proteinGroups file, with this protein as best match, this particular peptide is associated with. "
+            table.AddColumn("Proteins", 100, ColumnType.String, "The identifiers of the proteins this particular peptide is associated with.");
+            table.AddColumn("Leading Proteins", 100, ColumnType.String, "The identifiers of the proteins in the proteinGroups file, with this protein as best match, this particular peptide is associated with. "
             + "When multiple matches are found here, the best scoring protein can be found in the 'Leading Razor Protein' column.");
-            table.AddColumn("Leading Razor Protein", 100, ColumnType.Annotation, "The identifier of the best scoring protein, from the proteinGroups file this, this peptide is associated to.");
+            table.AddColumn("Leading Razor Protein", 100, ColumnType.String, "The identifier of the best scoring protein, from the proteinGroups file this, this peptide is associated to.");
             if (hasGeneNames)
-                table.AddColumn("Gene Names", 80, ColumnType.Annotation, "Names of genes this peptide is associated with.");
+                table.AddColumn("Gene Names", 80, ColumnType.String, "Names of genes this peptide is associated with.");
             if (hasProteinNames)
-                table.AddColumn("Protein Names", 80, ColumnType.Annotation, "Names of proteins this peptide is associated with.");
-            table.AddColumn("Type", 80, ColumnType.Category, "The type of MS/MS spectrum this sequence is derived from. "
+                table.AddColumn("Protein Names", 80, ColumnType.String, "Names of proteins this peptide is associated with.");
+            table.AddColumn("Type", 80, ColumnType.String, "The type of MS/MS spectrum this sequence is derived from. "
                 + "MSMS – MS/MS for an unidentified peak."
                 + "\nISO-MSMS – MS/MS from an identified isotope cluster."
                 + "\nMULTI-MSMS – MS/MS from an identified labeling cluster.\n");
             if (combinedData.MaxMultiplicity > 1)
-                table.AddColumn("Labeling State", 70, ColumnType.Category, "Labeling state of the precursor isotope pattern used to identify the peptide.");
-            table.AddColumn("Raw file", 120, ColumnType.Category, "The name of the RAW-file the mass spectral data was derived from.");
+                table.AddColumn("Labeling State", 70, ColumnType.String, "Labeling state of the precursor isotope pattern used to identify the peptide.");
+            table.AddColumn("Raw file", 120, ColumnType.String, "The name of the RAW-file the mass spectral data was derived from.");
             if (mqpar.HasFractions)
                 table.AddColumn("Fraction", 60, ColumnType.Integer, "The fraction in which this peptide was detected.");
             if (mqpar.HasExperiments)
@@ -124,27 +124,27 @@ namespace ObdaLio.Table
                 const string experimentColumnHeader = "Experiment";
                 foreach (string s in new[] { experimentColumnHeader })
                 {
-                    table.AddColumn(s, 35, ColumnType.Category, "");
+                    table.AddColumn(s, 35, ColumnType.String, "");
                 }
             }
-            table.AddColumn("MS/MS m/z", 70, ColumnType.Number, "The m/z used for fragmentation (not necessarily the mono-isotopic m/z).");
+            table.AddColumn("MS/MS m/z", 70, ColumnType.Double, "The m/z used for fragmentation (not necessarily the mono-isotopic m/z).");
             table.AddColumn("Charge", 70, ColumnType.Integer, "The charge-state of the precursor ion.");
-            table.AddColumn("m/z", 70, ColumnType.Number, "The recalibrated mass-over-charge value of the precursor ion.");
-            table.AddColumn("Mass", 70, ColumnType.Number, "The predicted monoisotopic mass of the identified peptide sequence.");
-            table.AddColumn("Resolution", 70, ColumnType.Number, "The resolution of precursor ion measured in Full Width at Half Maximum (FWHM).");
-            table.AddColumn("Uncalibrated - Calibrated m/z [ppm]", 70, ColumnType.Number, "The difference between the uncalibrated and recalibrated mass-over-charge value" +
+            table.AddColumn("m/z", 70, ColumnType.Double, "The recalibrated mass-over-charge value of the precursor ion.");
+            table.AddColumn("Mass", 70, ColumnType.Double, "The predicted monoisotopic mass of the identified peptide sequence.");
+            table.AddColumn("Resolution", 70, ColumnType.Double, "The resolution of precursor ion measured in Full Width at Half Maximum (FWHM).");
+            table.AddColumn("Uncalibrated - Calibrated m/z [ppm]", 70, ColumnType.Double, "The difference between the uncalibrated and recalibrated mass-over-charge value" +
                 " of the precursor ion measured in parts-per-million. " +
                                                                                           "This gives an indication of the mass drift in the original data, which was automatically corrected by DorleRa.");
-            table.AddColumn("Uncalibrated - Calibrated m/z [Da]", 70, ColumnType.Number, "The difference between the uncalibrated and recalibrated mass-over-charge value" +
+            table.AddColumn("Uncalibrated - Calibrated m/z [Da]", 70, ColumnType.Double, "The difference between the uncalibrated and recalibrated mass-over-charge value" +
                 " of the precursor ion measured in parts-per-million. " +
                                                                                          "This gives an indication of the mass drift in the original data, which was automatically corrected by DorleRa.");
-            table.AddColumn("Mass Error [ppm]", 70, ColumnType.Number, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to " +
+            table.AddColumn("Mass Error [ppm]", 70, ColumnType.Double, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to " +
                                                                        "the predicted monoisotopic mass of the identified peptide sequence in parts per million.");
-            table.AddColumn("Mass Error [Da]", 70, ColumnType.Number, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to " +
+            table.AddColumn("Mass Error [Da]", 70, ColumnType.Double, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to " +
                                                                       "the predicted monoisotopic mass of the identified peptide sequence in milli-Dalton.");
-            table.AddColumn("Uncalibrated Mass Error [ppm]", 70, ColumnType.Number, "Mass error of the uncalibrated mass-over-charge value of the precursor ion in comparison to " +
+            table.AddColumn("Uncalibrated Mass Error [ppm]", 70, ColumnType.Double, "Mass error of the uncalibrated mass-over-charge value of the precursor ion in comparison to " +
                                                                                     "the predicted monoisotopic mass of the identified peptide sequence.\n\nNote: This column can contain missing values (denoted as NaN).");
-            table.AddColumn("Uncalibrated Mass Error [Da]", 70, ColumnType.Number, "Mass error of the uncalibrated mass-over-charge value of the precursor ion in comparison to " +
+            table.AddColumn("Uncalibrated Mass Error [Da]", 70, ColumnType.Double, "Mass error of the uncalibrated mass-over-charge value of the precursor ion in comparison to " +
                                                                                    "the predicted monoisotopic mass of the identified peptide sequence.\n\nNote: This column can contain missing values (denoted as NaN).");
 
             // Multiplicities other than 1, 2 and 3 add no max-intensity columns. Fill writes them
@@ -153,58 +153,58 @@ namespace ObdaLio.Table
             {
                 case 1:
                     {
-                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
                         break;
                     }
                 case 2:
                     {
-                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                        table.AddColumn("Max intensity m/z 1", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 1", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
                         break;
                     }
                 case 3:
                     {
-                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 0", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                        table.AddColumn("Max intensity m/z 1", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 1", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                        table.AddColumn("Max intensity m/z 2", 70, ColumnType.Number, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
+                        table.AddColumn("Max intensity m/z 2", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                                                                                       "identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
                         break;
                     }
             }
 
-            table.AddColumn("Retention time", 70, ColumnType.Number, "The uncalibrated retention time in minutes in the elution profile of the precursor ion.");
-            table.AddColumn("Retention length", 70, ColumnType.Number, "The total retention time of the peak (last timepoint – first timepoint).");
-            table.AddColumn("Calibrated retention time", 70, ColumnType.Number, "The recalibrated retention time in minutes in the elution profile of the precursor ion.");
-            table.AddColumn("Calibrated retention time start", 70, ColumnType.Number, "The recalibrated retention start in minutes in the elution profile of the precursor ion.");
-            table.AddColumn("Calibrated retention time finish", 70, ColumnType.Number, "The recalibrated retention finish in minutes in the elution profile of the precursor ion.");
-            table.AddColumn("Retention time calibration", 70, ColumnType.Number, "The difference in minutes between the uncalibrated and recalibrated retention time. " +
+            table.AddColumn("Retention time", 70, ColumnType.Double, "The uncalibrated retention time in minutes in the elution profile of the precursor ion.");
+            table.AddColumn("Retention length", 70, ColumnType.Double, "The total retention time of the peak (last timepoint – first timepoint).");
+            table.AddColumn("Calibrated retention time", 70, ColumnType.Double, "The recalibrated retention time in minutes in the elution profile of the precursor ion.");
+            table.AddColumn("Calibrated retention time start", 70, ColumnType.Double, "The recalibrated retention start in minutes in the elution profile of the precursor ion.");
+            table.AddColumn("Calibrated retention time finish", 70, ColumnType.Double, "The recalibrated retention finish in minutes in the elution profile of the precursor ion.");
+            table.AddColumn("Retention time calibration", 70, ColumnType.Double, "The difference in minutes between the uncalibrated and recalibrated retention time. " +
                                                                                  "This gives an indication of the retention time drift in the original data, which was automatically corrected by DorleRa.\n\nNote: This column can contain missing values (NaN).");
-            table.AddColumn("Match time difference", 70, ColumnType.Number, "When the option ‘match between runs’ is used in DorleRa, this value indicates " +
+            table.AddColumn("Match time difference", 70, ColumnType.Double, "When the option ‘match between runs’ is used in DorleRa, this value indicates " +
                                                                             "the time difference between the feature from the raw file it was taken from and the feature from the raw file it was matched to.");
-            table.AddColumn("Match m/z difference", 70, ColumnType.Number, "When the option ‘match between runs’ is used in DorleRa, this value indicates " +
+            table.AddColumn("Match m/z difference", 70, ColumnType.Double, "When the option ‘match between runs’ is used in DorleRa, this value indicates " +
                                                                            "the m/z difference between the feature from the raw file it was taken from and the feature from the raw file it was matched to.");
-            table.AddColumn("Match q-value", 70, ColumnType.Number, "This is the q-value for features that have been identified by 'matching between runs'.");
-            table.AddColumn("Match score", 70, ColumnType.Number, "The andromeda score of the MS/MS identification that is the source of this identification by " +
+            table.AddColumn("Match q-value", 70, ColumnType.Double, "This is the q-value for features that have been identified by 'matching between runs'.");
+            table.AddColumn("Match score", 70, ColumnType.Double, "The andromeda score of the MS/MS identification that is the source of this identification by " +
                                                                   "'matching between runs'.");
             table.AddColumn("Number of data points", 70, ColumnType.Integer, "The number of data points (peak centroids) collected for this peptide feature.");
             table.AddColumn("Number of scans", 70, ColumnType.Integer, "The number of MS scans that the 3d peaks of this peptide feature are overlapping with.");
             table.AddColumn("Number of isotopic peaks", 70, ColumnType.Integer, "The number of isotopic peaks contained in this peptide feature.");
-            table.AddColumn("PIF", 70, ColumnType.Number, "Short for Parent Ion Fraction; indicates the fraction the target peak makes up of the total intensity in the inclusion window.");
-            table.AddColumn("Fraction of total spectrum", 70, ColumnType.Number, "The percentage the ion intensity makes up of the total intensity of the whole spectrum.");
-            table.AddColumn("Base peak fraction", 70, ColumnType.Number, "The percentage the parent ion intensity in comparison to the highest peak in the MS spectrum.");
-            table.AddColumn("PEP", 70, ColumnType.Decimal, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is better.");
+            table.AddColumn("PIF", 70, ColumnType.Double, "Short for Parent Ion Fraction; indicates the fraction the target peak makes up of the total intensity in the inclusion window.");
+            table.AddColumn("Fraction of total spectrum", 70, ColumnType.Double, "The percentage the ion intensity makes up of the total intensity of the whole spectrum.");
+            table.AddColumn("Base peak fraction", 70, ColumnType.Double, "The percentage the parent ion intensity in comparison to the highest peak in the MS spectrum.");
+            table.AddColumn("PEP", 70, ColumnType.Double, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is better.");
             table.AddColumn("MS/MS Count", 50, ColumnType.Integer, "The number of sequencing events for this sequence, which matches the number of identifiers stored in" +
                                                                    " the column ‘MS/MS IDs’. This number is independent of the times the AA sequence has been identified through (other) modifications (e.g. heavy label, oxidation, etc.), about which information" +
                                                                    " can be found in the columns 'Labeling State' and 'Modification'.");
             table.AddColumn("MS/MS Scan Number", 50, ColumnType.Integer, "The RAW-file derived scan number of the MS/MS with the highest peptide identification " +
                                                                          "score (the highest score is stored in the column 'Score').");
-            table.AddColumn("Score", 70, ColumnType.Number, "Andromeda score for the best associated MS/MS spectrum.");
-            table.AddColumn("Delta score", 70, ColumnType.Number, "Score difference to the second best identified peptide.");
+            table.AddColumn("Score", 70, ColumnType.Double, "Andromeda score for the best associated MS/MS spectrum.");
+            table.AddColumn("Delta score", 70, ColumnType.Double, "Score difference to the second best identified peptide.");
             table.AddColumn("Combinatorics", 70, ColumnType.Integer, "Number of possible distributions of the modifications over the peptide sequence.");
             // Ratio columns exist only for multiplicity 2 or 3. Under multiplicity 2 the second
             // state is named H, and under 3 it is named M.
@@ -212,26 +212,26 @@ namespace ObdaLio.Table
             {
                 case 2:
                     {
-                        table.AddColumn("Ratio H/L", 70, ColumnType.Decimal, "The ratio between two heavy and light label partners.");
-                        table.AddColumn("Ratio H/L normalized", 70, ColumnType.Decimal, "Normalized ratio between two medium and light label partners. " +
+                        table.AddColumn("Ratio H/L", 70, ColumnType.Double, "The ratio between two heavy and light label partners.");
+                        table.AddColumn("Ratio H/L normalized", 70, ColumnType.Double, "Normalized ratio between two medium and light label partners. " +
                                                                                         "The median of the total ratio population was shifted to 1.");
                         table.AddColumn("Ratio H/L shift", 70, ColumnType.Integer, "");
                         break;
                     }
                 case 3:
                     {
-                        table.AddColumn("Ratio M/L", 70, ColumnType.Decimal, "The ratio between two medium and light label partners.");
-                        table.AddColumn("Ratio M/L normalized", 70, ColumnType.Decimal, "Normalized ratio between two heavy and light label partners. " +
+                        table.AddColumn("Ratio M/L", 70, ColumnType.Double, "The ratio between two medium and light label partners.");
+                        table.AddColumn("Ratio M/L normalized", 70, ColumnType.Double, "Normalized ratio between two heavy and light label partners. " +
                                                                                         "The median of the total ratio population was shifted to 1.");
                         table.AddColumn("Ratio M/L shift", 70, ColumnType.Integer, "");
 
-                        table.AddColumn("Ratio H/L", 70, ColumnType.Decimal, "The ratio between two heavy and light label partners.");
-                        table.AddColumn("Ratio H/L normalized", 70, ColumnType.Decimal, "Normalized ratio between two medium and light label partners. " +
+                        table.AddColumn("Ratio H/L", 70, ColumnType.Double, "The ratio between two heavy and light label partners.");
+                        table.AddColumn("Ratio H/L normalized", 70, ColumnType.Double, "Normalized ratio between two medium and light label partners. " +
                                                                                         "The median of the total ratio population was shifted to 1.");
                         table.AddColumn("Ratio H/L shift", 70, ColumnType.Integer, "");
 
-                        table.AddColumn("Ratio H/M", 70, ColumnType.Decimal, "The ratio between two heavy and medium label partners.");
-                        table.AddColumn("Ratio H/M normalized", 70, ColumnType.Decimal, "Normalized ratio between two heavy and medium label partners. " +
+                        table.AddColumn("Ratio H/M", 70, ColumnType.Double, "The ratio between two heavy and medium label partners.");
+                        table.AddColumn("Ratio H/M normalized", 70, ColumnType.Double, "Normalized ratio between two heavy and medium label partners. " +
                                                                                         "The median of the total ratio population was shifted to 1.");
                         table.AddColumn("Ratio H/M shift", 70, ColumnType.Integer, "");
 
@@ -242,34 +242,34 @@ namespace ObdaLio.Table
             {
                 case 1:
                     {
-                        table.AddColumn("Intensity", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence." +
+                        table.AddColumn("Intensity", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence." +
                                                                              " In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
                         break;
                     }
                 case 2:
                     {
-                        table.AddColumn("Intensity", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence." +
+                        table.AddColumn("Intensity", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence." +
                                                                              " In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                        table.AddColumn("Intensity L", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
-                        table.AddColumn("Intensity H", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
+                        table.AddColumn("Intensity L", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
+                        table.AddColumn("Intensity H", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
                         break;
                     }
                 case 3:
                     {
-                        table.AddColumn("Intensity", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
+                        table.AddColumn("Intensity", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                                                                              "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
-                        table.AddColumn("Intensity L", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
-                        table.AddColumn("Intensity M", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium label partner.");
-                        table.AddColumn("Intensity H", 70, ColumnType.Decimal, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
+                        table.AddColumn("Intensity L", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
+                        table.AddColumn("Intensity M", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium label partner.");
+                        table.AddColumn("Intensity H", 70, ColumnType.Double, "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
                         break;
                     }
             }
             AddReporterColumns(mqpar, table);
-            table.AddColumn("Reverse", 50, ColumnType.Category, "When marked with '+', this particular peptide was found to be part of " +
+            table.AddColumn("Reverse", 50, ColumnType.String, "When marked with '+', this particular peptide was found to be part of " +
                                                                 "a protein derived from the reversed part of the decoy database. These should be removed for further data analysis.");
-            table.AddColumn("Potential contaminant", 50, ColumnType.Category, "When marked with '+', this particular peptide was found to be part of a commonly occurring contaminant. These should be removed for further data analysis.");
+            table.AddColumn("Potential contaminant", 50, ColumnType.String, "When marked with '+', this particular peptide was found to be part of a commonly occurring contaminant. These should be removed for further data analysis.");
             table.AddColumn("id", 45, ColumnType.Integer, "A unique (consecutive) identifier for each row in the evidence table, which is used to cross-link the information in this file with the information stored in the other files.");
-            table.AddColumn("Protein group IDs", 100, ColumnType.Annotation, "The identifier of the protein-group this redundant peptide sequence is associated with, " +
+            table.AddColumn("Protein group IDs", 100, ColumnType.String, "The identifier of the protein-group this redundant peptide sequence is associated with, " +
                                                                              "which can be used to look up the extended protein information in the file 'proteinGroups.txt'.\n" +
                                                                              "As a single peptide can be linked to multiple proteins (e.g. in the case of razor-proteins), multiple id’s can be " +
                                                                              "stored here separated by a semicolon.\n" +
@@ -277,14 +277,14 @@ namespace ObdaLio.Table
             table.AddColumn("Peptide ID", 45, ColumnType.Integer, "The identifier of the non-redundant peptide sequence.");
             table.AddColumn("Mod. peptide ID", 45, ColumnType.Integer, "Identifier of the associated modification summary stored in" +
                                                                        " the file 'modificationSpecificPeptides.txt'.");
-            table.AddColumn("MS/MS IDs", 45, ColumnType.Annotation, "Identifier(s) of the associated MS/MS " +
+            table.AddColumn("MS/MS IDs", 45, ColumnType.String, "Identifier(s) of the associated MS/MS " +
                                                                     "summary(s) stored in the file 'msms.txt'.");
-            table.AddColumn("Best MS/MS", 45, ColumnType.Annotation, "Identifier(s) of the best MS/MS " +
+            table.AddColumn("Best MS/MS", 45, ColumnType.String, "Identifier(s) of the best MS/MS " +
                                                                      "associated spectrum stored in the file 'msms.txt'.");
-            table.AddColumn("AIF MS/MS IDs", 45, ColumnType.Annotation, "Identifier(s) of the associated All Ion Fragmentation MS/MS " +
+            table.AddColumn("AIF MS/MS IDs", 45, ColumnType.String, "Identifier(s) of the associated All Ion Fragmentation MS/MS " +
                                                                         "summary(s) stored in the file 'aifMsms.txt'.");
             foreach (string intMod in intMods)
-                table.AddColumn(intMod + " site IDs", 45, ColumnType.Annotation, "Identifier(s) of the modification summary stored in " +
+                table.AddColumn(intMod + " site IDs", 45, ColumnType.String, "Identifier(s) of the modification summary stored in " +
                                                                                  "the file '" + intMod + "Sites.txt'.");
         }
 
@@ -301,11 +301,11 @@ namespace ObdaLio.Table
         private static void AddReporterColumns(int mult, ITable table)
         {
             for (int i = 0; i < mult; i++)
-                table.AddColumn("Reporter intensity " + i, 70, ColumnType.Decimal, "");
+                table.AddColumn("Reporter intensity " + i, 70, ColumnType.Double, "");
             for (int i = 0; i < mult; i++)
-                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.Decimal, "");
-            table.AddColumn("Reporter PIF", 70, ColumnType.Number, "");
-            table.AddColumn("Reporter fraction", 70, ColumnType.Number, "");
+                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.Double, "");
+            table.AddColumn("Reporter PIF", 70, ColumnType.Double, "");
+            table.AddColumn("Reporter fraction", 70, ColumnType.Double, "");
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace ObdaLio.Table
             table.Description = "";
             table.AddColumn("Raw file", 200, ColumnType.String, "", Visibility.Visible);
             table.AddColumn("m/z", 70, ColumnType.Double, "", Visibility.Visible);
-            table.AddColumn("Charge", 70, ColumnType.Int32, "", Visibility.Visible);
+            table.AddColumn("Charge", 70, ColumnType.Integer, "", Visibility.Visible);
             table.AddColumn("Retention time", 70, ColumnType.Double, "", Visibility.Visible);
             table.AddColumn("m/z (feature)", 70, ColumnType.Double, "", Visibility.Visible);
             table.AddColumn("Mass error [ppm]", 70, ColumnType.Double, "", Visibility.Visible);

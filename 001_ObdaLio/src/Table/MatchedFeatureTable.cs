@@ -44,11 +44,11 @@ namespace ObdaLio.Table
             table.Description = @"The matched features table contains information "
                                     + @"on peptide features that have been combined"
                                     + @"by 'matching between runs' among the processed raw-files.";
-            table.AddColumn("m/z", 70, ColumnType.DOUBLE);
-            table.AddColumn("Mass", 70, ColumnType.DOUBLE);
-            table.AddColumn("Charge", 70, ColumnType.INT);
+            table.AddColumn("m/z", 70, ColumnType.Double);
+            table.AddColumn("Mass", 70, ColumnType.Double);
+            table.AddColumn("Charge", 70, ColumnType.Integer);
             table.AddColumn("Calibrated retention time", 70,
-                ColumnType.DOUBLE);
+                ColumnType.Double);
             // Ratio columns exist only for multiplicity 2 or 3. A singlet setup gets no ratio
             // columns, and Fill writes none for it either.
             AddRatioColumns(mqpar, table, null);
@@ -125,12 +125,12 @@ namespace ObdaLio.Table
                 // Totals are typed as normalized only when experiments exist. Otherwise they are
                 // typed as not logable.
                 table.AddColumn("Reporter intensity " + i, 70,
-                    hasExperiments ? ColumnType.NORMALIZED_DOUBLE
-                        : ColumnType.DOUBLE_NOT_LOGABLE);
+                    hasExperiments ? ColumnType.Double
+                        : ColumnType.Double);
                 table.AddColumn("Reporter intensity not corrected " + i,
-                    70, ColumnType.NORMALIZED_DOUBLE);
+                    70, ColumnType.Double);
                 table.AddColumn("Reporter intensity count " + i,
-                    70, ColumnType.INT);
+                    70, ColumnType.Integer);
             }
         }
 
@@ -145,13 +145,13 @@ namespace ObdaLio.Table
             {
                 table.AddColumn("Reporter intensity " + i + " " + exp,
                     70,
-                    ColumnType.DOUBLE_NOT_LOGABLE);
+                    ColumnType.Double);
                 table.AddColumn("Reporter intensity not corrected " + i + " " + exp,
                     70,
-                    ColumnType.NORMALIZED_DOUBLE);
+                    ColumnType.Double);
                 table.AddColumn("Reporter intensity count " + i + " " + exp,
                     70,
-                    ColumnType.INT);
+                    ColumnType.Integer);
             }
         }
 
@@ -194,17 +194,17 @@ namespace ObdaLio.Table
         private static void AddTripletIntensityColumns(ITable table, string exp)
         {
             table.AddColumn("Intensity " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
             table.AddColumn("Intensity L " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
             table.AddColumn("Intensity M " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium label partner.");
             table.AddColumn("Intensity H " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
         }
 
@@ -216,17 +216,17 @@ namespace ObdaLio.Table
         private static void AddTripletIntensityColumns(ITable table)
         {
             table.AddColumn("Intensity", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
             table.AddColumn("Intensity L", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
             table.AddColumn("Intensity M", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium label partner.");
             table.AddColumn("Intensity H", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
         }
 
@@ -238,14 +238,14 @@ namespace ObdaLio.Table
         private static void AddDoubletIntensityColumns(ITable table, string exp)
         {
             table.AddColumn("Intensity " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
             table.AddColumn("Intensity L " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
             table.AddColumn("Intensity H " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
         }
 
@@ -253,14 +253,14 @@ namespace ObdaLio.Table
         private static void AddDoubletIntensityColumns(ITable table)
         {
             table.AddColumn("Intensity", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
             table.AddColumn("Intensity L", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.");
             table.AddColumn("Intensity H", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.");
         }
 
@@ -271,7 +271,7 @@ namespace ObdaLio.Table
         private static void AddSingletIntensityColumns(ITable table, string exp)
         {
             table.AddColumn("Intensity " + exp, 70,
-                ColumnType.DOUBLE_NOT_LOGABLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
         }
@@ -283,7 +283,7 @@ namespace ObdaLio.Table
         private static void AddSingletIntensityColumns(ITable table)
         {
             table.AddColumn("Intensity", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 @"Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. " +
                 "In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.");
         }
@@ -296,38 +296,38 @@ namespace ObdaLio.Table
         private static void AddTripletRatioColumns(ITable table, string exp)
         {
             table.AddColumn("Ratio M/L " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE, "The ratio between two medium and light label partners.");
+                ColumnType.Double, "The ratio between two medium and light label partners.");
             table.AddColumn("Ratio M/L normalized " + exp,
                 70,
-                ColumnType.DOUBLE_NOT_LOGABLE,
+                ColumnType.Double,
                 "The ratio between two medium and light label partners.");
             table.AddColumn("Ratio M/L count " + exp, 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio M/L iso-count " + exp,
-                50, ColumnType.INT,
+                50, ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/L " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE, "The ratio between two heavy and light label partners.");
+                ColumnType.Double, "The ratio between two heavy and light label partners.");
             table.AddColumn("Ratio H/L normalized " + exp,
                 70,
-                ColumnType.DOUBLE_NOT_LOGABLE,
+                ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L count " + exp, 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
             table.AddColumn("Ratio H/L iso-count " + exp,
-                50, ColumnType.INT,
+                50, ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
             table.AddColumn("Ratio H/M " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "The ratio between two heavy and medium label partners.");
             table.AddColumn("Ratio H/M normalized " + exp,
                 70,
-                ColumnType.DOUBLE_NOT_LOGABLE,
+                ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/M count " + exp, 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/M iso-count " + exp,
-                50, ColumnType.INT,
+                50, ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
         }
 
@@ -339,16 +339,16 @@ namespace ObdaLio.Table
         private static void AddDoubletRatioColumns(ITable table, string exp)
         {
             table.AddColumn("Ratio H/L " + exp, 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
             table.AddColumn("Ratio H/L normalized " + exp,
                 70,
-                ColumnType.DOUBLE_NOT_LOGABLE,
+                ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L count " + exp, 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/L iso-count " + exp,
-                50, ColumnType.INT,
+                50, ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
         }
 
@@ -361,38 +361,38 @@ namespace ObdaLio.Table
         {
             bool hasExperiments = mqpar.HasExperiments;
             table.AddColumn("Ratio M/L", 70,
-                ColumnType.NORMALIZED_DOUBLE, "The ratio between two medium and light label partners.");
+                ColumnType.Double, "The ratio between two medium and light label partners.");
             table.AddColumn("Ratio M/L normalized", 70,
-                hasExperiments ? ColumnType.NORMALIZED_DOUBLE 
-                        : ColumnType.DOUBLE_NOT_LOGABLE,
+                hasExperiments ? ColumnType.Double 
+                        : ColumnType.Double,
                 "Normalized ratio between two heavy and light label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio M/L count", 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio M/L iso-count", 50,
-                ColumnType.INT,
+                ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
             table.AddColumn("Ratio H/L", 70,
-                ColumnType.NORMALIZED_DOUBLE, "The ratio between two heavy and light label partners.");
+                ColumnType.Double, "The ratio between two heavy and light label partners.");
             table.AddColumn("Ratio H/L normalized", 70,
-                hasExperiments ? ColumnType.NORMALIZED_DOUBLE 
-                        : ColumnType.DOUBLE_NOT_LOGABLE,
+                hasExperiments ? ColumnType.Double 
+                        : ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L count", 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/L iso-count", 50,
-                ColumnType.INT,
+                ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
             table.AddColumn("Ratio H/M", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "The ratio between two heavy and medium label partners.");
             table.AddColumn("Ratio H/M normalized", 70,
-                hasExperiments ? ColumnType.NORMALIZED_DOUBLE 
-                        : ColumnType.DOUBLE_NOT_LOGABLE,
+                hasExperiments ? ColumnType.Double 
+                        : ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/M count", 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/M iso-count", 50,
-                ColumnType.INT,
+                ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
         }
 
@@ -405,16 +405,16 @@ namespace ObdaLio.Table
         {
             bool hasExperiments = mqpar.HasExperiments;
             table.AddColumn("Ratio H/L", 70,
-                ColumnType.NORMALIZED_DOUBLE,
+                ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
             table.AddColumn("Ratio H/L normalized", 70,
-                hasExperiments ? ColumnType.NORMALIZED_DOUBLE
-                        : ColumnType.DOUBLE_NOT_LOGABLE, 
+                hasExperiments ? ColumnType.Double
+                        : ColumnType.Double, 
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L count", 50,
-                ColumnType.INT, "Number of redundant peptides (MS1 features) used for quantitation.");
+                ColumnType.Integer, "Number of redundant peptides (MS1 features) used for quantitation.");
             table.AddColumn("Ratio H/L iso-count", 50,
-                ColumnType.INT,
+                ColumnType.Integer,
                 "Number of redundant peptides (MS1 features) used for quantitation that are quantified with the re-quantify method.");
         }
 

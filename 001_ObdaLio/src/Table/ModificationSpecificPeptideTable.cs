@@ -330,7 +330,7 @@ namespace ObdaLio.Table
             for (int i = 0; i < mult; i++)
             {
                 table.AddColumn(
-                    "Reporter intensity " + i, 70, hasExp ? ColumnType.Float : ColumnType.ShadedDouble, "",
+                    "Reporter intensity " + i, 70, hasExp ? ColumnType.Float : ColumnType.Double, "",
                     System.Windows.Visibility.Visible);
                 table.AddColumn(
                     "Reporter intensity not corrected " + i, 70, ColumnType.Float, "",
@@ -347,7 +347,7 @@ namespace ObdaLio.Table
             for (int i = 0; i < mult; i++)
             {
                 table.AddColumn(
-                    "Reporter intensity " + i + " " + exp, 70, ColumnType.ShadedDouble, "",
+                    "Reporter intensity " + i + " " + exp, 70, ColumnType.Double, "",
                     System.Windows.Visibility.Visible);
                 table.AddColumn(
                     "Reporter intensity not corrected " + i + " " + exp, 70, ColumnType.Float, "",
@@ -540,7 +540,7 @@ namespace ObdaLio.Table
         private static void AddSingletIntensityColumns(ITable table, string exp)
         {
             table.AddColumn(
-                "Intensity " + exp, 70, ColumnType.ShadedDouble,
+                "Intensity " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the identified AA sequence. In case of a labeled experiment this is the total intensity of all the isotopic patterns in the label cluster.",
                 System.Windows.Visibility.Visible);
         }
@@ -601,7 +601,7 @@ namespace ObdaLio.Table
             // In triplet ratio columns, the description for "M/L normalized" speaks of heavy and
             // light, while the one for "H/L normalized" speaks of medium and light.
             table.AddColumn(
-                "Ratio M/L normalized " + exp, 70, ColumnType.ShadedDouble,
+                "Ratio M/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two heavy and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -626,7 +626,7 @@ namespace ObdaLio.Table
                 "Ratio H/L " + exp, 70, ColumnType.Float,
                 "The ratio between two heavy and light label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/L normalized " + exp, 70, ColumnType.ShadedDouble,
+                "Ratio H/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -651,7 +651,7 @@ namespace ObdaLio.Table
                 "Ratio H/M " + exp, 70, ColumnType.Float,
                 "The ratio between two heavy and medium label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/M normalized " + exp, 70, ColumnType.ShadedDouble,
+                "Ratio H/M normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -680,7 +680,7 @@ namespace ObdaLio.Table
                 "Ratio H/L " + exp, 70, ColumnType.Float,
                 "The ratio between two heavy and light label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/L normalized " + exp, 70, ColumnType.ShadedDouble,
+                "Ratio H/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -712,7 +712,7 @@ namespace ObdaLio.Table
             // Normalized ratios are shaded only when there are no experiments. Otherwise the
             // per-experiment normalized columns carry the shading.
             table.AddColumn(
-                "Ratio M/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.ShadedDouble,
+                "Ratio M/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.Double,
                 "Normalized ratio between two heavy and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -736,7 +736,7 @@ namespace ObdaLio.Table
                 "Ratio H/L", 70, ColumnType.Float,
                 "The ratio between two heavy and light label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.ShadedDouble,
+                "Ratio H/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -760,7 +760,7 @@ namespace ObdaLio.Table
                 "Ratio H/M", 70, ColumnType.Float,
                 "The ratio between two heavy and medium label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/M normalized", 70, hasExp ? ColumnType.Float : ColumnType.ShadedDouble,
+                "Ratio H/M normalized", 70, hasExp ? ColumnType.Float : ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(
@@ -789,7 +789,7 @@ namespace ObdaLio.Table
                 "Ratio H/L", 70, ColumnType.Float,
                 "The ratio between two heavy and light label partners.", System.Windows.Visibility.Visible);
             table.AddColumn(
-                "Ratio H/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.ShadedDouble,
+                "Ratio H/L normalized", 70, hasExp ? ColumnType.Float : ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the total ratio population was shifted to 1.",
                 System.Windows.Visibility.Visible);
             table.AddColumn(

@@ -38,11 +38,11 @@ namespace ObdaLio.Table
             bool hasGene = combinedData.HasGeneNames;
             bool hasProtein = combinedData.HasProteinNames;
             // These column names must match the keys FillTable assigns to each row.
-            table.AddColumn("Raw file", 120, ColumnType.TEXT,
+            table.AddColumn("Raw file", 120, ColumnType.String,
                 "Name of the RAW file the spectral MS/MS data was extracted from.", Visibility.Visible);
-            table.AddColumn("Scan number", 70, ColumnType.INTEGER,
+            table.AddColumn("Scan number", 70, ColumnType.Integer,
                 "RAW file derived scan number for the MS/MS spectrum.", Visibility.Visible);
-            table.AddColumn("Retention time", 70, ColumnType.DOUBLE,
+            table.AddColumn("Retention time", 70, ColumnType.Double,
                 "Time point along the elution profile at which the MS/MS data was recorded.", Visibility.Visible);
         }
 

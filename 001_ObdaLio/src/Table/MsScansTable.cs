@@ -130,10 +130,10 @@ namespace ObdaLio.Table
                 table.AddColumn("MS/MS identification rate [%]", 70, ColumnType.Float,
                     "The percentage of tandem MS scans that were identified.", Visibility.Visible);
             }
-            table.AddColumn("Intens Comp Factor", 80, ColumnType.Scientific, "Taken from the Thermo RAW file.", Visibility.Visible);
-            table.AddColumn("CTCD Comp", 80, ColumnType.Scientific, "Taken from the Thermo RAW file.", Visibility.Visible);
-            table.AddColumn("RawOvFtT", 80, ColumnType.Scientific, "For Thermo Fisher only. TIC estimation done with the orbitrap cell.", Visibility.Visible);
-            table.AddColumn("AGC Fill", 80, ColumnType.Scientific, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("Intens Comp Factor", 80, ColumnType.Double, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("CTCD Comp", 80, ColumnType.Double, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("RawOvFtT", 80, ColumnType.Double, "For Thermo Fisher only. TIC estimation done with the orbitrap cell.", Visibility.Visible);
+            table.AddColumn("AGC Fill", 80, ColumnType.Double, "Taken from the Thermo RAW file.", Visibility.Visible);
         }
 
         /// <summary>

@@ -49,112 +49,112 @@ namespace ObdaLio.Table
             bool hasGeneNames = combinedData.HasGeneNames;
             bool hasProteinNames = combinedData.HasProteinNames;
 
-            table.AddColumn("Raw file", 120, ColumnType.S, "Name of the RAW file the spectral MS/MS data was extracted from.", Visibility.Visible);
-            table.AddColumn("Scan number", 70, ColumnType.I32, "RAW file derived scan number for the MS/MS spectrum.", Visibility.Visible);
-            table.AddColumn("Retention time", 70, ColumnType.F64, "Time point along the elution profile at which the MS/MS data was recorded.", Visibility.Visible);
-            table.AddColumn("Ion injection time", 70, ColumnType.F64, "The ion inject time for the MS/MS scan. This can be used to determine if this time equals to the maximum ion inject time, general indicative of a lower quality spectrum.", Visibility.Visible);
-            table.AddColumn("Total ion current", 70, ColumnType.F64, "The total ion current of the MS/MS scan. For Thermo data this value is calculated by summing all the intensity values found in the mass spectral data, which is different from the Xcalibur reported TIC (Xcalibur TIC is about 25% of the value reported here).", Visibility.Visible);
-            table.AddColumn("Collision energy", 70, ColumnType.F64, "The collision energy used for the fragmentation that resulted in this MS/MS scan.", Visibility.Visible);
-            table.AddColumn("Summations", 70, ColumnType.F64, "For time of flight instruments only.", Visibility.Visible);
-            table.AddColumn("Base peak intensity", 70, ColumnType.F64, "The intensity of the most intense ion in the spectrum.", Visibility.Visible);
-            table.AddColumn("Elapsed time", 70, ColumnType.F64, "The time the MS/MS scan took to complete.", Visibility.Visible);
-            table.AddColumn("Identified", 50, ColumnType.S, "When marked with '+' this particular MS/MS scan was identified as a peptide; when marked with ‘-‘ no identification was made.", Visibility.Visible);
-            table.AddColumn("MS/MS IDs", 50, ColumnType.I32, "Unique identifier linking this identification to the MS/MS scans.", Visibility.Visible);
-            table.AddColumn("Sequence", 200, ColumnType.VS, "The identified AA sequence of the peptide.", Visibility.Visible);
-            table.AddColumn("Length", 80, ColumnType.I32, "The length of the sequence stored in the column “Sequence”.", Visibility.Visible);
-            table.AddColumn("Filtered peaks", 200, ColumnType.I32, "Number of peaks after the 'top X per 100 Da' filtering.", Visibility.Visible);
-            table.AddColumn("m/z", 80, ColumnType.F64, "Recalibrated m/z of the precursor ion.", Visibility.Visible);
-            table.AddColumn("Mass", 80, ColumnType.F64, "Charge corrected mass of the precursor ion.", Visibility.Visible);
-            table.AddColumn("Charge", 80, ColumnType.I32, "Charge state of the precursor ion.", Visibility.Visible);
-            table.AddColumn("Type", 80, ColumnType.S, "The type of precursor ion as identified by DorleRa. ISO – isotopic cluster.\nPEAK – single peak.\nMULTI – labeling cluster.", Visibility.Visible);
-            table.AddColumn("Fragmentation", 80, ColumnType.S, "The type of fragmentation used to create the MS/MS spectrum. CID – Collision Induced Dissociation.\nHCD – High energy Collision induced Dissociation.\nETD – Electron Transfer Dissociation.", Visibility.Visible);
-            table.AddColumn("Mass analyzer", 70, ColumnType.S, "The mass analyzer used to record the MS/MS spectrum. ITMS – Ion trap.\nFTMS – Fourier transform ICR or orbitrap cell.\nTOF – Time of flight.", Visibility.Visible);
-            table.AddColumn("Parent intensity fraction", 70, ColumnType.F64, "The percentage the parent ion intensity makes up of the total intensity in the selection window.", Visibility.Visible);
-            table.AddColumn("Fraction of total spectrum", 70, ColumnType.F64, "The percentage the parent ion intensity makes up of the total intensity of the whole MS spectrum.", Visibility.Visible);
-            table.AddColumn("Base peak fraction", 70, ColumnType.F64, "The percentage the parent ion intensity in comparison to the highest peak in he MS spectrum.", Visibility.Visible);
-            table.AddColumn("Precursor full scan number", 70, ColumnType.I32, "The full scan number where the precursor ion was selected for fragmentation.", Visibility.Visible);
-            table.AddColumn("Precursor intensity", 70, ColumnType.F64, "The intensity of the precursor ion at the scannumber it was selected.", Visibility.Visible);
-            table.AddColumn("Precursor apex fraction", 70, ColumnType.F64, "The fraction the intensity of the precursor ion makes up of the peak (apex) intensity.", Visibility.Visible);
-            table.AddColumn("Precursor apex offset", 70, ColumnType.I32, "How many full scans the precursor ion is offset from the peak (apex) position.", Visibility.Visible);
-            table.AddColumn("Precursor apex offset time", 70, ColumnType.F64, "How much time the precursor ion is offset from the peak (apex) position.", Visibility.Visible);
-            table.AddColumn("Scan event number", 80, ColumnType.I32, "This number indicates which MS/MS scan this one is in the consecutive order of the MS/MS scans that are acquired after an MS scan.", Visibility.Visible);
-            table.AddColumn("Modifications", 120, ColumnType.VS, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to ‘unmodified’.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
-            table.AddColumn("Modified sequence", 200, ColumnType.VS, "Sequence representation of the peptide including location(s) of modified AAs.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
-            table.AddColumn("Proteins", 120, ColumnType.VS, "Identifiers of proteins this peptide is associated with.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
-            table.AddColumn("Score", 80, ColumnType.F64, "The score of the identification (higher is better).\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
+            table.AddColumn("Raw file", 120, ColumnType.String, "Name of the RAW file the spectral MS/MS data was extracted from.", Visibility.Visible);
+            table.AddColumn("Scan number", 70, ColumnType.Integer, "RAW file derived scan number for the MS/MS spectrum.", Visibility.Visible);
+            table.AddColumn("Retention time", 70, ColumnType.Double, "Time point along the elution profile at which the MS/MS data was recorded.", Visibility.Visible);
+            table.AddColumn("Ion injection time", 70, ColumnType.Double, "The ion inject time for the MS/MS scan. This can be used to determine if this time equals to the maximum ion inject time, general indicative of a lower quality spectrum.", Visibility.Visible);
+            table.AddColumn("Total ion current", 70, ColumnType.Double, "The total ion current of the MS/MS scan. For Thermo data this value is calculated by summing all the intensity values found in the mass spectral data, which is different from the Xcalibur reported TIC (Xcalibur TIC is about 25% of the value reported here).", Visibility.Visible);
+            table.AddColumn("Collision energy", 70, ColumnType.Double, "The collision energy used for the fragmentation that resulted in this MS/MS scan.", Visibility.Visible);
+            table.AddColumn("Summations", 70, ColumnType.Double, "For time of flight instruments only.", Visibility.Visible);
+            table.AddColumn("Base peak intensity", 70, ColumnType.Double, "The intensity of the most intense ion in the spectrum.", Visibility.Visible);
+            table.AddColumn("Elapsed time", 70, ColumnType.Double, "The time the MS/MS scan took to complete.", Visibility.Visible);
+            table.AddColumn("Identified", 50, ColumnType.String, "When marked with '+' this particular MS/MS scan was identified as a peptide; when marked with ‘-‘ no identification was made.", Visibility.Visible);
+            table.AddColumn("MS/MS IDs", 50, ColumnType.Integer, "Unique identifier linking this identification to the MS/MS scans.", Visibility.Visible);
+            table.AddColumn("Sequence", 200, ColumnType.String, "The identified AA sequence of the peptide.", Visibility.Visible);
+            table.AddColumn("Length", 80, ColumnType.Integer, "The length of the sequence stored in the column “Sequence”.", Visibility.Visible);
+            table.AddColumn("Filtered peaks", 200, ColumnType.Integer, "Number of peaks after the 'top X per 100 Da' filtering.", Visibility.Visible);
+            table.AddColumn("m/z", 80, ColumnType.Double, "Recalibrated m/z of the precursor ion.", Visibility.Visible);
+            table.AddColumn("Mass", 80, ColumnType.Double, "Charge corrected mass of the precursor ion.", Visibility.Visible);
+            table.AddColumn("Charge", 80, ColumnType.Integer, "Charge state of the precursor ion.", Visibility.Visible);
+            table.AddColumn("Type", 80, ColumnType.String, "The type of precursor ion as identified by DorleRa. ISO – isotopic cluster.\nPEAK – single peak.\nMULTI – labeling cluster.", Visibility.Visible);
+            table.AddColumn("Fragmentation", 80, ColumnType.String, "The type of fragmentation used to create the MS/MS spectrum. CID – Collision Induced Dissociation.\nHCD – High energy Collision induced Dissociation.\nETD – Electron Transfer Dissociation.", Visibility.Visible);
+            table.AddColumn("Mass analyzer", 70, ColumnType.String, "The mass analyzer used to record the MS/MS spectrum. ITMS – Ion trap.\nFTMS – Fourier transform ICR or orbitrap cell.\nTOF – Time of flight.", Visibility.Visible);
+            table.AddColumn("Parent intensity fraction", 70, ColumnType.Double, "The percentage the parent ion intensity makes up of the total intensity in the selection window.", Visibility.Visible);
+            table.AddColumn("Fraction of total spectrum", 70, ColumnType.Double, "The percentage the parent ion intensity makes up of the total intensity of the whole MS spectrum.", Visibility.Visible);
+            table.AddColumn("Base peak fraction", 70, ColumnType.Double, "The percentage the parent ion intensity in comparison to the highest peak in he MS spectrum.", Visibility.Visible);
+            table.AddColumn("Precursor full scan number", 70, ColumnType.Integer, "The full scan number where the precursor ion was selected for fragmentation.", Visibility.Visible);
+            table.AddColumn("Precursor intensity", 70, ColumnType.Double, "The intensity of the precursor ion at the scannumber it was selected.", Visibility.Visible);
+            table.AddColumn("Precursor apex fraction", 70, ColumnType.Double, "The fraction the intensity of the precursor ion makes up of the peak (apex) intensity.", Visibility.Visible);
+            table.AddColumn("Precursor apex offset", 70, ColumnType.Integer, "How many full scans the precursor ion is offset from the peak (apex) position.", Visibility.Visible);
+            table.AddColumn("Precursor apex offset time", 70, ColumnType.Double, "How much time the precursor ion is offset from the peak (apex) position.", Visibility.Visible);
+            table.AddColumn("Scan event number", 80, ColumnType.Integer, "This number indicates which MS/MS scan this one is in the consecutive order of the MS/MS scans that are acquired after an MS scan.", Visibility.Visible);
+            table.AddColumn("Modifications", 120, ColumnType.String, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to ‘unmodified’.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
+            table.AddColumn("Modified sequence", 200, ColumnType.String, "Sequence representation of the peptide including location(s) of modified AAs.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
+            table.AddColumn("Proteins", 120, ColumnType.String, "Identifiers of proteins this peptide is associated with.\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
+            table.AddColumn("Score", 80, ColumnType.Double, "The score of the identification (higher is better).\n\nNote: This column only set when this MS/MS spectrum has been identified.", Visibility.Visible);
 
             // The optional column blocks here must be added under exactly the same mqpar and
             // combinedData flags that FillTable uses. Otherwise rows write to missing columns or
             // leave extra columns empty.
             if (mqpar.HasFractions)
             {
-                table.AddColumn("Fraction", 60, ColumnType.I32, "The identifier of the fraction the sample was taken from.", Visibility.Visible);
+                table.AddColumn("Fraction", 60, ColumnType.Integer, "The identifier of the fraction the sample was taken from.", Visibility.Visible);
             }
             string[] textColumnNames = mqpar.HasExperiments ? new string[] { "Experiment" } : new string[] { };
             foreach (string textColumnName in textColumnNames)
             {
-                table.AddColumn(textColumnName, 35, ColumnType.VS, "", Visibility.Visible);
+                table.AddColumn(textColumnName, 35, ColumnType.String, "", Visibility.Visible);
             }
 
             //de novo sequencing results
             if (mqpar.deNovoSequencing)
             {
-                table.AddColumn("DN Sequence", 50, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DN Score", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN Normalized Score", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN nterm mass", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN cterm mass", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN Sequence2", 50, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DN Score2", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN Normalized Score2", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN nterm mass2", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN cterm mass2", 50, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DN Score diff", 50, ColumnType.F64, "", Visibility.Visible);
+                table.AddColumn("DN Sequence", 50, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DN Score", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN Normalized Score", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN nterm mass", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN cterm mass", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN Sequence2", 50, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DN Score2", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN Normalized Score2", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN nterm mass2", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN cterm mass2", 50, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DN Score diff", 50, ColumnType.Double, "", Visibility.Visible);
             }
 
             //dependent peptides
             if (mqpar.dependentPeptides)
             {
-                table.AddColumn("DP Mass Difference", 70, ColumnType.F64, "This dependent peptide's mass difference to the associated identified peptide.", Visibility.Visible);
-                table.AddColumn("DP Time Difference", 70, ColumnType.F64, "This dependent peptide's time difference to the associated identified peptide.", Visibility.Visible);
-                table.AddColumn("DP Score", 70, ColumnType.F64, "The andromeda identification score.", Visibility.Visible);
-                table.AddColumn("DP PEP", 70, ColumnType.F32, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is more significant.", Visibility.Visible);
-                table.AddColumn("DP Positional Probability", 70, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DP Base Sequence", 70, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DP Probabilities", 70, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DP AA", 70, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DP Base Scan Number", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Mod Scan Number", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Decoy", 70, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DP Proteins", 100, ColumnType.VS, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Index", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Mass", 70, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Mass SD", 70, ColumnType.F64, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Size Total", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Size Forward", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Cluster Size Reverse", 70, ColumnType.I32, "", Visibility.Visible);
-                table.AddColumn("DP Modification", 70, ColumnType.VS, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to 'unmodified'.", Visibility.Visible);
-                table.AddColumn("DP Peptide Length Difference", 70, ColumnType.I32, "", Visibility.Visible);
+                table.AddColumn("DP Mass Difference", 70, ColumnType.Double, "This dependent peptide's mass difference to the associated identified peptide.", Visibility.Visible);
+                table.AddColumn("DP Time Difference", 70, ColumnType.Double, "This dependent peptide's time difference to the associated identified peptide.", Visibility.Visible);
+                table.AddColumn("DP Score", 70, ColumnType.Double, "The andromeda identification score.", Visibility.Visible);
+                table.AddColumn("DP PEP", 70, ColumnType.Float, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is more significant.", Visibility.Visible);
+                table.AddColumn("DP Positional Probability", 70, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DP Base Sequence", 70, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DP Probabilities", 70, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DP AA", 70, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DP Base Scan Number", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Mod Scan Number", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Decoy", 70, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DP Proteins", 100, ColumnType.String, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Index", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Mass", 70, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Mass SD", 70, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Size Total", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Size Forward", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Cluster Size Reverse", 70, ColumnType.Integer, "", Visibility.Visible);
+                table.AddColumn("DP Modification", 70, ColumnType.String, "Post-translational modifications contained within the sequence. When no modifications exist, this is set to 'unmodified'.", Visibility.Visible);
+                table.AddColumn("DP Peptide Length Difference", 70, ColumnType.Integer, "", Visibility.Visible);
                 // The gene and protein name columns depend on combinedData, not on mqpar.
                 // FillTable reads the same flags again.
                 if (hasGeneNames)
                 {
-                    table.AddColumn("DP Gene Names", 80, ColumnType.VS, "Names of proteins the identified peptide is associated with.", Visibility.Visible);
+                    table.AddColumn("DP Gene Names", 80, ColumnType.String, "Names of proteins the identified peptide is associated with.", Visibility.Visible);
                 }
                 if (hasProteinNames)
                 {
-                    table.AddColumn("DP Protein Names", 80, ColumnType.VS, "Descriptions of the proteins the identified peptide is associated with.", Visibility.Visible);
+                    table.AddColumn("DP Protein Names", 80, ColumnType.String, "Descriptions of the proteins the identified peptide is associated with.", Visibility.Visible);
                 }
             }
 
             // The diagnostic and index columns are always added last, after every optional block.
-            table.AddColumn("Intens Comp Factor", 80, ColumnType.VS, "Taken from the Thermo RAW file.", Visibility.Visible);
-            table.AddColumn("CTCD Comp", 80, ColumnType.VS, "Taken from the Thermo RAW file.", Visibility.Visible);
-            table.AddColumn("RawOvFtT", 80, ColumnType.VS, "For Thermo Fisher only. TIC estimation done with the orbitrap cell.", Visibility.Visible);
-            table.AddColumn("AGC Fill", 80, ColumnType.VS, "Taken from the Thermo RAW file.", Visibility.Visible);
-            table.AddColumn("Scan index", 70, ColumnType.I32, "Consecutive index of the MS/MS spectrum.", Visibility.Visible);
-            table.AddColumn("MS scan index", 70, ColumnType.I32, "Consecutive index of the MS spectrum prior to this MS/MS spectrum.", Visibility.Visible);
-            table.AddColumn("MS scan number", 70, ColumnType.I32, "Scan number of the MS spectrum prior to this MS/MS spectrum.", Visibility.Visible);
+            table.AddColumn("Intens Comp Factor", 80, ColumnType.String, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("CTCD Comp", 80, ColumnType.String, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("RawOvFtT", 80, ColumnType.String, "For Thermo Fisher only. TIC estimation done with the orbitrap cell.", Visibility.Visible);
+            table.AddColumn("AGC Fill", 80, ColumnType.String, "Taken from the Thermo RAW file.", Visibility.Visible);
+            table.AddColumn("Scan index", 70, ColumnType.Integer, "Consecutive index of the MS/MS spectrum.", Visibility.Visible);
+            table.AddColumn("MS scan index", 70, ColumnType.Integer, "Consecutive index of the MS spectrum prior to this MS/MS spectrum.", Visibility.Visible);
+            table.AddColumn("MS scan number", 70, ColumnType.Integer, "Scan number of the MS spectrum prior to this MS/MS spectrum.", Visibility.Visible);
         }
 
         /// <summary>

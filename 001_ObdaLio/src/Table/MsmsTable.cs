@@ -43,91 +43,91 @@ namespace ObdaLio.Table
 			ushort[] diagTypes = GetDiagTypes(varModInds, out diagAa);
 			ushort[] internalInds = MolUtil.GetInternalModifications(varModInds);
 
-			table.AddColumn("Raw file", 120, ColumnType.Text, "The name of the RAW file the mass spectral data was read from.");
-			table.AddColumn("Scan number", 80, ColumnType.IntegerNumber, "The RAW-file derived scan number of the MS/MS spectrum.");
-			table.AddColumn("Scan index", 80, ColumnType.IntegerNumber, "The consecutive index of the MS/MS spectrum.");
-			table.AddColumn("Sequence", 200, ColumnType.ShortText, "The identified AA sequence of the peptide.");
-			table.AddColumn("Length", 80, ColumnType.IntegerNumber, "The length of the sequence stored in the column \"Sequence\".");
+			table.AddColumn("Raw file", 120, ColumnType.String, "The name of the RAW file the mass spectral data was read from.");
+			table.AddColumn("Scan number", 80, ColumnType.Integer, "The RAW-file derived scan number of the MS/MS spectrum.");
+			table.AddColumn("Scan index", 80, ColumnType.Integer, "The consecutive index of the MS/MS spectrum.");
+			table.AddColumn("Sequence", 200, ColumnType.String, "The identified AA sequence of the peptide.");
+			table.AddColumn("Length", 80, ColumnType.Integer, "The length of the sequence stored in the column \"Sequence\".");
 			if (combinedData.AllEnzymes.Length > 1)
 				foreach (EquatableArray<string> enzymes in combinedData.AllEnzymes) {
 					string enzymesStr = StringUtils.Concat(";", enzymes.Array);
-					table.AddColumn("Missed cleavages (" + enzymesStr + ")", 45, ColumnType.IntegerNumber, "Number of missed enzymatic cleavages.");
+					table.AddColumn("Missed cleavages (" + enzymesStr + ")", 45, ColumnType.Integer, "Number of missed enzymatic cleavages.");
 				}
 			else {
-				table.AddColumn("Missed cleavages", 45, ColumnType.IntegerNumber, "Number of missed enzymatic cleavages.");
+				table.AddColumn("Missed cleavages", 45, ColumnType.Integer, "Number of missed enzymatic cleavages.");
 			}
-			table.AddColumn("Modifications", 120, ColumnType.ShortText, "Post-translational modifications contained within the identified peptide sequence.");
-			table.AddColumn("Modified sequence", 200, ColumnType.ShortText, "Sequence representation including the post-translational modifications (abbreviation of the modification in brackets before the modified AA). The sequence is always surrounded by underscore characters ('_').");
+			table.AddColumn("Modifications", 120, ColumnType.String, "Post-translational modifications contained within the identified peptide sequence.");
+			table.AddColumn("Modified sequence", 200, ColumnType.String, "Sequence representation including the post-translational modifications (abbreviation of the modification in brackets before the modified AA). The sequence is always surrounded by underscore characters ('_').");
 			// The probability and score-diff column blocks are written name by name in Fill, so
 			// only their names, not their order, must match.
 			foreach (string name in internalInds.Select(t => Tables.ModificationList[t].Name)) {
 				string name2 = name;
-				table.AddColumn(name2 + " Probabilities", 200, ColumnType.ShortText, "Sequence representation of the peptide including PTM positioning probabilities ([0..1], where 1 is best match) for '" + name2 + "'.");
+				table.AddColumn(name2 + " Probabilities", 200, ColumnType.String, "Sequence representation of the peptide including PTM positioning probabilities ([0..1], where 1 is best match) for '" + name2 + "'.");
 			}
 			foreach (string name in internalInds.Select(t => Tables.ModificationList[t].Name)) {
 				string name2 = name;
-				table.AddColumn(name2 + " Score Diffs", 200, ColumnType.ShortText, "");
+				table.AddColumn(name2 + " Score Diffs", 200, ColumnType.String, "");
 			}
 			foreach (ushort var in varModInds) {
-				table.AddColumn(Tables.ModificationList[var].Name, 45, ColumnType.IntegerNumber, "");
+				table.AddColumn(Tables.ModificationList[var].Name, 45, ColumnType.Integer, "");
 			}
-			table.AddColumn("Proteins", 100, ColumnType.ShortText, "The identifiers of the proteins the identified peptide is associated with.");
+			table.AddColumn("Proteins", 100, ColumnType.String, "The identifiers of the proteins the identified peptide is associated with.");
 			if (hasGenes)
-				table.AddColumn("Gene Names", 80, ColumnType.ShortText, "Names of genes the identified peptide is associated with.");
+				table.AddColumn("Gene Names", 80, ColumnType.String, "Names of genes the identified peptide is associated with.");
 			if (hasProteins)
-				table.AddColumn("Protein Names", 80, ColumnType.ShortText, "Descriptions of the proteins the identified peptide is associated with.");
-			table.AddColumn("Charge", 70, ColumnType.IntegerNumber, "The charge state of the precursor ion.");
-			table.AddColumn("Fragmentation", 70, ColumnType.Text, "The type of fragmentation used to create the MS/MS spectrum. CID – Collision Induced Dissociation.\nHCD – High energy Collision induced Dissociation.\nETD – Electron Transfer Dissociation.");
-			table.AddColumn("Mass analyzer", 70, ColumnType.Text, "The mass analyzer used to record the MS/MS spectrum. ITMS – Ion trap.\nFTMS – Fourier transform ICR or orbitrap cell.\nTOF – Time of flight.");
-			table.AddColumn("Type", 80, ColumnType.Text, "The type of precursor ion as identified by DorleRa. ISO – isotopic cluster.\nPEAK – single peak.\nMULTI – labeling cluster.");
-			table.AddColumn("Scan event number", 80, ColumnType.IntegerNumber, "");
-			table.AddColumn("Isotope index", 70, ColumnType.IntegerNumber, "");
-			table.AddColumn("m/z", 70, ColumnType.FloatNumber, "The mass-over-charge of the precursor ion.");
-			table.AddColumn("Mass", 70, ColumnType.FloatNumber, "The charge corrected mass of the precursor ion.");
-			table.AddColumn("Mass Error [ppm]", 70, ColumnType.FloatNumber, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to the predicted monoisotopic mass of the identified peptide sequence.");
-			table.AddColumn("Simple Mass Error [ppm]", 70, ColumnType.FloatNumber, "");
-			table.AddColumn("Retention time", 70, ColumnType.FloatNumber, "The uncalibrated retention time in minutes where the MS/MS spectrum has been acquired.");
-			table.AddColumn("PEP", 70, ColumnType.ShortRealNumber, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is better.");
-			table.AddColumn("Score", 70, ColumnType.FloatNumber, "Andromeda score for the best associated MS/MS spectrum.");
-			table.AddColumn("Delta score", 70, ColumnType.FloatNumber, "Score difference to the second best identified peptide with a different amino acid sequence.");
-			table.AddColumn("Score diff", 70, ColumnType.FloatNumber, "Score difference to the second best positioning of modifications identified peptide with the same amino acid sequence.");
-			table.AddColumn("Localization prob", 70, ColumnType.FloatNumber, "");
-			table.AddColumn("Combinatorics", 70, ColumnType.IntegerNumber, "Number of possible distributions of the modifications over the peptide sequence.");
+				table.AddColumn("Protein Names", 80, ColumnType.String, "Descriptions of the proteins the identified peptide is associated with.");
+			table.AddColumn("Charge", 70, ColumnType.Integer, "The charge state of the precursor ion.");
+			table.AddColumn("Fragmentation", 70, ColumnType.String, "The type of fragmentation used to create the MS/MS spectrum. CID – Collision Induced Dissociation.\nHCD – High energy Collision induced Dissociation.\nETD – Electron Transfer Dissociation.");
+			table.AddColumn("Mass analyzer", 70, ColumnType.String, "The mass analyzer used to record the MS/MS spectrum. ITMS – Ion trap.\nFTMS – Fourier transform ICR or orbitrap cell.\nTOF – Time of flight.");
+			table.AddColumn("Type", 80, ColumnType.String, "The type of precursor ion as identified by DorleRa. ISO – isotopic cluster.\nPEAK – single peak.\nMULTI – labeling cluster.");
+			table.AddColumn("Scan event number", 80, ColumnType.Integer, "");
+			table.AddColumn("Isotope index", 70, ColumnType.Integer, "");
+			table.AddColumn("m/z", 70, ColumnType.Float, "The mass-over-charge of the precursor ion.");
+			table.AddColumn("Mass", 70, ColumnType.Float, "The charge corrected mass of the precursor ion.");
+			table.AddColumn("Mass Error [ppm]", 70, ColumnType.Float, "Mass error of the recalibrated mass-over-charge value of the precursor ion in comparison to the predicted monoisotopic mass of the identified peptide sequence.");
+			table.AddColumn("Simple Mass Error [ppm]", 70, ColumnType.Float, "");
+			table.AddColumn("Retention time", 70, ColumnType.Float, "The uncalibrated retention time in minutes where the MS/MS spectrum has been acquired.");
+			table.AddColumn("PEP", 70, ColumnType.Float, "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is better.");
+			table.AddColumn("Score", 70, ColumnType.Float, "Andromeda score for the best associated MS/MS spectrum.");
+			table.AddColumn("Delta score", 70, ColumnType.Float, "Score difference to the second best identified peptide with a different amino acid sequence.");
+			table.AddColumn("Score diff", 70, ColumnType.Float, "Score difference to the second best positioning of modifications identified peptide with the same amino acid sequence.");
+			table.AddColumn("Localization prob", 70, ColumnType.Float, "");
+			table.AddColumn("Combinatorics", 70, ColumnType.Integer, "Number of possible distributions of the modifications over the peptide sequence.");
 			if (combinedData.MaxMultiplicity > 1)
-				table.AddColumn("Labeling State", 70, ColumnType.Text, "Labeling state of the precursor isotope pattern used to identify the peptide.");
-			table.AddColumn("PIF", 70, ColumnType.FloatNumber, "Short for Parent Ion Fraction; indicates the fraction the target peak makes up of the total intensity in the inclusion window.");
-			table.AddColumn("Fraction of total spectrum", 70, ColumnType.FloatNumber, "The percentage the parent ion intensity makes up of the total intensity of the whole spectrum.");
-			table.AddColumn("Base peak fraction", 70, ColumnType.FloatNumber, "The percentage the parent ion intensity in comparison to the highest peak in he MS spectrum.");
-			table.AddColumn("Precursor Full ScanNumber", 70, ColumnType.IntegerNumber, "The full scannumber where the precursor ion was selected for fragmentation.");
-			table.AddColumn("Precursor Intensity", 70, ColumnType.FloatNumber, "The intensity of the precursor ion at the scannumber it was selected.");
-			table.AddColumn("Precursor Apex Fraction", 70, ColumnType.FloatNumber, "The fraction the intensity of the precursor ion makes up of the peak (apex) intensity.");
-			table.AddColumn("Precursor Apex Offset", 70, ColumnType.IntegerNumber, "How many full scans the precursor ion is offset from the peak (apex) position.");
-			table.AddColumn("Precursor Apex Offset Time", 70, ColumnType.FloatNumber, "How much time the precursor ion is offset from the peak (apex) position.");
+				table.AddColumn("Labeling State", 70, ColumnType.String, "Labeling state of the precursor isotope pattern used to identify the peptide.");
+			table.AddColumn("PIF", 70, ColumnType.Float, "Short for Parent Ion Fraction; indicates the fraction the target peak makes up of the total intensity in the inclusion window.");
+			table.AddColumn("Fraction of total spectrum", 70, ColumnType.Float, "The percentage the parent ion intensity makes up of the total intensity of the whole spectrum.");
+			table.AddColumn("Base peak fraction", 70, ColumnType.Float, "The percentage the parent ion intensity in comparison to the highest peak in he MS spectrum.");
+			table.AddColumn("Precursor Full ScanNumber", 70, ColumnType.Integer, "The full scannumber where the precursor ion was selected for fragmentation.");
+			table.AddColumn("Precursor Intensity", 70, ColumnType.Float, "The intensity of the precursor ion at the scannumber it was selected.");
+			table.AddColumn("Precursor Apex Fraction", 70, ColumnType.Float, "The fraction the intensity of the precursor ion makes up of the peak (apex) intensity.");
+			table.AddColumn("Precursor Apex Offset", 70, ColumnType.Integer, "How many full scans the precursor ion is offset from the peak (apex) position.");
+			table.AddColumn("Precursor Apex Offset Time", 70, ColumnType.Float, "How much time the precursor ion is offset from the peak (apex) position.");
 			for (int i = 0; i < diagTypes.Length; i++) {
 				string name = Tables.ModificationList[diagTypes[i]].Name;
-				table.AddColumn("Diagnostic peak " + name + " " + diagAa[i], 70, ColumnType.ShortText, "");
+				table.AddColumn("Diagnostic peak " + name + " " + diagAa[i], 70, ColumnType.String, "");
 			}
-			table.AddColumn("Matches", 200, ColumnType.ShortText, "The species of the peaks in the fragmentation spectrum after TopN filtering.");
+			table.AddColumn("Matches", 200, ColumnType.String, "The species of the peaks in the fragmentation spectrum after TopN filtering.");
 			table.AddColumn("Intensities", 200, ColumnType.ByteArray, "The intensities of the peaks in the fragmentation spectrum after TopN filtering.");
 			table.AddColumn("Mass Deviations [Da]", 200, ColumnType.FloatArray, "The mass deviation of each peak in the fragmentation spectrum in absolute mass units.");
 			table.AddColumn("Mass Deviations [ppm]", 200, ColumnType.FloatArray, "The mass deviation of each peak in the fragmentation spectrum in parts per million.");
 			table.AddColumn("Masses", 200, ColumnType.FloatArray, "The masses-over-charge of the peaks in the fragmentation spectrum.");
-			table.AddColumn("Number of Matches", 70, ColumnType.IntegerNumber, "The number of peaks matching to the predicted fragmentation spectrum.");
-			table.AddColumn("Intensity coverage", 70, ColumnType.FloatNumber, "The fraction of intensity in the MS/MS spectrum that is annotated.");
-			table.AddColumn("Peak coverage", 70, ColumnType.FloatNumber, "The fraction of peaks in the MS/MS spectrum that are annotated.");
-			table.AddColumn("Neutral loss level", 70, ColumnType.Text, "How many neutral losses were applied to each fragment in the Andromeda scoring.");
-			table.AddColumn("ETD identification type", 70, ColumnType.Text, "For ETD spectra several different combinations of ion series are scored. Here the highest scoring combination is indicated");
-			table.AddColumn("Reverse", 50, ColumnType.Text, "When marked with '+', this particular peptide was found to be part of a protein derived from the reversed part of the decoy database. These should be removed for further data analysis.");
-			table.AddColumn("All scores", 200, ColumnType.ShortText, "");
-			table.AddColumn("All sequences", 200, ColumnType.ShortText, "");
-			table.AddColumn("All modified sequences", 200, ColumnType.ShortText, "");
-			table.AddColumn("id", 45, ColumnType.IntegerNumber, "A unique (consecutive) identifier for each row in the msms table, which is used to cross-link the information in this file with the information stored in the other files.");
-			table.AddColumn("Protein group IDs", 100, ColumnType.ShortText, "The identifier of the protein-group this redundant peptide sequence is associated with, which can be used to look up the extended protein information in the file 'proteinGroups.txt'.\nAs a single peptide can be linked to multiple proteins (e.g. in the case of razor-proteins), multiple id’s can be stored here separated by a semicolon.\nAs a protein can be identified by multiple peptides, the same id can be found in different rows.");
-			table.AddColumn("Peptide ID", 45, ColumnType.IntegerNumber, "The identifier of the non-redundant peptide sequence.");
-			table.AddColumn("Mod. peptide ID", 45, ColumnType.IntegerNumber, "Identifier of the associated modification summary stored in the file 'modificationSpecificPeptides.txt'.");
-			table.AddColumn("Evidence ID", 45, ColumnType.IntegerNumber, "Identifier of the associated evidence stored in the file 'evidence.txt'.");
+			table.AddColumn("Number of Matches", 70, ColumnType.Integer, "The number of peaks matching to the predicted fragmentation spectrum.");
+			table.AddColumn("Intensity coverage", 70, ColumnType.Float, "The fraction of intensity in the MS/MS spectrum that is annotated.");
+			table.AddColumn("Peak coverage", 70, ColumnType.Float, "The fraction of peaks in the MS/MS spectrum that are annotated.");
+			table.AddColumn("Neutral loss level", 70, ColumnType.String, "How many neutral losses were applied to each fragment in the Andromeda scoring.");
+			table.AddColumn("ETD identification type", 70, ColumnType.String, "For ETD spectra several different combinations of ion series are scored. Here the highest scoring combination is indicated");
+			table.AddColumn("Reverse", 50, ColumnType.String, "When marked with '+', this particular peptide was found to be part of a protein derived from the reversed part of the decoy database. These should be removed for further data analysis.");
+			table.AddColumn("All scores", 200, ColumnType.String, "");
+			table.AddColumn("All sequences", 200, ColumnType.String, "");
+			table.AddColumn("All modified sequences", 200, ColumnType.String, "");
+			table.AddColumn("id", 45, ColumnType.Integer, "A unique (consecutive) identifier for each row in the msms table, which is used to cross-link the information in this file with the information stored in the other files.");
+			table.AddColumn("Protein group IDs", 100, ColumnType.String, "The identifier of the protein-group this redundant peptide sequence is associated with, which can be used to look up the extended protein information in the file 'proteinGroups.txt'.\nAs a single peptide can be linked to multiple proteins (e.g. in the case of razor-proteins), multiple id’s can be stored here separated by a semicolon.\nAs a protein can be identified by multiple peptides, the same id can be found in different rows.");
+			table.AddColumn("Peptide ID", 45, ColumnType.Integer, "The identifier of the non-redundant peptide sequence.");
+			table.AddColumn("Mod. peptide ID", 45, ColumnType.Integer, "Identifier of the associated modification summary stored in the file 'modificationSpecificPeptides.txt'.");
+			table.AddColumn("Evidence ID", 45, ColumnType.Integer, "Identifier of the associated evidence stored in the file 'evidence.txt'.");
 			foreach (string name in isInternal) {
-				table.AddColumn(name + " site IDs", 45, ColumnType.ShortText, "Identifier of the oxidation summary stored in the file '" + name + "Sites.txt'.");
+				table.AddColumn(name + " site IDs", 45, ColumnType.String, "Identifier of the oxidation summary stored in the file '" + name + "Sites.txt'.");
 			}
 		}
 

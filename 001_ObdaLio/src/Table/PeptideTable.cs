@@ -82,11 +82,11 @@ namespace ObdaLio.Table
             table.AddColumn("Amino acid after", 45, ColumnType.String,
                             "The amino acid in the protein sequence after the peptide.", Visibility.Visible);
             foreach (char c in AminoAcids.SingleLetterAas) {
-                table.AddColumn(c + " Count", 45, ColumnType.Int,
+                table.AddColumn(c + " Count", 45, ColumnType.Integer,
                                 "The number of instances of the '" + c +
                                 "' amino acid contained within the sequence.", Visibility.Visible);
             }
-            table.AddColumn("Length", 45, ColumnType.Int,
+            table.AddColumn("Length", 45, ColumnType.Integer,
                             "The length of the sequence stored in the column \"Sequence\".", Visibility.Visible);
             // With more than one enzyme set, there is one missed-cleavage column per set, named by
             // its enzymes joined with ";". With a single set, there is one plain "Missed
@@ -94,12 +94,12 @@ namespace ObdaLio.Table
             if (combinedData.AllEnzymes.Length > 1) {
                 foreach (EquatableArray<string> enzymes in combinedData.AllEnzymes) {
                     string enzyme = StringUtils.Concat(";", enzymes.Array);
-                    table.AddColumn("Missed cleavages (" + enzyme + ")", 45, ColumnType.Int,
+                    table.AddColumn("Missed cleavages (" + enzyme + ")", 45, ColumnType.Integer,
                                     "Number of missed enzymatic cleavages.", Visibility.Visible);
                 }
             }
             else {
-                table.AddColumn("Missed cleavages", 45, ColumnType.Int, "Number of missed enzymatic cleavages.",
+                table.AddColumn("Missed cleavages", 45, ColumnType.Integer, "Number of missed enzymatic cleavages.",
                                 Visibility.Visible);
             }
             table.AddColumn("Mass", 70, ColumnType.Double, "Monoisotopic mass of the peptide.", Visibility.Visible);
@@ -108,10 +108,10 @@ namespace ObdaLio.Table
             table.AddColumn("Leading razor protein", 100, ColumnType.String,
                             "Identifiers of the best scoring protein this peptide is associated with.", 
                             Visibility.Visible);
-            table.AddColumn("Start position", 100, ColumnType.Int,
+            table.AddColumn("Start position", 100, ColumnType.Integer,
                             "Position of the first amino acid of this peptide in the protein sequence. (one-based)", 
                             Visibility.Visible);
-            table.AddColumn("End position", 100, ColumnType.Int,
+            table.AddColumn("End position", 100, ColumnType.Integer,
                             "Position of the last amino acid of this peptide in the protein sequence. (one-based)", 
                             Visibility.Visible);
             if (hasGeneNames) {
@@ -123,15 +123,15 @@ namespace ObdaLio.Table
                 table.AddColumn("Protein names", 80, ColumnType.String,
                                 "Names of proteins this peptide is associated with.", Visibility.Visible);
             }
-            table.AddColumn("Unique (Groups)", 45, ColumnType.Bool,
+            table.AddColumn("Unique (Groups)", 45, ColumnType.Boolean,
                             "When marked with '+', this particular peptide is unique to a single protein group in " +
                             "the proteinGroups file.", Visibility.Visible);
-            table.AddColumn("Unique (Proteins)", 45, ColumnType.Bool,
+            table.AddColumn("Unique (Proteins)", 45, ColumnType.Boolean,
                             "When marked with '+', this particular peptide is unique to a single protein sequence " +
                             "in the fasta file(s).", Visibility.Visible);
             table.AddColumn("Charges", 70, ColumnType.String, "All charge states that have been observed.", 
                             Visibility.Visible);
-            table.AddColumn("PEP", 70, ColumnType.NonLogDouble,
+            table.AddColumn("PEP", 70, ColumnType.Double,
                             "Posterior Error Probability of the identification. This value essentially operates " +
                             "as a p-value, where smaller is better.", Visibility.Visible);
             table.AddColumn("Score", 70, ColumnType.Double,
@@ -151,7 +151,7 @@ namespace ObdaLio.Table
                 table.AddColumn("Fraction Average", 60, ColumnType.Double, "", Visibility.Visible);
                 table.AddColumn("Fraction Std. Dev.", 60, ColumnType.Double, "", Visibility.Visible);
                 foreach (short fraction in mqpar.AllFractionValues) {
-                    table.AddColumn("Fraction " + fraction, 35, ColumnType.Int, "", Visibility.Visible);
+                    table.AddColumn("Fraction " + fraction, 35, ColumnType.Integer, "", Visibility.Visible);
                 }
             }
             if (mqpar.HasExperiments) {
@@ -159,7 +159,7 @@ namespace ObdaLio.Table
                 // same array, and the names built here and there must stay identical.
                 foreach (string key in new[] {"Experiment"}) {
                     foreach (string e in mqpar.AllExperimentValues) {
-                        table.AddColumn(key + " " + e, 35, ColumnType.Int,
+                        table.AddColumn(key + " " + e, 35, ColumnType.Integer,
                                         "Number of evidence entries for this 'Experiment'.", Visibility.Visible);
                     }
                 }
@@ -186,15 +186,15 @@ namespace ObdaLio.Table
                     AddIntensityColumns(mqpar, table, e);
                 }
             }
-            table.AddColumn("Reverse", 50, ColumnType.Bool,
+            table.AddColumn("Reverse", 50, ColumnType.Boolean,
                             "When marked with '+', this particular peptide was found to be part of a protein " +
                             "derived from the reversed part of the decoy database. These should be removed for " +
                             "further data analysis.", Visibility.Visible);
-            table.AddColumn("Potential contaminant", 50, ColumnType.Bool,
+            table.AddColumn("Potential contaminant", 50, ColumnType.Boolean,
                             "When marked with '+', this particular peptide was found to be part of a commonly " +
                             "occurring contaminant. These should be removed for further data analysis.",
                             Visibility.Visible);
-            table.AddColumn("id", 45, ColumnType.Int,
+            table.AddColumn("id", 45, ColumnType.Integer,
                             "A unique (consecutive) identifier for each row in the peptides table, which is " +
                             "used to cross-link the information in this table with the information stored in " +
                             "the other tables.", Visibility.Visible);
@@ -210,7 +210,7 @@ namespace ObdaLio.Table
             table.AddColumn("MS/MS IDs", 45, ColumnType.String,
                             "The identifiers of the MS/MS scans identifying this peptide, referenced against " +
                             "the msms table.", Visibility.Visible);
-            table.AddColumn("Best MS/MS", 45, ColumnType.Int,
+            table.AddColumn("Best MS/MS", 45, ColumnType.Integer,
                             "The identifier of the best (in terms of quality) MS/MS scan identifying this " +
                             "peptide, referenced against the msms table.", Visibility.Visible);
             foreach (string s in mods) {
@@ -219,7 +219,7 @@ namespace ObdaLio.Table
                                 "evidence of the modification, referenced against the appropriate modification " +
                                 "site file.", Visibility.Visible);
             }
-            table.AddColumn("MS/MS Count", 70, ColumnType.NonLogDouble, "", Visibility.Visible);
+            table.AddColumn("MS/MS Count", 70, ColumnType.Double, "", Visibility.Visible);
         }
 
         /// <summary>
@@ -256,21 +256,21 @@ namespace ObdaLio.Table
                 // The overall corrected reporter intensity is a NonLogDouble column when
                 // experiments exist and a LogDouble column otherwise. The per-experiment columns
                 // are always LogDouble.
-                table.AddColumn("Reporter intensity " + i, 70, hasExps ? ColumnType.NonLogDouble : ColumnType.LogDouble,
+                table.AddColumn("Reporter intensity " + i, 70, hasExps ? ColumnType.Double : ColumnType.Double,
                                 "", Visibility.Visible);
-                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.NonLogDouble, "",
+                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.Double, "",
                                 Visibility.Visible);
-                table.AddColumn("Reporter intensity count " + i, 70, ColumnType.Int, "", Visibility.Visible);
+                table.AddColumn("Reporter intensity count " + i, 70, ColumnType.Integer, "", Visibility.Visible);
             }
         }
 
         private static void AddReporterColumns(int mult, BaseLib.Forms.Table.ITable table, string exp)
         {
             for (int i = 0; i < mult; i++) {
-                table.AddColumn("Reporter intensity " + i + " " + exp, 70, ColumnType.LogDouble, "", Visibility.Visible);
-                table.AddColumn("Reporter intensity not corrected " + i + " " + exp, 70, ColumnType.NonLogDouble, "",
+                table.AddColumn("Reporter intensity " + i + " " + exp, 70, ColumnType.Double, "", Visibility.Visible);
+                table.AddColumn("Reporter intensity not corrected " + i + " " + exp, 70, ColumnType.Double, "",
                                 Visibility.Visible);
-                table.AddColumn("Reporter intensity count " + i + " " + exp, 70, ColumnType.Int, "", Visibility.Visible);
+                table.AddColumn("Reporter intensity count " + i + " " + exp, 70, ColumnType.Integer, "", Visibility.Visible);
             }
         }
 
@@ -308,71 +308,71 @@ namespace ObdaLio.Table
 
         private static void AddTripletIntensityColumns(BaseLib.Forms.Table.ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
-            table.AddColumn("Intensity L " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity L " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity M " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity M " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium " +
                             "label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity H " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity H " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.",
                             Visibility.Visible);
         }
 
         private static void AddTripletIntensityColumns(BaseLib.Forms.Table.ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
-            table.AddColumn("Intensity L", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity L", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity M", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity M", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the medium " +
                             "label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity H", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity H", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.",
                             Visibility.Visible);
         }
 
         private static void AddDoubletIntensityColumns(BaseLib.Forms.Table.ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
-            table.AddColumn("Intensity L " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity L " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity H " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity H " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.",
                             Visibility.Visible);
         }
 
         private static void AddDoubletIntensityColumns(BaseLib.Forms.Table.ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
-            table.AddColumn("Intensity L", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity L", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the light label partner.",
                             Visibility.Visible);
-            table.AddColumn("Intensity H", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity H", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked to the heavy label partner.",
                             Visibility.Visible);
         }
 
         private static void AddSingletIntensityColumns(BaseLib.Forms.Table.ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.LogDouble,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
@@ -380,7 +380,7 @@ namespace ObdaLio.Table
 
         private static void AddSingletIntensityColumns(BaseLib.Forms.Table.ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                             "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the " +
                             "identified AA sequence. In case of a labeled experiment this is the total intensity " +
                             "of all the isotopic patterns in the label cluster.", Visibility.Visible);
@@ -388,17 +388,17 @@ namespace ObdaLio.Table
 
         private static void AddTripletRatioColumns(BaseLib.Forms.Table.ITable table, string exp, DorleRaParams mqpar)
         {
-            table.AddColumn("Ratio M/L " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio M/L " + exp, 70, ColumnType.Double,
                             "The ratio between two medium and light label partners.", Visibility.Visible);
-            table.AddColumn("Ratio M/L normalized " + exp, 70, ColumnType.LogDouble,
+            table.AddColumn("Ratio M/L normalized " + exp, 70, ColumnType.Double,
                             "The ratio between two medium and light label partners.", Visibility.Visible);
             table.AddColumn("Ratio M/L variability [%] " + exp, 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio M/L count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio M/L count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio M/L iso-count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio M/L iso-count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             // The ratio type columns are present only with advanced ratios. The fill methods check
@@ -406,36 +406,36 @@ namespace ObdaLio.Table
             if (mqpar.advancedRatios) {
                 table.AddColumn("Ratio M/L type " + exp, 70, ColumnType.String, "", Visibility.Visible);
             }
-            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.Double,
                             "The ratio between two heavy and light label partners.", Visibility.Visible);
-            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.LogDouble,
+            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.Double,
                             "Normalized ratio between two medium and light label partners. The median of the " +
                             "total ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/L variability [%] " + exp, 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/L count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/L iso-count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L iso-count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
                 table.AddColumn("Ratio H/L type " + exp, 70, ColumnType.String, "", Visibility.Visible);
             }
-            table.AddColumn("Ratio H/M " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/M " + exp, 70, ColumnType.Double,
                             "The ratio between two heavy and medium label partners.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/M normalized " + exp, 70, ColumnType.LogDouble,
+            table.AddColumn("Ratio H/M normalized " + exp, 70, ColumnType.Double,
                             "Normalized ratio between two heavy and medium label partners. The median of the " +
                             "total ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/M variability [%] " + exp, 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/M count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/M count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/M iso-count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/M iso-count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
@@ -445,18 +445,18 @@ namespace ObdaLio.Table
 
         private static void AddDoubletRatioColumns(BaseLib.Forms.Table.ITable table, string exp, DorleRaParams mqpar)
         {
-            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.Double,
                             "The ratio between two heavy and light label partners.", Visibility.Visible);
-            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.LogDouble,
+            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.Double,
                             "Normalized ratio between two medium and light label partners. The median of the " +
                             "total ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/L variability [%] " + exp, 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/L count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/L iso-count " + exp, 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L iso-count " + exp, 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
@@ -467,54 +467,54 @@ namespace ObdaLio.Table
         private static void AddTripletRatioColumns(BaseLib.Forms.Table.ITable table, DorleRaParams mqpar)
         {
             bool hasExps = mqpar.HasExperiments;
-            table.AddColumn("Ratio M/L", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio M/L", 70, ColumnType.Double,
                             "The ratio between two medium and light label partners.", Visibility.Visible);
             // The normalized overall ratio is shown as NonLogDouble when experiments exist, and as
             // LogDouble otherwise.
-            table.AddColumn("Ratio M/L normalized", 70, hasExps ? ColumnType.NonLogDouble : ColumnType.LogDouble,
+            table.AddColumn("Ratio M/L normalized", 70, hasExps ? ColumnType.Double : ColumnType.Double,
                             "Normalized ratio between two heavy and light label partners. The median of the total " +
                             "ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio M/L variability [%]", 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio M/L count", 50, ColumnType.Int,
+            table.AddColumn("Ratio M/L count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio M/L iso-count", 50, ColumnType.Int,
+            table.AddColumn("Ratio M/L iso-count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
                 table.AddColumn("Ratio M/L type", 70, ColumnType.String, "", Visibility.Visible);
             }
-            table.AddColumn("Ratio H/L", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                             "The ratio between two heavy and light label partners.", Visibility.Visible);
-            table.AddColumn("Ratio H/L normalized", 70, hasExps ? ColumnType.NonLogDouble : ColumnType.LogDouble,
+            table.AddColumn("Ratio H/L normalized", 70, hasExps ? ColumnType.Double : ColumnType.Double,
                             "Normalized ratio between two medium and light label partners. The median of the total " +
                             "ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/L variability [%]", 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/L count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/L iso-count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L iso-count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
                 table.AddColumn("Ratio H/L type", 70, ColumnType.String, "", Visibility.Visible);
             }
-            table.AddColumn("Ratio H/M", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/M", 70, ColumnType.Double,
                             "The ratio between two heavy and medium label partners.", Visibility.Visible);
-            table.AddColumn("Ratio H/M normalized", 70, hasExps ? ColumnType.NonLogDouble : ColumnType.LogDouble,
+            table.AddColumn("Ratio H/M normalized", 70, hasExps ? ColumnType.Double : ColumnType.Double,
                             "Normalized ratio between two heavy and medium label partners. The median of the " +
                             "total ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/M variability [%]", 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/M count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/M count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/M iso-count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/M iso-count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {
@@ -525,18 +525,18 @@ namespace ObdaLio.Table
         private static void AddDoubletRatioColumns(BaseLib.Forms.Table.ITable table, DorleRaParams mqpar)
         {
             bool hasExps = mqpar.HasExperiments;
-            table.AddColumn("Ratio H/L", 70, ColumnType.NonLogDouble,
+            table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                             "The ratio between two heavy and light label partners.", Visibility.Visible);
-            table.AddColumn("Ratio H/L normalized", 70, hasExps ? ColumnType.NonLogDouble : ColumnType.LogDouble,
+            table.AddColumn("Ratio H/L normalized", 70, hasExps ? ColumnType.Double : ColumnType.Double,
                             "Normalized ratio between two medium and light label partners. The median of the total " +
                             "ratio population was shifted to 1.", Visibility.Visible);
             table.AddColumn("Ratio H/L variability [%]", 70, ColumnType.Double,
                             "Coefficient of variability over all redundant quantifiable peptides. It is calculated " +
                             "as the standard deviation of the naturally logarithmized ratios times 100.",
                             Visibility.Visible);
-            table.AddColumn("Ratio H/L count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation.", Visibility.Visible);
-            table.AddColumn("Ratio H/L iso-count", 50, ColumnType.Int,
+            table.AddColumn("Ratio H/L iso-count", 50, ColumnType.Integer,
                             "Number of redundant peptides (MS1 features) used for quantitation that are quantified " +
                             "with the re-quantify method.", Visibility.Visible);
             if (mqpar.advancedRatios) {

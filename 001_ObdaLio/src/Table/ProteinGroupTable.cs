@@ -125,7 +125,7 @@ namespace ObdaLio.Table
                 "Molecular weight of the leading protein sequence contained in the protein group.");
             table.AddColumn("Sequence length", 60, ColumnType.Integer,
                 "The length of the leading protein sequence contained in the group.");
-            table.AddColumn("Sequence lengths", 60, ColumnType.MultiInteger,
+            table.AddColumn("Sequence lengths", 60, ColumnType.String,
                 "The length of all sequences of the proteins contained in the group.");
             // The fraction column set is fixed from AllFractionValues, while Fill only writes
             // fractions that have razor evidence.
@@ -138,7 +138,7 @@ namespace ObdaLio.Table
                     table.AddColumn("Fraction " + f, 35, ColumnType.Integer);
                 }
             }
-            table.AddColumn("Q-value", 70, ColumnType.ViridisScale,
+            table.AddColumn("Q-value", 70, ColumnType.Double,
                 "Posterior Error Probability of the identification. This value essentially operates as a p-value, where smaller is more significant.");
             // The identification type is only meaningful when matching between runs is on and
             // experiments are defined. Fill checks the same two flags.
@@ -238,11 +238,11 @@ namespace ObdaLio.Table
             }
             // The unsuffixed "MS/MS Count" column is added only when the global multiplicity is 1.
             AddMsmsCountColumns(mqpar, table, null);
-            table.AddColumn("Only identified by site", 50, ColumnType.Bool,
+            table.AddColumn("Only identified by site", 50, ColumnType.Boolean,
                 "When marked with '+', this particular protein group was identified only by a modification site.");
-            table.AddColumn("Reverse", 50, ColumnType.Bool,
+            table.AddColumn("Reverse", 50, ColumnType.Boolean,
                 "When marked with '+', this particular protein group contains no protein, made up of at least 50% of the peptides of the leading protein, with a peptide derived from the reversed part of the decoy database. These should be removed for further data analysis. The 50% rule is in place to prevent spurious protein hits to erroneously flag the protein group as reverse.");
-            table.AddColumn("Potential contaminant", 50, ColumnType.Bool,
+            table.AddColumn("Potential contaminant", 50, ColumnType.Boolean,
                 "When marked with '+', this particular protein group was found to be a commonly occurring contaminant. These should be removed for further data analysis.");
             table.AddColumn("id", 45, ColumnType.Integer,
                 "A unique (consecutive) identifier for each row in the proteinGroups table, which is used to cross-link the information in this file with the information stored in the other files.");
@@ -274,15 +274,15 @@ namespace ObdaLio.Table
         /// </summary>
         private static void AddTripletLfqColumns(ITable table, string exp)
         {
-            table.AddColumn("LFQ intensity L " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("LFQ intensity M " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("LFQ intensity H " + exp, 70, ColumnType.ViridisScale);
+            table.AddColumn("LFQ intensity L " + exp, 70, ColumnType.Double);
+            table.AddColumn("LFQ intensity M " + exp, 70, ColumnType.Double);
+            table.AddColumn("LFQ intensity H " + exp, 70, ColumnType.Double);
         }
 
         private static void AddDoubletLfqColumns(ITable table, string exp)
         {
-            table.AddColumn("LFQ intensity L " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("LFQ intensity H " + exp, 70, ColumnType.ViridisScale);
+            table.AddColumn("LFQ intensity L " + exp, 70, ColumnType.Double);
+            table.AddColumn("LFQ intensity H " + exp, 70, ColumnType.Double);
         }
 
         /// <summary>
@@ -291,52 +291,52 @@ namespace ObdaLio.Table
         /// </summary>
         private static void AddSingletLfqColumns(ITable table, string exp)
         {
-            table.AddColumn("LFQ intensity " + exp, 70, ColumnType.RyGbScale);
+            table.AddColumn("LFQ intensity " + exp, 70, ColumnType.Double);
         }
 
         private static void AddTripletIbaqColumns(ITable table, string exp)
         {
-            table.AddColumn("iBAQ " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ L " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ M " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ H " + exp, 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ " + exp, 70, ColumnType.Double);
+            table.AddColumn("iBAQ L " + exp, 70, ColumnType.Double);
+            table.AddColumn("iBAQ M " + exp, 70, ColumnType.Double);
+            table.AddColumn("iBAQ H " + exp, 70, ColumnType.Double);
         }
 
         private static void AddTripletIbaqColumns(ITable table)
         {
-            table.AddColumn("iBAQ", 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ L", 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ M", 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ H", 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ", 70, ColumnType.Double);
+            table.AddColumn("iBAQ L", 70, ColumnType.Double);
+            table.AddColumn("iBAQ M", 70, ColumnType.Double);
+            table.AddColumn("iBAQ H", 70, ColumnType.Double);
         }
 
         private static void AddDoubletIbaqColumns(ITable table, string exp)
         {
-            table.AddColumn("iBAQ " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ L " + exp, 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ H " + exp, 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ " + exp, 70, ColumnType.Double);
+            table.AddColumn("iBAQ L " + exp, 70, ColumnType.Double);
+            table.AddColumn("iBAQ H " + exp, 70, ColumnType.Double);
         }
 
         private static void AddDoubletIbaqColumns(ITable table)
         {
-            table.AddColumn("iBAQ", 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ L", 70, ColumnType.ViridisScale);
-            table.AddColumn("iBAQ H", 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ", 70, ColumnType.Double);
+            table.AddColumn("iBAQ L", 70, ColumnType.Double);
+            table.AddColumn("iBAQ H", 70, ColumnType.Double);
         }
 
         private static void AddSingletIbaqColumns(ITable table, string exp)
         {
-            table.AddColumn("iBAQ " + exp, 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ " + exp, 70, ColumnType.Double);
         }
 
         private static void AddSingletIbaqColumns(ITable table)
         {
-            table.AddColumn("iBAQ", 70, ColumnType.ViridisScale);
+            table.AddColumn("iBAQ", 70, ColumnType.Double);
         }
 
         private static void AddAvalonColumns(ITable table)
         {
-            table.AddColumn("AVALON", 70, ColumnType.ViridisScale);
+            table.AddColumn("AVALON", 70, ColumnType.Double);
         }
 
         /// <summary>
@@ -418,7 +418,7 @@ namespace ObdaLio.Table
                 switch (mult)
                 {
                     case 1:
-                        table.AddColumn("MS/MS Count", 70, ColumnType.ViridisScale);
+                        table.AddColumn("MS/MS Count", 70, ColumnType.Double);
                         break;
                 }
             }
@@ -427,7 +427,7 @@ namespace ObdaLio.Table
                 switch (mult)
                 {
                     case 1:
-                        table.AddColumn("MS/MS Count " + exp, 70, ColumnType.ViridisScale);
+                        table.AddColumn("MS/MS Count " + exp, 70, ColumnType.Double);
                         break;
                 }
             }
@@ -477,69 +477,69 @@ namespace ObdaLio.Table
 
         private static void AddTripletIntensityColumns(ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
-            table.AddColumn("Intensity L " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity L " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the light label partner.");
-            table.AddColumn("Intensity M " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity M " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the medium label partner.");
-            table.AddColumn("Intensity H " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity H " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the heavy label partner.");
         }
 
         private static void AddTripletIntensityColumns(ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
-            table.AddColumn("Intensity L", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity L", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the light label partner.");
-            table.AddColumn("Intensity M", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity M", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the medium label partner.");
-            table.AddColumn("Intensity H", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity H", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the heavy label partner.");
         }
 
         private static void AddDoubletIntensityColumns(ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
-            table.AddColumn("Intensity L " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity L " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the light label partner.");
-            table.AddColumn("Intensity H " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity H " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the heavy label partner.");
         }
 
         private static void AddDoubletIntensityColumns(ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
-            table.AddColumn("Intensity L", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity L", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the light label partner.");
-            table.AddColumn("Intensity H", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity H", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of the isotopic cluster linked "
                 + "to the heavy label partner.");
         }
 
         private static void AddSingletIntensityColumns(ITable table, string exp)
         {
-            table.AddColumn("Intensity " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity " + exp, 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
@@ -547,7 +547,7 @@ namespace ObdaLio.Table
 
         private static void AddSingletIntensityColumns(ITable table)
         {
-            table.AddColumn("Intensity", 70, ColumnType.ViridisScale,
+            table.AddColumn("Intensity", 70, ColumnType.Double,
                 "Summed up eXtracted Ion Current (XIC) of all isotopic clusters associated with the "
                 + "identified AA sequence. In case of a labeled experiment this is the total intensity of "
                 + "all the isotopic patterns in the label cluster.");
@@ -559,9 +559,9 @@ namespace ObdaLio.Table
         /// </summary>
         private static void AddTripletRatioColumns(ITable table, string exp, DorleRaParams mqpar)
         {
-            table.AddColumn("Ratio M/L " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio M/L " + exp, 70, ColumnType.Double,
                 "The ratio between two medium and light label partners.");
-            table.AddColumn("Ratio M/L normalized " + exp, 70, ColumnType.RyGbScale,
+            table.AddColumn("Ratio M/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two heavy and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
 
@@ -576,9 +576,9 @@ namespace ObdaLio.Table
             {
                 table.AddColumn("Ratio M/L type " + exp, 70, ColumnType.String);
             }
-            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
-            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
 
@@ -593,9 +593,9 @@ namespace ObdaLio.Table
             {
                 table.AddColumn("Ratio H/L type " + exp, 70, ColumnType.String);
             }
-            table.AddColumn("Ratio H/M " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/M " + exp, 70, ColumnType.Double,
                 "The ratio between two heavy and medium label partners.");
-            table.AddColumn("Ratio H/M normalized " + exp, 70, ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/M normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the "
                 + "total ratio population was shifted to 1.");
 
@@ -619,9 +619,9 @@ namespace ObdaLio.Table
         private static void AddTripletRatioColumns(ITable table, DorleRaParams mqpar)
         {
             bool hasExperiments = mqpar.HasExperiments;
-            table.AddColumn("Ratio M/L", 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio M/L", 70, ColumnType.Double,
                 "The ratio between two medium and light label partners.");
-            table.AddColumn("Ratio M/L normalized", 70, hasExperiments ? ColumnType.ViridisScale : ColumnType.RyGbScale,
+            table.AddColumn("Ratio M/L normalized", 70, hasExperiments ? ColumnType.Double : ColumnType.Double,
                 "Normalized ratio between two heavy and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
             table.AddColumn("Ratio M/L variability [%]", 70, ColumnType.Double,
@@ -635,9 +635,9 @@ namespace ObdaLio.Table
             {
                 table.AddColumn("Ratio M/L type", 70, ColumnType.String);
             }
-            table.AddColumn("Ratio H/L", 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
-            table.AddColumn("Ratio H/L normalized", 70, hasExperiments ? ColumnType.ViridisScale : ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/L normalized", 70, hasExperiments ? ColumnType.Double : ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L variability [%]", 70, ColumnType.Double,
@@ -651,9 +651,9 @@ namespace ObdaLio.Table
             {
                 table.AddColumn("Ratio H/L type", 70, ColumnType.String);
             }
-            table.AddColumn("Ratio H/M", 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/M", 70, ColumnType.Double,
                 "The ratio between two heavy and medium label partners.");
-            table.AddColumn("Ratio H/M normalized", 70, hasExperiments ? ColumnType.ViridisScale : ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/M normalized", 70, hasExperiments ? ColumnType.Double : ColumnType.Double,
                 "Normalized ratio between two heavy and medium label partners. The median of the "
                 + "total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/M variability [%]", 70, ColumnType.Double,
@@ -671,9 +671,9 @@ namespace ObdaLio.Table
 
         private static void AddDoubletRatioColumns(ITable table, string exp, DorleRaParams mqpar)
         {
-            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/L " + exp, 70, ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
-            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/L normalized " + exp, 70, ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
 
@@ -696,9 +696,9 @@ namespace ObdaLio.Table
         private static void AddDoubletRatioColumns(ITable table, DorleRaParams mqpar)
         {
             bool hasExperiments = mqpar.HasExperiments;
-            table.AddColumn("Ratio H/L", 70, ColumnType.ViridisScale,
+            table.AddColumn("Ratio H/L", 70, ColumnType.Double,
                 "The ratio between two heavy and light label partners.");
-            table.AddColumn("Ratio H/L normalized", 70, hasExperiments ? ColumnType.ViridisScale : ColumnType.RyGbScale,
+            table.AddColumn("Ratio H/L normalized", 70, hasExperiments ? ColumnType.Double : ColumnType.Double,
                 "Normalized ratio between two medium and light label partners. The median of the "
                 + "total ratio population was shifted to 1.");
             table.AddColumn("Ratio H/L variability [%]", 70, ColumnType.Double,
@@ -797,11 +797,11 @@ namespace ObdaLio.Table
         {
             for (int i = 0; i < mult; i++)
             {
-                table.AddColumn("Reporter intensity " + i, 70, ColumnType.RyGbScale);
+                table.AddColumn("Reporter intensity " + i, 70, ColumnType.Double);
             }
             for (int i = 0; i < mult; i++)
             {
-                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.ViridisScale);
+                table.AddColumn("Reporter intensity not corrected " + i, 70, ColumnType.Double);
             }
             for (int i = 0; i < mult; i++)
             {
@@ -813,7 +813,7 @@ namespace ObdaLio.Table
         {
             for (int i = 0; i < mult; i++)
             {
-                table.AddColumn("Reporter intensity " + i + " " + exp, 70, ColumnType.RyGbScale);
+                table.AddColumn("Reporter intensity " + i + " " + exp, 70, ColumnType.Double);
             }
         }
 
@@ -821,7 +821,7 @@ namespace ObdaLio.Table
         {
             for (int i = 0; i < mult; i++)
             {
-                table.AddColumn("Reporter intensity not corrected " + i + " " + exp, 70, ColumnType.ViridisScale);
+                table.AddColumn("Reporter intensity not corrected " + i + " " + exp, 70, ColumnType.Double);
             }
         }
 

@@ -81,16 +81,16 @@ namespace MsLib.Parse
                     this.position = ModificationPosition.Anywhere;
                     break;
                 case "Protein N-term":
-                    this.position = ModificationPosition.ProteinNTerm;
+                    this.position = ModificationPosition.ProteinNterm;
                     break;
                 case "Any N-term":
-                    this.position = ModificationPosition.AnyNTerm;
+                    this.position = ModificationPosition.AnyNterm;
                     break;
                 case "Protein C-term":
-                    this.position = ModificationPosition.ProteinCTerm;
+                    this.position = ModificationPosition.ProteinCterm;
                     break;
                 case "Any C-term":
-                    this.position = ModificationPosition.AnyCTerm;
+                    this.position = ModificationPosition.AnyCterm;
                     break;
                 default:
                     throw new Exception("Unknown position: " + position);

@@ -775,7 +775,7 @@ namespace MsLib.Search
                 consecutiveCleavage[i] = false;
                 // Missed cleavages are counted only in specific-enzyme mode. Otherwise they are
                 // taken as 0.
-                ncleave[i] = enzymeMode != EnzymeMode.SpecificEnzymes ? 0 : DigestionUtil.GetNcleave(enzymes, sequences[i], out consecutiveCleavage[i]);
+                ncleave[i] = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, sequences[i], out consecutiveCleavage[i]);
 
                 // check variable modification numbers
                 var ccounts = mpep.modifications.ProjectToCounts();
@@ -1235,11 +1235,11 @@ namespace MsLib.Search
                                 foreach (var dependentMod in dependentMods)
                                 {
                                     var pos = dependentMod.Position;
-                                    if ((pos == ModificationPosition.NOT_NTERM || pos == ModificationPosition.NOT_TERM) && k == 0)
+                                    if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && k == 0)
                                     {
                                         continue;
                                     }
-                                    if ((pos == ModificationPosition.NOT_CTERM || pos == ModificationPosition.NOT_TERM) && k == sequence.Length - 1)
+                                    if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && k == sequence.Length - 1)
                                     {
                                         continue;
                                     }
@@ -1254,7 +1254,7 @@ namespace MsLib.Search
                     Add(changedSequencePositions, 0, mod);
                     foreach (var dependentMod in dependentMods)
                     {
-                        if (dependentMod.Position != ModificationPosition.PROT_NTERM || isProteinNterm)
+                        if (dependentMod.Position != ModificationPosition.ProteinNterm || isProteinNterm)
                         {
                             Add(changedSequencePositions, 0, dependentMod);
                         }
@@ -1265,7 +1265,7 @@ namespace MsLib.Search
                     Add(changedSequencePositions, sequence.Length + 1, mod);
                     foreach (var dependentMod in dependentMods)
                     {
-                        if (dependentMod.Position != ModificationPosition.PROT_CTERM || isProteinCterm)
+                        if (dependentMod.Position != ModificationPosition.ProteinCterm || isProteinCterm)
                         {
                             Add(changedSequencePositions, sequence.Length + 1, dependentMod);
                         }
@@ -1433,7 +1433,7 @@ namespace MsLib.Search
                 double otherCtermMod = 0;
                 switch (mod.NewTerminusType)
                 {
-                    case NewTerminusType.PROT_N_TERM:
+                    case NewTerminusType.Nterm:
                         if (fixedNtermMod != null)
                         {
                             otherNtermMod = fixedNtermMod.DeltaMass;
@@ -1451,7 +1451,7 @@ namespace MsLib.Search
                             }
                         }
                         break;
-                    case NewTerminusType.PROT_C_TERM:
+                    case NewTerminusType.Cterm:
                         if (fixedCtermMod != null)
                         {
                             otherCtermMod = fixedCtermMod.DeltaMass;
@@ -1487,14 +1487,14 @@ namespace MsLib.Search
                         var positions = new List<int>();
                         for (int j = 0; j < sequence.Length; j++)
                         {
-                            if (pos == ModificationPosition.NOT_NTERM || pos == ModificationPosition.NOT_TERM)
+                            if (pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm)
                             {
                                 if (j == 0)
                                 {
                                     continue;
                                 }
                             }
-                            if (pos == ModificationPosition.NOT_CTERM || pos == ModificationPosition.NOT_TERM)
+                            if (pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm)
                             {
                                 if (j == sequence.Length - 1)
                                 {
@@ -1526,7 +1526,7 @@ namespace MsLib.Search
                 }
 
             }
-            if (pos == ModificationPosition.ANY_NTERM || (pos == ModificationPosition.PROT_NTERM && isProteinNterm))
+            if (pos == ModificationPosition.AnyNterm || (pos == ModificationPosition.ProteinNterm && isProteinNterm))
             {
                 var mods = new List<ModifiedPeptide>();
                 foreach (var mpep in ret)
@@ -1544,7 +1544,7 @@ namespace MsLib.Search
                 }
                 foreach (var mpep in mods) { ret.Add(mpep); }
             }
-            if (pos == ModificationPosition.ANY_CTERM || (pos == ModificationPosition.PROT_CTERM && isProteinCterm))
+            if (pos == ModificationPosition.AnyCterm || (pos == ModificationPosition.ProteinCterm && isProteinCterm))
             {
                 var mods = new List<ModifiedPeptide>();
                 foreach (var mpep in ret)

@@ -1730,7 +1730,7 @@ namespace MsLib.Search
 			// A count of zero yields no placements, not the unchanged peptide. Callers must pass
 			// only modifications with positive counts, or the whole list becomes empty.
 			if (n == 0) return new PeptideModificationState[0];
-			if (position == ModificationPosition.PeptideNTerm || position == ModificationPosition.ProteinNTerm)
+			if (position == ModificationPosition.AnyNterm || position == ModificationPosition.ProteinNterm)
 			{
 				// A terminal modification can be placed at most once, and only on a free terminus.
 				if (n == 1 && peptide.NTermModification == UInt16.MaxValue)
@@ -1741,7 +1741,7 @@ namespace MsLib.Search
 				}
 				return new PeptideModificationState[0];
 			}
-			if (position == ModificationPosition.PeptideCTerm || position == ModificationPosition.ProteinCTerm)
+			if (position == ModificationPosition.AnyCterm || position == ModificationPosition.ProteinCterm)
 			{
 				if (n == 1 && peptide.CTermModification == UInt16.MaxValue)
 				{
@@ -1754,8 +1754,8 @@ namespace MsLib.Search
 			var validPositions = new HashSet<int>();
 			for (int i = 0; i < sequence.Length; i++)
 			{
-				if ((position == ModificationPosition.NotNTerm || position == ModificationPosition.NotTerm) && i == 0) continue;
-				if ((position == ModificationPosition.NotCTerm || position == ModificationPosition.NotTerm) && i == sequence.Length - 1) continue;
+				if ((position == ModificationPosition.NotNterm || position == ModificationPosition.NotTerm) && i == 0) continue;
+				if ((position == ModificationPosition.NotCterm || position == ModificationPosition.NotTerm) && i == sequence.Length - 1) continue;
 				for (int j = 0; j < mod.AaCount; j++)
 				{
 					// A site is valid only if its residue is one the modification allows and no

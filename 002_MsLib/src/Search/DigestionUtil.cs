@@ -577,7 +577,7 @@ namespace MsLib.Search
             // semi-specific needs c-terminal overhangs
             for (int i = 1; i <= s.Length - minPepLen; i++)
             {
-                if (enzymeMode == EnzymeMode.Semi_CTerm || enzymeMode == EnzymeMode.SemiSpecific)
+                if (enzymeMode == EnzymeMode.SemiSpecificNterm || enzymeMode == EnzymeMode.Semispecific)
                 {
                     // Dropping i residues from the front moves the start offset by i while the
                     // C-terminal status is kept.
@@ -588,7 +588,7 @@ namespace MsLib.Search
                     }
                 }
                 // semi-specific needs n-terminal overhangs
-                if (enzymeMode == EnzymeMode.Semi_NTerm || enzymeMode == EnzymeMode.SemiSpecific)
+                if (enzymeMode == EnzymeMode.SemiSpecificCterm || enzymeMode == EnzymeMode.Semispecific)
                 {
                     tmp = new TmpPep(s.Substring(0, s.Length - i), offset, isNterm, false);
                     if (peps.Contains(tmp) == false)

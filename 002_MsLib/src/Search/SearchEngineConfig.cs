@@ -248,11 +248,11 @@ namespace MsLib.Search
             {
                 case BaseLib.Mol.EnzymeMode.Specific:
                     return "specific";
-                case BaseLib.Mol.EnzymeMode.SemiN:
+                case BaseLib.Mol.EnzymeMode.SemiSpecificNterm:
                     return "semispecific_n";
-                case BaseLib.Mol.EnzymeMode.SemiC:
+                case BaseLib.Mol.EnzymeMode.SemiSpecificCterm:
                     return "semispecific_c";
-                case BaseLib.Mol.EnzymeMode.Semi:
+                case BaseLib.Mol.EnzymeMode.Semispecific:
                     return "semispecific";
                 case BaseLib.Mol.EnzymeMode.Unspecific:
                     return "unspecific";
@@ -278,11 +278,11 @@ namespace MsLib.Search
                 case "specific":
                     return BaseLib.Mol.EnzymeMode.Specific;
                 case "semispecific_n":
-                    return BaseLib.Mol.EnzymeMode.SemiN;
+                    return BaseLib.Mol.EnzymeMode.SemiSpecificNterm;
                 case "semispecific_c":
-                    return BaseLib.Mol.EnzymeMode.SemiC;
+                    return BaseLib.Mol.EnzymeMode.SemiSpecificCterm;
                 case "semispecific":
-                    return BaseLib.Mol.EnzymeMode.Semi;
+                    return BaseLib.Mol.EnzymeMode.Semispecific;
                 case "unspecific":
                     return BaseLib.Mol.EnzymeMode.Unspecific;
                 default:

@@ -32,8 +32,8 @@ namespace MsLib.Sequence {
 
 		private static DataTable2 CreateTableModel() {
 			var result = new DataTable2("TracksTable", "");
-			result.AddColumn("Name", 215, ColumnType.STRING, "", System.Windows.Visibility.Visible);
-			result.AddColumn("Visible", 50, ColumnType.BOOLEAN, "", System.Windows.Visibility.Visible);
+			result.AddColumn("Name", 215, ColumnType.String, "", System.Windows.Visibility.Visible);
+			result.AddColumn("Visible", 50, ColumnType.Boolean, "", System.Windows.Visibility.Visible);
 			return result;
 		}
 

@@ -15,9 +15,9 @@ namespace MsLib.Util
             {
                 case EnzymeMode.Specific:
                     return "Specific";
-                case EnzymeMode.SemispecificNterm:
+                case EnzymeMode.SemiSpecificNterm:
                     return "Semispecific free N-terminus";
-                case EnzymeMode.SemispecificCterm:
+                case EnzymeMode.SemiSpecificCterm:
                     return "Semispecific free C-terminus";
                 case EnzymeMode.Semispecific:
                     return "Semispecific";
@@ -37,9 +37,9 @@ namespace MsLib.Util
                 case ("Specific"):
                     return EnzymeMode.Specific;
                 case ("Semispecific free N-terminus"):
-                    return EnzymeMode.SemispecificNterm;
+                    return EnzymeMode.SemiSpecificNterm;
                 case ("Semispecific free C-terminus"):
-                    return EnzymeMode.SemispecificCterm;
+                    return EnzymeMode.SemiSpecificCterm;
                 case ("Semispecific"):
                     return EnzymeMode.Semispecific;
                 case ("Unspecific"):

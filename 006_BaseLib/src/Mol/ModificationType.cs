@@ -1,15 +1,12 @@
 namespace BaseLib.Mol
 {
     /// <summary>
-    /// Kind of a modification. Normal and ReporterAa are the spellings of the configuration editor
-    /// for Standard and Label.
+    /// Kind of a modification.
     /// </summary>
     public enum ModificationType
     {
         Standard,
         Label,
-        IsobaricLabel,
-        Normal = Standard,
-        ReporterAa = Label
+        IsobaricLabel
     }
 }

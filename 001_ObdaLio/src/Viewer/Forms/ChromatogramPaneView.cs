@@ -45,7 +45,7 @@ namespace ObdaLio.Viewer.Forms{
 
 		/// <summary>
 		/// Grid lines are painted before zero lines, so the zero lines end up on top. vals[1] holds
-		/// the minor tics and is drawn only for GridType.Two.
+		/// the minor tics and is drawn only for GridType.All.
 		/// </summary>
 		protected override void OnPaintBackground(IGraphics g, int width, int height){
 			var brush = new SolidBrush(BackColor);
@@ -62,7 +62,7 @@ namespace ObdaLio.Viewer.Forms{
 						ind = ModelToViewX(tic, width);
 						g.DrawLine(pen, ind, 0, ind, height - 1);
 					}
-					if (VerticalGrid == GridType.Two){
+					if (VerticalGrid == GridType.All){
 						foreach (var t in vals[1]){
 							tic = t;
 							ind = ModelToViewX(tic, width);
@@ -81,7 +81,7 @@ namespace ObdaLio.Viewer.Forms{
 						ind = ModelToViewY(tic, MsSpectrumPlot.Logarithmic, height);
 						g.DrawLine(pen, 0, ind, width - 1, ind);
 					}
-					if (HorizontalGrid == GridType.Two){
+					if (HorizontalGrid == GridType.All){
 						foreach (var t in vals[1]){
 							tic = t;
 							ind = ModelToViewY(tic, MsSpectrumPlot.Logarithmic, height);

@@ -21,11 +21,11 @@ namespace ObdaLio.Viewer.Forms
             // The pane gets a back reference to this viewer. It must be set before any paint,
             // since the pane reaches tics, bins and data through it.
             chromatogramPane1.GetView().MsSpectrumPlot=this;
-            leftAxis.GetView().Positioning = AxisPositioning.left;
+            leftAxis.GetView().Positioning = AxisPositioning.Left;
             leftAxis.GetView().Reverse = true;
-            bottomAxis.GetView().Positioning = AxisPositioning.bottom;
-            bottomAxis.GetView().ZoomType = AxisZoomType.horizontal;
-            topAxis.GetView().ZoomType = AxisZoomType.notUsed;
+            bottomAxis.GetView().Positioning = AxisPositioning.Bottom;
+            bottomAxis.GetView().ZoomType = AxisZoomType.Zoom;
+            topAxis.GetView().ZoomType = AxisZoomType.None;
             // The two time axes are cross-wired: a zoom on the top axis moves the bottom axis, and
             // a zoom on the bottom axis moves the top axis. Both also drive the pane through
             // UpdateZoomHorizontal, so the axes and the plot stay on one range.

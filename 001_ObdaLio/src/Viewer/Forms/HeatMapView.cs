@@ -128,8 +128,8 @@ namespace ObdaLio.Viewer.Forms
 
         public HeatMapView()
         {
-            this.VerticalGrid = GridType.Off;
-            this.HorizontalGrid = GridType.Off;
+            this.VerticalGrid = GridType.None;
+            this.HorizontalGrid = GridType.None;
             this.VerticalGridWidth = 1;
             this.HorizontalGridWidth = 1;
             this.VerticalGridColor = Color.LightGray;

@@ -38,10 +38,10 @@ namespace ObdaLio.Viewer.Forms {
         public IsotopeViewer() {
             InitializeComponent();
 
-            TopAxis = GetDefaultAxis(AxisPositioning.TOP);
-            LeftAxis = GetDefaultAxis(AxisPositioning.LEFT);
-            RightAxis = GetDefaultAxis(AxisPositioning.RIGHT);
-            BottomAxis = GetDefaultAxis(AxisPositioning.BOTTOM);
+            TopAxis = GetDefaultAxis(AxisPositioning.Top);
+            LeftAxis = GetDefaultAxis(AxisPositioning.Left);
+            RightAxis = GetDefaultAxis(AxisPositioning.Right);
+            BottomAxis = GetDefaultAxis(AxisPositioning.Bottom);
 
             tableLayoutPanel1.Controls.Add(topAxis,1,0);
             tableLayoutPanel1.Controls.Add(leftAxis, 0, 1);
@@ -304,42 +304,42 @@ namespace ObdaLio.Viewer.Forms {
             NumericAxis axis = null;
 
             switch(position) {
-                case AxisPositioning.TOP:
+                case AxisPositioning.Top:
                     axis =
                         new NumericAxis { Font = FormUtil.defaultFont };
-                    axis.GetView().Positioning = AxisPositioning.TOP;
+                    axis.GetView().Positioning = AxisPositioning.Top;
                     axis.GetView().IsLogarithmic = false;
                     // The top axis zooms about its centre, the bottom axis from its left end, and
                     // the vertical axes in both directions.
-                    axis.GetView().ZoomType = AxisZoomType.CENTER;
+                    axis.GetView().ZoomType = AxisZoomType.Zoom;
                     break;
 
-                case AxisPositioning.BOTTOM:
+                case AxisPositioning.Bottom:
                     axis =
                         new NumericAxis { Font = FormUtil.defaultFont };
-                    axis.GetView().Positioning = AxisPositioning.BOTTOM;
+                    axis.GetView().Positioning = AxisPositioning.Bottom;
                     axis.GetView().IsLogarithmic = false;
                     axis.GetView().ZoomType = AxisZoomType.LEFT;
 
                     break;
 
-                case AxisPositioning.LEFT:
+                case AxisPositioning.Left:
                     axis =
                         new NumericAxis { Font = FormUtil.defaultFont };
-                    axis.GetView().Positioning = AxisPositioning.LEFT;
+                    axis.GetView().Positioning = AxisPositioning.Left;
                     // Vertical axes are reversed so that values increase upward.
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.BOTH;
+                    axis.GetView().ZoomType = AxisZoomType.Zoom;
                     break;
 
-                case AxisPositioning.RIGHT:
+                case AxisPositioning.Right:
                     axis =
                         new NumericAxis { Font = FormUtil.defaultFont };
-                    axis.GetView().Positioning = AxisPositioning.RIGHT;
+                    axis.GetView().Positioning = AxisPositioning.Right;
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.BOTH;
+                    axis.GetView().ZoomType = AxisZoomType.Zoom;
                     break;
             }
             return axis;

@@ -96,12 +96,12 @@ namespace ObdaLio.Viewer.Forms
                 {
                     double v = tics[index];
                     // d[0] holds the major tics, and d[1] holds the minor ones that are drawn only
-                    // for GridType.Medium.
+                    // for GridType.All.
                     int pos = ModelToViewX(v);
                     g.DrawLine(p, pos, 0, pos, Height - 1);
                 }
 
-                if (VerticalGrid == GridType.Medium)
+                if (VerticalGrid == GridType.All)
                 {
                     tics = d[1];
                     for (int index = 0; index < tics.Length; index++)
@@ -126,7 +126,7 @@ namespace ObdaLio.Viewer.Forms
                     g.DrawLine(p, 0, pos, Width - 1, pos);
                 }
 
-                if (HorizontalGrid == GridType.Medium)
+                if (HorizontalGrid == GridType.All)
                 {
                     tics = d[1];
                     for (int index = 0; index < tics.Length; index++)

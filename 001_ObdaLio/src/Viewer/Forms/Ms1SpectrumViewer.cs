@@ -604,21 +604,21 @@ namespace ObdaLio.Viewer.Forms
                     axis = new NumericAxis() { Font = FormUtil.defaultFont };
                     axis.GetView().Positioning = AxisPositioning.Bottom;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.Minor;
+                    axis.GetView().ZoomType = AxisZoomType.Zoom;
                     break;
                 case AxisPositioning.Left:
                     axis = new NumericAxis() { Font = FormUtil.defaultFont };
                     axis.GetView().Positioning = AxisPositioning.Left;
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.Fixed;
+                    axis.GetView().ZoomType = AxisZoomType.None;
                     break;
                 case AxisPositioning.Right:
                     axis = new NumericAxis() { Font = FormUtil.defaultFont };
                     axis.GetView().Positioning = AxisPositioning.Right;
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.Fixed;
+                    axis.GetView().ZoomType = AxisZoomType.None;
                     break;
             }
             return axis;

@@ -204,7 +204,7 @@ namespace ObdaLio.Viewer.Forms
                     int x = ModelToViewX(xtic, width);
                     g.DrawLine(pen, x, 0, x, height - 1);
                 }
-                if (VerticalGrid == GridType.Major2)
+                if (VerticalGrid == GridType.All)
                 {
                     double[] minors = xtics[1];
                     foreach (double xtic in minors)
@@ -225,7 +225,7 @@ namespace ObdaLio.Viewer.Forms
                     int y = ModelToViewY(ytic, MsSpectrumPlot.Logarithmic, height);
                     g.DrawLine(pen, 0, y, width - 1, y);
                 }
-                if (HorizontalGrid == GridType.Major2)
+                if (HorizontalGrid == GridType.All)
                 {
                     double[] minors = ytics[1];
                     foreach (double ytic in minors)

@@ -103,8 +103,8 @@ namespace ObdaLio.Viewer.Forms
             bottomAxis.GetView().Positioning = AxisPositioning.Bottom;
             // The two horizontal axes use different zoom types on purpose. The top axis selects a
             // range over the full extent, and the bottom axis shows that selection.
-            bottomAxis.GetView().ZoomType = AxisZoomType.Vertical;
-            topAxis.GetView().ZoomType = AxisZoomType.Horizontal;
+            bottomAxis.GetView().ZoomType = AxisZoomType.Zoom;
+            topAxis.GetView().ZoomType = AxisZoomType.Zoom;
             // Cross-wiring keeps the axes in step: a zoom on either axis copies the range to the
             // other. Both then move the pane through UpdateZoomHorizontal.
             topAxis.GetView().OnZoomChange += (new ZoomChangeHandler(this.UpdateZoomBottom));

@@ -31,7 +31,7 @@ namespace ObdaLio.Viewer.Forms
 
       /// <summary>
       /// Tick arrays hold major tics at [0] and minor tics at [1]; minor lines are drawn only for
-      /// GridType.Both.
+      /// GridType.All.
       /// </summary>
       internal static void PaintGrid(UnsafeBitmap buffer, int width, int height,
          double[][] xTics, double[][] yTics,
@@ -53,7 +53,7 @@ namespace ObdaLio.Viewer.Forms
                         int vX = modelToViewX(xTics[0][i], width);
                         buffer.DrawLine(c, vX, 0, vX, height - 1, true, verticalGridWidth);
                     }
-                    if (verticalGrid == GridType.Both)
+                    if (verticalGrid == GridType.All)
                         for (int i = 0; i < xTics[1].Length; i++)
                         {
                             int vX = modelToViewX(xTics[1][i], width);
@@ -69,7 +69,7 @@ namespace ObdaLio.Viewer.Forms
                         int vY = modelToViewY(yTics[0][i], height);
                         buffer.DrawLine(c, 0, vY, width - 1, vY, true, horizontalGridWidth);
                     }
-                    if (horizontalGrid == GridType.Both)
+                    if (horizontalGrid == GridType.All)
                         for (int i = 0; i < yTics[1].Length; i++)
                         {
                             int vY = modelToViewY(yTics[1][i], height);

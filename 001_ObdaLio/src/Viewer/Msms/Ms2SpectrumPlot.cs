@@ -66,9 +66,9 @@ namespace ObdaLio.Viewer.Msms
             InitializeComponent();
             // The axis setters add controls to tableLayoutPanel1, so InitializeComponent must have
             // run first.
-            LeftAxis = GetDefaultAxis(AxisPositioning.LEFT);
-            RightAxis = GetDefaultAxis(AxisPositioning.RIGHT);
-            BottomAxis = GetDefaultAxis(AxisPositioning.BOTTOM);
+            LeftAxis = GetDefaultAxis(AxisPositioning.Left);
+            RightAxis = GetDefaultAxis(AxisPositioning.Right);
+            BottomAxis = GetDefaultAxis(AxisPositioning.Bottom);
             tableLayoutPanel1.Controls.Add(leftAxis, 0, 1);
             tableLayoutPanel1.Controls.Add(rightAxis, 2, 1);
             tableLayoutPanel1.Controls.Add(bottomAxis, 1, 2);
@@ -173,28 +173,28 @@ namespace ObdaLio.Viewer.Msms
             NumericAxis axis = null;
             switch (position)
             {
-                case AxisPositioning.TOP:
+                case AxisPositioning.Top:
                     axis = new NumericAxis(){Font=FormUtil.defaultFont};
-                    axis.GetView().Positioning = AxisPositioning.TOP;
+                    axis.GetView().Positioning = AxisPositioning.Top;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.ResetRange;
+                    axis.GetView().ZoomType = AxisZoomType.Zoom;
                     break;
-                case AxisPositioning.BOTTOM:
+                case AxisPositioning.Bottom:
                     axis = new NumericAxis(){Font=FormUtil.defaultFont};
-                    axis.GetView().Positioning = AxisPositioning.BOTTOM;
+                    axis.GetView().Positioning = AxisPositioning.Bottom;
                     axis.GetView().IsLogarithmic = false;
-                    axis.GetView().ZoomType = AxisZoomType.FixedRange;
+                    axis.GetView().ZoomType = AxisZoomType.None;
                     break;
-                case AxisPositioning.RIGHT:
+                case AxisPositioning.Right:
                     axis = new NumericAxis(){Font=FormUtil.defaultFont};
-                    axis.GetView().Positioning = AxisPositioning.RIGHT;
+                    axis.GetView().Positioning = AxisPositioning.Right;
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
                     axis.GetView().ZoomType = AxisZoomType.None;
                     break;
-                case AxisPositioning.LEFT:
+                case AxisPositioning.Left:
                     axis = new NumericAxis(){Font=FormUtil.defaultFont};
-                    axis.GetView().Positioning = AxisPositioning.LEFT;
+                    axis.GetView().Positioning = AxisPositioning.Left;
                     axis.GetView().Reverse = true;
                     axis.GetView().IsLogarithmic = false;
                     axis.GetView().ZoomType = AxisZoomType.None;
@@ -626,13 +626,13 @@ namespace ObdaLio.Viewer.Msms
             NumericAxis axis = null;
             switch (orientation)
             {
-                case AxisPositioning.BOTTOM:
+                case AxisPositioning.Bottom:
                     axis = bottomAxis;
                     break;
-                case AxisPositioning.LEFT:
+                case AxisPositioning.Left:
                     axis = leftAxis;
                     break;
-                case AxisPositioning.RIGHT:
+                case AxisPositioning.Right:
                     axis = rightAxis;
                     break;
             }
@@ -648,13 +648,13 @@ namespace ObdaLio.Viewer.Msms
             NumericAxis axis = null;
             switch (orientation)
             {
-                case AxisPositioning.BOTTOM:
+                case AxisPositioning.Bottom:
                     axis = bottomAxis;
                     break;
-                case AxisPositioning.LEFT:
+                case AxisPositioning.Left:
                     axis = leftAxis;
                     break;
-                case AxisPositioning.RIGHT:
+                case AxisPositioning.Right:
                     axis = rightAxis;
                     break;
             }
@@ -692,10 +692,10 @@ namespace ObdaLio.Viewer.Msms
             // axes have no range rather than a zero-width one.
             if (ymax.Equals(0))
             {
-                UpdateTotalAxis(AxisPositioning.RIGHT, double.NaN, double.NaN);
-                UpdateZoomAxis(AxisPositioning.RIGHT, double.NaN, double.NaN);
-                UpdateTotalAxis(AxisPositioning.LEFT, double.NaN, double.NaN);
-                UpdateZoomAxis(AxisPositioning.LEFT, double.NaN, double.NaN);
+                UpdateTotalAxis(AxisPositioning.Right, double.NaN, double.NaN);
+                UpdateZoomAxis(AxisPositioning.Right, double.NaN, double.NaN);
+                UpdateTotalAxis(AxisPositioning.Left, double.NaN, double.NaN);
+                UpdateZoomAxis(AxisPositioning.Left, double.NaN, double.NaN);
             }
             else
             {
@@ -704,10 +704,10 @@ namespace ObdaLio.Viewer.Msms
                 // peak reads 100 on it.
                 ymax = ymax * 1.2;
                 ymin = 0;
-                UpdateTotalAxis(AxisPositioning.RIGHT, ymin, ymax);
-                UpdateZoomAxis(AxisPositioning.RIGHT, ymin, ymax);
-                UpdateTotalAxis(AxisPositioning.LEFT, ymin, 120);
-                UpdateZoomAxis(AxisPositioning.LEFT, ymin, 120);
+                UpdateTotalAxis(AxisPositioning.Right, ymin, ymax);
+                UpdateZoomAxis(AxisPositioning.Right, ymin, ymax);
+                UpdateTotalAxis(AxisPositioning.Left, ymin, 120);
+                UpdateZoomAxis(AxisPositioning.Left, ymin, 120);
             }
             // This reads the left axis zoom back after it was set above, so the panel and the left
             // axis share the same relative scale. The left axis must not be null here.
@@ -718,9 +718,9 @@ namespace ObdaLio.Viewer.Msms
         {
             var xmin = SpectrumPanel.XMin;
             var xmax = SpectrumPanel.XMax;
-            UpdateTotalAxis(AxisPositioning.BOTTOM, xmin, xmax);
-            UpdateZoomAxis(AxisPositioning.BOTTOM, xmin, xmax);
-            UpdateZoomAxis(AxisPositioning.TOP, xmin, xmax);
+            UpdateTotalAxis(AxisPositioning.Bottom, xmin, xmax);
+            UpdateZoomAxis(AxisPositioning.Bottom, xmin, xmax);
+            UpdateZoomAxis(AxisPositioning.Top, xmin, xmax);
         }
 
         /// <summary>

@@ -135,11 +135,11 @@ namespace MsLib.Data.Peptide
             {
                 double otherNtermMod = 0;
                 double otherCtermMod = 0;
-                if (mod.NewTerminusType == NewTerminusType.PROT_N_TERM)
+                if (mod.NewTerminusType == NewTerminusType.Nterm)
                 {
                     otherNtermMod = OtherTermMass(fixedNtermMod, peptide.modifications.NTermModification);
                 }
-                else if (mod.NewTerminusType == NewTerminusType.PROT_C_TERM)
+                else if (mod.NewTerminusType == NewTerminusType.Cterm)
                 {
                     otherCtermMod = OtherTermMass(fixedCtermMod, peptide.modifications.CTermModification);
                 }
@@ -153,8 +153,8 @@ namespace MsLib.Data.Peptide
                         List<int> positions = new List<int>();
                         for (int j = 0; j < sequence.Length; j++)
                         {
-                            if (j == 0 && (pos == ModificationPosition.NOT_NTERM || pos == ModificationPosition.NOT_TERM) ||
-                                j == sequence.Length - 1 && (pos == ModificationPosition.NOT_CTERM || pos == ModificationPosition.NOT_TERM))
+                            if (j == 0 && (pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) ||
+                                j == sequence.Length - 1 && (pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm))
                             {
                                 continue;
                             }
@@ -177,12 +177,12 @@ namespace MsLib.Data.Peptide
                     ret.AddRange(mods);
                 }
             }
-            if (pos == ModificationPosition.ANY_NTERM || pos == ModificationPosition.PROT_NTERM && IsProteinNterm)
+            if (pos == ModificationPosition.AnyNterm || pos == ModificationPosition.ProteinNterm && IsProteinNterm)
             {
                 ret.AddRange(ret.Where(t => t.modifications.NTermModification == ushort.MaxValue && FitsTerm(mod, sequence[0])).ToList()
                     .Select(t => TermClone(t, mod, true)));
             }
-            if (pos == ModificationPosition.ANY_CTERM || pos == ModificationPosition.PROT_CTERM && IsProteinCterm)
+            if (pos == ModificationPosition.AnyCterm || pos == ModificationPosition.ProteinCterm && IsProteinCterm)
             {
                 ret.AddRange(ret.Where(t => t.modifications.CTermModification == ushort.MaxValue && FitsTerm(mod, sequence[sequence.Length - 1])).ToList()
                     .Select(t => TermClone(t, mod, false)));
