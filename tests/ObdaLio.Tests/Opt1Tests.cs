@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BaseLib.Util;
 using MsLib.Tests;
 using ObdaLio.Basic;
-using ObdaLio.Common;
 using ObdaLio.Data;
 using Xunit;
 
@@ -27,31 +25,15 @@ namespace ObdaLio.Tests
             string dir = Path.Combine(Path.GetTempPath(), "opt1" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             RawFileWriter.WriteThermo(Path.Combine(dir, "run.raw"), scans);
-            string example = Path.Combine(FileUtils.executablePath, "..", "example");
-            File.Copy(Path.Combine(example, "proteins.fasta"), Path.Combine(dir, "proteins.fasta"));
-            string win = dir.Replace('/', '\\') + "\\";
-            DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(example, "mqpar.xml"));
-            mqpar.FilePaths = new[] {win + "run.raw"};
-            mqpar.fastaFiles = new[] {win + "proteins.fasta"};
-            mqpar.Experiments = new[] {"A"};
-            mqpar.Fractions = new[] {short.MaxValue};
-            mqpar.ParamGroupIndices = new[] {0};
+            DorleRaParams mqpar = WorkflowRun.Params(dir, "run.raw");
             mqpar.matchBetweenRuns = false;
             mqpar.ibaq = false;
             mqpar.groups[0].LfqMode = 0;
             setParams(mqpar);
-            string path = Path.Combine(dir, "mqpar.xml");
-            mqpar.Write(path);
-            var wmodel = new WorkflowModel();
-            wmodel.ReadParameterFile(path);
-            Directory.CreateDirectory(wmodel.BasicParams.ProcessFolder);
-            Directory.CreateDirectory(wmodel.BasicParams.CombinedFolder);
-            var workspace = new DorleRaWorkspace();
-            workspace.SetJobs(wmodel.GetAllJobs(wmodel.BasicParams.numThreads, path));
-            workspace.Work(wmodel.BasicParams.ProcessFolder);
-            string[][] rows = File.ReadAllLines(Path.Combine(dir, "combined", "txt", table)).Select(l => l.Split('\t')).ToArray();
+            WorkflowRun.Run(dir, mqpar);
+            var rows = WorkflowRun.Table(dir, table);
             Directory.Delete(dir, true);
-            return rows.Skip(1).Select(r => rows[0].Select((h, i) => (h, i)).ToDictionary(x => x.h, x => r[x.i])).ToList();
+            return rows;
         }
 
         private static double D(string s)

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BaseLib.Util;
 using MsLib.Tests;
 using ObdaLio.Basic;
-using ObdaLio.Common;
 using Xunit;
 
 namespace ObdaLio.Tests
@@ -51,15 +49,7 @@ namespace ObdaLio.Tests
                 string raw = Path.Combine(Dir, "sampleA.raw");
                 RawFileWriter.WriteThermo(raw, scans);
                 File.WriteAllText(raw, File.ReadAllText(raw).Replace("FTMS + c NSI Full ms ", "FTMS + p NSI Full ms "));
-                string example = Path.Combine(FileUtils.executablePath, "..", "example");
-                File.Copy(Path.Combine(example, "proteins.fasta"), Path.Combine(Dir, "proteins.fasta"));
-                string win = Dir.Replace('/', '\\') + "\\";
-                DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(example, "mqpar.xml"));
-                mqpar.FilePaths = new[] {win + "sampleA.raw"};
-                mqpar.Experiments = new[] {"A"};
-                mqpar.Fractions = new[] {short.MaxValue};
-                mqpar.ParamGroupIndices = new[] {0};
-                mqpar.fastaFiles = new[] {win + "proteins.fasta"};
+                DorleRaParams mqpar = WorkflowRun.Params(Dir, "sampleA.raw");
                 mqpar.groups[0].variableModifications = new[] {"Acetyl (Protein N-term)"};
                 mqpar.groups[0].lfqMode = Lfq.LfqMode.None;
                 mqpar.matchBetweenRuns = mqpar.ibaq = mqpar.secondPeptide = false;
@@ -68,20 +58,12 @@ namespace ObdaLio.Tests
                 mqpar.dependentPeptideFdr = 0.01;
                 mqpar.dependentPeptideMassBin = 0.0065;
                 mqpar.massDifferenceMods = new[] {"Oxidation (M)"};
-                mqpar.Write(Path.Combine(Dir, "mqpar.xml"));
-                var wmodel = new WorkflowModel();
-                wmodel.ReadParameterFile(Path.Combine(Dir, "mqpar.xml"));
-                Directory.CreateDirectory(wmodel.BasicParams.ProcessFolder);
-                var workspace = new DorleRaWorkspace();
-                workspace.SetJobs(wmodel.GetAllJobs(wmodel.BasicParams.numThreads, Path.Combine(Dir, "mqpar.xml")));
-                workspace.Work(wmodel.BasicParams.ProcessFolder);
+                WorkflowRun.Run(Dir, mqpar);
             }
 
-            /// <summary>The rows of a table in combined/txt as column name to value.</summary>
             public List<Dictionary<string, string>> Table(string name)
             {
-                string[][] rows = File.ReadAllLines(Path.Combine(Dir, "combined", "txt", name)).Select(l => l.Split('\t')).ToArray();
-                return rows.Skip(1).Select(r => rows[0].Zip(r, (h, v) => (h, v)).ToDictionary(x => x.h, x => x.v)).ToList();
+                return WorkflowRun.Table(Dir, name);
             }
 
             public void Dispose()

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BaseLib.Util;
 using MsLib.Tests;
 using ObdaLio.Basic;
-using ObdaLio.Common;
 using ObdaLio.Data;
 using Xunit;
 
@@ -41,12 +39,7 @@ namespace ObdaLio.Tests
                 // a feature of run A (GHHEAELK at 14.05 min) with a zero label shift, and an entry matching nothing
                 File.WriteAllText(Path.Combine(Dir, "library.txt"), "run_name\tprecursor_mz\tMS2 retention time\tprecursor_charge\tCross-linker\tNumber of cross-linker\n" +
                     "sampleA\t" + RawFileWriter.Mz("GHHEAELK", 2).ToString(CultureInfo.InvariantCulture) + "\t14.0\t2\tbs3\t0\nsampleA\t700\t12\t2\tbs3\t0\n");
-                string example = Path.Combine(FileUtils.executablePath, "..", "example");
-                File.Copy(Path.Combine(example, "proteins.fasta"), Path.Combine(Dir, "proteins.fasta"));
-                string win = Dir.Replace('/', '\\') + "\\";
-                DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(example, "mqpar.xml"));
-                mqpar.FilePaths = new[] {win + "sampleA.raw", win + "sampleB.raw"};
-                mqpar.fastaFiles = new[] {win + "proteins.fasta"};
+                DorleRaParams mqpar = WorkflowRun.Params(Dir, "sampleA.raw", "sampleB.raw");
                 mqpar.groups[0].lfqMode = Lfq.LfqMode.None;
                 mqpar.secondPeptide = false;
                 mqpar.ibaq = mqpar.avalon = mqpar.matchBetweenRuns = mqpar.matchBetweenRunsFdr = true;
@@ -55,20 +48,12 @@ namespace ObdaLio.Tests
                 g.libraryFile = Path.Combine(Dir, "library.txt");
                 g.matchLibraryMassTolPpm = 10;
                 g.matchLibraryTimeTolMin = g.matchLabelTimeTolMin = 1;
-                mqpar.Write(Path.Combine(Dir, "mqpar.xml"));
-                var wmodel = new WorkflowModel();
-                wmodel.ReadParameterFile(Path.Combine(Dir, "mqpar.xml"));
-                Directory.CreateDirectory(wmodel.BasicParams.ProcessFolder);
-                var workspace = new DorleRaWorkspace();
-                workspace.SetJobs(wmodel.GetAllJobs(wmodel.BasicParams.numThreads, Path.Combine(Dir, "mqpar.xml")));
-                workspace.Work(wmodel.BasicParams.ProcessFolder);
+                WorkflowRun.Run(Dir, mqpar);
             }
 
-            /// <summary>The rows of a table in combined/txt as column name to value.</summary>
             public List<Dictionary<string, string>> Table(string name)
             {
-                string[][] rows = File.ReadAllLines(Path.Combine(Dir, "combined", "txt", name)).Select(l => l.Split('\t')).ToArray();
-                return rows.Skip(1).Select(r => rows[0].Select((c, i) => (c, i)).ToDictionary(x => x.c, x => r[x.i])).ToList();
+                return WorkflowRun.Table(Dir, name);
             }
 
             public void Dispose()

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BaseLib.Util;
 using MsLib.Tests;
 using ObdaLio.Basic;
-using ObdaLio.Common;
 using Xunit;
 
 namespace ObdaLio.Tests
@@ -23,7 +21,6 @@ namespace ObdaLio.Tests
         [Fact]
         public void WorkflowFindsAndQuantifiesTheProteinsOfTheSample()
         {
-            string example = Path.Combine(FileUtils.executablePath, "..", "example");
             string dir = Path.Combine(Path.GetTempPath(), "workflow" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var peptides = RawFileWriter.ExamplePeptides.Where(p => p.Ratio != 1).ToArray();
@@ -35,30 +32,9 @@ namespace ObdaLio.Tests
                 RawFileWriter.WriteThermo(Path.Combine(dir, run == 0 ? "sampleA.raw" : "sampleB.raw"),
                     RawFileWriter.Simulate(sim, 9.5, 10.5 + 0.5 * sim.Length, 0.05, run + 1));
             }
-            File.Copy(Path.Combine(example, "proteins.fasta"), Path.Combine(dir, "proteins.fasta"));
-            // the program takes raw-file names after the last backslash: paths in the Windows form
-            string win = dir.Replace('/', '\\') + "\\";
-            DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(example, "mqpar.xml"));
-            mqpar.FilePaths = new[] {win + "sampleA.raw", win + "sampleB.raw"};
-            mqpar.fastaFiles = new[] {win + "proteins.fasta"};
-            mqpar.Write(Path.Combine(dir, "mqpar.xml"));
-
-            var wmodel = new WorkflowModel();
-            wmodel.ReadParameterFile(Path.Combine(dir, "mqpar.xml"));
-            Directory.CreateDirectory(wmodel.BasicParams.ProcessFolder);
-            Directory.CreateDirectory(wmodel.BasicParams.CombinedFolder);
-            var workspace = new DorleRaWorkspace();
-            workspace.SetJobs(wmodel.GetAllJobs(wmodel.BasicParams.numThreads, Path.Combine(dir, "mqpar.xml")));
-            workspace.Work(wmodel.BasicParams.ProcessFolder);
-
-            string[][] rows = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "proteinGroups.txt")).Select(l => l.Split('\t')).ToArray();
-            Func<string[], string, string> col = (r, name) => r[Array.IndexOf(rows[0], name)];
-            var ratios = new Dictionary<string, double>();
-            foreach (string[] r in rows.Skip(1))
-            {
-                ratios[col(r, "Majority protein IDs").Split(';')[0]] = double.Parse(col(r, "LFQ intensity B"), CultureInfo.InvariantCulture) /
-                    double.Parse(col(r, "LFQ intensity A"), CultureInfo.InvariantCulture);
-            }
+            WorkflowRun.Run(dir, WorkflowRun.Params(dir, "sampleA.raw", "sampleB.raw"));
+            var ratios = WorkflowRun.Table(dir, "proteinGroups.txt").ToDictionary(r => r["Majority protein IDs"].Split(';')[0],
+                r => double.Parse(r["LFQ intensity B"], CultureInfo.InvariantCulture) / double.Parse(r["LFQ intensity A"], CultureInfo.InvariantCulture));
             Directory.Delete(dir, true);
             Assert.Equal(new[] {"P00004", "P68082"}, ratios.Keys.OrderBy(k => k));
             Assert.InRange(ratios["P00004"], 1.8, 2.2);

@@ -165,7 +165,7 @@ namespace ObdaLio.Features
                         continue;
                     }
                     double m = c.mzCentroid[i];
-                    int k = ClosestIndex(lastMz, m);
+                    int k = lastMz.ClosestIndex(m);
                     if (k < 0 || Math.Abs(lastMz[k] - m) > Tolerance(m, param))
                     {
                         continue;
@@ -308,29 +308,6 @@ namespace ObdaLio.Features
         private static double Tolerance(double mz, GroupParams param)
         {
             return param.centroidMatchTolInPpm ? param.centroidMatchTol * 1e-6 * mz : param.centroidMatchTol;
-        }
-
-        private static int ClosestIndex(double[] sorted, double x)
-        {
-            if (sorted.Length == 0)
-            {
-                return -1;
-            }
-            int ind = Array.BinarySearch(sorted, x);
-            if (ind >= 0)
-            {
-                return ind;
-            }
-            ind = ~ind;
-            if (ind == 0)
-            {
-                return 0;
-            }
-            if (ind == sorted.Length)
-            {
-                return ind - 1;
-            }
-            return x - sorted[ind - 1] <= sorted[ind] - x ? ind - 1 : ind;
         }
 
         /// <summary>
