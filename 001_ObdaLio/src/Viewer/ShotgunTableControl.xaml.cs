@@ -1425,10 +1425,13 @@ namespace ObdaLio.Viewer
 				rawFileNames.Add(name);
 			}
 			var mzMap = new SortedList<double, List<string>>();
+			// Each run layer stays open until the blocks are written: the peak list of a block is
+			// read from the layer of its raw file.
+			var runLayers = new RunLayer[rawFileNames.Count];
 			for (int r = 0; r < rawFileNames.Count; r++)
 			{
 				var rawFileName = rawFileNames[r];
-				RunLayer ahandlePos = (new ObdaLio.Data.Run(ViewerMainPanel.GetRawfilePath(rawFileName))).GetPosLayer();
+				RunLayer ahandlePos = runLayers[r] = (new ObdaLio.Data.Run(ViewerMainPanel.GetRawfilePath(rawFileName))).GetPosLayer();
 				for (int t = 0; t < toSelect[rawFileName].Count; t++)
 				{
 					var pair = toSelect[rawFileName][t];
@@ -1469,9 +1472,6 @@ namespace ObdaLio.Viewer
 					if (!mzMap.ContainsKey(mass)) mzMap.Add(mass, new List<string>());
 					mzMap[mass].Add(line);
 				}
-				// Each run layer is disposed once its precursor info has been read. The peak lists
-				// are fetched later through ViewerMainPanel, not from this layer.
-				ahandlePos.Dispose();
 			}
 			int cnt = 0;
 			foreach (var items in mzMap.Values)
@@ -1487,7 +1487,7 @@ namespace ObdaLio.Viewer
 					int charge = System.Convert.ToInt32(strArray[4]);
 					FragmentationTypeEnum msTyp = (FragmentationTypeEnum)Enum.Parse(typeof(FragmentationTypeEnum), strArray[5], true);
 					string rawFileName = rawFileNames[System.Convert.ToInt32(strArray[6])];
-					var peakList = ViewerMainPanel.GetMsmsPeakList(null, index);
+					var peakList = ViewerMainPanel.GetMsmsPeakList(runLayers[System.Convert.ToInt32(strArray[6])], index);
 					// The Precursor field is always written as 0 followed by the kind tag
 					// (_multi_, _iso_ or _peak_).
 					string comments = string.Format("RawFile: {0} Index: {1} Precursor: {2} {3}", System.IO.Path.GetFileNameWithoutExtension(rawFileName), index, 0, compressed);
@@ -1501,6 +1501,7 @@ namespace ObdaLio.Viewer
 				GC.Collect();
 			}
 			writer.Close();
+			foreach (RunLayer runLayer in runLayers) runLayer.Dispose();
 			System.Windows.Forms.MessageBox.Show("Export of PeakList finished. Wrote to " + selectedFileName + " " + cnt + " entries");
 		}
 
