@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BaseLib.Mol;
 using MsLib.Search;
@@ -74,6 +75,25 @@ namespace ObdaLio.Tests
             // A scan of zero width (first or last scan of a run) still reaches its own row.
             MsUtil.AddScan(grid, 11.7, 11.7, new[] {401.5}, new[] {2f}, 10, 0.5, 400, 1);
             Assert.Equal(new[,] {{7f, 0, 3}, {7f, 0, 3}, {7f, 0, 3}, {0, 2f, 0}}, grid);
+        }
+
+        /// <summary>
+        /// A raw file before feature detection has no calibration: the map with recalibrated masses
+        /// and times is drawn uncalibrated (as the GridValues child computes it).
+        /// </summary>
+        [Fact]
+        public void MapOfARunWithoutCalibrationIsDrawnUncalibrated()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(WorkflowRun.Example, "sampleA.raw"), Path.Combine(folder, "sampleA.raw"));
+            Run run = new Run(Path.Combine(folder, "sampleA.raw"));
+            RunLayer layer = run.GetPosLayer();
+            Func<bool, float[,]> grid = recal => MsUtil.GetValuesOnGrid(layer.RawFileLayer, layer.PeakListLayer, 9, 0.1, 100,
+                300, 5, 260, 0, VisibleData.Ms, recal, recal, true);
+            Assert.Equal(grid(false), grid(true));
+            run.Dispose();
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace ObdaLio.Data
             ForEachScan(rawFile, peakList, visibleData, minRt, rtStep, rtCount, recalTimes, readCentroids,
                 (i, span, masses, intensities) =>
                 {
-                    if (recalMasses && peakList != null && visibleData == VisibleData.Ms)
+                    if (recalMasses && peakList.ScanDependentCalibration != null && visibleData == VisibleData.Ms)
                     {
                         masses = RecalibrateMasses(masses, peakList, rawFile.GetMs1MassRangeIndex(i),
                             peakList.ScanDependentCalibration[i]);
@@ -78,7 +78,7 @@ namespace ObdaLio.Data
             {
                 float[] span = visibleData == VisibleData.Ms ? rawFile.GetMs1TimeSpan(i) :
                     visibleData == VisibleData.Sim ? rawFile.GetSimTimeSpan(i) : rawFile.GetMs2TimeSpan(i);
-                if (recalTimes && peakList != null)
+                if (recalTimes && peakList.CalibratedRt != null)
                 {
                     span = new[] { peakList.GetCalibratedRtFromRt(span[0]), peakList.GetCalibratedRtFromRt(span[1]) };
                 }
