@@ -60,6 +60,40 @@ namespace MsLib.Tests
         }
 
         [Fact]
+        public void RandomizeShufflesProteinAroundSpecialAas()
+        {
+            string fasta = Path.Combine(folder, "test.fasta");
+            File.WriteAllText(fasta, ">sp|P1|TEST_HUMAN\n" + sequence + "\n");
+            string[] decoys = new string[2];
+            for (int i = 0; i < 2; i++)
+            {
+                using (ProteinSet ps = new ProteinSet(Path.Combine(folder, "ps" + i), new[] {fasta}, new[] {">.*\\|(.*)\\|"}, null, null, null,
+                    ProteinSet.GetDecoyStrategy(DecoyMode.Randomize, "KR"), false, false))
+                {
+                    decoys[i] = ps.Get("REV__P1").Sequence;
+                }
+            }
+            Assert.NotEqual(sequence, decoys[0]);
+            Assert.Equal(sequence.OrderBy(c => c), decoys[0].OrderBy(c => c));
+            Assert.Equal(sequence.Select(c => c == 'K' || c == 'R'), decoys[0].Select(c => c == 'K' || c == 'R'));
+            Assert.Equal(decoys[0], decoys[1]);
+        }
+
+        [Fact]
+        public void RewardReversesDecoyPeptidesAroundSpecialAas()
+        {
+            string fasta = Path.Combine(folder, "test.fasta");
+            File.WriteAllText(fasta, ">sp|P1|TEST_HUMAN\n" + sequence + "\n");
+            PeptideSet set = ProteinSet.Digest(new[] {fasta}, ProteinSet.GetDecoyStrategy(DecoyMode.Reward, "KR"), false, false, new[] {"Trypsin/P"},
+                EnzymeMode.Specific, 1, Path.Combine(folder, "peptides"), 7, 30, new string[0], 2, folder, folder, false);
+            // Protein 1 is the decoy of P1; GGGGGGGGK reversed around its K is itself.
+            string[] decoys = Enumerable.Range(0, (int)set.Count).Select(i => set.GetPeptide(i)).Where(p => p.ProteinIndices.Contains(1))
+                .Select(p => p.Sequence).ToArray();
+            set.Dispose();
+            Assert.Equal(new[] {"EDITPEPR", "EDITPEPSEVKILSIVLER", "GGGGGGGGK", "GGGGGGGRGEDITPEPK", "SEVILSIVLEK"}, decoys.OrderBy(s => s));
+        }
+
+        [Fact]
         public void CidFragmentsOfPeptide()
         {
             PeakAnnotation[] annot;

@@ -234,6 +234,10 @@ namespace MsLib.Data.Protein
                     return null;
                 case DecoyMode.Revert:
                     return new DecoyStrategyRevert(specialAas);
+                case DecoyMode.Randomize:
+                    return new DecoyStrategyRandomize(specialAas);
+                case DecoyMode.Reward:
+                    return new DecoyStrategyReward(specialAas);
                 default:
                     throw new ArgumentException("Decoy mode not supported: " + decoyMode);
             }
