@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BaseLib.Num;
 using BaseLib.Num.Test;
@@ -145,6 +146,30 @@ namespace BaseLib.Tests
             Assert.InRange(SvmMain.SvmPredict(model, new FloatArrayVector(new[] { 2f, 2f })), 2.4, 2.6);
             Assert.InRange(SvmMain.SvmPredict(model, new FloatArrayVector(new[] { 3f, 1f })), 5.4, 5.6);
             Assert.InRange(SvmMain.SvmPredict(model, new FloatArrayVector(new[] { 1f, 3f })), -0.6, -0.4);
+        }
+
+        [Fact]
+        public void BayesianInversionGivesLowPepWhereNoTargetScoresHigher()
+        {
+            // Targets of length 12 reach score 200, those of length 7 only 110; decoys score below 30.
+            var x = new List<double>();
+            var y = new List<double>();
+            var correct = new List<bool>();
+            for (int i = 0; i < 100; i++)
+            {
+                x.Add(2 * i);
+                y.Add(12);
+                correct.Add(true);
+                x.Add(1.1 * i);
+                y.Add(7);
+                correct.Add(true);
+                x.Add(0.3 * i);
+                y.Add(i % 2 == 0 ? 7 : 12);
+                correct.Add(false);
+            }
+            var bi = new BayesianInversion2D(x, y, correct, 1);
+            Assert.InRange(bi.GetValue(108.9, 7), 0, 0.01);
+            Assert.InRange(bi.GetValue(5, 7), 0.3, 1);
         }
 
         [Fact]

@@ -8,7 +8,8 @@ namespace Utils.Num
     /// <summary>
     /// Posterior error probability as a function of two variables (x = score, y = a second
     /// property) from target (correct) and decoy hits: the ratio of the decoy to the target
-    /// kernel density sums, on a grid, clipped to [0, 1] and made non-increasing in x.
+    /// kernel density sums, on a grid, clipped to [0, 1] and made non-increasing in x. A cell
+    /// without hits of either kind takes the value of the cell above it in x (0 at the top).
     /// </summary>
     public class BayesianInversion2D
     {
@@ -91,7 +92,7 @@ namespace Utils.Num
             {
                 for (int i = dim - 1; i >= 0; i--)
                 {
-                    double p = dens[0][i, j] > 0 ? Math.Min(1, dens[1][i, j] / dens[0][i, j]) : 1;
+                    double p = dens[0][i, j] > 0 ? Math.Min(1, dens[1][i, j] / dens[0][i, j]) : dens[1][i, j] > 0 ? 1 : 0;
                     pep[i, j] = i < dim - 1 ? Math.Max(p, pep[i + 1, j]) : p;
                 }
             }
