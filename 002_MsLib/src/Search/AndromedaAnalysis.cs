@@ -851,6 +851,8 @@ public static class AndromedaAnalysis
 	static void FillP2PTable(string resFile, IDictionary<string, HashSet<string>> protein2Pep, IDictionary<string,float> pep2Score, double scoreThreshold)
 	{
 		var sr=new StreamReader(resFile);
+		sr.ReadLine(); // skip the AllIonFrag= and FixedMods= lines written by SearchAplFile
+		sr.ReadLine();
 		string line;
 		while((line=sr.ReadLine())!=null){
 			if(line.StartsWith(">")) continue;
