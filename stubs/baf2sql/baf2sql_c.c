@@ -7,6 +7,7 @@
  *   uint64 id, uint64 n, n doubles.
  * The SQLite cache (Spectra, AcquisitionKeys, Steps, Variables tables) is a real SQLite file
  * "analysis.sqlite" beside analysis.baf; unlike the vendor's library this one does not create it.
+ * Paths may use '\' or '/' as separator, as with the vendor's library.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -50,6 +51,17 @@ uint32_t baf2sql_get_last_error_string(char *buf, uint32_t len)
     return copy_string(buf, len, last_error);
 }
 
+/* Copies path into buf (at most len bytes) with each '\' turned into '/'. */
+static void unix_path(char *buf, size_t len, const char *path)
+{
+    snprintf(buf, len, "%s", path);
+    for (char *c = buf; *c; c++)
+    {
+        if (*c == '\\')
+            *c = '/';
+    }
+}
+
 /* Reads are single-threaded; the number is only kept. */
 void baf2sql_set_num_threads(uint32_t n)
 {
@@ -59,10 +71,11 @@ void baf2sql_set_num_threads(uint32_t n)
 /* The cache is analysis.sqlite in the folder of the BAF file; 0 when it is missing. */
 uint32_t baf2sql_get_sqlite_cache_filename(char *buf, uint32_t len, const char *baf_filename)
 {
-    char path[4096];
-    const char *slash = strrchr(baf_filename, '/');
-    int dir_len = slash ? (int) (slash - baf_filename) + 1 : 0;
-    snprintf(path, sizeof(path), "%.*sanalysis.sqlite", dir_len, baf_filename);
+    char name[4096], path[4096];
+    unix_path(name, sizeof(name), baf_filename);
+    const char *slash = strrchr(name, '/');
+    int dir_len = slash ? (int) (slash - name) + 1 : 0;
+    snprintf(path, sizeof(path), "%.*sanalysis.sqlite", dir_len, name);
     if (access(path, R_OK) != 0)
     {
         set_error("No SQLite cache %s: %s", path);
@@ -82,8 +95,9 @@ void baf2sql_array_close_storage(uint64_t handle)
 
 uint64_t baf2sql_array_open_storage(const char *filename)
 {
-    char magic[8];
-    FILE *f = fopen(filename, "rb");
+    char magic[8], path[4096];
+    unix_path(path, sizeof(path), filename);
+    FILE *f = fopen(path, "rb");
     if (!f)
     {
         set_error("Cannot open %s: %s", filename);
