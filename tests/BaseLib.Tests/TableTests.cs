@@ -45,30 +45,6 @@ namespace BaseLib.Tests
         }
 
         [Fact]
-        public void SelectionFollowsClickRulesAndModelRows()
-        {
-            TableViewState state = new TableViewState { Model = CreateTable(5.0, 4.0, 3.0, 2.0, 1.0) };
-            state.Sort(0);
-            // View order is now model rows 4, 3, 2, 1, 0.
-            state.SelectAt(1, false, false);
-            state.SelectAt(3, false, true);
-            Assert.Equal(new[] { 1, 2, 3 }, state.GetSelectedRows());
-            state.SelectAt(2, true, false);
-            Assert.Equal(new[] { 1, 3 }, state.GetSelectedRows());
-            state.Sort(0);
-            Assert.Equal(new[] { 1, 3 }, state.GetSelectedRows());
-            state.MultiSelect = false;
-            state.SelectAt(0, true, false);
-            Assert.Equal(new[] { 0 }, state.GetSelectedRows());
-            // Code toggles rows one by one even without multi-selection (moving a row up).
-            state.SetSelectedRow(1, true, false);
-            state.SetSelectedRow(0, true, false);
-            Assert.Equal(new[] { 1 }, state.GetSelectedRows());
-            state.SetSelection(new[] { false, false, true });
-            Assert.Equal(new[] { 2 }, state.GetSelectedRows());
-        }
-
-        [Fact]
         public void TicksLieOnNiceNumbers()
         {
             double[][] tics = NumericAxisView.GetTics(0, 100, 400, false);

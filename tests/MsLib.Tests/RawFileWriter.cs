@@ -234,32 +234,38 @@ namespace MsLib.Tests
                     }
                 }
             }
-            var sql = new StringBuilder(
-                "CREATE TABLE AcquisitionKeys (Id INTEGER, Polarity INTEGER, ScanMode INTEGER, AcquisitionMode INTEGER, MsLevel INTEGER);" +
-                "INSERT INTO AcquisitionKeys VALUES (1, 0, 0, 0, 0), (2, 0, 2, 0, 1);" +
-                "CREATE TABLE Spectra (Id INTEGER, Rt REAL, AcquisitionKey INTEGER, ProfileMzId INTEGER, ProfileIntensityId INTEGER, " +
-                "LineMzId INTEGER, LineIntensityId INTEGER, SumIntensity REAL, MaxIntensity REAL);" +
-                "CREATE TABLE Steps (TargetSpectrum INTEGER, Mass REAL);" +
-                "CREATE TABLE Variables (Spectrum INTEGER, Variable INTEGER, Value REAL);");
-            for (int i = 0; i < scans.Count; i++)
-            {
-                SimScan s = scans[i];
-                sql.AppendFormat(CultureInfo.InvariantCulture, "INSERT INTO Spectra VALUES ({0}, {1}, {2}, NULL, NULL, {3}, {4}, {5}, {6});",
-                    s.Number, s.Rt * 60, s.Level, 2 * i + 1, 2 * i + 2, s.Intensity.Sum(), s.Intensity.Max());
-                if (s.Level == 2)
-                {
-                    sql.AppendFormat(CultureInfo.InvariantCulture,
-                        "INSERT INTO Steps VALUES ({0}, {1});INSERT INTO Variables VALUES ({0}, 2, 4), ({0}, 5, 28), ({0}, 7, {1}), ({0}, 8, 2);",
-                        s.Number, s.PrecursorMz);
-                }
-            }
             using (var connection = new SQLiteConnection {ConnectionString = "Data Source=" + Path.Combine(folder, "analysis.sqlite")})
             {
                 connection.Open();
-                using (var command = new SQLiteCommand(connection) {CommandText = sql.ToString()})
+                Execute(connection,
+                    "CREATE TABLE AcquisitionKeys (Id INTEGER, Polarity INTEGER, ScanMode INTEGER, AcquisitionMode INTEGER, MsLevel INTEGER);" +
+                    "INSERT INTO AcquisitionKeys VALUES (1, 0, 0, 0, 0), (2, 0, 2, 0, 1);" +
+                    "CREATE TABLE Spectra (Id INTEGER, Rt REAL, AcquisitionKey INTEGER, ProfileMzId INTEGER, ProfileIntensityId INTEGER, " +
+                    "LineMzId INTEGER, LineIntensityId INTEGER, SumIntensity REAL, MaxIntensity REAL);" +
+                    "CREATE TABLE Steps (TargetSpectrum INTEGER, Mass REAL);" +
+                    "CREATE TABLE Variables (Spectrum INTEGER, Variable INTEGER, Value REAL);");
+                for (int i = 0; i < scans.Count; i++)
                 {
-                    command.ExecuteNonQuery();
+                    SimScan s = scans[i];
+                    Execute(connection, "INSERT INTO Spectra VALUES (@0, @1, @2, NULL, NULL, @3, @4, @5, @6);",
+                        s.Number, s.Rt * 60, s.Level, 2 * i + 1, 2 * i + 2, s.Intensity.Sum(), s.Intensity.Max());
+                    if (s.Level == 2)
+                    {
+                        Execute(connection,
+                            "INSERT INTO Steps VALUES (@0, @1);INSERT INTO Variables VALUES (@0, 2, 4), (@0, 5, 28), (@0, 7, @1), (@0, 8, 2);",
+                            s.Number, s.PrecursorMz);
+                    }
                 }
+            }
+        }
+
+        /// <summary>Runs the statements with the values bound to the parameters @0, @1, ...</summary>
+        private static void Execute(SQLiteConnection connection, string sql, params object[] values)
+        {
+            using (var command = new SQLiteCommand(connection) {CommandText = sql})
+            {
+                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@" + i, values[i]);
+                command.ExecuteNonQuery();
             }
         }
     }
