@@ -1,9 +1,11 @@
-// Stand-in for iTextSharp 5.x: only the API that ObdaLio's TableUtils calls to write tables.pdf.
+// Stand-in for iTextSharp 5.x: only the API that ObdaLio's TableUtils calls to write tables.pdf
+// and Utils' ExportGraphics calls to write a drawing as a PDF page.
 // It lays paragraphs out as wrapped lines (left or justified) and each PdfPTable as rows of
 // bordered cells with wrapped text, on pages of 36 pt margins, breaking pages when one is full and
-// on NewPage, and writes a PDF 1.4 file with the standard Type1 fonts Helvetica and Helvetica-Bold
-// (not embedded) on Close. Sizes follow iTextSharp's defaults: paragraph leading 1.5 x font size,
-// tables 80 % of the text width and centred, cell padding 2 pt, cell leading 1 x font size.
+// on NewPage, draws each Image at its absolute position, and writes a PDF 1.4 file with the
+// standard Type1 fonts Helvetica and Helvetica-Bold (not embedded) on Close. Sizes follow
+// iTextSharp's defaults: paragraph leading 1.5 x font size, tables 80 % of the text width and
+// centred, cell padding 2 pt, cell leading 1 x font size.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -164,6 +166,7 @@ namespace iTextSharp.text
         private readonly Rectangle pageSize;
         internal readonly List<StringBuilder> pages = new List<StringBuilder>();
         internal readonly List<string> info = new List<string>();
+        internal readonly List<Image> images = new List<Image>();
         internal PdfWriter writer;
         private float y;
         private bool pageEmpty;
@@ -190,6 +193,8 @@ namespace iTextSharp.text
         {
             if (element is Paragraph paragraph)
                 AddParagraph(paragraph);
+            else if (element is Image image)
+                AddImage(image);
             else
                 AddTable((PdfPTable)element);
             return true;
@@ -235,6 +240,15 @@ namespace iTextSharp.text
                     ? (width - p.Font.Width(line)) / spaces : 0;
                 PdfWriter.Text(Page, p.Font, x, baseline, line, wordSpacing);
             }
+        }
+
+        private void AddImage(Image image)
+        {
+            images.Add(image);
+            Page.Append("q ").Append(image.width).Append(" 0 0 ").Append(image.height).Append(' ')
+                .Append(PdfWriter.N(image.absoluteX)).Append(' ').Append(PdfWriter.N(image.absoluteY))
+                .Append(" cm /Im").Append(images.Count).Append(" Do Q\n");
+            pageEmpty = false;
         }
 
         private void AddTable(PdfPTable table)

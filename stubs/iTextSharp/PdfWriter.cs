@@ -48,7 +48,7 @@ namespace iTextSharp.text.pdf
             return document.writer;
         }
 
-        private static string N(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+        internal static string N(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
         /// <summary>A PDF string literal of s in WinAnsiEncoding ('?' for characters beyond it).</summary>
         internal static string Str(string s)
@@ -79,11 +79,13 @@ namespace iTextSharp.text.pdf
                 .Append(N(height)).Append(" re S\n");
         }
 
-        // Objects: 1 catalog, 2 page tree, 3-4 fonts, 5 info, then page and content per page.
+        // Objects: 1 catalog, 2 page tree, 3-4 fonts, 5 info, then page and content per page,
+        // then the images.
         internal void Write(Document doc)
         {
             int npages = doc.pages.Count;
-            long[] offsets = new long[6 + 2 * npages];
+            int firstImage = 6 + 2 * npages;
+            long[] offsets = new long[firstImage + doc.images.Count];
             long pos = 0;
             void Put(string s)
             {
@@ -108,12 +110,23 @@ namespace iTextSharp.text.pdf
             Obj(4, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>");
             Obj(5, "<< " + string.Join(" ", doc.info) + " >>");
             string mediaBox = "[0 0 " + N(doc.PageSize.Width) + " " + N(doc.PageSize.Height) + "]";
+            var xObjects = new StringBuilder();
+            for (int k = 0; k < doc.images.Count; k++)
+                xObjects.Append("/Im").Append(k + 1).Append(' ').Append(firstImage + k).Append(" 0 R ");
             for (int i = 0; i < npages; i++)
             {
                 string content = doc.pages[i].ToString();
                 Obj(6 + 2 * i, "<< /Type /Page /Parent 2 0 R /MediaBox " + mediaBox +
-                    " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + (7 + 2 * i) + " 0 R >>");
+                    " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << " + xObjects + ">> >> /Contents " +
+                    (7 + 2 * i) + " 0 R >>");
                 Obj(7 + 2 * i, "<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
+            }
+            for (int k = 0; k < doc.images.Count; k++)
+            {
+                Image image = doc.images[k];
+                Obj(firstImage + k, "<< /Type /XObject /Subtype /Image /Width " + image.width + " /Height " + image.height +
+                    " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " + image.samples.Length +
+                    " >>\nstream\n" + new string(Array.ConvertAll(image.samples, b => (char)b)) + "\nendstream");
             }
             long xref = pos;
             var sb = new StringBuilder("xref\n0 " + offsets.Length + "\n0000000000 65535 f \n");

@@ -1,5 +1,11 @@
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using System.Windows.Forms;
 using BaseLib.Data;
 using BaseLib.Util;
+using Utils.Util;
 using Xunit;
 
 namespace BaseLib.Tests
@@ -85,6 +91,26 @@ namespace BaseLib.Tests
             cache.Add(3, "c");
             Assert.False(cache.ContainsKey(1));
             Assert.Equal("c", cache[3]);
+        }
+
+        [Fact]
+        public void ExportGraphicToAPdfNameWritesAPdfPageOfTheDrawing()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".pdf");
+            using (Label label = new Label { Text = "y3", BackColor = Color.Red, Width = 40, Height = 20 })
+            {
+                ExportGraphics.ExportGraphic(label, file, false);
+            }
+            byte[] pdf = File.ReadAllBytes(file);
+            File.Delete(file);
+            string text = Encoding.ASCII.GetString(pdf);
+            Assert.StartsWith("%PDF-", text);
+            Assert.Contains("/Width 40 /Height 20", text);
+            // The image samples (zlib: 2 header bytes, then deflate) start with the drawn background.
+            int start = text.IndexOf("stream\n", text.IndexOf("/Subtype /Image")) + 9;
+            byte[] pixel = new byte[3];
+            new DeflateStream(new MemoryStream(pdf, start, pdf.Length - start), CompressionMode.Decompress).Read(pixel, 0, 3);
+            Assert.Equal(new byte[] { 255, 0, 0 }, pixel);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using BaseLib.Forms.Base;
 using BaseLib.Graphic;
+using iTextSharp.text.pdf;
 
 namespace Utils.Util
 {
@@ -12,13 +13,13 @@ namespace Utils.Util
     /// </summary>
     public static class ExportGraphics
     {
-        private const string filter = "PNG image (*.png)|*.png|JPEG image (*.jpg)|*.jpg|BMP image (*.bmp)|*.bmp|" +
-                                      "GIF image (*.gif)|*.gif|TIFF image (*.tif)|*.tif";
+        private const string filter = "PDF document (*.pdf)|*.pdf|PNG image (*.png)|*.png|JPEG image (*.jpg)|*.jpg|" +
+                                      "BMP image (*.bmp)|*.bmp|GIF image (*.gif)|*.gif|TIFF image (*.tif)|*.tif";
 
         /// <summary>
-        /// Saves the drawing of the control as an image. With the dialog the user picks the file
-        /// (name is the suggested file name), without it the file is name, as PNG when it has no
-        /// known extension.
+        /// Saves the drawing of the control as an image, or as a one-page PDF holding it for a .pdf
+        /// file. With the dialog the user picks the file (name is the suggested file name), without
+        /// it the file is name, as PNG when it has no known extension.
         /// </summary>
         public static void ExportGraphic(Control c, string name, bool showDialog = true)
         {
@@ -34,7 +35,8 @@ namespace Utils.Util
                     file = dialog.FileName;
                 }
             }
-            ImageFormat format = GetFormat(Path.GetExtension(file));
+            string extension = Path.GetExtension(file).ToLowerInvariant();
+            ImageFormat format = GetFormat(extension);
             if (format == null)
             {
                 file += ".png";
@@ -47,14 +49,38 @@ namespace Utils.Util
                     g.Clear(c.BackColor);
                     Paint(new CGraphics(g), c, true);
                 }
-                bitmap.Save(file, format);
+                if (extension == ".pdf")
+                {
+                    SavePdf(bitmap, file, format);
+                }
+                else
+                {
+                    bitmap.Save(file, format);
+                }
             }
+        }
+
+        /// <summary>
+        /// Writes the bitmap, as an image of the given format, as the page of a PDF file, one point
+        /// per pixel.
+        /// </summary>
+        private static void SavePdf(Bitmap bitmap, string file, ImageFormat format)
+        {
+            iTextSharp.text.Document document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(bitmap.Width, bitmap.Height));
+            PdfWriter.GetInstance(document, new FileStream(file, FileMode.Create));
+            document.Open();
+            iTextSharp.text.Image image = iTextSharp.text.Image.GetInstance(bitmap, format);
+            image.SetAbsolutePosition(0, 0);
+            document.Add(image);
+            document.Close();
         }
 
         private static ImageFormat GetFormat(string extension)
         {
-            switch (extension.ToLowerInvariant())
+            switch (extension)
             {
+                // A PDF holds the drawing as a lossless image.
+                case ".pdf":
                 case ".png":
                     return ImageFormat.Png;
                 case ".jpg":

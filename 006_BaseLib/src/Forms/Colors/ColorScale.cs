@@ -4,13 +4,13 @@ using System.Drawing;
 namespace BaseLib.Forms.Colors
 {
     /// <summary>
-    /// Maps values from 0 to Max onto a colour gradient (linearly, or on a log scale).
+    /// Maps values from 0 to Max onto a colour gradient (on a log scale at first, or linearly).
     /// </summary>
     public class ColorScale
     {
         private readonly float[] positions = { 0f, 0.2f, 0.4f, 0.6f, 0.8f, 1f };
         private readonly Color[] colors = { Color.White, Color.Blue, Color.Cyan, Color.Lime, Color.Yellow, Color.Red };
-        private bool isLogarithmic;
+        private bool isLogarithmic = true;
 
         public event ColorChangeHandler OnColorChange;
 
