@@ -25,6 +25,7 @@ namespace ObdaLio.Matching {
             var run = new Run(fi);
             var pos = run.GetPosLayer();
             var pl = pos.PeakListLayer;
+            pl.ReadCalibration();
             var massCorr = GetMassDependentCorrection(pl);
             var timeCorr = GetTimeDependentCorrection(pos.RawFileLayer, pl);
             var raw = pos.RawFileLayer;
@@ -149,6 +150,8 @@ namespace ObdaLio.Matching {
                 uncalMassPeptide2[pairIndex] = mass2 / chargePeptide2[pairIndex] + Molecule.massProton;
             }
             double[] massGrid = Recalibration.GetVals(ArrayUtils.Concat(uncalMassPeptide1, uncalMassPeptide2), 40, 20d);
+            // Without charge pairs the grid is empty and the masses are not corrected.
+            if(massGrid.Length == 0) return new LinearInterpolator(0);
             // There is one free parameter per grid point except the last, which is fixed at zero
             // (see Mrqcof). The same zero is appended to the knots below.
             double[] all = new double[massGrid.Length - 1];
