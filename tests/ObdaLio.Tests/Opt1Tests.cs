@@ -149,6 +149,8 @@ namespace ObdaLio.Tests
             var aifMsms = RunWorkflow(scans, p => p.groups[0].lcmsRunType = LcmsRunType.AllIonFragmentation, "aifMsms.txt");
             Assert.True(peptides.Count(p => aifMsms.Any(r => r["Sequence"] == p.Sequence)) >= 5);
             Assert.All(aifMsms, r => Assert.Contains(r["Sequence"], peptides.Select(p => p.Sequence)));
+            // fragments within half the 100 Da top-x window of the spectrum's low end (e.g. b1, y1) are kept and matched
+            Assert.Contains(aifMsms, r => r["Masses"].Split(';').Any(m => D(m) < 200));
         }
     }
 }

@@ -140,14 +140,14 @@ namespace ObdaLio.Aif
                 int topxLocal = topx;
                 // Near the ends of the spectrum the allowance shrinks by topx times the part of
                 // the window that falls past the first or last mass; for topx 6 and an overhang of
-                // 0.5 it drops by 3.
+                // half the window it drops by 3.
                 if (mass - halfWindow < minMass)
                 {
-                    topxLocal -= (int) Math.Round((minMass - mass + halfWindow)*topx);
+                    topxLocal -= (int) Math.Round((minMass - mass + halfWindow)/window*topx);
                 }
                 if (mass + halfWindow > maxMass)
                 {
-                    topxLocal -= (int) Math.Round((mass + halfWindow - maxMass)*topx);
+                    topxLocal -= (int) Math.Round((mass + halfWindow - maxMass)/window*topx);
                 }
 
                 float yval = yvals[i];
