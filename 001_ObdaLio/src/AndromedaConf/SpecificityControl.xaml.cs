@@ -255,6 +255,7 @@ namespace ObdaLio.AndromedaConf
                 }
                 // Selecting the first amino acid fires the selection handler, which swaps in that
                 // site's loss and peak tables.
+                RemoveAaButton.IsEnabled = aaTable.RowCount > 0;
                 if (aaTable.RowCount > 0)
                 {
                     AminoAcidsTableView.SetSelectedRow(0);
