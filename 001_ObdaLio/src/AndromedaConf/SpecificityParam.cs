@@ -53,7 +53,7 @@ namespace ObdaLio.AndromedaConf
         public string Value
         {
             get { return @value; }
-            set { @value = value; }
+            set { this.@value = value; }
         }
 
         /// <summary>
