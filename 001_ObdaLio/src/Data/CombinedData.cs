@@ -1469,7 +1469,7 @@ namespace ObdaLio.Data
 
 		public void SetSites(Site[] s, int imod, int nmod)
 		{
-			if(sites == null)
+			if((sites == null) || (sites.Length == 0))
 				sites = new Site[nmod][];
 			sites[imod] = s;
 			var dict = new Dictionary<int, List<int>>();
