@@ -953,6 +953,10 @@ namespace ObdaLio.Data
                 {
                     ReadCalibration();
                 }
+                if (mzDependentCalibration == null)
+                {
+                    return false;
+                }
                 foreach (CubicSpline c in mzDependentCalibration)
                 {
                     if (c.Length > 0)
@@ -4142,8 +4146,8 @@ namespace ObdaLio.Data
         {
             List<int> result = new List<int>();
             Multiplet multiplet = GetMultiplet(ind);
-            // A -1 slot would be passed straight to GetIsotopeCluster, which returns null for it.
-            foreach (IsotopeCluster ic in multiplet.IsotopeClusterIndices.Select(GetIsotopeCluster))
+            // A -1 slot is passed to GetIsotopeCluster, which returns null for it, so nulls are skipped.
+            foreach (IsotopeCluster ic in multiplet.IsotopeClusterIndices.Select(GetIsotopeCluster).Where(ic => ic != null))
             {
                 result.AddRange(ic.Members);
             }
@@ -4684,6 +4688,10 @@ namespace ObdaLio.Data
             if (dataReader == null)
             {
                 InitReader();
+            }
+            else
+            {
+                dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             }
             for (int i = 0; i < PeakCount; i++)
             {
@@ -5261,6 +5269,10 @@ namespace ObdaLio.Data
             if (dataReader == null)
             {
                 InitReader();
+            }
+            else
+            {
+                dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             }
             for (int i = 0; i < PeakCount; i++)
             {

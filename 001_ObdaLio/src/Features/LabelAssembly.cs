@@ -2240,7 +2240,7 @@ namespace ObdaLio.Features
 			List<int> peakInds = new List<int>();
 			Multiplet multiplet = peakList.GetMultiplet(ind);
 			foreach (IsotopeCluster cluster in
-				multiplet.IsotopeClusterIndices.Select(peakList.GetIsotopeCluster))
+				multiplet.IsotopeClusterIndices.Select(peakList.GetIsotopeCluster).Where(c => c != null))
 			{
 				peakInds.AddRange(cluster.Members);
 			}
@@ -2323,7 +2323,7 @@ namespace ObdaLio.Features
 				double min = double.MaxValue;
 				double max = double.MinValue;
 				foreach (IsotopeCluster cluster in
-					multiplet.IsotopeClusterIndices.Select(peakList.GetIsotopeCluster))
+					multiplet.IsotopeClusterIndices.Select(peakList.GetIsotopeCluster).Where(c => c != null))
 				{
                     // Intensity-weighted mean retention time. If the total intensity is 0 the
                     // result is NaN.
