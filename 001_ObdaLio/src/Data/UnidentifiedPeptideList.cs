@@ -115,6 +115,7 @@ namespace ObdaLio.Data {
         }
 
         public void Dispose() {
+            CloseIo();
             filePosList.Clear();
             filePosList = null;
         }
