@@ -120,7 +120,7 @@ namespace ObdaLio.Dependent {
 			new DependentComposition("Disulfide bond", null ,  new Molecule ("H8C4N2O2"),  DepModType.Unknown) { },
 			new DependentComposition("Comp.:-H8C4N2O2", null ,  new Molecule ("H8C4N2O2"),  DepModType.Unknown) { },
 			new DependentComposition("Comp.:-CH2", null ,  new Molecule ("CH2"),  DepModType.Unknown) { },
-			new DependentComposition("Comp.:-H4O2", null ,  new Molecule ("CH2"),  DepModType.Unknown) { },
+			new DependentComposition("Comp.:-H4O2", null ,  new Molecule ("H4O2"),  DepModType.Unknown) { },
 			new DependentComposition("Comp.:-CH4", null ,  new Molecule ("CH4"),  DepModType.Unknown) { },
 			new DependentComposition("Comp.:-C5H9O4N", null ,  new Molecule ("C5H9O4N"),  DepModType.Unknown) { },
 			new DependentComposition("Comp.:H2O4S", new Molecule ("H2O4S"),  null,  DepModType.Unknown) { },
