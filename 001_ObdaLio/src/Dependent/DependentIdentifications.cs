@@ -455,6 +455,7 @@ namespace ObdaLio.Dependent {
 			this.fixedModifications = BaseLib.Util.ArrayUtils.SubArray(fixedModifications, sortInd);
 			this.baseScanNumber = BaseLib.Util.ArrayUtils.SubArray(baseScanNumber, sortInd);
 			this.modScanNumber = BaseLib.Util.ArrayUtils.SubArray(modScanNumber, sortInd);
+			this.modScanNumberOrder = null;
 			this.index = BaseLib.Util.ArrayUtils.SubArray(index, sortInd);
 			this.labelIndex = BaseLib.Util.ArrayUtils.SubArray(labelIndex, sortInd);
 
@@ -660,6 +661,7 @@ namespace ObdaLio.Dependent {
 			// Every occurrence of the peptide in the protein is tried in turn.
 			int[] matches = BaseLib.Util.StringUtils.AllIndicesOf(protSequence, pepSequence);
 			foreach (int match in matches) {
+				seqDeltaMass = 0;
 				if (nterm) {
 					ushort nTermMod = varMods.NTermModification;
 					// The terminal modification's mass is subtracted, since extending the peptide
