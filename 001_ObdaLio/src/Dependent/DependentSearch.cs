@@ -862,10 +862,12 @@ namespace ObdaLio.Dependent
             int ans = -1;
             bestPosition = -1;
             bestDeltaMass = Double.NaN;
+            int fixedWhich = which;
             for (int i = 0; i < massLists.Count; i++)
             {
                 if (charges[i] != charge) continue;
                 double bestDeltaMass1 = Double.NaN;
+                int which1 = fixedWhich;
                 double score = -1;
                 double[] profile = null;
                 int position = -1;
@@ -876,7 +878,7 @@ namespace ObdaLio.Dependent
                 if (mr >= 1.8 || mass - masses[i][0] <= -800) continue;
                 // When which is set, only that label state of the candidate is scored. With -1,
                 // every label state is tried and the best one is written back to which.
-                if (which >= 0)
+                if (fixedWhich >= 0)
                 {
                     bestDeltaMass1 = mass - masses[i][0];
                     score = CalcScore(massLists[i][which], peakAnnotations[i], specMasses, specIntensities, bestDeltaMass1,
@@ -897,7 +899,7 @@ namespace ObdaLio.Dependent
                         profile = profile1;
                         position = position1;
                         bestDeltaMass1 = deltaM;
-                        which = j;
+                        which1 = j;
                     }
                 }
                 // Only a strictly higher score replaces the current best. The index stays -1 when
@@ -905,6 +907,7 @@ namespace ObdaLio.Dependent
                 if (score <= bestScore) continue;
                 bestScore = score;
                 ans = i;
+                which = which1;
                 bestProfile = profile;
                 bestPosition = position;
                 bestDeltaMass = bestDeltaMass1;
@@ -1043,6 +1046,7 @@ namespace ObdaLio.Dependent
                 // mass 1000 allows a difference of 0.02.
                 bool match = isPpm ? Math.Abs(mass - specMasses[j]) / mass * 1e6 <= tolerance : Math.Abs(mass - specMasses[j]) <= tolerance;
                 if (!match) continue;
+                depInds.Add(i);
                 // factors[t] counts the matches whose peak rank in the local window is at most t.
                 // A single match therefore raises every level from its own rank up to topx - 1.
                 for (int t = specTopx[j]; t < topx; t++)
