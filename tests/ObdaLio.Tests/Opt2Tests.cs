@@ -113,6 +113,13 @@ namespace ObdaLio.Tests
             // profile points of the monoisotopic peak, zeros at both ends
             Assert.Contains(lines, l => l.StartsWith("scan_") && l.Split('\t')[1].Split('|')[1].Split(';') is string[] y && y.Length >= 5 &&
                 y[0] == "0" && y[y.Length - 1] == "0");
+            // the masses are neutral: the top point of the monoisotopic profile lies at the peptide's mass
+            double mass = (RawFileWriter.Mz("TGPNLHGLFGR", 2) - BaseLib.Mol.Molecule.massProton) * 2;
+            var top = lines.SkipWhile(l => l != ">TGPNLHGLFGR|2").Skip(1).TakeWhile(l => l.StartsWith("scan_"))
+                .Select(l => l.Split('\t')[1].Split('|')).Where(c => c.Length == 2)
+                .Select(c => c.Select(v => v.Split(';').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToArray())
+                .SelectMany(c => c[0].Select((m, k) => (m, c[1][k]))).OrderBy(p => p.Item2).Last();
+            Assert.InRange(top.m, mass - 0.02, mass + 0.02);
         }
 
         [Fact]

@@ -210,8 +210,8 @@ namespace ObdaLio.Features
                     {
                         ints[index - minInd] = spectrum.GetIntensity(index);
                         // Converts m/z to neutral mass by multiplying by the charge and
-                        // subtracting one proton mass.
-                        masses[index - minInd] = spectrum.GetMass(index) * charge - Molecule.massProton;
+                        // subtracting one proton mass per charge.
+                        masses[index - minInd] = (spectrum.GetMass(index) - Molecule.massProton) * charge;
                     }
                     if (!data.ContainsKey(scanIndex))
                     {
