@@ -208,18 +208,19 @@ namespace ObdaLio.Features
                 int[] inds = mzs.Order();
                 mzs = mzs.SubArray(inds);
                 intens = intens.SubArray(inds);
-                // This assumes exactly 1,000,000 points; the cap above can be passed by the last
-                // spectrum added, and fewer points leave the tail empty, so the fixed size and the
-                // sorted arrays do not always line up.
-                double[] density = new double[1000000];
-                int[] counts = new int[1000000];
+                // Sized to the number of points actually collected, which can pass the cap above
+                // by the last spectrum added or fall short of it.
+                double[] density = new double[intens.Length];
+                int[] counts = new int[intens.Length];
                 for (int i = 0; i < nranges; i++)
                 {
-                    // Windows overlap: window i covers fractions (i-1)/n to (i+1)/n of the million
+                    // Windows overlap: window i covers fractions (i-1)/n to (i+1)/n of the
                     // slots, so each inner slot is averaged over two windows; e.g. n=1000 gives
-                    // windows of 2000 slots.
-                    int start = Math.Max(0, (int) Math.Round((i - 1d) / nranges * 1e6d));
-                    int etop = Math.Min(1000000, (int) Math.Round((i + 1d) / nranges * 1e6d));
+                    // windows of 2000 slots for a million points.
+                    int start = Math.Max(0, (int) Math.Round((i - 1d) / nranges * intens.Length));
+                    int etop = Math.Min(intens.Length, (int) Math.Round((i + 1d) / nranges * intens.Length));
+                    if (etop <= start)
+                        continue;
                     double[] interval = intens.SubArray(start, etop);
                     double[] density1 = EstimateDensity(interval);
                     for (int j = start; j < etop; j++)
@@ -228,7 +229,7 @@ namespace ObdaLio.Features
                         ++counts[j];
                     }
                 }
-                for (int i = 0; i < 1000000; i++)
+                for (int i = 0; i < intens.Length; i++)
                     density[i] /= counts[i];
                 // Keeps only the points whose local intensity density is in the top 15%.
                 double cut = density.Quantile(0.85);
@@ -376,7 +377,7 @@ namespace ObdaLio.Features
             int toInd = xvals.FloorIndex(1.5);
             intens1 = intens1.SubArray(toInd + 1);
             xvals = xvals.SubArray(toInd + 1);
-            for (int i = minInd; i <= toInd; i++)
+            for (int i = minInd; minInd >= 0 && i <= toInd; i++)
             {
                 double value = 1 - (i - minInd) / (double)(toInd - minInd);
                 intens1[i] *= value;
