@@ -665,7 +665,7 @@ namespace ObdaLio.Features
 				// Interpolation fills gaps in a member's scan indices before its intensities are
 				// summed into the shared profile.
 				Interpolate(ref inds1, ref intens);
-				for (int j = 0; j < indics[i].Length; j++)
+				for (int j = 0; j < inds1.Length; j++)
 				{
 					ints[inds1[j] - minIndex + 1] += (float)intens[j];
 				}
@@ -702,7 +702,7 @@ namespace ObdaLio.Features
 					intens[j] = smooth ? peaks[i].GetSmoothIntensity(j) : peaks[i].GetOriginalIntensity(j);
 				}
 				Interpolate(ref inds1, ref intens);
-				for (int j = 0; j < indics[i].Length; j++)
+				for (int j = 0; j < inds1.Length; j++)
 				{
 					ints[inds1[j] - minIndex + 1] += (float)intens[j];
 				}
@@ -2543,7 +2543,7 @@ namespace ObdaLio.Features
 							ratios.Add(Math.Log(mu.GetRatio(2, 0)));
 							intensities.Add(Math.Log(peakList.GetMultipletIntensity(i)));
 							int[] aaCounts = mu.AaCounts;
-							counts.Add(aaCounts);
+							counts.Add(labelsAndVarModsOverlap ? new int[aaCounts.Length] : aaCounts);
 							indices.Add(i);
 						}
 					}
@@ -2577,7 +2577,7 @@ namespace ObdaLio.Features
 							ratios.Add(Math.Log(mu.GetRatio(2, 1)));
 							intensities.Add(Math.Log(peakList.GetMultipletIntensity(i)));
 							int[] aaCounts = mu.AaCounts;
-							counts.Add(aaCounts);
+							counts.Add(labelsAndVarModsOverlap ? new int[aaCounts.Length] : aaCounts);
 							indices.Add(i);
 						}
 					}

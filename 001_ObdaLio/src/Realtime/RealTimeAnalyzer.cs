@@ -1567,10 +1567,10 @@ namespace ObdaLio.Realtime
                 {
                     ints[i] = peaks1[j].GetIntensity(i);
                 }
-                // Interpolation may lengthen sns and ints, so the loop bound still uses the
-                // original count.
+                // Interpolation may lengthen sns and ints, so the loop bound uses the
+                // interpolated count.
                 LabelAssembly.Interpolate(ref sns, ref ints);
-                for (int i = 0; i < scanNumbers[j].Length; i++)
+                for (int i = 0; i < sns.Length; i++)
                     res[sns[i] - minIndex + 1] += (float)ints[i];
             }
             // The profile must return an empty slot at the 1st position, thus minIndex is reduced by one
