@@ -139,6 +139,18 @@ namespace ObdaLio.Features
                     peakInds.Add(ic.Members[j]);
                 }
             }
+            // When every position was negative, the estimator falls back to all members.
+            if (peakInds.Count == 0)
+            {
+                for (int i = 0; i < isoClusterIndices.Count; i++)
+                {
+                    if (isoClusterIndices[i] < 0)
+                        continue;
+                    IsotopeCluster ic = isotopeClusters[isoClusterIndices[i]];
+                    for (int j = 0; j < ic.Count; j++)
+                        peakInds.Add(ic.Members[j]);
+                }
+            }
             // The result can hold duplicates when clusters share members; GetPeaks removes them.
             return peakInds.ToArray();
         }
