@@ -63,6 +63,19 @@ namespace ObdaLio.Tests
                 Assert.Equal(p.ApexRt, c.RetentionTime, 2);
                 Assert.Equal(0, c.IsotopePatternStart);
             }
+            // With peak properties on, an MS/MS scan before (after) its precursor's apex is offset
+            // negatively (positively) both in full scans and in time.
+            string path = Path.Combine(folder, "mqpar.xml");
+            DorleRaParams mqpar = DorleRaParams.Read(path);
+            mqpar.calcPeakProperties = true;
+            mqpar.Write(path);
+            DorleRaWorkDispatcher.PerformTask(45, new[] {path, "0"}); // taskPeakProperties
+            layer = new Run(Path.Combine(folder, "run.raw")).GetLayer(true).PeakListLayer;
+            int[] offsets = layer.PrecursorApexOffset;
+            float[] times = layer.PrecursorApexOffsetTime;
+            Assert.Contains(offsets, o => o < 0);
+            Assert.Contains(offsets, o => o > 0);
+            Assert.All(Enumerable.Range(0, offsets.Length).Where(i => offsets[i] != 0), i => Assert.True(offsets[i] * times[i] > 0));
             Directory.Delete(folder, true);
         }
 

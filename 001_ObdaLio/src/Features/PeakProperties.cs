@@ -283,7 +283,7 @@ namespace ObdaLio.Features
                 peaks.PrecursorApexOffsets[i] = ms1Index - ind;
                 // This maps the apex profile position back to an absolute MS1 index, which is
                 // checked against the Ms1Rt bounds before lookup.
-                var ms2IndexApex = ms2Index + (ms1Index - ind);
+                var ms2IndexApex = ms2Index + (ind - ms1Index);
                 if (ms2IndexApex >= rawFile.Ms1Rt.Length || ms2IndexApex < 0)
                 {
                     peaks.PrecursorApexOffsetsTime[i] = float.NaN;
