@@ -66,7 +66,7 @@ namespace ObdaLio.Forms
                 for (; maxE*e.IsotopicMass > 1.1*mass; maxE--)
                 {
                 }
-                var numOfCounts = maxE - minE + 1;
+                var numOfCounts = Math.Max(0, maxE - minE + 1);
                 countPossibilities[i] = new int[numOfCounts];
                 for (var j = 0; j < numOfCounts; j++)
                 {
@@ -97,13 +97,14 @@ namespace ObdaLio.Forms
                         eNum[i] = countPossibilities[i][k];
                         var h = 0;
                         // Copies the tail counts from the previous pass into positions after i.
-                        for (var l = i + 1; l < countPossibilities.Length && h < old.Length; l++)
+                        for (var l = i + 1; l < countPossibilities.Length && h < old[j].Length; l++)
                         {
                             eNum[l] = old[j][h];
                             h++;
                         }
 
                         var theo = CalcTheoreticalMass(eNum, elements.ToArray());
+                        var tail = ArrayUtils.SubArray(eNum, i, countPossibilities.Length);
 
                         if (charge > 0)
                         {
@@ -163,7 +164,7 @@ namespace ObdaLio.Forms
                         {
                             // Only the tail from i onward is kept for the next pass, which
                             // prepends element i-1.
-                            neww.Add(ArrayUtils.SubArray(eNum, i, countPossibilities.Length));
+                            neww.Add(tail);
                         }
                     }
                 }
