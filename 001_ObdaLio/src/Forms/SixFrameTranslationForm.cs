@@ -70,10 +70,13 @@ namespace ObdaLio.Forms {
             // 6: reverse 2-frame
             // 7: all reverse frames
             // 8: all frames
-            new SixFrameTranslator(inFile, outFile, code, minLen, frameIndex);
-            // Translation runs synchronously inside this handler, so the controls come back only
-            // after the output file has been written.
-            Enable();
+            try {
+                new SixFrameTranslator(inFile, outFile, code, minLen, frameIndex);
+            } finally {
+                // Translation runs synchronously inside this handler, so the controls come back only
+                // after translation has finished or failed.
+                Enable();
+            }
             MessageBox.Show("Done with six-frame translation.");
         }
 
