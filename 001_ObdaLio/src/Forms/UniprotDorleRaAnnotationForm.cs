@@ -150,8 +150,8 @@ namespace ObdaLio.Forms
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            // Hiding instead of closing keeps the form and its parsed Pfam data for the next time
-            // it is shown.
+            // Hiding instead of closing keeps the form and its settings for the next time it is
+            // shown.
             e.Cancel = true;
             this.Visible = false;
         }
@@ -227,6 +227,9 @@ namespace ObdaLio.Forms
                 w.WriteLine(sb);
             }
             w.Close();
+            tableView1.TableModel = CreateTable();
+            FillTable((IDataTable)tableView1.TableModel);
+            SetDefaultSelection();
         }
 
         private void HandleUniprot(UniprotEntry entry)
@@ -262,6 +265,7 @@ namespace ObdaLio.Forms
             else
             {
                 var pfamFilename = pfamTextBox.Text;
+                pfamPositionMap.Clear();
                 // The Pfam file is parsed before the UniProt pass because HandleUniprot2 reads
                 // pfamPositionMap to fill the Pfam column.
                 new PfamParser(pfamFilename, HandlePfam);
