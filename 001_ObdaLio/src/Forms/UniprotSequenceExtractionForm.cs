@@ -153,10 +153,11 @@ namespace ObdaLio.Forms {
         /// file that FillTable reads when the form is constructed.
         /// </summary>
         private void UpdateList() {
-
-            var spSpecies = GetSpeciesMap(spTextBox.Text);
-            var trSpecies = GetSpeciesMap(trTextBox.Text);
-            var spliceSpecies = GetSpeciesMap(spliceTextBox.Text);
+            string[] inputs = (string[]) Invoke(new Func<string[]>(() => new[] { spTextBox.Text, trTextBox.Text, spliceTextBox.Text }));
+            try {
+            var spSpecies = GetSpeciesMap(inputs[0]);
+            var trSpecies = GetSpeciesMap(inputs[1]);
+            var spliceSpecies = GetSpeciesMap(inputs[2]);
 
             // A species may occur in any subset of the three files. The key lists are merged and
             // deduplicated, so each species gets one line.
@@ -194,10 +195,19 @@ namespace ObdaLio.Forms {
             }
             writer.Close();
 
-	        // Both calls are marshalled to the UI thread because this method runs on a worker
+	        // These calls are marshalled to the UI thread because this method runs on a worker
 	        // thread.
+	        Invoke(new Action(() => {
+		        tableView1.TableModel = CreateTable();
+		        FillTable((IDataTable) tableView1.TableModel);
+	        }));
 	        Invoke(new Action(() => MessageBox.Show("Done.")));
-            Invoke(new Action(Enable));
+            } catch (ThreadAbortException) {
+            } catch (Exception ex) {
+                Invoke(new Action(() => MessageBox.Show(ex.Message)));
+            } finally {
+                Invoke(new Action(Enable));
+            }
         }
 
         /// <summary>
@@ -243,9 +253,9 @@ namespace ObdaLio.Forms {
         }
 
         private  void DoWork() {
-			int[] selection = tableView1.GetSelectedRows();
+			int[] selection = (int[]) Invoke(new Func<int[]>(() => tableView1.GetSelectedRows()));
 			string[] selSpecies = new string[selection.Length];
-	        ITableModel tm = tableView1.TableModel;
+	        ITableModel tm = (ITableModel) Invoke(new Func<ITableModel>(() => tableView1.TableModel));
 			int speciesCol = tm.GetColumnIndex("Species");
 			for (int i = 0; i < selection.Length; i++) {
 	            selSpecies[i] = (string)tm.GetEntry(selection[i], speciesCol);
@@ -254,9 +264,11 @@ namespace ObdaLio.Forms {
             // selSpecies[i], and ParseFile can find it by binary search.
             Array.Sort(selSpecies);
 			// get output name and open writer
-            string folder = outputFolderTextBox.Text;
-	        bool singleFile = singleFileCheckBox.Checked;
-            StreamWriter[] writers;
+            string folder = (string) Invoke(new Func<string>(() => outputFolderTextBox.Text));
+	        bool singleFile = (bool) Invoke(new Func<bool>(() => singleFileCheckBox.Checked));
+	        string[] inputs = (string[]) Invoke(new Func<string[]>(() => new[] { spTextBox.Text, trTextBox.Text, spliceTextBox.Text }));
+            StreamWriter[] writers = null;
+            try {
 	        if (singleFile) {
 		        writers = new StreamWriter[1];
 		        string filename =  folder + @"\Uniprot.combined.fasta";
@@ -275,9 +287,9 @@ namespace ObdaLio.Forms {
 	        }
 			// The three inputs are appended in this order, so within each output file Swiss-Prot
 			// records come first, then TrEMBL, then splice variants.
-			ParseFile(spTextBox.Text, writers, selSpecies, singleFile);
-			ParseFile(trTextBox.Text, writers, selSpecies, singleFile);
-			ParseFile(spliceTextBox.Text, writers, selSpecies, singleFile);
+			ParseFile(inputs[0], writers, selSpecies, singleFile);
+			ParseFile(inputs[1], writers, selSpecies, singleFile);
+			ParseFile(inputs[2], writers, selSpecies, singleFile);
 	        // Writers are closed only after all three files are parsed, because records for one
 	        // species can come from any of them.
 	        foreach (var writer in writers) {
@@ -285,7 +297,19 @@ namespace ObdaLio.Forms {
 			}
             // This runs on the worker thread, so UI calls are marshalled back through Invoke.
             Invoke(new Action(()=>MessageBox.Show("Done.")));
-            Invoke(new Action(Enable));
+            } catch (ThreadAbortException) {
+            } catch (Exception ex) {
+                Invoke(new Action(() => MessageBox.Show(ex.Message)));
+            } finally {
+                if (writers != null) {
+                    foreach (var writer in writers) {
+                        if (writer != null) {
+                            writer.Close();
+                        }
+                    }
+                }
+                Invoke(new Action(Enable));
+            }
         }
 
         /// <summary>
