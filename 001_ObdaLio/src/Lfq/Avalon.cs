@@ -216,7 +216,7 @@ namespace ObdaLio.Lfq
                 {
                     var fv = vd[j][i].Item1;
                     var yv = vd[j][i].Item2;
-                    for (int k = 0; k < fv.Length; k++)
+                    for (int k = 0; k < prj.Length; k++)
                     {
                         yv += fv[k] * prj[k];
                     }
