@@ -154,7 +154,7 @@ namespace ObdaLio.Lfq {
                         // then heavy ≈ 282.8 and light ≈ 141.4.
                         double val = System.Math.Sqrt(intensities[pg, 0][ie]) * System.Math.Sqrt(intensities[pg, 1][ie]);
                         intensities[pg, 1][ie] = val * System.Math.Sqrt(ratio);
-                        intensities[pg, 0][ie] = val / System.Math.Sqrt(ratio); break;
+                        intensities[pg, 0][ie] = val / System.Math.Sqrt(ratio);
                     }
                 }
             }
