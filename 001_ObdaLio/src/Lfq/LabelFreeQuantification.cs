@@ -1318,8 +1318,8 @@ namespace ObdaLio.Lfq
                 for (int j = 0; j < ng; j++)
                 {
                     MultipletEvidence[] mev = ArrayUtils.Concat(mevX.SubArray(expFileInds[j]));
-                    int[] indsLfq = new int[mev.Length];
-                    for (int l = 0; l < indsLfq.Length; l++)
+                    var indsLfq = new List<int>();
+                    for (int l = 0; l < mev.Length; l++)
                     {
                         double intens = hybrid ? mev[l].GetIntensity(0) : mev[l].GetIntensitySum();
                         int ind = GetSubsetIndex(fileInds, mev[l].RawFileIndex);
@@ -1327,13 +1327,13 @@ namespace ObdaLio.Lfq
                         // added to the list.
                         if(intens > 0 && ind >= 0)
                         {
-							indsLfq[l] = listIntensities.Count;
+							indsLfq.Add(listIntensities.Count);
 							listIntensities.Add(intens);
 							listRawFileIds.Add(ind);
                         }
                     }
                     // Positions point into listIntensities and listRawFileIds, built above.
-                    redundantIndices[i, j] = indsLfq;
+                    redundantIndices[i, j] = indsLfq.ToArray();
                 }
             }
 
