@@ -197,7 +197,6 @@ namespace ObdaLio.MassDiff
                 int timeInd = cluster[i].Item2;
                 ks[massInd - imin] += cs[i];
                 ls[timeInd - jmin] += cs[i];
-                m += cs[i];
             }
             double massCenter = CalcAv(ls, MassFromInd(jmin), maxMass / nmass);
             double massError = CalcError(massCenter, ls, MassFromInd(jmin),
