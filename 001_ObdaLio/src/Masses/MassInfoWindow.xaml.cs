@@ -271,6 +271,11 @@ namespace ObdaLio.Masses {
             mdata.showFragmentsB2 = fragmentsBCharge2Box.IsChecked == true;
             mdata.showSmallMolecules1 = smallMoleculesCharge1Box.IsChecked == true;
             mdata.showSmallMolecules2 = smallMoleculesCharge2Box.IsChecked == true;
+            int customOffset = mdata.showCustom.Count - customBoxes.Count;
+            for (int i = 0; i < customBoxes.Count; i++) {
+                if (mdata.showCustom[customOffset + i] != customBoxes[i].IsChecked) Changed = true;
+                mdata.showCustom[customOffset + i] = customBoxes[i].IsChecked == true;
+            }
 
         }
 
@@ -359,8 +364,7 @@ namespace ObdaLio.Masses {
                 Content = desc,
                 IsChecked = true
             };
-            // Adding a list always counts as a change, even though SetNewValues compares only the
-            // fixed checkboxes.
+            // Adding a list always counts as a change, even when its box is left checked.
             Changed = true;
             // The handler runs after WPF has toggled IsChecked, so the sender's new state decides
             // whether the other groups are cleared.
