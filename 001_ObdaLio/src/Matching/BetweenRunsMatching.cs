@@ -642,6 +642,8 @@ namespace ObdaLio.Matching {
                 MassListPeptideInfo info = new MassListPeptideInfo(rd);
                 posMatchInfo.Add(massListId, info);
             }
+            rd.Close();
+            pos.Dispose();
             return posMatchInfo;
         }
     }
