@@ -236,7 +236,7 @@ namespace ObdaLio.Matching
         double maxT = ts[orderedInds[i0 + k - 1]];
         // Chooses whether the reference density comes from the top or bottom 2*bin sorted offsets,
         // from the sorted position of the window's middle point.
-        bool left = orderedInds[i0 + k / 2] < orderedInds.Length / 2;
+        bool left = i0 + k / 2 < orderedInds.Length / 2;
         for (int j0 = 0; j0 < n; j0 = Math.Min(j0 + delta, n - k))
         {
           double minL = lnis[orderedInds2[j0]];
