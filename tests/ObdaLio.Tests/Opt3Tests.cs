@@ -126,6 +126,25 @@ namespace ObdaLio.Tests
         }
 
         /// <summary>
+        /// A library without the cross-linker columns is matched with a zero label shift: matching
+        /// the same entries from it rewrites run A's library match file unchanged.
+        /// </summary>
+        [Fact]
+        public void LibraryWithoutCrossLinkerColumnsMatchesWithZeroShift()
+        {
+            string lib = Path.Combine(wf.Dir, "library2.txt");
+            File.WriteAllLines(lib, File.ReadAllLines(Path.Combine(wf.Dir, "library.txt")).Select(l => string.Join("\t", l.Split('\t').Take(4))));
+            DorleRaParams mqpar = DorleRaParams.Read(Path.Combine(wf.Dir, "mqpar.xml"));
+            mqpar.groups[0].libraryFile = lib;
+            string path = Path.Combine(wf.Dir, "mqpar2.xml");
+            mqpar.Write(path);
+            string matchFile = Path.Combine(wf.Dir, "sampleA", "p0", "sampleA" + MsLib.Filenames.Suffix.LibMatch);
+            byte[] before = File.ReadAllBytes(matchFile);
+            Matching.LibraryMatch.MatchFile(path, 1);
+            Assert.Equal(before, File.ReadAllBytes(matchFile));
+        }
+
+        /// <summary>
         /// The m/z complexity profiles are densities per Da: summed over 1-Da steps, the isotope
         /// pattern profile gives the number of isotope patterns, and single peaks never exceed peaks.
         /// </summary>

@@ -64,8 +64,7 @@ namespace ObdaLio.Matching
       double[] mzs = TabSep.GetDoubleColumn(colNames[mzInd], libFile);
       int[] chs = TabSep.GetIntColumn(colNames[chInd], libFile);
       string[] rns = TabSep.GetColumn(colNames[rnInd], libFile);
-      // Null when the cross-linker columns are absent, so indexing it later fails for any library
-      // row with a known run.
+      // Null when the cross-linker columns are absent; rows then get a label shift of zero.
       double[] labelMassDiff = GetLabelMassDiff(colNames, libFile);
       var datas = new Dictionary<string, LibraryMatchData>();
       for (int j = 0; j < rns.Length; j++)
@@ -80,7 +79,7 @@ namespace ObdaLio.Matching
         }
 
         // Column arrays are read separately and assumed to share row order and length.
-        datas[rn].Add(mzs[j], rts[j], chs[j], labelMassDiff[j]);
+        datas[rn].Add(mzs[j], rts[j], chs[j], labelMassDiff != null ? labelMassDiff[j] : 0);
       }
 
       return datas;
