@@ -176,9 +176,9 @@ namespace ObdaLio.Matching {
                     // error gets more weight. For example, errors of 1 and 2 give weights 0.8 and
                     // 0.2.
                     newMasses[j] = (leftMasses[iLeft]*dRight2 + rightMasses[iRight]*dLeft2)/(dLeft2 + dRight2);
-                    // This is the product over the sum of the squared errors, so the merged error
-                    // is never larger than either squared input.
-                    newMassErrors[j] = (float) (dLeft2*dRight2/(dLeft2 + dRight2));
+                    // This is the square root of the product over the sum of the squared errors,
+                    // so the merged error is never larger than either input error.
+                    newMassErrors[j] = (float) Math.Sqrt(dLeft2*dRight2/(dLeft2 + dRight2));
                     // The left time is shifted first and then averaged with the right time, so
                     // both are on the right side's time scale.
                     newTimes[j] = (Apply(curve, deltaCurveLeft, leftTimes[iLeft]) + rightTimes[iRight])*0.5f;
