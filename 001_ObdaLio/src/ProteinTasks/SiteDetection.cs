@@ -541,6 +541,7 @@ namespace ObdaLio.ProteinTasks
                 // Entries with a NaN score are not counted as targets or decoys.
                 if (Double.IsNaN(scores[sorti[i]]))
                 {
+                    localFdr[i] = float.NaN;
                     continue;
                 }
                 if (reverse[sorti[i]])
