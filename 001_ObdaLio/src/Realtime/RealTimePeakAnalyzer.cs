@@ -309,8 +309,10 @@ namespace ObdaLio.Realtime
                     if (timeDiffs[currentBinIndex].Count < minBinCount)
                     {
                         StartNew();
+                        matches.RemoveAt(matches.Count - 1);
                         // After StartNew timeStart is NaN, so this call only opens a bin and does
-                        // not recurse again. It adds a second entry to matches for the same point.
+                        // not recurse again. The entry added above is removed first, so matches
+                        // holds the point once.
                         AddPoint(queryTime, templateTime);
                     }
                     else
@@ -330,6 +332,7 @@ namespace ObdaLio.Realtime
                     // A gap of more than one bin breaks continuity, so smoothing restarts from
                     // this point.
                     StartNew();
+                    matches.RemoveAt(matches.Count - 1);
                     AddPoint(queryTime, templateTime);
                 }
                 else
