@@ -75,6 +75,7 @@ namespace ObdaLio.Realtime
                 whichSilac.Add(int.Parse(strings[5]));
                 sequenced.Add(bool.Parse(strings[6]));
                 marked.Add(bool.Parse(strings[7]));
+                sequenceCount.Add(0);
 
                 msmsScanID.Add(int.Parse(strings[8]));
                 startTime.Add(float.Parse(strings[9]));
@@ -93,8 +94,8 @@ namespace ObdaLio.Realtime
             aLine = reader.ReadLine();
             count = int.Parse(aLine.Trim());
 
-            // The sequenceCount list is not filled here, so it stays shorter than the other lists
-            // after loading.
+            // The file does not store sequence counts, so the row loop above fills the
+            // sequenceCount list with zeros.
             for (int k = 0; k < count; k++)
             {
                 aLine = reader.ReadLine();
@@ -149,9 +150,16 @@ namespace ObdaLio.Realtime
         {
             if (sorted)
                 return;
-            // The row indices stored in isoIndices are not remapped here, so they point to the old
-            // row order once sorting has moved rows.
+            // The row indices stored in isoIndices are remapped to the new row order below.
             int[] inds = monoisotopicMzs.ToArray().Order();
+            int[] newPos = new int[inds.Length];
+            for (int j = 0; j < inds.Length; j++)
+                newPos[inds[j]] = j;
+            foreach (int[] isos in isoIndices)
+            {
+                for (int k = 0; k < isos.Length; k++)
+                    isos[k] = newPos[isos[k]];
+            }
             mzs = mzs.SubList(inds);
             monoisotopicMzs = monoisotopicMzs.SubList(inds);
             mzerr = mzerr.SubList(inds);
