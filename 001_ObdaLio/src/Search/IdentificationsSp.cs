@@ -611,6 +611,7 @@ namespace ObdaLio.Search
         internal void DeepDispose()
         {
             scanNumbers = null;
+            multipletIndices = null;
             if (peptides != null)
             {
                 for (Int32 i = 0; i < peptides.Length; i++)
@@ -647,14 +648,15 @@ namespace ObdaLio.Search
 
         internal void Merge(IdentificationsSp other)
         {
-            // With no data on either side, this leaves empty arrays. isHighestScoringCorrect stays
-            // null in this case.
+            // With no data on either side, this leaves empty arrays, including
+            // isHighestScoringCorrect.
             if (scanNumbers == null && other == null)
             {
                 scanNumbers = new Int32[0];
                 peptides = new AndromedaPeptide[0][];
                 multipletIndices = new Int32[0];
                 FixedModifications = new UInt16[0][];
+                isHighestScoringCorrect = new Boolean[0];
             }
             else if (other == null || other.scanNumbers == null)
             {
