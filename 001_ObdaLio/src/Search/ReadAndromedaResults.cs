@@ -55,7 +55,9 @@ namespace ObdaLio.Search
             DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
             List<String> normal, backup;
             AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out normal, out backup);
-            var N = normal.Count();
+            String[] arr = SecondPeptide.ToResFiles(normal.ToArray());
+            String[][] parts = ArrayUtils.Split(arr, ResParser.nsplit);
+            var N = parts.Length;
 
             var file = mqpar.FilePaths[index];
             CollectFilesSp(file, N);
