@@ -669,6 +669,7 @@ namespace ObdaLio.Table
             CombinedData cdata, bool isRecal, IList<AminoAcid> allAas, ReQuantResult reQuantResult, bool reQuantify,
             ProteinSet proteinSet, DorleRaParams mqpar)
         {
+            bool onBased = mqpar.useNormRatiosForOccupancy;
             bool hasGeneNames = cdata.HasGeneNames;
             bool hasProteinNames = cdata.HasProteinNames;
             Multiplet multiplet = peakList.GetMultiplet(pepIndex);
@@ -965,10 +966,11 @@ namespace ObdaLio.Table
                         case 2:
                             dpi.GetProteinRatio(cdata, out float pHlRatio, out float pHlRatioNorm, 1, 0, row2,
                                 proteinSet, mqpar);
-                            // Unlike the ISO path, this always uses normalized ratios and ignores
-                            // useNormRatiosForOccupancy.
-                            SiteTable.CalcOccupancyDoublets(normalizedRatiosMod[0], normalizedRatiosBase[0],
-                                pHlRatioNorm, out double hOcc, out double lOcc);
+                            // As in the ISO path, onBased picks normalized or raw ratios for all
+                            // three inputs.
+                            SiteTable.CalcOccupancyDoublets(onBased ? normalizedRatiosMod[0] : ratiosMod[0],
+                                onBased ? normalizedRatiosBase[0] : ratiosBase[0],
+                                onBased ? pHlRatioNorm : pHlRatio, out double hOcc, out double lOcc);
                             row["DP Ratio mod/base"] = (intensitiesMod[0]+intensitiesMod[1])/(intensitiesBase[0] + intensitiesBase[1]);
                             row["DP Base Ratio H/L"] = ratiosBase[0];
                             row["DP Base Ratio H/L Normalized"] = normalizedRatiosBase[0];
@@ -980,12 +982,15 @@ namespace ObdaLio.Table
                             dpi.GetProteinRatio(cdata, out pRatio[0], out pRatioNorm[0], 1, 0, row2, proteinSet, mqpar);
                             dpi.GetProteinRatio(cdata, out pRatio[1], out pRatioNorm[1], 2, 0, row2, proteinSet, mqpar);
                             dpi.GetProteinRatio(cdata, out pRatio[2], out pRatioNorm[2], 2, 1, row2, proteinSet, mqpar);
-                            SiteTable.CalcOccupancyDoublets(normalizedRatiosMod[0], normalizedRatiosBase[0], pRatioNorm[0],
-                                out double mOccML, out double lOccML);
-                            SiteTable.CalcOccupancyDoublets(normalizedRatiosMod[1], normalizedRatiosBase[1], pRatioNorm[1],
-                                out double hOccHL, out double lOccHL);
-                            SiteTable.CalcOccupancyDoublets(normalizedRatiosMod[2], normalizedRatiosBase[2], pRatioNorm[2],
-                                out double hOccHM, out double mOccHM);
+                            SiteTable.CalcOccupancyDoublets(onBased ? normalizedRatiosMod[0] : ratiosMod[0],
+                                onBased ? normalizedRatiosBase[0] : ratiosBase[0],
+                                onBased ? pRatioNorm[0] : pRatio[0], out double mOccML, out double lOccML);
+                            SiteTable.CalcOccupancyDoublets(onBased ? normalizedRatiosMod[1] : ratiosMod[1],
+                                onBased ? normalizedRatiosBase[1] : ratiosBase[1],
+                                onBased ? pRatioNorm[1] : pRatio[1], out double hOccHL, out double lOccHL);
+                            SiteTable.CalcOccupancyDoublets(onBased ? normalizedRatiosMod[2] : ratiosMod[2],
+                                onBased ? normalizedRatiosBase[2] : ratiosBase[2],
+                                onBased ? pRatioNorm[2] : pRatio[2], out double hOccHM, out double mOccHM);
                             row["DP Ratio mod/base"] = (intensitiesMod[0] + intensitiesMod[1] + intensitiesMod[2]) /
                                                        (intensitiesBase[0] + intensitiesBase[1] + intensitiesBase[2]);
                             row["DP Base Ratio M/L"] = ratiosBase[0];
