@@ -802,14 +802,15 @@ namespace ObdaLio.Table
 
         private static string GetWindow(int start, int len, string seq)
         {
-            // A window whose start is before the protein's first residue is returned as len
+            // A window that ends before the protein's first residue is returned as len
             // underscores. No residues are copied in that case.
-            if (start < 0) {
+            if (start + len <= 0) {
                 return StringUtils.Repeat('_', len);
             }
             int preAdd = 0, postAdd = 0;
             if (start < 0) {
                 preAdd = -start;
+                len -= preAdd;
                 start = 0;
             }
             // A window that runs past the protein end is cut to the remaining residues and padded
