@@ -319,22 +319,28 @@ namespace ObdaLio.Viewer.Forms
             // Cached matrices are keyed only by raw file path and not by zoom, size or blur. This
             // stays correct only because every zoom, size and blur change calls
             // InvalidateData(true), which empties the cache.
-            if (valuesBuffer == null)
+            var buffer = valuesBuffer;
+            if (buffer == null)
             {
                 return;
             }
-            if (valuesBuffer.ContainsKey(viewerMainPanel.HeatMapData.RawFilePath))
+            if (buffer.ContainsKey(viewerMainPanel.HeatMapData.RawFilePath))
             {
-                values = valuesBuffer[viewerMainPanel.HeatMapData.RawFilePath];
+                values = buffer[viewerMainPanel.HeatMapData.RawFilePath];
             }
             else
             {
                 // This call runs on the worker thread started by RecalcValues. The matrix has
                 // height rows and width columns, with row 0 at the lowest retention time.
-                values = viewerMainPanel.HeatMapData.GetValues(width, height,
+                var newValues = viewerMainPanel.HeatMapData.GetValues(width, height,
                     ZoomXMin, ZoomXMax,
                     ZoomYMin, ZoomYMax, blur, RecalMasses, RecalTimes, ReadCentroids, 0);
-                valuesBuffer[viewerMainPanel.HeatMapData.RawFilePath] = values;
+                if (!ReferenceEquals(buffer, valuesBuffer))
+                {
+                    return;
+                }
+                buffer[viewerMainPanel.HeatMapData.RawFilePath] = newValues;
+                values = newValues;
             }
             // InvalidateImage is skipped while lockBackBuffer is set, so a result arriving during
             // a back buffer paint does not drop the buffer being drawn. The Invalidate that
@@ -447,6 +453,7 @@ namespace ObdaLio.Viewer.Forms
                 var tempoararyBitmap = temporary.Bitmap;
                 tempoararyBitmap.MakeTransparent();
                 g.DrawImageUnscaled(tempoararyBitmap, 0, 0);
+                tempoararyBitmap.Dispose();
             }
 
             // traces
