@@ -362,9 +362,9 @@ namespace ObdaLio.Viewer.Forms.MassInfo
                         }
                         mouseDragIndex = -1;
                         Invalidate();
-                        // Raises MassTracesChanged directly instead of FireColorChanged, so
-                        // OnMarkersChanged subscribers are not told about colour or add changes.
-                        ViewerMainPanel.MassTracesChanged();
+                        // Notifies both the panel and the OnMarkersChanged subscribers about
+                        // colour or add changes.
+                        FireColorChanged();
                     }
                 }
                 else
@@ -378,7 +378,7 @@ namespace ObdaLio.Viewer.Forms.MassInfo
                             ViewerMainPanel.HeatMapData.MassTraces.RemoveAt(mouseOverIndex);
                             mouseDragIndex = -1;
                             Invalidate();
-                            ViewerMainPanel.MassTracesChanged();
+                            FireColorChanged();
                         }
                     }
                 }
