@@ -355,26 +355,26 @@ namespace ObdaLio.Viewer.Forms
         }
 
         /// <summary>
-        /// Reads the zoom range of the time axis, the same as GetMinX.
+        /// Reads the total range of the time axis, not the zoom range that GetMinX reads.
         /// </summary>
         public double GetTotalMinX()
         {
             if (bottomAxis != null)
-                return bottomAxis.GetView().ZoomMin;
+                return bottomAxis.GetView().TotalMin;
             if (topAxis != null)
-                return topAxis.GetView().ZoomMin;
+                return topAxis.GetView().TotalMin;
             return Double.NaN;
         }
 
         /// <summary>
-        /// Reads the zoom range of the time axis, the same as GetMaxX.
+        /// Reads the total range of the time axis, not the zoom range that GetMaxX reads.
         /// </summary>
         public double GetTotalMaxX()
         {
             if (bottomAxis != null)
-                return bottomAxis.GetView().ZoomMax;
+                return bottomAxis.GetView().TotalMax;
             if (topAxis != null)
-                return topAxis.GetView().ZoomMax;
+                return topAxis.GetView().TotalMax;
             return Double.NaN;
         }
 

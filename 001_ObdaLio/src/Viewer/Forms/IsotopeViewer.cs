@@ -591,22 +591,22 @@ namespace ObdaLio.Viewer.Forms {
         }
 
         /// <summary>
-        /// This reads the zoom limits, the same values as GetMinX, not the axis totals.
+        /// This reads the axis totals, not the zoom limits that GetMinX reads.
         /// </summary>
         public double GetTotalMinX() {
             if(bottomAxis != null) {
-                return bottomAxis.GetView().ZoomMin;
+                return bottomAxis.GetView().TotalMin;
             } else if(topAxis != null) {
-                return topAxis.GetView().ZoomMin;
+                return topAxis.GetView().TotalMin;
             }
             return Double.NaN;
         }
 
         public double GetTotalMaxX() {
             if(bottomAxis != null) {
-                return bottomAxis.GetView().ZoomMax;
+                return bottomAxis.GetView().TotalMax;
             } else if(topAxis != null) {
-                return topAxis.GetView().ZoomMax;
+                return topAxis.GetView().TotalMax;
             }
             return Double.NaN;
         }

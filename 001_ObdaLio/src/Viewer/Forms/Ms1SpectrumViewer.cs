@@ -876,14 +876,14 @@ namespace ObdaLio.Viewer.Forms
          */
         public double GetTotalMinX()
         {
-            // Returns the zoom bounds, not the total bounds, just like GetMinX.
+            // Returns the total bounds, not the zoom bounds returned by GetMinX.
             if (bottomAxis != null)
             {
-                return bottomAxis.GetView().ZoomMin;
+                return bottomAxis.GetView().TotalMin;
             }
             else if (topAxis != null)
             {
-                return topAxis.GetView().ZoomMin;
+                return topAxis.GetView().TotalMin;
             }
 
             return double.NaN;
@@ -896,11 +896,11 @@ namespace ObdaLio.Viewer.Forms
         {
             if (bottomAxis != null)
             {
-                return bottomAxis.GetView().ZoomMax;
+                return bottomAxis.GetView().TotalMax;
             }
             else if (topAxis != null)
             {
-                return topAxis.GetView().ZoomMax;
+                return topAxis.GetView().TotalMax;
             }
             return double.NaN;
         }
