@@ -202,8 +202,10 @@ namespace ObdaLio.Viewer.Forms {
                 ft.SymbolColorIdentified = buttonsi[i].BackColor;
                 // The combo items come from SymbolType.allNames, so a selected index is used as an
                 // index into SymbolType.allSymbols. The two lists must stay in the same order.
-                ft.SymbolTypeUnidentified = SymbolType.allSymbols[comboBoxesu[i].SelectedIndex];
-                ft.SymbolTypeIdentified = SymbolType.allSymbols[comboBoxesi[i].SelectedIndex];
+                if (comboBoxesu[i].SelectedIndex >= 0)
+                    ft.SymbolTypeUnidentified = SymbolType.allSymbols[comboBoxesu[i].SelectedIndex];
+                if (comboBoxesi[i].SelectedIndex >= 0)
+                    ft.SymbolTypeIdentified = SymbolType.allSymbols[comboBoxesi[i].SelectedIndex];
                 // The decimal is cast to int, which drops any fraction. The controls show no
                 // decimal places by default.
                 ft.SymbolSizeUnidentified = (int)upDownsu[i].Value;
