@@ -423,11 +423,11 @@ namespace ObdaLio.Viewer.Forms
         {
             if (bottomAxis != null)
             {
-                return bottomAxis.GetView().ZoomMin;
+                return bottomAxis.GetView().TotalMin;
             }
             else if (topAxis != null)
             {
-                return topAxis.GetView().ZoomMin;
+                return topAxis.GetView().TotalMin;
             }
             else return double.NaN;
         }
@@ -436,11 +436,11 @@ namespace ObdaLio.Viewer.Forms
         {
             if (bottomAxis != null)
             {
-                return bottomAxis.GetView().ZoomMax;
+                return bottomAxis.GetView().TotalMax;
             }
             else if (topAxis != null)
             {
-                return topAxis.GetView().ZoomMax;
+                return topAxis.GetView().TotalMax;
             }
             else return double.NaN;
         }
