@@ -754,6 +754,10 @@ namespace ObdaLio.Viewer.Forms
             bool onlySelected = ShowOnlySelectedMsms;
             if (!IsProcessed1(fileIndex))
             {
+                if (rfl == null)
+                {
+                    return;
+                }
                 if (!onlySelected)
                 {
                     var ms2 = rfl.GetMs2InRectangle(zoomXMin, zoomXMax, (float)zoomYMin, (float)zoomYMax);
