@@ -157,10 +157,16 @@ namespace ObdaLio.Viewer.Forms
             {
                 // Runs on the worker thread and reads Width and Height at that time, which can
                 // differ from the size DoPaint saw.
-                values = ViewerMainPanel.HeatMapData.GetValuesAt(Width, Height, ZoomXMin, ZoomXMax, ZoomYMin, ZoomYMax, Blur,
+                var buffer = valuesBuffer;
+                var newValues = ViewerMainPanel.HeatMapData.GetValuesAt(Width, Height, ZoomXMin, ZoomXMax, ZoomYMin, ZoomYMax, Blur,
                     ViewerMainPanel.RecalMasses, ViewerMainPanel.RecalTimes, ViewerMainPanel.ReadCentroids,
                     RunIndex);
-                valuesBuffer[ViewerMainPanel.HeatMapData.GetRawFilePath(RunIndex)] = values;
+                if (!ReferenceEquals(buffer, valuesBuffer))
+                {
+                    return;
+                }
+                buffer[ViewerMainPanel.HeatMapData.GetRawFilePath(RunIndex)] = newValues;
+                values = newValues;
             }
             // Drops the old bitmap so the next paint rebuilds it from the new values.
             InvalidateImage();
@@ -202,16 +208,17 @@ namespace ObdaLio.Viewer.Forms
         protected void PaintOnBackBuffer(int width, int height)
         {
             ColorScale.Adjust(values);
-            // Loops use the control's Width and Height; values must hold at least that many rows
-            // and columns.
-            for (int x = 0; x < Width; ++x)
+            // Loops cover the part shared by the requested size and the values grid.
+            int maxX = Math.Min(width, values.GetLength(1));
+            int maxY = Math.Min(height, values.GetLength(0));
+            for (int x = 0; x < maxX; ++x)
             {
-                for (int y = 0; y < Height; ++y)
+                for (int y = 0; y < maxY; ++y)
                 {
                     Color color = ColorScale.GetColor(values[y, x]);
                     // Flips vertically so row 0, the lowest retention time, lands on the bottom
                     // pixel row.
-                    backBuffer.SetPixel(x, Height - y - 1, color);
+                    backBuffer.SetPixel(x, height - y - 1, color);
                 }
             }
             ViewerFormUtils.PaintGrid(backBuffer, width, height, ViewerMainPanel.HeatMap.XTics, ViewerMainPanel.HeatMap.YTics,
