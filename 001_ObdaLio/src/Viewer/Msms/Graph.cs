@@ -43,12 +43,16 @@ namespace ObdaLio.Viewer.Msms
                         break;
                     }
                 }
+                if (!found && !double.IsNaN(xMin))
+                {
+                    start = end;
+                }
                 // If no peak falls in the range, temp is not assigned.
                 if (end > start)
                 {
                     temp = ArrayUtils.SubArray(peaks, start, end).ToList();
                 }
-                return temp;
+                return temp ?? new List<Ms2Peak>();
             }
             set { peaks = value; }
         }
@@ -75,7 +79,7 @@ namespace ObdaLio.Viewer.Msms
         internal double MaxIntensity
         {
             // Taken over the peaks in the current m/z range, not all peaks.
-            get { return peaks == null || peaks.Count == 0 ? double.NaN : Peaks.Max(x => x.Intensity); }
+            get { return peaks == null || Peaks.Count == 0 ? double.NaN : Peaks.Max(x => x.Intensity); }
         }
 
         internal double MinMz
