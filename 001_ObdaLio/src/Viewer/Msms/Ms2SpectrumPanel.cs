@@ -619,7 +619,7 @@ namespace ObdaLio.Viewer.Msms
 
         /// <summary>
         /// Disposes and drops the spectrum so the next paint fetches a new one from the plot. The
-        /// graph is disposed but the field is kept.
+        /// graph is disposed and the field is cleared.
         /// </summary>
         public void InvalidateData()
         {
@@ -630,6 +630,7 @@ namespace ObdaLio.Viewer.Msms
                 SpectrumInfo = null;
             }
             graph?.Dispose();
+            graph = null;
         }
     }
 }
