@@ -102,7 +102,7 @@ namespace ObdaLio.Viewer.Msms
 
         private void UpdateZoomTop(Object source, double min, double max)
         {
-            SpectrumPanel.Graph.SetMassRange(min, max);
+            SpectrumPanel.Graph?.SetMassRange(min, max);
             SpectrumPanel.InvalidateLayout();
             SpectrumPanel.Invalidate(true);
         }
@@ -260,6 +260,10 @@ namespace ObdaLio.Viewer.Msms
         {
             // NaN bounds reset the graph to its full mass range. The resulting min and max are
             // then read back so the bottom axis matches the reset.
+            if (SpectrumPanel.Graph == null)
+            {
+                return;
+            }
             SpectrumPanel.Graph.SetMassRange(Double.NaN, Double.NaN);
             UpdateRange(SpectrumPanel.Graph.MinMz, SpectrumPanel.Graph.MaxMz);
         }
@@ -450,6 +454,7 @@ namespace ObdaLio.Viewer.Msms
             {
                 // ignored
             }
+            spectrumInfo.RawFilePath = rawFilePath;
             // GetRawData sets MassAnalyzer, which the fragment settings lookup below uses as its
             // key, so this call must come first.
             GetRawData(rawFile, spectrumInfo);
