@@ -1268,7 +1268,7 @@ namespace ObdaLio.Viewer {
             }
             // Selecting row 0 raises the file list's SelectionChanged handler. That handler loads
             // the selected file's ranges and views.
-            if (rawFileTable != null && fileListForm.RawFilesTableView.GetSelectedRows().Length > 0) {
+            if (rawFileTable != null && fileListForm.RawFilesTableView.GetSelectedRows().Length == 0) {
                 fileListForm.RawFilesTableView.SetSetectedViewIndex(0);
                 Dispatcher.Invoke(new Action(InvalidateVisual));
             }
@@ -1372,12 +1372,19 @@ namespace ObdaLio.Viewer {
             var times = new List<double>();
             // Every data line must hold parseable numbers in both columns, because double.Parse
             // throws otherwise.
-            while ((line = sr.ReadLine()) != null) {
-                var sp = line.Split('\t');
-                var mass = double.Parse(sp[masscol]);
-                masses.Add(mass);
-                var time = double.Parse(sp[timecol]);
-                times.Add(time);
+            try {
+                while ((line = sr.ReadLine()) != null) {
+                    var sp = line.Split('\t');
+                    var mass = double.Parse(sp[masscol]);
+                    masses.Add(mass);
+                    var time = double.Parse(sp[timecol]);
+                    times.Add(time);
+                }
+            }
+            catch (Exception) {
+                sr.Close();
+                MessageBox.Show("The file " + name + " could not be read.");
+                return;
             }
             if (masses.Count > 0) {
                 heatMap.AddPoints(masses, times);
