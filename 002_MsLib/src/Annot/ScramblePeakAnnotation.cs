@@ -25,6 +25,7 @@ namespace MsLib.Annot
 		{
 			this.aa = aa;
 			this.Modifications = modifications;
+			this.hasModification = modifications != null && modifications.Any(x => x != null);
 			this.mass = mass;
 		}
 
@@ -51,7 +52,7 @@ namespace MsLib.Annot
 				inds.Add(ind);
 				abbrs.Add(m.Groups[2].Value);
 
-				name = name.Replace(m.Groups[1].Value, "");
+				name = name.Remove(m.Groups[1].Index, m.Groups[1].Length);
 			}
 
 			this.charge = charge;
@@ -222,7 +223,9 @@ namespace MsLib.Annot
 
 		public override object Clone()
 		{
-			return new ScramblePeakAnnotation(aa, this.Modifications, this.Mass);
+			ScramblePeakAnnotation clone = new ScramblePeakAnnotation(aa, this.Modifications, this.Mass);
+			clone.Charge = charge;
+			return clone;
 		}
 
 		/// <summary>
