@@ -221,9 +221,14 @@ namespace MsLib.Data.Peptide
             }
 
             // Only fixed modifications are turned into Modification objects here; variable ones
-            // are passed as the state itself. Unlike the static overload, this path leaves fixed
-            // terminal modifications to the callee.
-            return AndromedaPeptide.CalcMonoisotopicMass(Sequence, VarMods, mods.ToArray());
+            // are passed as the state itself. The callee applies the fixed list per residue, so
+            // fixed terminal modifications are added afterwards, as the static overload counts them.
+            double result = AndromedaPeptide.CalcMonoisotopicMass(Sequence, VarMods, mods.ToArray());
+            if (FixMods.NTermModification != ushort.MaxValue)
+                result += Tables.ModificationList[FixMods.NTermModification].DeltaMass;
+            if (FixMods.CTermModification != ushort.MaxValue)
+                result += Tables.ModificationList[FixMods.CTermModification].DeltaMass;
+            return result;
         }
 
         public void Write(System.IO.BinaryWriter writer)
