@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BaseLib.Mol;
 using MsLib.Annot;
+using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Decoy;
@@ -126,6 +127,23 @@ namespace MsLib.Tests
             PeptideModificationState state = new PeptideModificationState(6);
             state.SetModificationAt(3, ox[0].Index);
             Assert.Equal(state, new PeptideModificationState(state.ToString()));
+        }
+
+        [Fact]
+        public void AdditionalModificationsStayWithTheirProteins()
+        {
+            string fasta = Path.Combine(folder, "test.fasta");
+            File.WriteAllText(fasta, ">P1 one\nPEPMIDERGGGGGGGGR\n>P2 two\nELVISLIVESKPEPTIDER\n");
+            string[][] mods = {new[] {"Oxidation (M)"}, new[] {"Acetyl (K)"}};
+            string[][] proteins = {new[] {"P1"}, new[] {"P2"}};
+            ModifiedPeptideSet set = new PeptideListController(Path.Combine(folder, "plc")).GetModPeptideSet(folder, new[] {fasta},
+                ProteinSet.GetDecoyStrategy(DecoyMode.Revert, "KR"), false, false, new[] {"Trypsin/P"}, EnzymeMode.Specific, 1, new string[0],
+                new string[0], new string[0][], true, mods, proteins, 4600, 5, 7, 30, 1, folder, false);
+            double ox = AminoAcids.CalcMonoisotopicMass("PEPMIDER") + Tables.Modifications["Oxidation (M)"].DeltaMass;
+            double ac = AminoAcids.CalcMonoisotopicMass("ELVISLIVESKPEPTIDER") + Tables.Modifications["Acetyl (K)"].DeltaMass;
+            Assert.NotEmpty(set.GetPeptidesInRange(ox - 0.001, ox + 0.001));
+            Assert.NotEmpty(set.GetPeptidesInRange(ac - 0.001, ac + 0.001));
+            set.Dispose();
         }
 
         [Theory]

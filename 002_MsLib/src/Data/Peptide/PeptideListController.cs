@@ -337,8 +337,7 @@ namespace MsLib.Data.Peptide
 			// The caller's arrays are sorted in place before the path is derived from them.
 			if (hasAddtlVarMods)
 			{
-				Array.Sort<string[]>(addtlVarMods);
-				Array.Sort<string[]>(addtlVarModProteins);
+				Array.Sort<string[], string[]>(addtlVarMods, addtlVarModProteins, Comparer<string[]>.Create(PeptideListController.CompareStringArrays));
 			}
 			string modPeptidePath = this.GetModPeptidePath(fastaFiles, decoyStrategy, includeContaminants, equalIl, enzymes, enzymeMode, maxMissedCleavages, fixedMods, varMods, labelMods, hasAddtlVarMods, addtlVarMods, addtlVarModProteins, maxPeptideMass, minPepLenNoEnzyme, maxPepLenNoEnzyme);
 			LockFile lockFile = new LockFile(modPeptidePath);
@@ -443,6 +442,23 @@ namespace MsLib.Data.Peptide
 		private string Encode(string x)
 		{
 			return this.baseFolder + "\\a" + x.GetHashCode();
+		}
+
+		private static int CompareStringArrays(string[] a, string[] b)
+		{
+			if (a == null || b == null)
+			{
+				return (a == null ? 0 : 1) - (b == null ? 0 : 1);
+			}
+			for (int i = 0; i < Math.Min(a.Length, b.Length); i++)
+			{
+				int c = string.CompareOrdinal(a[i], b[i]);
+				if (c != 0)
+				{
+					return c;
+				}
+			}
+			return a.Length.CompareTo(b.Length);
 		}
 
 		private const int minPepLen = 6;
