@@ -83,6 +83,7 @@ namespace MsLib.Data.ModPep
 				filePointers[i] = reader.ReadInt64();
 				masses[i] = reader.ReadDouble();
 			}
+			reader.Close();
 		}
 
 		internal long FilePosition

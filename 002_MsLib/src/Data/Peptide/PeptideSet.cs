@@ -86,6 +86,7 @@ namespace MsLib.Data.Peptide
                 this.filePointers[i] = reader.ReadInt64();
                 this.entryIndex[i] = reader.ReadInt64();
             }
+            reader.Close();
         }
         public void WriteStatistics()
         {
