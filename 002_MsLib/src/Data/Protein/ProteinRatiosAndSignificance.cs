@@ -188,11 +188,11 @@ namespace MsLib.Data.Protein {
             double[] coefPla;
             double sumPla = FitPlateau(x, y, sig, minIntens, maxIntens, 0.00005, coefLs, out coefPla);
             // Normalises each residual sum by its point count minus a fixed offset, and the
-            // plateau offset is one larger because it has a third parameter. With 4 points the
+            // plateau offset is one larger because it has a third parameter. With 3 points the
             // plateau divisor is zero, giving infinity (or NaN for a zero sum), and with fewer it
             // is negative.
-            sumLs /= x.Length - 3;
-            sumPla /= x.Length - 4;
+            sumLs /= x.Length - 2;
+            sumPla /= x.Length - 3;
 
             // Evaluate fit
             if (double.IsNaN(sumPla) || sumLs <= sumPla) {
