@@ -1398,7 +1398,8 @@ namespace MsLib.Data.Sites
                 IdentifiedPeptide pep = peptideMap[pepId];
                 string peptide = pep.Sequence;
                 int pepStart = prot.IndexOf(peptide, StringComparison.InvariantCulture);
-                int pepEnd = pepStart + prot.Length - 1;
+                if (pepStart < 0) continue;
+                int pepEnd = pepStart + peptide.Length - 1;
                 if (pepStart > end) continue;
                 if (pepEnd < start) continue;
                 foreach (ModificationSpecificPeptide msp in pep.ModifcationSpecificPeptides)

@@ -1207,10 +1207,11 @@ namespace MsLib.Data.Sites {
                 IdentifiedPeptide pep = peptideMap[pepId];
                 string peptideSequence = pep.Sequence;
                 int peptideStart = sequence.IndexOf(peptideSequence, StringComparison.InvariantCulture);
-                // peptideEnd is computed from the protein length, not the peptide length, so the
-                // test peptideEnd < start only drops a peptide when peptideStart is well before
-                // the window.
-                int peptideEnd = peptideStart + sequence.Length - 1;
+                if (peptideStart < 0)
+                    continue;
+                // peptideEnd is the last protein index covered by the peptide, so the test
+                // peptideEnd < start drops a peptide lying wholly before the window.
+                int peptideEnd = peptideStart + peptideSequence.Length - 1;
                 if (peptideStart > end)
                     continue;
                 if (peptideEnd < start)
