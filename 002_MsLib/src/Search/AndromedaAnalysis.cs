@@ -203,7 +203,7 @@ public static class AndromedaAnalysis
 		Modification[][][] allDependentMods = null;
 		if(hasAddVmods){
 			allVmods = ArrayUtils.Concat(vmods,Tables.FromStrings(sp.AdditionalVariableModifications));
-			allDependentMods=DigestionUtil.CreateDependentMods(lMods, vmods, out hasAllDependentMods);
+			allDependentMods=DigestionUtil.CreateDependentMods(lMods, allVmods, out hasAllDependentMods);
 		}
 		
 		Modification[] fmods = Tables.FromStrings(sp.FixedModifications);
