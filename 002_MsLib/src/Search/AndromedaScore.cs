@@ -250,8 +250,8 @@ namespace MsLib.Search
             {
                 MassListKeyCid key = new MassListKeyCid(sequence, varMods, higherCharges, false, false, fixedMassesAas);
                 // A single static lock guards the shared cache, so that the check-then-add is
-                // atomic under the threaded path in GetBestN. The AIF variants below do the same
-                // without a lock.
+                // atomic under the threaded path in GetBestN. The AIF variants below take the same
+                // lock.
                 lock (locker)
                 {
                     if (massListCache.ContainsKey(key))
@@ -389,10 +389,10 @@ namespace MsLib.Search
             double[] masses;
             int[] inds;
             int len;
-            if (massListCache != null)
+            if (massListCache != null && type == etdSeriesTypes[0])
             {
-                // The cache key does not include the series type. So once an entry exists, every
-                // type after the first reuses the first type's masses.
+                // The cache key does not include the series type. So only the first type uses
+                // the cache; the other types compute their own masses.
                 MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
                 lock (locker)
                 {
@@ -454,6 +454,7 @@ namespace MsLib.Search
             if (massListCache != null)
             {
                 MassListKeyCid key = new MassListKeyCid(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+                lock (locker)
                 if (massListCache.ContainsKey(key))
                 {
                     MassListValue mlv = massListCache[key];
@@ -489,6 +490,7 @@ namespace MsLib.Search
                 if (massListCache != null)
                 {
                     MassListKeyCid key = new MassListKeyCid(sequence, varMods, higherCharges, true, false, fixedMassesAas);
+                    lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
                         MassListValue mlv = massListCache[key];
@@ -515,6 +517,7 @@ namespace MsLib.Search
                 if (massListCache != null)
                 {
                     MassListKeyCid key = new MassListKeyCid(sequence, varMods, higherCharges, true, true, fixedMassesAas);
+                    lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
                         MassListValue mlv = massListCache[key];
@@ -565,6 +568,7 @@ namespace MsLib.Search
             if (massListCache != null)
             {
                 MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+                lock (locker)
                 if (massListCache.ContainsKey(key))
                 {
                     MassListValue mlv = massListCache[key];
@@ -598,6 +602,7 @@ namespace MsLib.Search
                 if (massListCache != null)
                 {
                     MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, false, fixedMassesAas);
+                    lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
                         MassListValue mlv = massListCache[key];
@@ -624,6 +629,7 @@ namespace MsLib.Search
                 if (massListCache != null)
                 {
                     MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, true, fixedMassesAas);
+                    lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
                         MassListValue mlv = massListCache[key];

@@ -1077,7 +1077,7 @@ namespace MsLib.Search
 			PeakAnnotation[] annotation;
 			int[] dependent;
 			double[] massesArray;
-			if (massListCache != null)
+			if (massListCache != null && type == AndromedaScore.etdSeriesTypes[0])
 			{
 				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
 				if (massListCache.ContainsKey(key))
@@ -1165,7 +1165,7 @@ namespace MsLib.Search
 			PeakAnnotation[] annotation;
 			int[] dependent;
 			double[] massesArray;
-			if (massListCache != null)
+			if (massListCache != null && type == AndromedaScore.etdSeriesTypes[0])
 			{
 				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
 				if (massListCache.ContainsKey(key))
