@@ -60,6 +60,7 @@ namespace MsLib.Search {
 			this.correlation = other.correlation;
 			this.Title = other.Title;
 			this.Fragmentation = other.Fragmentation;
+			this.Aacount = other.Aacount;
 		}
 
 		/// <summary>
