@@ -97,9 +97,10 @@ namespace MsLib.Search {
 
         /// <summary>
         /// Entries equal to ushort.MaxValue are skipped, and an empty array gives true.
-        /// restrictQuantificationMods is set only by ReadFileInfo, which this method does not call.
+        /// restrictQuantificationMods is set only by ReadFileInfo, which this method calls while it is null.
         /// </summary>
         public bool AreQuantifiableModifications(ushort[] types) {
+            if (restrictQuantificationMods == null) ReadFileInfo();
             foreach (var type in types) {
                 if (type != ushort.MaxValue && !restrictQuantificationMods.Contains(type))
                     return false;
