@@ -894,7 +894,7 @@ namespace MsLib.Search
             List<String> tempFileNames = new List<String>();
 
             // use tmp files
-            for (int i = 0; i < nCores; i++)
+            for (int i = 0; i < startInds.Length; i++)
             {
                 // names of files output by ApplyVariableModificationsImpl
                 // list to hold names of result files
