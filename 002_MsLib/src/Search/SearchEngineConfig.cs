@@ -26,16 +26,16 @@ namespace MsLib.Search
 		public SearchEngineConfig() { }
 
 		/// <summary>
-		/// ElementName names the wrapper element, and each entry is written as "rule".
+		/// The wrapper element takes the property name, and each entry is written as "rule".
 		/// </summary>
-		[XmlArrayItem("rule", IsNullable = false, ElementName = "rules")]
+		[XmlArrayItem("rule", IsNullable = false)]
 		public ParseRule[] Rules
 		{
 			get { return this.rules; }
 			set { this.rules = value; }
 		}
 
-		[XmlArrayItem("db", IsNullable = false, ElementName = "databases")]
+		[XmlArrayItem("db", IsNullable = false)]
 		public SequenceDatabase[] Databases
 		{
 			get { return this.databases; }
