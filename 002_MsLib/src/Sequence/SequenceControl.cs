@@ -245,6 +245,8 @@ namespace MsLib.Sequence {
 		/// whenever the track count or CellHeight changes.
 		/// </summary>
 		private void CalcProteinGroupStarts() {
+			if (GroupIndices == null)
+				return;
 			ProteinGroupStarts = new int[GroupIndices.Length];
 			for (int p = 1; p < ProteinGroupStarts.Length; p++) {
 				int tc = TrackCount;
