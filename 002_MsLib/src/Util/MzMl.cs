@@ -515,9 +515,9 @@ namespace MsLib.Util
             }
 
             sbr.Close();
-            // Parsed as UInt32, so an index offset above 4294967295 throws OverflowException; the
+            // Parsed as Int64 so offsets beyond 4 GB are accepted; the
             // regex takes the first run of digits in the gathered text as the offset.
-            long tmp = UInt32.Parse(_regexInteger.Match(line).Groups[1].ToString());
+            long tmp = Int64.Parse(_regexInteger.Match(line).Groups[1].ToString());
             _stream.BaseStream.Seek(tmp, SeekOrigin.Begin);
             // StreamReader keeps a read-ahead buffer; without discarding it after Seek, ReadLine
             // would return text from the old position instead of the index list.
