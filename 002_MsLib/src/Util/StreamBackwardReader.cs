@@ -47,7 +47,7 @@ namespace MsLib.Util
             {
                 if (_stream.Position == 0)
                 {
-                    return null;
+                    return builder.Length > 0 ? builder.ToString() : null;
                 }
                 // ReadByte advances one byte, so stepping back again leaves the position on the
                 // byte just read. The newline found is therefore skipped on the next call.
