@@ -268,7 +268,13 @@ namespace UtilsC.Tabs
             };
 
             // Any selection change inside any group is reported to the host as one event.
-            tabControl.AddSelectionChange((sender, e) => FireSelectionChange());
+            tabControl.AddSelectionChange((sender, e) =>
+            {
+                int row = this.tabControls.IndexOf(tabControl);
+                if (row >= 0 && tabControl.SelectedIndex >= 0)
+                    this.activeRow = row;
+                FireSelectionChange();
+            });
             return tabControl;
         }
 
@@ -526,6 +532,8 @@ namespace UtilsC.Tabs
             }
             this.tabControls.RemoveAt(groupIndex);
             this.gridSplitters.RemoveAt(groupIndex - 1);
+            if (this.activeRow >= groupIndex)
+                this.activeRow--;
 
         }
         /// <summary>
@@ -576,6 +584,8 @@ namespace UtilsC.Tabs
             }
             this.tabControls.RemoveAt(groupIndex);
             this.gridSplitters.RemoveAt(groupIndex);
+            if (this.activeRow > groupIndex)
+                this.activeRow--;
         }
         /// <summary>
         /// A lone tab takes the whole group with it, so no empty group is left behind.
