@@ -254,12 +254,9 @@ namespace PluginRawBruker2
             var path = System.IO.Path.Combine(base.Path, MsLib.Filenames.Suffix.AnalysisBaf);
             handle = baf2sql_array_open_storage(path);
             if (handle == 0) ThrowLastBaf2SqlError();
-            SQLiteConnection connection;
+            using (var connection = new SQLiteConnection())
             {
-                connection = new SQLiteConnection
-                {
-                    ConnectionString = "Data Source=" + GetSqLiteCacheFilename(path)
-                };
+                connection.ConnectionString = "Data Source=" + GetSqLiteCacheFilename(path);
                 connection.Open();
 
                 // Parent masses come from the Steps table, keyed by target spectrum id; a spectrum
