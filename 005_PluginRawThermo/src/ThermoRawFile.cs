@@ -18,13 +18,13 @@ namespace PluginRawThermo
     {
         /// <summary>
         /// Filter patterns: regex1 finds a "low-high" pair, regex2 takes the text between the first
-        /// '[' and the last ']', regex3 takes a number directly before '@', and regex4 takes a run
-        /// of letters from its character class followed by any digits.
+        /// '[' and the last ']', regex3 takes a number directly before '@', and regex4 takes one
+        /// of the fragmentation tokens hcd, cid, etd or pqd followed by any digits.
         /// </summary>
         static readonly Regex regex1 = new Regex(@"([0-9\.]+)-([0-9\.]+)");
         static readonly Regex regex2 = new Regex(@"\[(.*)\]");
         static readonly Regex regex3 = new Regex(@"([0-9\.]+)@");
-        static readonly Regex regex4 = new Regex(@"([hcd|cid|etd|pqd]+)([0-9\.]*)");
+        static readonly Regex regex4 = new Regex(@"(hcd|cid|etd|pqd)([0-9\.]*)");
 
 
         public struct Controller
@@ -79,9 +79,11 @@ namespace PluginRawThermo
         {
             get
             {
+                // Asked of a reader without a file, so only the COM reader is created here; PreInit
+                // would fail on opening the missing file.
                 try
                 {
-                    PreInit();
+                    new MSFileReaderLib.MSFileReader_XRawfileClass();
                 }
                 catch (System.Exception)
                 {
@@ -152,8 +154,8 @@ namespace PluginRawThermo
         {
             try
             {
-                // Any failure is swallowed and leaves preInitialized false, so the next accessor
-                // tries to open the file again.
+                // Any failure leaves preInitialized false and is passed on to the caller, so the
+                // next accessor tries to open the file again.
                 rawFile = new FilereaderThermoRawfile();
                 rawFile.Open(Path);
                 // Every scan read below assumes the MS controller is current. Calling
@@ -164,6 +166,7 @@ namespace PluginRawThermo
             catch (System.Exception)
             {
                 preInitialized = false;
+                throw;
             }
         }
 

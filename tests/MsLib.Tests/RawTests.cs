@@ -68,6 +68,7 @@ namespace MsLib.Tests
             RawFileLayer layer = rawFile.GetPosLayer();
             CheckLayer(layer, scans);
             Assert.Equal(FragmentationTypeEnum.hcd, layer.GetMs2FragmentationType(0));
+            Assert.Equal(28f, layer.Ms2Energies[0]);
             Assert.Equal(2.0, layer.GetMaxMs2IsolationWidth(), 6);
             Assert.Equal(0, rawFile.GetLayer(false).Ms1Count);
             Assert.Equal(300, rawFile.Ms1MassMin);
