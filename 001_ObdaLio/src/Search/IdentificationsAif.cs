@@ -338,8 +338,8 @@ namespace ObdaLio.Search
 				int[] specWeights, specSilInds;
 				string[] specAaCounts;
 				float[] specCorr;
-				msmsData.GetSpectrumAt(scanNumber, out specMasses, out specIntensities, out specWeights,
-					out specSilInds, out specAaCounts, out specCorr);
+				msmsData.GetSpectrumAt(scanNumber, out specMasses, out specIntensities, out specSilInds,
+					out specWeights, out specAaCounts, out specCorr);
 				PeptideModificationState state = pe.Modifications.GetTrueModifications();
 				FragmentationType fragType = FragmentationType.hcd;
 				bool consecutiveCleave = false;
@@ -347,9 +347,9 @@ namespace ObdaLio.Search
 				// Scores are recomputed against the spectrum rather than taken from the stored
 				// Score, so the thresholds apply to the rescored values.
 				double score = CalcAndromedaScoreAif(pe, mqpar.aifMsmsTol, true, mqpar.aifTopx, mqpar.topxWindow, mqpar.fixedModifications,
-					specMasses, specIntensities, specSilInds, specWeights, specAaCounts, specCorr, fragType, param.Labels, true, ncleave, consecutiveCleave);
+					specMasses, specIntensities, specWeights, specSilInds, specAaCounts, specCorr, fragType, param.Labels, true, ncleave, consecutiveCleave);
 				double deltaScore = CalcAndromedaDeltaScoreAif(peps, sequence, score, mqpar.aifMsmsTol, true, mqpar.aifTopx, mqpar.topxWindow, mqpar.fixedModifications,
-					specMasses, specIntensities, specSilInds, specWeights, specAaCounts, specCorr, fragType, param.Labels, true, ncleave, consecutiveCleave);
+					specMasses, specIntensities, specWeights, specSilInds, specAaCounts, specCorr, fragType, param.Labels, true, ncleave, consecutiveCleave);
 				// The thresholds depend on whether the best candidate carries true modifications.
 				// A state count of zero selects the unmodified limits, any other count the
 				// modified limits. Both the score and the delta must pass.
@@ -537,8 +537,8 @@ namespace ObdaLio.Search
                 int[] specWeights, specSilInds;
                 string[] specAaCounts;
                 float[] specCorr;
-                msmsData.GetSpectrumAt(ind, out specMasses, out specIntensities, out specWeights,
-                    out specSilInds, out specAaCounts, out specCorr);
+                msmsData.GetSpectrumAt(ind, out specMasses, out specIntensities, out specSilInds,
+                    out specWeights, out specAaCounts, out specCorr);
 				// Here "unique" means the best candidate maps to exactly one protein. uniqueGroup
 				// counts only proteins that have a group index, so proteins without a group do not
 				// affect it.
@@ -550,7 +550,7 @@ namespace ObdaLio.Search
                 int ncleave = enzymeMode == EnzymeMode.Specific ? DigestionUtil.GetNcleave(enzymes, scoringSequence, out consecutiveCleave) : 0;
                 hit.CalcAndromedaScore(mqpar.aifMsmsTol, true, mqpar.aifTopx, mqpar.topxWindow,
 					mqpar.fixedModifications, scoringSequence,
-					specMasses, specIntensities, specSilInds, specWeights, specAaCounts, specCorr,
+					specMasses, specIntensities, specWeights, specSilInds, specAaCounts, specCorr,
                     FragmentationType.hcd, param.Labels, true, ncleave, consecutiveCleave, false);
                 // Evidence is added only when the rescored hit passes Identifications.ValidMatch.
                 if (!Identifications.ValidMatch(hit, mqpar)) continue;
