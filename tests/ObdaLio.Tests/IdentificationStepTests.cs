@@ -15,7 +15,7 @@ namespace ObdaLio.Tests
     /// cytochrome c and myoglobin peptides of the example plus Met-oxidized EETLMEYLENPK, searched
     /// without Oxidation (M). MS1 scans are in profile mode with 2 ppm m/z noise.
     /// </summary>
-    public class Opt2Tests : IClassFixture<Opt2Tests.Workflow>
+    public class IdentificationStepTests : IClassFixture<IdentificationStepTests.Workflow>
     {
         public class Workflow : IDisposable
         {
@@ -74,7 +74,7 @@ namespace ObdaLio.Tests
 
         private readonly Workflow run;
 
-        public Opt2Tests(Workflow run)
+        public IdentificationStepTests(Workflow run)
         {
             this.run = run;
         }

@@ -14,7 +14,7 @@ namespace ObdaLio.Tests
     /// The optional steps re-quantification, second peptides and reporter ions, each run through the
     /// whole workflow (each step in a DorleRaTask child) on one small simulated run.
     /// </summary>
-    public class Opt1Tests
+    public class LabelAndAifStepTests
     {
         /// <summary>
         /// Writes the scans as run.raw, runs the workflow with the example's parameters (one file,

@@ -15,7 +15,7 @@ namespace ObdaLio.Tests
     /// its FDR and a library file on, over two runs of six cytochrome c (1.5e7) and six myoglobin
     /// (1e7) peptides; run B has no MS2 of LFTGHPETLEK, which only matching can identify there.
     /// </summary>
-    public class Opt3Tests : IClassFixture<Opt3Tests.Workflow>
+    public class QuantAndMatchingStepTests : IClassFixture<QuantAndMatchingStepTests.Workflow>
     {
         private static readonly string[] cytc = {"TGQAPGFTYTDANK", "TGPNLHGLFGR", "EDLIAYLK", "EETLMEYLENPK", "MIFAGIK", "CAQCHTVEK"};
         private static readonly string[] myo = {"VEADIAGHGQEVLIR", "LFTGHPETLEK", "HGTVVLTALGGILK", "GHHEAELK", "PLAQSHATK", "YLEFISDAIIHVLHSK"};
@@ -64,7 +64,7 @@ namespace ObdaLio.Tests
 
         private readonly Workflow wf;
 
-        public Opt3Tests(Workflow wf)
+        public QuantAndMatchingStepTests(Workflow wf)
         {
             this.wf = wf;
         }
