@@ -250,19 +250,11 @@ namespace ObdaLio.ProteinTasks
             // With no enzyme, every peptide counts as a real cleavage product.
             if (enzyme == null) return true;
             // Digests the protein again on every call; nothing is cached between peptides.
-            DecoyStrategy decoyStrategy = mqpar.GetDecoyStrategy();
-            HashSet<string> allPeptides = new HashSet<string>();
-            Action<string, bool, bool, int> a = (s, a1, a2, ind) =>
-            {
-                if (p.Decoy && decoyStrategy != null) s = decoyStrategy.ProcessPeptide(s);
-                if (!allPeptides.Contains(s)) allPeptides.Add(s);
-            };
-            foreach (GroupParams gp in mqpar.groups)
-                p.Digest(gp.enzymeMode, mqpar.minPepLen, gp.enzymeMode != EnzymeMode.Specific ? mqpar.maxPeptideLengthForUnspecificSearch : 65535, gp.maxMissedCleavages, (Enzyme[])enzyme, a);
+            HashSet<string> allPeptides = GetAllPeptides(p, mqpar, (Enzyme[])enzyme);
             return allPeptides.Contains(pepSeq);
         }
 
-        public static HashSet<string> GetAllPeptides(Protein p, DorleRaParams mqpar)
+        public static HashSet<string> GetAllPeptides(Protein p, DorleRaParams mqpar, Enzyme[] enzymes = null)
         {
             DecoyStrategy decoyStrategy = mqpar.GetDecoyStrategy();
             HashSet<string> allPeptides = new HashSet<string>();
@@ -274,7 +266,7 @@ namespace ObdaLio.ProteinTasks
                 if (!allPeptides.Contains(s)) allPeptides.Add(s);
             };
             foreach (GroupParams gp in mqpar.groups)
-                p.Digest(gp.enzymeMode, mqpar.minPepLen, gp.enzymeMode != EnzymeMode.Specific ? mqpar.maxPeptideLengthForUnspecificSearch : 65535, gp.maxMissedCleavages, gp.enzymes.ToEnzymes(), a);
+                p.Digest(gp.enzymeMode, mqpar.minPepLen, gp.enzymeMode != EnzymeMode.Specific ? mqpar.maxPeptideLengthForUnspecificSearch : 65535, gp.maxMissedCleavages, enzymes ?? gp.enzymes.ToEnzymes(), a);
 
             return allPeptides;
         }
