@@ -314,14 +314,12 @@ namespace ObdaLio.Basic
             GroupParams groupParams = mqpar.GetGroupParamsForFile(fileIndex);
             Run run = new Run(mqpar.FilePaths[fileIndex]);
             RunLayer runLayer = run.GetPosLayer();
-            // Only standard MS/MS runs are filtered here. filterAacounts is passed through as
-            // restrictMods.
+            // Only standard MS/MS runs are filtered here.
             if (groupParams.lcmsRunType == LcmsRunType.Standard)
             {
                 PeakListLayer plob = runLayer.PeakListLayer;
                 bool doMassFiltering = groupParams.doMassFiltering && plob.IsRecalibrated;
-                bool restrictMods = mqpar.filterAacounts;
-                runLayer.FilterMultiIdentificationsSp(doMassFiltering, mqpar.GetGroupParamsForFile(fileIndex), restrictMods);
+                runLayer.FilterMultiIdentificationsSp(doMassFiltering, mqpar.GetGroupParamsForFile(fileIndex), mqpar.filterAacounts);
             }
             runLayer.Dispose();
         }        

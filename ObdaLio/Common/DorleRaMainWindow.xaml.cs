@@ -748,11 +748,11 @@ namespace ObdaLio.Common {
                     // Unboxing to short requires every Fraction cell to hold a short; a boxed int
                     // here throws InvalidCastException.
                     short fraction = (short)row["Fraction"];
-                    int grouoInd = ToGroup((string)row["Parameter group"]);
+                    int groupInd = ToGroup((string)row["Parameter group"]);
                     filePaths2[i] = filePath;
                     experiments2[i] = experiment.Trim();
                     fractions2[i] = fraction;
-                    groupIndices2[i] = grouoInd;
+                    groupIndices2[i] = groupInd;
                 }
             };
             Dispatcher.Invoke(read);            
@@ -1248,9 +1248,9 @@ namespace ObdaLio.Common {
 
         private void OpenFolder() {
             var diag = new FolderQueryWindow("");
-            var wwww = fileTableView.PointToScreen(new Point(0, 0));
-            diag.Top = wwww.Y - 40;
-            diag.Left = wwww.X + 10;
+            var f = fileTableView.PointToScreen(new Point(0, 0));
+            diag.Top = f.Y - 40;
+            diag.Left = f.X + 10;
             bool? dialogResult = diag.ShowDialog();
             if (dialogResult.GetValueOrDefault() && dialogResult.HasValue) {
                 string path = diag.Value;
@@ -1859,16 +1859,14 @@ namespace ObdaLio.Common {
             string[] errors = Directory.GetFiles(infoFolder, "*.error.txt");
 
             foreach (string file in finished) {
-                string f = file;
-                string f2 = f.Replace(".finished.", ".started.");
+                string f2 = file.Replace(".finished.", ".started.");
                 if (File.Exists(f2) && started.Contains(f2)) {
                     started.Remove(f2);
                 }
             }
 
             foreach (string file in errors) {
-                string f = file;
-                string f2 = f.Replace(".error.", ".started.");
+                string f2 = file.Replace(".error.", ".started.");
                 if (File.Exists(f2) && started.Contains(f2)) {
                     started.Remove(f2);
                 }

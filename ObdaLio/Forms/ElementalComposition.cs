@@ -198,8 +198,7 @@ namespace ObdaLio.Forms
 
             foreach (double key in list.Keys)
             {
-                var d = key;
-                foreach (var com in list[d])
+                foreach (var com in list[key])
                 {
                     result.Add(com);
                 }

@@ -27,7 +27,7 @@ namespace ObdaLio.Forms {
 			table.AddColumn("Mass", 120, ColumnType.Double, "Monoisotopic mass of the molecule.");
 			table.AddColumn("Molecule", 120, ColumnType.String, "");
 			// This H3C2NO mass is what the "C+57, CG" row adds to the cysteine residue.
-			double waterM = Molecule.CalcMonoMass("H3C2NO");
+			double carbamidomethylM = Molecule.CalcMonoMass("H3C2NO");
 			double aM = AminoAcids.FromLetter('A').MonoIsotopicMass;
 			double cM = AminoAcids.FromLetter('C').MonoIsotopicMass;
 			double gM = AminoAcids.FromLetter('G').MonoIsotopicMass;
@@ -75,7 +75,7 @@ namespace ObdaLio.Forms {
 			AddRow(table, "GV", gM + vM);
 			AddRow(table, "R", AminoAcids.FromLetter('R').MonoIsotopicMass);
 			AddRow(table, "AS, GT", aM + sM);
-			AddRow(table, "C+57, CG", cM + waterM);
+			AddRow(table, "C+57, CG", cM + carbamidomethylM);
 			AddRow(table, "Y", AminoAcids.FromLetter('Y').MonoIsotopicMass);
 			return table;
 		}

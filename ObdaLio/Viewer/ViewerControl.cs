@@ -126,8 +126,7 @@ namespace ObdaLio.Viewer {
         /// </summary>
         public ViewerControl(DorleRaMainWindow mainWindow, IWorkflowModel wmodel) {
             UIElement rtAlignmentViewerElement;
-            var mainWindow1 = mainWindow;
-            this.mainWindow = mainWindow1;
+            this.mainWindow = mainWindow;
             InitializeComponent();
             
             mapRibbonGroup = new RibbonGroup {
@@ -2582,7 +2581,7 @@ namespace ObdaLio.Viewer {
             MassListView.VisibleY = 0;
             if (MassListView.RowCount > 0) {
                 MassListView.SetSelectedRow(0);
-                var mass = (double)GetSelectedMass();
+                var mass = GetSelectedMass();
                 selectedInd = (int)((mass - minMz) / mzStep);
             }
             else {
@@ -2623,7 +2622,7 @@ namespace ObdaLio.Viewer {
             MassListView.VisibleY = 0;
             if (MassListView.RowCount > 0) {
                 MassListView.SetSelectedRow(0);
-                var mass = (double)GetSelectedMass();
+                var mass = GetSelectedMass();
                 selectedInd = (int)((mass - minMz) / mzStep);                
             }
             else {

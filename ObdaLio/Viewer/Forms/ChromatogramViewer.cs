@@ -211,7 +211,7 @@ namespace ObdaLio.Viewer.Forms
             double adjusted;
             foreach (float v in values)
             {
-                value = (float)v;
+                value = v;
                 if (Logarithmic)
                 {
                     adjusted = (value > 0)
@@ -279,7 +279,7 @@ namespace ObdaLio.Viewer.Forms
             // rows.
             foreach (double v in data[1])
             {
-                value = (double) v;
+                value = v;
                 if (Logarithmic)
                 {
                     adjusted = (value > 0)

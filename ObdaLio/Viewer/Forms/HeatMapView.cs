@@ -450,10 +450,10 @@ namespace ObdaLio.Viewer.Forms
 
                 temporary.UnlockBitmap();
 
-                var tempoararyBitmap = temporary.Bitmap;
-                tempoararyBitmap.MakeTransparent();
-                g.DrawImageUnscaled(tempoararyBitmap, 0, 0);
-                tempoararyBitmap.Dispose();
+                var temporaryBitmap = temporary.Bitmap;
+                temporaryBitmap.MakeTransparent();
+                g.DrawImageUnscaled(temporaryBitmap, 0, 0);
+                temporaryBitmap.Dispose();
             }
 
             // traces

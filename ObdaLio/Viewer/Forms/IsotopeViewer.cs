@@ -532,7 +532,7 @@ namespace ObdaLio.Viewer.Forms {
             // non-positive values become NaN. Every comparison with NaN is false, so those values
             // never raise maxInt.
             foreach(double intens in data[1]) {
-                val = (double)intens;
+                val = intens;
                 if(Logarithmic) {
                     if(val > 0) {
                         val2 = Math.Log10(val);

@@ -572,7 +572,7 @@ namespace ObdaLio.Viewer.Forms {
                     allEqual = false;
                     break;
                 }
-            return allEqual ? (int)x[0].SelectedIndex : -1;
+            return allEqual ? x[0].SelectedIndex : -1;
         }
 
         private static Label CreateNameLabel(String text) {

@@ -366,14 +366,13 @@ namespace ObdaLio.Viewer.Forms
             for (int i = 0; i < intensities.Length; i++)
             {
                 double intensity = intensities[i];
-                double tran = intensity;
-                if (tran > max)
+                if (intensity > max)
                 {
-                    max = tran;
+                    max = intensity;
                 }
-                if (tran < min)
+                if (intensity < min)
                 {
-                    min = tran;
+                    min = intensity;
                 }
             }
             // Padding by 0.1 on each side gives a flat curve a non-zero span. For example, all

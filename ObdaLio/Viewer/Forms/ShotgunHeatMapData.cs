@@ -903,8 +903,7 @@ namespace ObdaLio.Viewer.Forms
                 double parentMz = rfl.GetMs2ParentMz(precursor.Item1);
                 double range1 = rfl.GetMs2IsolationMin(precursor.Item1);
                 double range2 = rfl.GetMs2IsolationMax(precursor.Item1);
-                double fragmentMz = parentMz;
-                int valx = modelToViewX.Invoke(fragmentMz, width);
+                int valx = modelToViewX.Invoke(parentMz, width);
                 SymbolType symbolType = identified ? fragType.SymbolTypeIdentified : fragType.SymbolTypeUnidentified;
                 int symbolSize = identified ? fragType.SymbolSizeIdentified : fragType.SymbolSizeUnidentified;
                 Color color = identified ? fragType.SymbolColorIdentified : fragType.SymbolColorUnidentified;

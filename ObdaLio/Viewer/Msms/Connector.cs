@@ -30,17 +30,17 @@ namespace ObdaLio.Viewer.Msms
             Pen = pen;
 
             // Centre of r, e.g. r = (10, 20, 40×10) gives (30, 25).
-            var venter = new PointF((float)(r.X + r.Width * .5), (float)(r.Y + r.Height * .5));
+            var center = new PointF((float)(r.X + r.Width * .5), (float)(r.Y + r.Height * .5));
             // p0 lies on r's vertical centre line. A single vertical line to the bottom edge is
             // drawn only when p0 is below the centre. Otherwise the path stays empty.
-            if (p0.X == venter.X)
+            if (p0.X == center.X)
             {
-                if (p0.Y > venter.Y)
+                if (p0.Y > center.Y)
                 {
-                    Path.AddLine(p0, new PointF(venter.X, r.Y + r.Height));
+                    Path.AddLine(p0, new PointF(center.X, r.Y + r.Height));
                     List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - (r.Y + r.Height)))));
                     points.Add(p0);
-                    points.Add(new PointF(venter.X, r.Y + r.Height));
+                    points.Add(new PointF(center.X, r.Y + r.Height));
                 }
             }
             else
@@ -50,36 +50,36 @@ namespace ObdaLio.Viewer.Msms
                 if (p0.X > r.X && p0.X < r.X + r.Width)
                 {
                     Path.AddLine(p0.X, p0.Y, p0.X, r.Y + r.Height);
-                    Path.AddLine(p0.X, r.Y + r.Height, venter.X, r.Y + r.Height);
+                    Path.AddLine(p0.X, r.Y + r.Height, center.X, r.Y + r.Height);
                     List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - (r.Y + r.Height)))));
-                    List.Add(new RectangleF(new PointF(p0.X, r.Y + r.Height), new SizeF((float)Math.Abs(p0.X - venter.X), 1)));
+                    List.Add(new RectangleF(new PointF(p0.X, r.Y + r.Height), new SizeF((float)Math.Abs(p0.X - center.X), 1)));
                     points.Add(new PointF(p0.X, p0.Y));
                     points.Add(new PointF(p0.X, r.Y + r.Height));
-                    points.Add(new PointF(venter.X, r.Y + r.Height));
+                    points.Add(new PointF(center.X, r.Y + r.Height));
                 }
                 else
                 {
                     // p0 lies outside r's span. The line goes vertically to r's centre height,
                     // then horizontally to the nearer side edge.
-                    if (p0.X > venter.X)
+                    if (p0.X > center.X)
                     {
-                        Path.AddLine(p0.X, p0.Y, p0.X, venter.Y);
-                        Path.AddLine(p0.X, venter.Y, r.X + r.Width, venter.Y);
-                        List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - venter.Y))));
-                        List.Add(new RectangleF(new PointF(p0.X, venter.Y), new SizeF((float)Math.Abs(p0.X - (r.X + r.Width)), 1)));
+                        Path.AddLine(p0.X, p0.Y, p0.X, center.Y);
+                        Path.AddLine(p0.X, center.Y, r.X + r.Width, center.Y);
+                        List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - center.Y))));
+                        List.Add(new RectangleF(new PointF(p0.X, center.Y), new SizeF((float)Math.Abs(p0.X - (r.X + r.Width)), 1)));
                         points.Add(new PointF(p0.X, p0.Y));
-                        points.Add(new PointF(p0.X, venter.Y));
-                        points.Add(new PointF(r.X + r.Width, venter.Y));
+                        points.Add(new PointF(p0.X, center.Y));
+                        points.Add(new PointF(r.X + r.Width, center.Y));
                     }
                     else
                     {
-                        Path.AddLine(p0.X, p0.Y, p0.X, venter.Y);
-                        Path.AddLine(p0.X, venter.Y, r.X, venter.Y);
-                        List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - venter.Y))));
-                        List.Add(new RectangleF(new PointF(p0.X, venter.Y), new SizeF((float)Math.Abs(p0.X - r.X), 1)));
+                        Path.AddLine(p0.X, p0.Y, p0.X, center.Y);
+                        Path.AddLine(p0.X, center.Y, r.X, center.Y);
+                        List.Add(new RectangleF(p0, new SizeF(1, (float)Math.Abs(p0.Y - center.Y))));
+                        List.Add(new RectangleF(new PointF(p0.X, center.Y), new SizeF((float)Math.Abs(p0.X - r.X), 1)));
                         points.Add(new PointF(p0.X, p0.Y));
-                        points.Add(new PointF(p0.X, venter.Y));
-                        points.Add(new PointF(r.X, venter.Y));
+                        points.Add(new PointF(p0.X, center.Y));
+                        points.Add(new PointF(r.X, center.Y));
                     }
                 }
             }

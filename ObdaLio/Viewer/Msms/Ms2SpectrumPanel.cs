@@ -266,7 +266,7 @@ namespace ObdaLio.Viewer.Msms
                 {
                     while (enumerator.MoveNext())
                     {
-                        var num = (float)enumerator.Current;
+                        var num = enumerator.Current;
                         g.DrawLine(pen, num, 0f, num, Height - 1);
                     }
                 }
@@ -276,7 +276,7 @@ namespace ObdaLio.Viewer.Msms
                     {
                         while (enumerator.MoveNext())
                         {
-                            var num2 = (float)enumerator.Current;
+                            var num2 = enumerator.Current;
                             g.DrawLine(pen, num2, 0f, num2, Height - 1);
                         }
                     }
@@ -290,7 +290,7 @@ namespace ObdaLio.Viewer.Msms
                 {
                     while (enumerator.MoveNext())
                     {
-                        var num2 = (float)enumerator.Current;
+                        var num2 = enumerator.Current;
                         g.DrawLine(pen2, 0f, num2, Width - 1, num2);
                     }
                 }
@@ -300,7 +300,7 @@ namespace ObdaLio.Viewer.Msms
                     {
                         while (enumerator.MoveNext())
                         {
-                            var num3 = (float)enumerator.Current;
+                            var num3 = enumerator.Current;
                             g.DrawLine(pen2, 0f, num3, Width - 1, num3);
                         }
                     }

@@ -551,8 +551,7 @@ namespace ObdaLio.Viewer.Msms
             if (observedMasses == null || observedMasses.Count == 0) return false;
             foreach (var obs in observedMasses)
             {
-                var o = obs;
-                if (Tolerance.Matches(mz, o))
+                if (Tolerance.Matches(mz, obs))
                 {
                     return true;
                 }
