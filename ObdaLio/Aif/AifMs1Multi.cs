@@ -369,21 +369,21 @@ namespace ObdaLio.Aif
                 PeptideModificationState mto = mto3;
 
                 MsLib.Annot.PeakAnnotation[] matches;
-                float[] massesExp;
-                float[] massesThe;
+                float[] intensities;
+                float[] massDiffs;
                 double[] masses;
-                int numMatches;
+                int nloss;
                 float[] corr;
-                float bestMatchDeviationLt;
-                float bestMatchDeviationHt;
+                float intensityCoverage;
+                float peakCoverage;
                 EtdSeriesType etdSeriesType;
                 double andrScore = AndromedaScorePositioning.ScoreMain(specMasses, specIntensities, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation,
                     sequence, fixedMto, tolerance, inPpm, charge, sp.Topx, mto, fragType, sp.HigherCharges,
                     sp.AllIonFragmentation, lmodShifts, sp.IncludeWater, sp.IncludeAmmonia, sp.DependentLosses,
-                    out matches, out massesExp, out massesThe, out masses, out corr, hasNeutralLosses,
-                    massListCache, mass, mto.CountNonlabel, ncleave, consecutiveCleave, out numMatches, true,
+                    out matches, out intensities, out massDiffs, out masses, out corr, hasNeutralLosses,
+                    massListCache, mass, mto.CountNonlabel, ncleave, consecutiveCleave, out nloss, true,
                     AndromedaScore.Correction,
-                    out bestMatchDeviationLt, out bestMatchDeviationHt,
+                    out intensityCoverage, out peakCoverage,
                     fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod,
                     binSize, out etdSeriesType);
                 // Only the m/z values from the best-scoring modification placement are returned;

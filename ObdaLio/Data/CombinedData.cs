@@ -1858,8 +1858,7 @@ namespace ObdaLio.Data
 			var set = new HashSet<int>();
 			foreach(var proteinId in proteinIds.Where(proteinId => protId2Pg.ContainsKey(proteinId)))
 				set.Add(protId2Pg[proteinId]);
-			var result = ArrayUtils.ToArray(set);
-			return result;
+			return ArrayUtils.ToArray(set);
 		}
 
 		private void CreateProtId2Pg()

@@ -4789,26 +4789,26 @@ namespace ObdaLio.Data
                     compostion[j] = aas[j].ToString() + counts[j];
                 }
                 var composition = StringUtils.Concat(";", compostion);
-                int dummy;
-                var intensProf = ChargePairDetection.CalcMultipletProfile(s, out dummy, IsotopeClusters,
+                int intensProfStart;
+                var intensProf = ChargePairDetection.CalcMultipletProfile(s, out intensProfStart, IsotopeClusters,
                     peakl1, Intensities);
                 var silInds = IterativeAif.GetSilInds(peakl2, parentMultipletSilInds,
                      charge, s, counts, mass, peakl2,
-                    ms2IndToMs1Ind, intensProf, dummy, corr, out int[][] silPartners,
+                    ms2IndToMs1Ind, intensProf, intensProfStart, corr, out int[][] silAacounts,
                     out float[] silCorrs, mqpar.aifMinMass, null, float.NaN, ms1Rt, true);
                 foreach (int silInd in silInds.SelectMany(silInd => GetMultipletAif(silInd).IsotopeClusterIndices).SelectMany(i1 => GetIsotopeClusterAif(i1).Members))
                 {
                     aifParentMultipletInds[silInd] = i;
                 }
                 var isoInds =  IterativeAif.GetIsoInds(peakl2, parentMultipletIsoClustInds, charge, s, mass, peakl2,
-                    ms2IndToMs1Ind, intensProf, dummy, corr, minRt, maxRt, out float[] isoCorrs,
+                    ms2IndToMs1Ind, intensProf, intensProfStart, corr, minRt, maxRt, out float[] isoCorrs,
                     mqpar.aifMinMass, null, float.NaN, ms1Rt, true);
                 foreach (var t in isoInds.SelectMany(isoInd => GetIsotopeClusterAif(isoInd).Members))
                 {
                     aifParentMultipletInds[t] = i;
                 }
                 var peakInds = IterativeAif.GetPeakInds(peakl2, parentMultipletPeakInds, s, mass,
-                    ms2IndToMs1Ind, intensProf, dummy, corr, out float[] peakCorrs,
+                    ms2IndToMs1Ind, intensProf, intensProfStart, corr, out float[] peakCorrs,
                     mqpar.aifMinMass, null, float.NaN, ms1Rt, true);
                 foreach (int t in peakInds)
                 {
@@ -5033,9 +5033,9 @@ namespace ObdaLio.Data
                     // profiles can be compared.
                     aifProfSca = Convert(ms2IndToMs1Ind, aifProfSca);
 
-                    int dummy;
-                    var profil = LabelAssembly.CalcIsotopeClusterProfile(ic, out dummy, peakList, true);
-                    if (LabelAssembly.Correlate(aifProfil, aifProfSca, profil, dummy) > corrThresh)
+                    int profilStart;
+                    var profil = LabelAssembly.CalcIsotopeClusterProfile(ic, out profilStart, peakList, true);
+                    if (LabelAssembly.Correlate(aifProfil, aifProfSca, profil, profilStart) > corrThresh)
                     {
                         result.Add(i);
                         break;
@@ -5092,12 +5092,12 @@ namespace ObdaLio.Data
                         continue;
                     }
                     Peak pp = GetPeak(j);
-                    int dummy;
-                    var aifProfil = LabelAssembly.CalcPeakProfile(p, out dummy, true);
-                    dummy = Convert(ms2IndToMs1Ind, dummy);
-                    int dummy2;
-                    var profil = LabelAssembly.CalcPeakProfile(pp, out dummy2, true);
-                    if (LabelAssembly.Correlate(aifProfil, dummy, profil, dummy2) > corrThresh)
+                    int aifProfilStart;
+                    var aifProfil = LabelAssembly.CalcPeakProfile(p, out aifProfilStart, true);
+                    aifProfilStart = Convert(ms2IndToMs1Ind, aifProfilStart);
+                    int profilStart;
+                    var profil = LabelAssembly.CalcPeakProfile(pp, out profilStart, true);
+                    if (LabelAssembly.Correlate(aifProfil, aifProfilStart, profil, profilStart) > corrThresh)
                     {
                         result.Add(i);
                         break;
@@ -5144,10 +5144,10 @@ namespace ObdaLio.Data
                         IntensitiesAif);
                     aifProfSca = Convert(ms2IndToMs1Ind, aifProfSca);
 
-                    int dummy;
-                    var profil = ChargePairDetection.CalcMultipletProfile(s, out dummy, IsotopeClusters, peakList,
+                    int profilStart;
+                    var profil = ChargePairDetection.CalcMultipletProfile(s, out profilStart, IsotopeClusters, peakList,
                         Intensities);
-                    if (LabelAssembly.Correlate(aifProfil, aifProfSca, profil, dummy) > corrThresh)
+                    if (LabelAssembly.Correlate(aifProfil, aifProfSca, profil, profilStart) > corrThresh)
                     {
                         result.Add(i);
                         break;

@@ -345,11 +345,11 @@ namespace ObdaLio.Data
             var newMultipletIndices = ArrayUtils.SubArray(mIndices, newIndices);
 			// Scan numbers, fixed modifications and flags are taken through the same newIndices so
 			// that every parallel array stays the same length as peptides.
-			var newEvd = ArrayUtils.SubArray(MultiIdentificationsSp.ScanNumbers, newIndices);
+			var newScanNumbers = ArrayUtils.SubArray(MultiIdentificationsSp.ScanNumbers, newIndices);
 			var newFixedMods = ArrayUtils.SubArray(MultiIdentificationsSp.FixedModifications, newIndices);
 			var newHighestScoringCorrect = ArrayUtils.SubArray(MultiIdentificationsSp.HighestScoringCorrect, newIndices);
 
-            MultiIdentificationsSp.SetData(peptides, newMultipletIndices, newEvd, newFixedMods, newHighestScoringCorrect);
+            MultiIdentificationsSp.SetData(peptides, newMultipletIndices, newScanNumbers, newFixedMods, newHighestScoringCorrect);
 	        // The sort runs after compaction. Lookups by multiplet index elsewhere may rely on
 	        // this order.
 	        MultiIdentificationsSp.SortMultipletIndices();

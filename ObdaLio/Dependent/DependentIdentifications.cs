@@ -348,8 +348,7 @@ namespace ObdaLio.Dependent {
 		}
 
 		internal bool GetDecoy(int ind) {
-			bool val = decoy[ind];
-			return val;
+			return decoy[ind];
 		}
 
 		internal int GetBaseScanNumber(int ind) {
@@ -378,7 +377,7 @@ namespace ObdaLio.Dependent {
 			} else {
 				MsLib.Data.Protein.ProteinGroup proteinGroup = combinedData.GetProteinGroupAt(groupIndex);
 				System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap = proteinGroup.GetPeptideMap(combinedData.GetPeptides());
-				double ratio_, normalizedRatio_; int count, experiment; double totalRatioError;
+				double ratio_, normalizedRatio_; int count, isoCount; double totalRatioError;
 				proteinGroup.GetRatio(
 					ind1,
 					ind2,
@@ -386,7 +385,7 @@ namespace ObdaLio.Dependent {
 					out ratio_,
 					out normalizedRatio_,
 					out count,
-					out experiment,
+					out isoCount,
 					out totalRatioError,
 					mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, mqpar.minRatioCount, mqpar.advancedRatios, peptideMap
 				);
@@ -782,21 +781,21 @@ namespace ObdaLio.Dependent {
 					repFrac = reporterQuantResult.GetReporterFractionFromScanNumber(scanNumber);
 				}
 				int scanEventNumber = -1;
-				double monoMz = double.NaN, selectedMonoMz = double.NaN;
+				double mz = double.NaN, selectedMonoMz = double.NaN;
 				float rt = float.NaN, pif = float.NaN, tif = float.NaN, bpf = float.NaN;
-				float intensity = float.NaN, selectedIntensity = float.NaN, selectedScore = float.NaN;
-				int charge = -1, selectedCharge = -1, fragScanNumber = -1;
-				float selectedRt = float.NaN;
+				float intensity = float.NaN, selectedIntensity = float.NaN, apexFraction = float.NaN;
+				int preScanNumber = -1, selectedCharge = -1, apexOffset = -1;
+				float apexOffsetTime = float.NaN;
 				// A scan with no MS2 index keeps NaN and -1 for all precursor data.
 				if (ms2Ind >= 0) {
 					scanEventNumber = rf.GetScanEventNumberForMs2Ind(ms2Ind);
-					monoMz = rf.GetMs2ParentMz(ms2Ind);
+					mz = rf.GetMs2ParentMz(ms2Ind);
 					selectedMonoMz = rf.Ms2MonoisotopicMz[ms2Ind];
 					rt = rf.Ms2Rt[ms2Ind];
 					pif = peakList.GetMs2ParentIntensityFractionWindow(ms2Ind);
 					tif = peakList.GetMs2ParentIntensityFractionTotal(ms2Ind);
 					bpf = peakList.GetMs2ParentBasePeakFraction(ms2Ind);
-					peakList.GetMs2PrecursorData(ms2Ind, out charge, out intensity, out selectedScore, out fragScanNumber, out selectedRt);
+					peakList.GetMs2PrecursorData(ms2Ind, out preScanNumber, out intensity, out apexFraction, out apexOffset, out apexOffsetTime);
 				}
 				int multipletId = -1;
 				int isotopeId = -1;
@@ -832,9 +831,9 @@ namespace ObdaLio.Dependent {
 					p,
 					scanNumber, scanEventNumber, fileIndex, type,
 					multipletState,
-					rt, monoMz, selectedMonoMz, fixedModifications[j], param.multiplicity, param.Labels,
+					rt, mz, selectedMonoMz, fixedModifications[j], param.multiplicity, param.Labels,
 					fragmentationType.Index, msmsMassAnalyzer.Index,
-					pif, tif, bpf, charge, intensity, selectedScore, fragScanNumber, selectedRt, ms2Ind,
+					pif, tif, bpf, preScanNumber, intensity, apexFraction, apexOffset, apexOffsetTime, ms2Ind,
 					pep[j]
 				);
 				msmsHit.CalcAndromedaScore(settings.MatchTolerance, settings.MatchToleranceInPpm, settings.Topx, mqpar.topxWindow, mqpar.fixedModifications,
@@ -871,7 +870,7 @@ namespace ObdaLio.Dependent {
 					multiplet,
 					isotopeCluster,
 					new ObdaLio.Data.PeakListFullScan(peakList),
-					monoMz,
+					mz,
 					reQuantResult,
 					repQuant,
 					repQuantNc,

@@ -91,7 +91,7 @@ namespace ObdaLio.Features
                     continue;
                 IsotopeCluster ic = isotopeClusters[isoInds[i]];
                 profiles[i] = LabelAssembly.CalcIsotopeClusterProfile(ic, out minIndices[i], peakList, false);
-                sectionInts[i] = (float)ArrayUtils.Sum(profiles[i]);
+                sectionInts[i] = ArrayUtils.Sum(profiles[i]);
                 maxIndices[i] = minIndices[i] + profiles[i].Length;
             }
             minIndex = ArrayUtils.Min(minIndices);

@@ -46,9 +46,9 @@ namespace ObdaLio.Features
             
             for (int i = 0; i < pll.MultipletCount; i++)
             {
-                ushort[] scanNumbers;
-                int precursorCharge;
-                AndromedaPeptide[] pep = layer.GetBestHitForMultiplet(i, out scanNumbers, out precursorCharge);
+                ushort[] fixedMods;
+                int scanNum;
+                AndromedaPeptide[] pep = layer.GetBestHitForMultiplet(i, out fixedMods, out scanNum);
                 if (pep == null)
                     continue;
                 AndromedaPeptide p = pep[0];

@@ -276,7 +276,7 @@ namespace ObdaLio.Features
                 // compute apex fraction
                 var ind = ArrayUtils.MaxInd(peak.OrigIntensityProfile);
                 peaks.PrecursorFullScanNumber[i] = ms1ScanNumber;
-                peaks.PrecursorIntensities[i] = (float)peak.GetOriginalIntensity(ms1Index);
+                peaks.PrecursorIntensities[i] = peak.GetOriginalIntensity(ms1Index);
                 peaks.PrecursorApexFraction[i] = peaks.PrecursorIntensities[i]/peak.OrigIntensityProfile[ind];
                 // The offset is positive when the MS2 scan comes after the apex. For example,
                 // profile position 7 with the apex at 4 gives 3 scans.
@@ -486,9 +486,9 @@ namespace ObdaLio.Features
                 float pint1 = int1/spectrum.intensities.Sum()*100;
                 float ppeak1 = peak1/spectrum.Count*100;
                 float pint2 = int2/spectrum.intensities.Sum()*100;
-                peakList.FractionsIntensityBelowPrecursor[i] = (float) pint1;
-                peakList.FractionsPeakBelowPrecursor[i] = (float) ppeak1;
-                peakList.FractionsIntensityRemainPrecursor[i] = (float) pint2;
+                peakList.FractionsIntensityBelowPrecursor[i] = pint1;
+                peakList.FractionsPeakBelowPrecursor[i] = ppeak1;
+                peakList.FractionsIntensityRemainPrecursor[i] = pint2;
             }
             catch (Exception)
             {

@@ -540,9 +540,9 @@ namespace ObdaLio.Lfq
 			GetProteinInfoHybrid(pg, combinedData, rawFileIndices, exps.Count, norm, out pepIds,
 				out intensities, out ratios, out fileInds, out hasMsms, out pep2, out totalIntensities, out peps, 
 				mqpar, peptideMap, fileIndices, normRatios);
-			int[][] evInds;
+			int[][] counts;
 			double[][] lratios = CalcLogRatiosHybrid(intensities, ratios, fileInds, hasMsms, pep2, pepIds, norm, minRatioCount,
-				out evInds, prefracMaxIntensity, mqpar.lfqRequireMsms);
+				out counts, prefracMaxIntensity, mqpar.lfqRequireMsms);
 			int[] block = GetQuantificationBlock(lratios, peps);
 			double[] res = CalcResultIntensitiesWeights(block, exps.Count, lratios, totalIntensities);
 			result.SetRow(res, i, 0);
@@ -567,9 +567,9 @@ namespace ObdaLio.Lfq
 			GetProteinInfo(pg, combinedData, rawFileIndices, silInd, exps.Count, norm, out pepIds, out charges, out intensities,
 				out fileInds, out hasMsms, out totalIntensities, out peps, mqpar, peptideMap,
 				fileIndices, multiplicity);
-			int[][] evInds;
+			int[][] counts;
 			double[][] lratios = CalcLogRatios(intensities, fileInds, hasMsms, pepIds, charges, norm, minRatioCount,
-				out evInds, prefracMaxIntensity, mqpar.lfqStabilizeLargeRatios, icf, mqpar.lfqRequireMsms);
+				out counts, prefracMaxIntensity, mqpar.lfqStabilizeLargeRatios, icf, mqpar.lfqRequireMsms);
 			int[] block = GetQuantificationBlock(lratios, peps);
 			double[] res = CalcResultIntensitiesWeights(block, exps.Count, lratios, totalIntensities);
 			result.SetRow(res, i, silInd);
@@ -1612,8 +1612,7 @@ namespace ObdaLio.Lfq
                     }
                 }
             }
-            Tuple<int, int>[] retVal = tupList.ToArray();
-			return retVal;
+			return tupList.ToArray();
 		}
 
 	    /// <summary>

@@ -159,9 +159,9 @@ namespace ObdaLio.MassDiff
             for (int i = 0; i < peaklist.MultipletCount; i++)
             {
                 int scanNum;
-                ushort[] scanInds;
+                ushort[] fixedMods;
                 AndromedaPeptide[] hits =
-                    run.GetBestHitForMultiplet(i, out scanInds, out scanNum);
+                    run.GetBestHitForMultiplet(i, out fixedMods, out scanNum);
                 if (hits == null)
                 {
                     continue;
@@ -197,10 +197,10 @@ namespace ObdaLio.MassDiff
                     {
                         int multipletIndex = masssortinds[index];
                         int scanNumi;
-                        ushort[] scanIndsi;
+                        ushort[] fixedModsi;
                         AndromedaPeptide[] hitsi =
                             run.GetBestHitForMultiplet(multipletIndex,
-                            out scanIndsi, out scanNumi);
+                            out fixedModsi, out scanNumi);
                         // An already identified candidate is never recorded. If it has the same
                         // sequence and already carries this modification, the remaining candidates
                         // for this modification are skipped too.

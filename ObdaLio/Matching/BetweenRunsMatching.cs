@@ -412,11 +412,11 @@ namespace ObdaLio.Matching {
                 int multipletIndex = massList.GetMultipletIndex(indexInFileList);
                 Multiplet multiplet = pos.PeakListLayer.GetMultiplet(multipletIndex);
                 float origIntensity = (float)ArrayUtils.Sum(multiplet.Intensities);
-                ushort[] lmodIndsCounts;
+                ushort[] fixedMods;
                 int msmsScanNum;
                 // The MS/MS identification takes priority; the AIF identification is tried only
                 // without one.
-                AndromedaPeptide[] topHit = pos.GetBestHitForMultiplet(multipletIndex, out lmodIndsCounts, out msmsScanNum);
+                AndromedaPeptide[] topHit = pos.GetBestHitForMultiplet(multipletIndex, out fixedMods, out msmsScanNum);
 
                 MassListPeptideInfo mspi = null;
                 if (topHit != null) {
@@ -434,24 +434,24 @@ namespace ObdaLio.Matching {
                                             y, intensities, (int[])null, (int[])null, (string[])null, (float[])null,
                                             fragmentationType, settings.HigherCharges,
                                             false, (Dictionary<char, double>[])null, settings.IncludeWater, settings.IncludeAmmonia, settings.DependentLosses,
-                                            enzymes, enzymeMode, lmodIndsCounts, massList.Charge, massList.AvMass, (ushort)fileInd, time);
+                                            enzymes, enzymeMode, fixedMods, massList.Charge, massList.AvMass, (ushort)fileInd, time);
                 } else { //try for AIF
                     AndromedaPeptide[] topHitAif = pos.GetBestAifPeptideForMultiplet(multipletIndex);
                     if (topHitAif != null) {
                         double[] masses;
                         float[] intensities;
-                        int[] chargeAifArr, ims;
-                        string[] isotopeIndexAifArr;
-                        float[] mobilityAifArr;
-                        msmsDataAif.GetSpectrumAt(multipletIndex, out masses, out intensities, out chargeAifArr, out ims, out isotopeIndexAifArr, out mobilityAifArr);
+                        int[] silacStates, weights;
+                        string[] aaCounts;
+                        float[] corrs;
+                        msmsDataAif.GetSpectrumAt(multipletIndex, out masses, out intensities, out silacStates, out weights, out aaCounts, out corrs);
                         double time = pos.PeakListLayer.GetCalibratedRtFromRt(multiplet.RetentionTime);
                         mspi = new MassListPeptideInfo(topHitAif, origIntensity,
                                                        mqpar.aifMsmsTol, true,
                                                        mqpar.aifTopx, mqpar.topxWindow, mqpar.fixedModifications,
-                                                       masses, intensities, chargeAifArr, ims, isotopeIndexAifArr, mobilityAifArr,
+                                                       masses, intensities, silacStates, weights, aaCounts, corrs,
                                                        FragmentationType.hcd, false,
                                                        true, lmodShifts, false, false, true,
-                                                       enzymes, enzymeMode, lmodIndsCounts, massList.Charge, massList.AvMass, (ushort)fileInd, time);
+                                                       enzymes, enzymeMode, fixedMods, massList.Charge, massList.AvMass, (ushort)fileInd, time);
                     }
                 }
                 if (mspi != null) {

@@ -463,10 +463,10 @@ namespace ObdaLio.Matching
 			bool allIonFrag,
 			Dictionary<char, double>[] lmodShifts, bool includeWater, bool includeAmmonia, bool dependentLosses, double mass, Enzyme[] enzymes, EnzymeMode enzymeMode, ushort[] fixedMods)
 		{
-			bool semi = false;
+			bool consecutiveCleave = false;
 			// The cleavage count is computed only in Normal enzyme mode; otherwise it is 0 and
-			// semi stays false.
-			var nTerm = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, pep.Sequence, out semi);
+			// consecutiveCleave stays false.
+			var ncleave = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, pep.Sequence, out consecutiveCleave);
 			var mods = new List<string>();
 			foreach (var mod in fixedModificatis)
 				mods.Add(mod);
@@ -500,7 +500,7 @@ namespace ObdaLio.Matching
 				out var dummy2, out var dummy7, out var dummy8, out var dummy9,
 				out modProb,
 				out var dummy3, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, lmodShifts, allIonFrag,
-						mass, nTerm, semi, out var dummy4,
+						mass, ncleave, consecutiveCleave, out var dummy4,
 						false,
 						new Func<double, int, int, bool, double>(AndromedaScore.Correction), out _, out _,
 			modShiftsDouble, modApp, TermNMod, TermCMod, out var dummy5);

@@ -431,8 +431,7 @@ namespace ObdaLio.Realtime
                 }
             }
 
-            var peakArr = marked.ToArray();
-            return peakArr;
+            return marked.ToArray();
         }
 
         /// <summary>
@@ -1484,11 +1483,11 @@ namespace ObdaLio.Realtime
                 bbs[i] = GetBoundingBox(isotopeClusters[cis[i]]);
             }
             var profiles = new float[cis.Length][];
-            var lengths = new int[cis.Length];
+            var minIndices = new int[cis.Length];
             for (int i = 0; i < cis.Length; i++)
             {
                 RealTimeIsotopeCluster ic = isotopeClusters[cis[i]];
-                profiles[i] = CalcIsotopeClusterProfile(ic, out lengths[i]);
+                profiles[i] = CalcIsotopeClusterProfile(ic, out minIndices[i]);
             }
             for (int i = 0; i < cis.Length; i++)
             {
@@ -1510,19 +1509,19 @@ namespace ObdaLio.Realtime
                     }
 
                     int cOff;
-                    double cCorr = LabelAssembly.Correlate(profiles[i], lengths[i],
-                                                    profiles[j], lengths[j], 1, out cOff);
+                    double cCorr = LabelAssembly.Correlate(profiles[i], minIndices[i],
+                                                    profiles[j], minIndices[j], 1, out cOff);
 
                     if (cCorr < 0.5)
                         continue;
-                    int[] offsets;
+                    int[] labelCounts;
                     double diffIsotopeCorrelation;
                     double ratio;
                     if (IsSilacPair(cis[i], cis[j], isoPatts[i], parentMassErrors[i], isoPatts[j], parentMassErrors[j],
-                                labelCombinations, cOff, out offsets,
+                                labelCombinations, cOff, out labelCounts,
                                 out diffIsotopeCorrelation, out ratio))
                     {
-                        res.Add(new LabelPair(cis[i], cis[j], offsets, diffIsotopeCorrelation, cCorr, ratio, cOff));
+                        res.Add(new LabelPair(cis[i], cis[j], labelCounts, diffIsotopeCorrelation, cCorr, ratio, cOff));
                     }
                 }
             }
@@ -1883,8 +1882,7 @@ namespace ObdaLio.Realtime
                 var sortedByMass = SortByMass(cl, mz);
                 res.Add(sortedByMass);
             }
-            var ret = res.ToArray();
-            return ret;
+            return res.ToArray();
         }
 
         private static int[] SortByMass(int[] c, double[] mz)

@@ -183,8 +183,7 @@ namespace ObdaLio.Search
 
 		internal bool IsHighestScoringCorrect(int index)
 		{
-			bool isCorrect = isHighestScoringCorrect[index];
-			return isCorrect;
+			return isHighestScoringCorrect[index];
 		}
 
 		internal bool[] HighestScoringCorrect
@@ -449,34 +448,34 @@ namespace ObdaLio.Search
 				modNames[i] = Tables.ModificationList[types[i]].Name;
 				counts[i] = modCounts.GetModificationCount(types[i]);
 			}
-			bool allMatched;
+			bool scoreFinished;
 			PeptideModificationState newState;
-			int minElution;
-			float andromedaScore;
+			int placementCount;
+			float delta;
 			PeakAnnotation[] annotations;
-			float[] annotationValues1;
-			float[] annotationValues2;
-			double[] annotatedMasses;
 			float[] annotatedIntensities;
-			Dictionary<ushort, float[]> neutralLosses;
-			Dictionary<ushort, float[]> neutralLosses2;
-			int calibrationStatus;
-			float cumulativeScore;
-			float secondaryScore;
+			float[] massDiffs;
+			double[] annotatedMasses;
+			float[] correlations;
+			Dictionary<ushort, float[]> modProbs;
+			Dictionary<ushort, float[]> modScoreDiffs;
+			int nloss;
+			float intensityCoverage;
+			float peakCoverage;
 			EtdSeriesType etdSeriesType;
 			double score0 = AndromedaScorePositioning.CalcAndromedaScore(ms2Tol,
 				inPpm, topx, topxWindow, sequence, Tables.ToModifications(fixedModNames.ToArray()),
 				Tables.ToModifications(modNames), counts,
 				specMasses, specIntensities, specWeights,
 				specSilInds, specAacounts, null, specCorr,
-				charge, out allMatched, out newState, out minElution, out andromedaScore,
-				out annotations, out annotationValues1, out annotationValues2,
-				out annotatedMasses, out annotatedIntensities,
-				out neutralLosses, out neutralLosses2,
+				charge, out scoreFinished, out newState, out placementCount, out delta,
+				out annotations, out annotatedIntensities, out massDiffs,
+				out annotatedMasses, out correlations,
+				out modProbs, out modScoreDiffs,
 				fragType, false, false, false,
 				dependentLosses, labelingAaMods, true, mass,
-				ncleave, consecutiveCleave, out calibrationStatus, false,
-				new Func<double, int, int, bool, double>(AndromedaScore.Correction), out cumulativeScore, out secondaryScore, aaMods,
+				ncleave, consecutiveCleave, out nloss, false,
+				new Func<double, int, int, bool, double>(AndromedaScore.Correction), out intensityCoverage, out peakCoverage, aaMods,
 				specificAas, NTermMod, CTermMod, out etdSeriesType);
 			return score0;
 		}

@@ -249,9 +249,7 @@ namespace ObdaLio.Search
         internal Boolean IsHighestScoringCorrect(Int32 index) 
         {
             
-            Boolean result = isHighestScoringCorrect[index];
-
-            return result;
+            return isHighestScoringCorrect[index];
         }
 
         internal Boolean[] HighestScoringCorrect
@@ -438,31 +436,31 @@ namespace ObdaLio.Search
                 int ms2Ind = rf.GetMs2IndexFromScanNumber(scanNumber);
 
                 int scanEventNumber = -1;
-                double parInt = Double.NaN;
+                double mz = Double.NaN;
                 double preMonoMz = Double.NaN;
-                float parInF = Single.NaN;
+                float rt = Single.NaN;
                 float parInFWindow = Single.NaN;
                 float parInFTotal = Single.NaN;
                 float parBpFraction = Single.NaN;
 
-                float ppParInt = float.NaN;
-                float ppParOri = float.NaN;
-                float ppParLoss = float.NaN;
-                int ppParCharge = -1;
-                int ppParMz = -1;
+                float preIntensity = float.NaN;
+                float apexFraction = float.NaN;
+                float apexOffsetTime = float.NaN;
+                int preScanNumber = -1;
+                int apexOffset = -1;
                 
                 if (ms2Ind >= 0)
                 {
                     scanEventNumber = rf.GetScanEventNumberForMs2Ind(ms2Ind);
-                    parInt = rf.GetMs2ParentMz(ms2Ind);
+                    mz = rf.GetMs2ParentMz(ms2Ind);
                     preMonoMz = preMonoMzs[ms2Ind];
-                    parInF = rf.GetMs2Time(ms2Ind);
+                    rt = rf.GetMs2Time(ms2Ind);
                     parInFWindow = peakList.GetMs2ParentIntensityFractionWindow(ms2Ind);
                     parInFTotal = peakList.GetMs2ParentIntensityFractionTotal(ms2Ind);
                     parBpFraction = peakList.GetMs2ParentBasePeakFraction(ms2Ind);
 
                     peakList.GetMs2PrecursorData(ms2Ind,
-                        out ppParCharge, out ppParInt, out ppParOri, out ppParMz, out ppParLoss);
+                        out preScanNumber, out preIntensity, out apexFraction, out apexOffset, out apexOffsetTime);
                 }
 
                 Multiplet topologicalFeature = peakList.GetMultiplet(multipletIndices[i]);
@@ -524,9 +522,9 @@ namespace ObdaLio.Search
                 MsmsMassAnalyzer massAnalyzer = MsmsMassAnalyzer.FromName(massAnalyzerString);
 
                 MsmsHit msmsHit = new MsmsHit(p, scanNumber, scanEventNumber, fileIndex, QueryType.Multiplet, -1,
-                    parInF, parInt, preMonoMz,
+                    rt, mz, preMonoMz,
                     this.FixedModifications[i], param.multiplicity, param.Labels, fragType.Index, massAnalyzer.Index,
-                    parInFWindow, parInFTotal, parBpFraction, ppParCharge, ppParInt, ppParOri, ppParMz, ppParLoss, ms2Ind);
+                    parInFWindow, parInFTotal, parBpFraction, preScanNumber, preIntensity, apexFraction, apexOffset, apexOffsetTime, ms2Ind);
 
                 msmsHit.CalcAndromedaScore(
                     ess.MatchTolerance, ess.MatchToleranceInPpm, ess.Topx, mqpar.topxWindow, mqpar.fixedModifications, masses, intensities, fragType,

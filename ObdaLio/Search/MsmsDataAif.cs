@@ -98,8 +98,7 @@ namespace ObdaLio.Search
       if (spectrumReader == null)
         spectrumReader = FileUtils.GetBinaryReader(filename);
       spectrumReader.BaseStream.Seek(filePointers[ind], SeekOrigin.Begin);
-      var count = spectrumReader.ReadInt32();
-      return count;
+      return spectrumReader.ReadInt32();
       }
 
     /// <summary>

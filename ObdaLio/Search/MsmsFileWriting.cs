@@ -203,7 +203,7 @@ namespace ObdaLio.Search
                     counter++;
                 }
             }
-            bool recalibrate = param.recalibrationInPpm;
+            bool recalibrationInPpm = param.recalibrationInPpm;
             BinaryWriter apl1Writer = null;
             if (firstSearch)
                 apl1Writer = FileUtils.GetBinaryWriter(apl1);
@@ -289,7 +289,7 @@ namespace ObdaLio.Search
                 // share the same analyzer, since the MS1 calibration is applied to the fragments.
                 if (!firstSearch && ftd.Recalibration && masterMass == toFragmentMass)
                 {
-                    final = Recalibrate(final, rawFile, peakList, mind, peakList.ScanDependentCalibration[mind], recalibrate);
+                    final = Recalibrate(final, rawFile, peakList, mind, peakList.ScanDependentCalibration[mind], recalibrationInPpm);
                 }
                 ProcessApl(final, run.RawFileName, sn, multiAplBuffers, isoAplBuffers, peakAplBuffers,
                     new PeakListFullScan(peakList), ref silaccount, ref isocount, ref peakcount, findex * mi + mindex, o.Mz, o.Charge, o.FragType);
@@ -1211,7 +1211,7 @@ namespace ObdaLio.Search
             for (int i = 0; i < masses.Length; i++)
             {
                 masses[i] = MolUtil.GetFullIsotopePatternMzEstimate(s, clusters[i], startInds[i], clusterCh[i]);
-                intens[i] = (float) ArrayUtils.Sum(s.intensities.SubArray(clusters[i]));
+                intens[i] = ArrayUtils.Sum(s.intensities.SubArray(clusters[i]));
             }
             return masses;
         }

@@ -53,9 +53,9 @@ namespace ObdaLio.Search
         public static void FinishSearchEngineResultsSp(String mqparFile, String combinedFolder, int index)
         {
             DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
-            List<String> normal, backup;
-            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out normal, out backup);
-            String[] arr = SecondPeptide.ToResFiles(normal.ToArray());
+            List<String> aplFiles, parFiles;
+            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out aplFiles, out parFiles);
+            String[] arr = SecondPeptide.ToResFiles(aplFiles.ToArray());
             String[][] parts = ArrayUtils.Split(arr, ResParser.nsplit);
             var N = parts.Length;
 
@@ -150,9 +150,9 @@ namespace ObdaLio.Search
         public static void ReadSearchEngineResultsSpTask(String mqparFile, String combinedFolder, int index)
         {
             DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
-            List<String> normal, backup;
-            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out normal, out backup);
-            String[] arr = SecondPeptide.ToResFiles(normal.ToArray());
+            List<String> aplFiles, parFiles;
+            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out aplFiles, out parFiles);
+            String[] arr = SecondPeptide.ToResFiles(aplFiles.ToArray());
             String[][] parts = ArrayUtils.Split(arr, ResParser.nsplit);
             var N = parts.Length;
             var proteinSet = mqpar.GetProteinSet();
@@ -177,9 +177,9 @@ namespace ObdaLio.Search
         private static void ReadSearchEngineResultsSp(DorleRaParams mqpar, String combinedFolder, int index,
             ProteinSet proteinSet)
         {
-            List<String> normal, backup;
-            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out normal, out backup);
-            String[] arr = SecondPeptide.ToResFiles(normal.ToArray());
+            List<String> aplFiles, parFiles;
+            AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out aplFiles, out parFiles);
+            String[] arr = SecondPeptide.ToResFiles(aplFiles.ToArray());
             ResParser.ParseSp(mqpar.FilePaths, arr, mqpar.minPepLen, proteinSet, index);
         }
 

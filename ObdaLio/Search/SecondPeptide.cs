@@ -297,16 +297,16 @@ namespace ObdaLio.Search {
 
             string sequence;
             PeptideModificationState mods;
-            ushort[] varModIndices;
-            if (run.IsIdentified(scanNumber, out sequence, out mods, out varModIndices, proteinSet)) {
+            ushort[] fixedMods;
+            if (run.IsIdentified(scanNumber, out sequence, out mods, out fixedMods, proteinSet)) {
                 PeakAnnotation[] annotations;
                 int[] charges;
-                Dictionary<char, ushort> varMods = Modification.ToDictionary(Tables.FromIndices(varModIndices));
-                PeptideModificationState mods2 = PeptideModificationState.FillFixedModifications(sequence, varMods);
+                Dictionary<char, ushort> fixedModDict = Modification.ToDictionary(Tables.FromIndices(fixedMods));
+                PeptideModificationState fixedModState = PeptideModificationState.FillFixedModifications(sequence, fixedModDict);
 
 
 
-                double[] theoMasses = fragmentType.GetQueryMasses(sequence, mods2, mods, charge, out annotations, out charges, true, true, true, true, true, true, new double[0], new char[0], null, null);
+                double[] theoMasses = fragmentType.GetQueryMasses(sequence, fixedModState, mods, charge, out annotations, out charges, true, true, true, true, true, true, new double[0], new char[0], null, null);
                 // ClosestIndex needs this sorted array. If it is empty, the indexing below fails.
                 Array.Sort(theoMasses);
                 List<int> filteredPeaks = new List<int>();

@@ -390,12 +390,12 @@ namespace ObdaLio.Table
             // The one-element index arrays let the multiplet-style mass estimate run on a single
             // cluster, starting at its isotope pattern start.
             int[] mIndex = {pepIndex};
-            int[] mScanIndex = {ic.IsotopePatternStart};
+            int[] isoPatternStart = {ic.IsotopePatternStart};
             int totalDatapoints;
             int totalScans;
             int totalIso;
-            double[] intensity = new double[1];
-            double mass = pl.GetMassEstimate(mIndex, mScanIndex, intensity, out totalDatapoints, out totalScans,
+            double[] massShifts = new double[1];
+            double mass = pl.GetMassEstimate(mIndex, isoPatternStart, massShifts, out totalDatapoints, out totalScans,
                 out totalIso);
             byte multiplicity = param.multiplicity;
             int charge = ic.Charge;

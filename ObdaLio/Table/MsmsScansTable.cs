@@ -281,8 +281,8 @@ namespace ObdaLio.Table
                 }
                 byte charge;
                 double mz;
-                byte ionMode;
-                runLayer.GetPrecursorInfo(out charge, out mz, out ionMode, rawFileLayer.Ms2ScanNumbers[i]);
+                byte precursorType;
+                runLayer.GetPrecursorInfo(out charge, out mz, out precursorType, rawFileLayer.Ms2ScanNumbers[i]);
                 int peakCount = msmsData.GetSpectrumPeakCountFromScanNumber(rawFileLayer.Ms2ScanNumbers[i]);
                 dataRow["Filtered peaks"] = peakCount;
                 dataRow["m/z"] = mz;
@@ -292,9 +292,9 @@ namespace ObdaLio.Table
                 dataRow["Mass"] = mass;
                 dataRow["Charge"] = charge;
                 string type;
-                // Ion mode must be 0, 1 or 2. Any other value aborts filling the whole table for
+                // Precursor type must be 0, 1 or 2. Any other value aborts filling the whole table for
                 // this raw file rather than writing a row with an empty type.
-                switch (ionMode)
+                switch (precursorType)
                 {
                     case 0: type = "MULTI"; break;
                     case 1: type = "ISO"; break;
