@@ -30,25 +30,25 @@ public static class AndromedaAnalysis
 		// SortAplFiles, so every job process sees the same order.
 		string aplaplFolder=Path.Combine(combinedFolder0,@"aplfiles");
 		string[] parFiles,aplFiles;
-		GetAparAplFiles(aplaplFolder,out aplFiles,out parFiles);
+		GetAparAplFiles(aplaplFolder,out parFiles,out aplFiles);
 		// Files are dealt round-robin: job k of n takes files k, k+n, k+2n and so on. With 2 jobs
 		// and 5 files, job 0 gets files 0, 2 and 4, and job 1 gets files 1 and 3.
 		for(int aplFileInd = jobIndex;aplFileInd<aplFiles.Length;aplFileInd+=jobCount){
 			Thread.Sleep(delay);
-			SearchFile(searchFolder,aplFiles[aplFileInd],parFiles[aplFileInd],delay, firstSearch, externalCalculations);
+			SearchFile(searchFolder,parFiles[aplFileInd],aplFiles[aplFileInd],delay, firstSearch, externalCalculations);
 		}
 	}
 	
 	public static void SecpepSearchFile(string searchFolder, string combinedFolder, int jobIndex, int jobCount, int delay, bool externalCalculations)
 	{
 		List<string> parFiles, aplFiles;
-		ReadSecpepAplFiles(combinedFolder, out parFiles, out aplFiles);
+		ReadSecpepAplFiles(combinedFolder, out aplFiles, out parFiles);
 		
 		// This uses the same round-robin split as the first SearchFile overload. The same
 		// jobIndex/jobCount pair gives disjoint file sets across jobs.
 		for(int i=jobIndex;i<aplFiles.Count;i+=jobCount){
 			Thread.Sleep(delay);
-			SearchFile(searchFolder, aplFiles[i], parFiles[i], delay, false, externalCalculations);
+			SearchFile(searchFolder, parFiles[i], aplFiles[i], delay, false, externalCalculations);
 		}
 	}
 	

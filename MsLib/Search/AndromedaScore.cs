@@ -418,8 +418,7 @@ namespace MsLib.Search
                 len = FragmentationTypeEtd.GetQueryMassesNoAnnot(sequence, fixedMods, varMods, charge, out masses, out dependent, false, false, higherCharges, includeWater, includeAmmonia, dependentLosses, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, type);
                 inds = MassListValue.CalcBinInds(masses, len, isPpm, f);
             }
-            double score1 = ScoreQSearchEngineM(len, masses, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, inds);
-            return score1;
+            return ScoreQSearchEngineM(len, masses, dependent, nspec, specMasses, specTopx, used, tolerance, isPpm, topx, k, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction, bins, nbins, inds);
         }
 
         private static double ScoreSearchEngineAif(int nspec, double[] specMasses, int[] specTopx, int[] specWeights, int[] specSilInds, string[] specAacounts, bool[] specIsSinglyCharged, float[] specCorrelation, string sequence,
@@ -1315,16 +1314,16 @@ namespace MsLib.Search
             p.mass += mod.DeltaMass;
             if (index == 0)
             {
-                p.modifications.NTermModification = (ushort)mod.Index;
+                p.modifications.NTermModification = mod.Index;
             }
             else if (index == seqLen + 1)
             {
-                p.modifications.CTermModification = (ushort)mod.Index;
+                p.modifications.CTermModification = mod.Index;
             }
             else
             {
                 int seqIndex = index - 1;
-                p.modifications.SetModificationAt(seqIndex, (ushort)mod.Index);
+                p.modifications.SetModificationAt(seqIndex, mod.Index);
             }
         }
 
@@ -1410,7 +1409,7 @@ namespace MsLib.Search
                             if (s[j] == mod.GetAaAt(i) && ret.modifications.GetModificationAt(j) == ushort.MaxValue)
                             {
                                 ret.mass += mod.DeltaMass;
-                                ret.modifications.SetModificationAt(j, (ushort)mod.Index);
+                                ret.modifications.SetModificationAt(j, mod.Index);
                             }
                         }
                     }
@@ -1418,12 +1417,12 @@ namespace MsLib.Search
                 else if (mod.IsNterminal)
                 {
                     ret.mass += mod.DeltaMass;
-                    ret.modifications.NTermModification = (ushort)mod.Index;
+                    ret.modifications.NTermModification = mod.Index;
                 }
                 else
                 {
                     ret.mass += mod.DeltaMass;
-                    ret.modifications.CTermModification = (ushort)mod.Index;
+                    ret.modifications.CTermModification = mod.Index;
                 }
             }
             return ret;
@@ -1521,7 +1520,7 @@ namespace MsLib.Search
                             p.mass += k * (mod.DeltaMass + otherNtermMod + otherCtermMod - fixedMass);
                             for (int l = 0; l < k; l++)
                             {
-                                p.modifications.SetModificationAt(positions[l], (ushort)mod.Index);
+                                p.modifications.SetModificationAt(positions[l], mod.Index);
                             }
                             mods.Add(p);
                         }
@@ -1544,7 +1543,7 @@ namespace MsLib.Search
                     {
                         var p = (ModifiedPeptide)t.Clone();
                         p.mass += mod.DeltaMass;
-                        p.modifications.NTermModification = (ushort)mod.Index;
+                        p.modifications.NTermModification = mod.Index;
                         mods.Add(p);
                     }
                 }
@@ -1560,7 +1559,7 @@ namespace MsLib.Search
                     {
                         var p = (ModifiedPeptide)t.Clone();
                         p.mass += mod.DeltaMass;
-                        p.modifications.CTermModification = (ushort)mod.Index;
+                        p.modifications.CTermModification = mod.Index;
                         mods.Add(p);
                     }
                 }

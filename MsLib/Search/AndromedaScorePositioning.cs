@@ -1953,7 +1953,7 @@ namespace MsLib.Search
 			double score = AndromedaScorePositioning.CalcAndromedaScore(ms2Tol, inPpm, topx, topxWindow, sequence,
 				Tables.ToModifications(aas.ToArray()),
 				Tables.ToModifications(trueArray), trueArray1, specMasses, specIntensities, specWeights, specSilInds, specAacounts, null, specCorr, charge,
-				 out bool valr, out PeptideModificationState best, out int counts1,
+				 out bool scoreFinished, out PeptideModificationState best, out int counts1,
 				out float delta, out PeakAnnotation[] annotation, out float[] intensities, out float[] massDiffs, out double[] masses, out float[] corr, out Dictionary<ushort, float[]> modProb1, out Dictionary<ushort, float[]> modScoreDiffs, fragType, false, false, false, dependentLosses, lmodShifts, true, mass, ncleave, consecutiveCleave, out int nloss, empiricalCorrection, AndromedaScore.Correction,
 				out float intensityCoverage, out float peakCoverage, fixedMasses, fixedMasseAas, fixedNtermMod, fixedCtermMod, out EtdSeriesType type);
 			return score;
@@ -1998,7 +1998,7 @@ namespace MsLib.Search
 			}
 			double score = AndromedaScorePositioning.CalcAndromedaScore(ms2Tol, inPpm, topx, topxWindow, sequence,
 				Tables.ToModifications(aas.ToArray()), Tables.ToModifications(trueArray), trueArray1,
-				specMasses, specIntensities, null, null, null, null, null, charge, out bool vaure, out PeptideModificationState best,
+				specMasses, specIntensities, null, null, null, null, null, charge, out bool scoreFinished, out PeptideModificationState best,
 				out int counts1, out float delta, out PeakAnnotation[] annotation, out float[] intensities, out float[] massDiffs, out double[] masses, out float[] corr, out Dictionary<ushort, float[]> modProb1, out Dictionary<ushort, float[]> modScoreDiffs, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, null, false, (mz - Molecule.massProton) * charge, ncleave, consecutiveCleave,  out int nloss, empiricalCorrection, AndromedaScore.Correction,
 				out float intensityCoverage, out float peakCoverage, fixedMasses, fixedMasseAas, fixedNtermMod, fixedCtermMod, out EtdSeriesType type);
 			return score;

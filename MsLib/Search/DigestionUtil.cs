@@ -1287,7 +1287,7 @@ namespace MsLib.Search
                 {
                     // Decoy names carry a "REV__" prefix that is removed so that decoys match the
                     // same protein list as their targets.
-                    s = s.Substring("REV__".Length);
+                    s = s.Substring(ProteinSet.decoyPrefix.Length);
                 }
 
                 // if that protein's name is in the list of proteins to search

@@ -653,8 +653,7 @@ namespace MsLib.Search
 		public string[][] GetLabelModifications()
 		{
 			// All-ion fragmentation reports no label modifications through this method.
-			string[][] lMods = AllIonFragmentation ? new string[0][] : LabelModifications;
-			return lMods;
+			return AllIonFragmentation ? new string[0][] : LabelModifications;
 		}
 
 		/// <summary>

@@ -24,11 +24,11 @@ namespace MsLib.Sequence
             if (startInd > protLen)
                 return;
 
-            KnownModsTrackInfo prsmpInfo = sequenceWindow.GetKnownModsInfo(protGroupInd, protInd);
-            for (int i = 0; i < prsmpInfo.Count; i++)
+            KnownModsTrackInfo knownModsInfo = sequenceWindow.GetKnownModsInfo(protGroupInd, protInd);
+            for (int i = 0; i < knownModsInfo.Count; i++)
             {
-                int modPos = prsmpInfo.ModPos[i];
-                string modName = prsmpInfo.ModTypes[i];
+                int modPos = knownModsInfo.ModPos[i];
+                string modName = knownModsInfo.ModTypes[i];
                 int idHashcode = modName.GetHashCode();
                 char modChar = modName.Length > 0 ? modName[0] : ' ';
                 // The colour comes from the name's hash, so equal names get equal colours within a

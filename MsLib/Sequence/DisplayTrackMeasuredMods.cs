@@ -23,11 +23,11 @@ namespace MsLib.Sequence
             if (startInd > protLen)
                 return;
 
-            MeasuredModsTrackInfo prsmpInfo = sequenceWindow.GetMeasuredModsInfo(protGroupInd, protInd);
-            for (int i = 0; i < prsmpInfo.Count; i++)
+            MeasuredModsTrackInfo measuredModsInfo = sequenceWindow.GetMeasuredModsInfo(protGroupInd, protInd);
+            for (int i = 0; i < measuredModsInfo.Count; i++)
             {
-                int modPos = prsmpInfo.ModPos[i];
-                string modName = prsmpInfo.ModTypes[i];
+                int modPos = measuredModsInfo.ModPos[i];
+                string modName = measuredModsInfo.ModTypes[i];
                 int idHashcode = modName.GetHashCode();
                 char modChar = modName.Length > 0 ? modName[0] : ' ';
                 // Keyed on the name's hash, so every modification of one type shares a colour.

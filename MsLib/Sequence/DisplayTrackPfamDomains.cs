@@ -22,10 +22,10 @@ namespace MsLib.Sequence
             // Out-of-range group or protein indices draw nothing instead of throwing.
             if (protGroupInd >= sequenceWindow.ProteinLengths.Length || protGroupInd < 0)
                 return;
-            var degroup = sequenceWindow.ProteinLengths[protGroupInd];
-            if (protInd >= degroup.Length || protInd < 0)
+            var protLens = sequenceWindow.ProteinLengths[protGroupInd];
+            if (protInd >= protLens.Length || protInd < 0)
                 return;
-            int protLen = degroup[protInd];
+            int protLen = protLens[protInd];
             if (startInd > protLen)
                 return;
 

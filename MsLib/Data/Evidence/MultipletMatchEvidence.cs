@@ -119,8 +119,7 @@ namespace MsLib.Data.Evidence
                     writer.Write(values.Length);
                     foreach (float value in values)
                     {
-                        float val = value;
-                        writer.Write(val);
+                        writer.Write(value);
                     }
                 }
             }

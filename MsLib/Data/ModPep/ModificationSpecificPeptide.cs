@@ -269,8 +269,7 @@ namespace MsLib.Data.ModPep
                 }
                 // If there is no evidence at all, count stays 0 and this float division yields NaN
                 // rather than throwing.
-                float rt = rtSum / count;
-                return rt;
+                return rtSum / count;
             }
         }
 
@@ -295,8 +294,7 @@ namespace MsLib.Data.ModPep
                         count++;
                     }
                 }
-                float rt = rtSum / count;
-                return rt;
+                return rtSum / count;
             }
         }
 

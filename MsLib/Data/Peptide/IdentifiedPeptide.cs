@@ -99,8 +99,7 @@ namespace MsLib.Data.Peptide
 
         public bool IsIdentifiedByMsms(HashSet<int> rawFileIndices)
         {
-            var bla = GetMsmsPlusSecpepEvidence(rawFileIndices);
-            return bla.Length > 0;
+            return GetMsmsPlusSecpepEvidence(rawFileIndices).Length > 0;
         }
 
         private static Dictionary<EquatableArray<string>, int> ReadMissedCleavages(BinaryReader reader)
@@ -431,8 +430,7 @@ namespace MsLib.Data.Peptide
                     msmsIds.AddRange(evi.MsmsHitIds);
                 }
                 msmsIds.Sort();
-                var mii = msmsIds.ToArray();
-                return mii;
+                return msmsIds.ToArray();
             }
         }
 
@@ -688,8 +686,7 @@ namespace MsLib.Data.Peptide
         {
             // Returns the first group, in ProteinGroupIds order, that names this peptide as razor,
             // or -1 if none does.
-            var f = ProteinGroupIds.Select(w => new {t = w, pg = combinedData.GetProteinGroupAt(w)}).Where(a => a.pg.IsRazor(Id)).Select(a => a.t).DefaultIfEmpty(-1).First();
-            return f;
+            return ProteinGroupIds.Select(w => new {t = w, pg = combinedData.GetProteinGroupAt(w)}).Where(a => a.pg.IsRazor(Id)).Select(a => a.t).DefaultIfEmpty(-1).First();
         }
 
         public string GetLeadingRazorProteinId(BasicCombinedData combinedData)

@@ -324,8 +324,7 @@ namespace MsLib.Data.Protein {
                 for (int i = 0; i < ProteinAnnotations.Length; i++) {
                     if (ProteinAnnotations[i] != null) {
                         if (IncludeProtein(i) && ProteinAnnotations[i].HasProteinNames) {
-                            var name = ProteinAnnotations[i].ProteinName;
-                            return name;
+                            return ProteinAnnotations[i].ProteinName;
                         }
                     }
                 }
@@ -338,8 +337,7 @@ namespace MsLib.Data.Protein {
                 for (int i = 0; i < ProteinAnnotations.Length; i++) {
                     if (ProteinAnnotations[i] != null) {
                         if (IncludeProtein(i) && ProteinAnnotations[i].HasGeneNames) {
-                            var name = ProteinAnnotations[i].GeneName;
-                            return name;
+                            return ProteinAnnotations[i].GeneName;
                         }
                     }
                 }
@@ -628,10 +626,10 @@ namespace MsLib.Data.Protein {
                     if (restrictProteinQuantification && !combinedData.AreQuantifiableModifications(modpep.Counts.ModificationTypes)) {
                         continue;
                     }
-                    foreach (var sageq in modpep.MsmsEvidence) {
-                        var ind = sageq.RawFileIndex;
+                    foreach (var evidence in modpep.MsmsEvidence) {
+                        var ind = evidence.RawFileIndex;
                         if (fileIndices == null || fileIndices.Contains(ind)) {
-                            isoEvidence.Add(sageq);
+                            isoEvidence.Add(evidence);
                         }
                     }
                 }
@@ -655,16 +653,16 @@ namespace MsLib.Data.Protein {
                     continue;
                 }
                 foreach (var modpep in pep.ModifcationSpecificPeptides) {
-                    foreach (MsLib.Data.Evidence.AbstractEvidence sageq in modpep.MsmsEvidence) {
-                        var ind = sageq.RawFileIndex;
+                    foreach (MsLib.Data.Evidence.AbstractEvidence evidence in modpep.MsmsEvidence) {
+                        var ind = evidence.RawFileIndex;
                         if (fileIndices == null || fileIndices.Contains(ind)) {
-                            isoEvidence.Add(sageq);
+                            isoEvidence.Add(evidence);
                         }
                     }
-                    foreach (var sageq in modpep.MultipletSecpepEvidence) {
-                        var ind = sageq.RawFileIndex;
+                    foreach (var evidence in modpep.MultipletSecpepEvidence) {
+                        var ind = evidence.RawFileIndex;
                         if (fileIndices == null || fileIndices.Contains(ind)) {
-                            isoEvidence.Add(sageq);
+                            isoEvidence.Add(evidence);
                         }
                     }
                 }
@@ -688,8 +686,7 @@ namespace MsLib.Data.Protein {
             foreach (var pp in query) {
                 set.Add(pp.Sequence);
             }
-            var seqs = set.ToArray();
-            return seqs;
+            return set.ToArray();
         }
 
         public MsLib.Data.Evidence.IsotopeMsmsEvidence[] GetIsotopeMsmsEvidenceRestricted(MsLib.Search.BasicCombinedData combinedData, System.Collections.Generic.HashSet<int> fileIndices, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap) {
@@ -857,8 +854,7 @@ namespace MsLib.Data.Protein {
         /// Ignores the combinedData, useCounterparts and restrictProteinQuantification arguments.
         /// </summary>
         public bool IsIdentifiedByMsms(System.Collections.Generic.HashSet<int> rawFileIndices, MsLib.Search.BasicCombinedData combinedData, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap) {
-            var sageqs = this.GetMsmsPlusSecpepEvidence(rawFileIndices, quantMode, peptideMap);
-            return sageqs.Length > 0;
+            return this.GetMsmsPlusSecpepEvidence(rawFileIndices, quantMode, peptideMap).Length > 0;
         }
 
         public void GetRatio(int ind1, int ind2, System.Collections.Generic.HashSet<int> rawFileIndices, MsLib.Search.BasicCombinedData combinedData, out double ratio, out double normalizedRatio, out int count, out int isoCount, out double dev, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, int minRatioCount, bool advancedRatios, System.Collections.Generic.IDictionary<int, MsLib.Data.Peptide.IdentifiedPeptide> peptideMap) {
@@ -1076,8 +1072,7 @@ namespace MsLib.Data.Protein {
                     coveredCount++;
                 }
             }
-            double start2 = System.Math.Round((coveredCount * 1000.0 / covered.Length)) / 10.0;
-            return start2;
+            return System.Math.Round((coveredCount * 1000.0 / covered.Length)) / 10.0;
         }
 
         public void SetSiteIds(int[] ids, int imod) {
@@ -1110,8 +1105,7 @@ namespace MsLib.Data.Protein {
         }
 
         public bool IsRazorPep(int ind) {
-            bool r = razorPeptide[ind];
-            return r;
+            return razorPeptide[ind];
         }
 
         /// <summary>
@@ -1131,8 +1125,7 @@ namespace MsLib.Data.Protein {
         public bool IsRazor(int peptideId) {
             for (int i = 0; i < peptideIds.Length; i++) {
                 if (peptideIds[i] == peptideId) {
-                    bool r = razorPeptide[i];
-                    return r;
+                    return razorPeptide[i];
                 }
             }
             throw new Exception("Peptide not contained.");
