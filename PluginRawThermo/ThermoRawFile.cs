@@ -254,7 +254,7 @@ namespace PluginRawThermo
                 scanInfo.energy = 0.0f;
             }
 
-            int nArraySizeHeader = -1;
+            int numPackets = -1;
             double retentionTime = -1.0;
             double lowMass = -1.0;
             double highMass = -1.0;
@@ -266,7 +266,7 @@ namespace PluginRawThermo
             double frequency = -1.0;
             // Only the base peak intensity is used from this header. TIC and RT are read again
             // below by GetTic and GetRt.
-            rawFile.GetScanHeaderInfoForScanNum(scanNumber, ref nArraySizeHeader, ref retentionTime, ref lowMass, ref highMass, ref tic, ref basepeakMass, ref basepeakIntensity, ref numChannels, ref uniformTime, ref frequency);
+            rawFile.GetScanHeaderInfoForScanNum(scanNumber, ref numPackets, ref retentionTime, ref lowMass, ref highMass, ref tic, ref basepeakMass, ref basepeakIntensity, ref numChannels, ref uniformTime, ref frequency);
 
             scanInfo.basepeakIntensity = (float)basepeakIntensity;
             scanInfo.resolution = GetResolution(labelsTrailerExtra, valuesTrailerExtra);
@@ -396,7 +396,7 @@ namespace PluginRawThermo
                 PreInit();
             }
 
-            int nArraySizeHeader = 0;
+            int numPackets = 0;
             double retentionTime = 0.0;
             double lowMass = 0.0;
             double highMass = 0.0;
@@ -406,7 +406,7 @@ namespace PluginRawThermo
             int numChannels = 0;
             int uniformTime = 0;
             double frequency = 0.0;
-            rawFile.GetScanHeaderInfoForScanNum(scanNumber, ref nArraySizeHeader, ref retentionTime, ref lowMass, ref highMass, ref tic, ref basepeakMass, ref basepeakIntensity, ref numChannels, ref uniformTime, ref frequency);
+            rawFile.GetScanHeaderInfoForScanNum(scanNumber, ref numPackets, ref retentionTime, ref lowMass, ref highMass, ref tic, ref basepeakMass, ref basepeakIntensity, ref numChannels, ref uniformTime, ref frequency);
 
             return (float)tic;
         }
@@ -594,10 +594,10 @@ namespace PluginRawThermo
             object pvarMassList = null;
             object pvarPeakFlags = null;
             int pnArraySize = 0;
-            double pvarPrecursorMass = 0.0;
+            double pdCentroidPeakWidth = 0.0;
             try
             {
-                rawFile.GetMassListFromScanNum(ref scanNumber, null, 0, 0, 0, readCentroids ? 1 : 0, ref pvarPrecursorMass, ref pvarMassList, ref pvarPeakFlags, ref pnArraySize);
+                rawFile.GetMassListFromScanNum(ref scanNumber, null, 0, 0, 0, readCentroids ? 1 : 0, ref pdCentroidPeakWidth, ref pvarMassList, ref pvarPeakFlags, ref pnArraySize);
             }
             catch (System.Exception)
             {
@@ -658,14 +658,13 @@ namespace PluginRawThermo
             }
         }
 
-        private static void GetMs2ParentMass(string filter, out double masses)
+        private static void GetMs2ParentMass(string filter, out double parentMz)
         {
             try
             {
-                string strRegEx = filter;
-                foreach (Match match in regex3.Matches(strRegEx))
+                foreach (Match match in regex3.Matches(filter))
                 {
-                    masses = double.Parse(match.Groups[1].Value);
+                    parentMz = double.Parse(match.Groups[1].Value);
                     return;
                 }
             }
@@ -673,11 +672,11 @@ namespace PluginRawThermo
             {
                 foreach (Match match in regex3.Matches(filter))
                 {
-                    masses = double.Parse(match.Groups[1].Value);
+                    parentMz = double.Parse(match.Groups[1].Value);
                     return;
                 }
             }
-            masses = double.NaN;
+            parentMz = double.NaN;
         }
 
         private static bool IsPositiveIonMode(string filter)
@@ -937,15 +936,14 @@ namespace PluginRawThermo
 
         public double[,] GetMassListFromScanNum(int scanNumber)
         {
-            double pdPrecursorMass = -1.0;
+            double pdCentroidPeakWidth = -1.0;
             object pvarMassList = null;
             object pvarPeakFlags = null;
             int pnArraySize = -1;
             // Passes 0 where GetMassList passes its readCentroids flag, and an empty filter string
             // where GetMassList passes null.
-            rawFile.GetMassListFromScanNum(ref scanNumber, "", 0, 0, 0, 0, ref pdPrecursorMass, ref pvarMassList, ref pvarPeakFlags, ref pnArraySize);
-            double[,] ds = (double[,])pvarMassList;
-            return ds;
+            rawFile.GetMassListFromScanNum(ref scanNumber, "", 0, 0, 0, 0, ref pdCentroidPeakWidth, ref pvarMassList, ref pvarPeakFlags, ref pnArraySize);
+            return (double[,])pvarMassList;
         }
 
         public double GetSeqRowInjectionVolume()

@@ -332,8 +332,7 @@ namespace BaseLib.Mol
             var result = new List<string>();
             foreach (Modification mod in ModificationList)
             {
-                bool isLabel = mod.ModificationType == ModificationType.Label;
-                if (label ? isLabel : mod.ModificationType == ModificationType.Standard)
+                if (label ? mod.ModificationType == ModificationType.Label : mod.ModificationType == ModificationType.Standard)
                 {
                     result.Add(mod.Name);
                 }

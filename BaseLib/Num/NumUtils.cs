@@ -327,10 +327,10 @@ namespace BaseLib.Num
 
         /// <summary>
         /// Sorts the points by x into nbins bins of equal count and gives per bin the median
-        /// (means), the 15.87% and 84.13% quantiles of y (lows, highs; the one-sigma range of a
+        /// (medians), the 15.87% and 84.13% quantiles of y (lows, highs; the one-sigma range of a
         /// normal distribution) and the count. With a one-sided test the other side is the median.
         /// </summary>
-        public static void MovingBoxPlot(double[] x, double[] y, int nbins, out double[] lows, out double[] means,
+        public static void MovingBoxPlot(double[] x, double[] y, int nbins, out double[] lows, out double[] medians,
             out double[] highs, out double[] nums, TestSide side)
         {
             int[] o = new int[x.Length];
@@ -340,7 +340,7 @@ namespace BaseLib.Num
             }
             Array.Sort((double[])x.Clone(), o);
             lows = new double[nbins];
-            means = new double[nbins];
+            medians = new double[nbins];
             highs = new double[nbins];
             nums = new double[nbins];
             for (int b = 0; b < nbins; b++)
@@ -353,9 +353,9 @@ namespace BaseLib.Num
                     v[i - start] = y[o[i]];
                 }
                 Array.Sort(v);
-                means[b] = ArrayUtils.QuantileOfSorted(v, 0.5);
-                lows[b] = side == TestSide.Right ? means[b] : ArrayUtils.QuantileOfSorted(v, 0.15865525393);
-                highs[b] = side == TestSide.Left ? means[b] : ArrayUtils.QuantileOfSorted(v, 0.84134474607);
+                medians[b] = ArrayUtils.QuantileOfSorted(v, 0.5);
+                lows[b] = side == TestSide.Right ? medians[b] : ArrayUtils.QuantileOfSorted(v, 0.15865525393);
+                highs[b] = side == TestSide.Left ? medians[b] : ArrayUtils.QuantileOfSorted(v, 0.84134474607);
                 nums[b] = v.Length;
             }
         }

@@ -136,8 +136,8 @@ namespace UtilsC.Tabs
                 // An empty group has SelectedIndex -1.
                 if (index < 0)
                     return null;
-                TabItem tc = (TabItem)tabControl.Items[index];
-                return (UIElement)tc.Content;
+                TabItem ti = (TabItem)tabControl.Items[index];
+                return (UIElement)ti.Content;
             }
         }
         /// <summary>
@@ -300,8 +300,7 @@ namespace UtilsC.Tabs
             {
                 if (this.activeRow < 0)
                     return null;
-                TabControl1 tabControl = this.tabControls[this.activeRow];
-                return tabControl;
+                return this.tabControls[this.activeRow];
             }
         }
 
