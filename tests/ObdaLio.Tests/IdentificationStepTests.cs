@@ -19,7 +19,7 @@ namespace ObdaLio.Tests
     {
         public class Workflow : IDisposable
         {
-            public readonly string Dir = Path.Combine(Path.GetTempPath(), "opt2" + Guid.NewGuid().ToString("N"));
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "IdentificationStepTests" + Guid.NewGuid().ToString("N"));
 
             public Workflow()
             {

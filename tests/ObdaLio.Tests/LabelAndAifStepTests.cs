@@ -22,13 +22,13 @@ namespace ObdaLio.Tests
         /// </summary>
         private static List<Dictionary<string, string>> RunWorkflow(List<SimScan> scans, Action<DorleRaParams> setParams, string table)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "opt1" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "LabelAndAifStepTests" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             RawFileWriter.WriteThermo(Path.Combine(dir, "run.raw"), scans);
             DorleRaParams mqpar = WorkflowRun.Params(dir, "run.raw");
             mqpar.matchBetweenRuns = false;
             mqpar.ibaq = false;
-            mqpar.groups[0].LfqMode = 0;
+            mqpar.groups[0].lfqMode = Lfq.LfqMode.None;
             setParams(mqpar);
             WorkflowRun.Run(dir, mqpar);
             var rows = WorkflowRun.Table(dir, table);

@@ -22,7 +22,7 @@ namespace ObdaLio.Tests
 
         public class Workflow : IDisposable
         {
-            public readonly string Dir = Path.Combine(Path.GetTempPath(), "opt3" + Guid.NewGuid().ToString("N"));
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "QuantAndMatchingStepTests" + Guid.NewGuid().ToString("N"));
 
             public Workflow()
             {
