@@ -345,15 +345,15 @@ namespace ObdaLio.Realtime
         private void UpdateAverages(Double[] diffs)
         {
             Double[] lows;
-            Double[] means;
+            Double[] medians;
             Double[] highs;
             Double[] nums;
             // Only the first entry of each output is used. The spreads are the distances from the
-            // mean to the high and low values.
-            NumUtils.MovingBoxPlot(diffs, diffs, 1, out lows, out means, out highs, out nums, BaseLib.Num.Test.TestSide.Both);
-            center.Add(means[0]);
-            upperStd.Add(highs[0] - means[0]);
-            lowerStd.Add(means[0] - lows[0]);
+            // median to the high and low values.
+            NumUtils.MovingBoxPlot(diffs, diffs, 1, out lows, out medians, out highs, out nums, BaseLib.Num.Test.TestSide.Both);
+            center.Add(medians[0]);
+            upperStd.Add(highs[0] - medians[0]);
+            lowerStd.Add(medians[0] - lows[0]);
             // The first bin seeds the smoothed series unchanged.
             if (center.Count == 1)
             {
