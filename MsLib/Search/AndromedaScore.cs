@@ -389,11 +389,9 @@ namespace MsLib.Search
             double[] masses;
             int[] inds;
             int len;
-            if (massListCache != null && type == etdSeriesTypes[0])
+            if (massListCache != null)
             {
-                // The cache key does not include the series type. So only the first type uses
-                // the cache; the other types compute their own masses.
-                MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas, type);
                 lock (locker)
                 {
                     if (massListCache.ContainsKey(key))
@@ -566,7 +564,7 @@ namespace MsLib.Search
             double[] masses;
             if (massListCache != null)
             {
-                MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+                MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas, EtdSeriesType.Unknown);
                 lock (locker)
                 if (massListCache.ContainsKey(key))
                 {
@@ -600,7 +598,7 @@ namespace MsLib.Search
             {
                 if (massListCache != null)
                 {
-                    MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, false, fixedMassesAas);
+                    MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, false, fixedMassesAas, EtdSeriesType.Unknown);
                     lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
@@ -627,7 +625,7 @@ namespace MsLib.Search
                 double score2 = ScoreFSearchEngineM(masses, annot, dependent, lmods, nspec, specMasses, specTopx, specWeights, specSilInds, specAacounts, specIsSinglyCharged, specCorrelation, tolerance, isPpm, topx, k, n, sequence, mass, nmods, ncleave, consecutiveCleave, useCorrection, correction);
                 if (massListCache != null)
                 {
-                    MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, true, fixedMassesAas);
+                    MassListKeyEtd key = new MassListKeyEtd(sequence, varMods, higherCharges, true, true, fixedMassesAas, EtdSeriesType.Unknown);
                     lock (locker)
                     if (massListCache.ContainsKey(key))
                     {
@@ -1909,8 +1907,7 @@ namespace MsLib.Search
             return nSeq1.Equals(nSeq2);
         }
         /// <summary>
-        /// The series types scored by the ETD path. Their order decides which type fills the shared
-        /// cache entry.
+        /// The series types scored by the ETD path; the mass-list cache keeps one entry per type.
         /// </summary>
         internal static EtdSeriesType[] etdSeriesTypes =
         [EtdSeriesType.Restricted, EtdSeriesType.RestrictedPlusY, EtdSeriesType.Complete, EtdSeriesType.CompletePlusY];

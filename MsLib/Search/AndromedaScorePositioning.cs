@@ -1079,7 +1079,7 @@ namespace MsLib.Search
 			double[] massesArray;
 			if (massListCache != null && type == AndromedaScore.etdSeriesTypes[0])
 			{
-				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas, type);
 				if (massListCache.ContainsKey(key))
 				{
 					var value = massListCache[key];
@@ -1167,7 +1167,7 @@ namespace MsLib.Search
 			double[] massesArray;
 			if (massListCache != null && type == AndromedaScore.etdSeriesTypes[0])
 			{
-				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas);
+				var key = new MassListKeyEtd(sequence, varMods, higherCharges, false, false, fixedMassesAas, type);
 				if (massListCache.ContainsKey(key))
 				{
 					var value = massListCache[key];

@@ -1,5 +1,6 @@
 using MsLib.Data;
 using MsLib.Data.Peptide;
+using MsLib.Fragment;
 using MsLib.Search;
 using BaseLib.Util;
 
@@ -11,6 +12,7 @@ namespace MsLib.Search {
         readonly bool neutralLoss;
         readonly bool secondLoss;
         char[] fixedMassesAas;
+        readonly EtdSeriesType type;
 
         int hash;
 
@@ -18,7 +20,7 @@ namespace MsLib.Search {
         internal MassListKeyEtd(
              string sequence, PeptideModificationState varMods,
              bool higherCharges, bool neutralLoss, bool secondLoss,
-             char[] fixedMassesAas
+             char[] fixedMassesAas, EtdSeriesType type
             ) {
             this.sequence = sequence;
             this.varMods = varMods;
@@ -26,6 +28,7 @@ namespace MsLib.Search {
             this.neutralLoss = neutralLoss;
             this.secondLoss = secondLoss;
             this.fixedMassesAas = fixedMassesAas;
+            this.type = type;
         }
 
         public override bool Equals(object obj) {
@@ -55,6 +58,7 @@ namespace MsLib.Search {
                     other.higherCharges == higherCharges &&
                     other.neutralLoss == neutralLoss &&
                     other.secondLoss == secondLoss &&
+                    other.type == type &&
                    ArrayUtils.EqualArrays(other.fixedMassesAas, fixedMassesAas);
         }
 
@@ -66,6 +70,7 @@ namespace MsLib.Search {
                 v = (v * 397) ^ higherCharges.GetHashCode();
                 v = (v * 397) ^ neutralLoss.GetHashCode();
                 v = (v * 397) ^ secondLoss.GetHashCode();
+                v = (v * 397) ^ (int)type;
                 if(fixedMassesAas != null) {
                     foreach(var a in fixedMassesAas) {
                         // Each character is folded in order, so the same letters in another order
