@@ -127,6 +127,7 @@ namespace ObdaLio.Features
         private static IEnumerable<int> GetAllPeakIndices(IList<int> isoClusterIndices, IList<IsotopeCluster> isotopeClusters, IList<int> isotopePatternStart)
         {
             List<int> peakInds = new List<int>();
+            List<int> allInds = new List<int>();
             for (int i = 0; i < isoClusterIndices.Count; i++)
             {
                 if (isoClusterIndices[i] < 0)
@@ -134,25 +135,15 @@ namespace ObdaLio.Features
                 IsotopeCluster ic = isotopeClusters[isoClusterIndices[i]];
                 for (int j = 0; j < ic.Count; j++)
                 {
+                    allInds.Add(ic.Members[j]);
                     if (j + isotopePatternStart[i] < 0)
                         continue;
                     peakInds.Add(ic.Members[j]);
                 }
             }
             // When every position was negative, the estimator falls back to all members.
-            if (peakInds.Count == 0)
-            {
-                for (int i = 0; i < isoClusterIndices.Count; i++)
-                {
-                    if (isoClusterIndices[i] < 0)
-                        continue;
-                    IsotopeCluster ic = isotopeClusters[isoClusterIndices[i]];
-                    for (int j = 0; j < ic.Count; j++)
-                        peakInds.Add(ic.Members[j]);
-                }
-            }
             // The result can hold duplicates when clusters share members; GetPeaks removes them.
-            return peakInds.ToArray();
+            return (peakInds.Count == 0 ? allInds : peakInds).ToArray();
         }
 
         /// <summary>
