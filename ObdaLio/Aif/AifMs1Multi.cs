@@ -206,9 +206,6 @@ namespace ObdaLio.Aif
             // score, so bestInds[0] is the winning candidate.
             int[] inds = scores.Order();
             inds.Revert();
-            // bestInd is assigned before inds is cut to n, so it keeps every candidate index in
-            // descending score order. The other outputs hold at most n entries.
-            bestInd = inds;
             if (inds.Length > n) Array.Resize(ref inds, n);
             // Invalid candidates and candidates with too many modifications carry score -1. They
             // sort to the tail, so the check only has to look at the last kept index before
@@ -228,6 +225,9 @@ namespace ObdaLio.Aif
                 // {0}, so only real scores reach the caller.
                 Array.Resize(ref inds, n1);
             }
+            // bestInd holds the same kept candidates as the other outputs, in descending score
+            // order, so it is empty when every candidate was dropped.
+            bestInd = inds;
             scores = scores.SubArray(inds);
             sequences = sequences.SubArray(inds);
             mods = mods.SubArray(inds);
@@ -267,9 +267,8 @@ namespace ObdaLio.Aif
             sequences = sequences.SubArray(validInds);
             mods = mods.SubArray(validInds);
             isReverse = isReverse.SubArray(validInds);
-            // bestInd is filtered with positions valid only for the truncated arrays. Kept entries
-            // stay aligned with scores by position, because both lists start in the same
-            // descending order.
+            // bestInd holds the same candidates as scores, position by position, so the same
+            // positions filter it.
             bestInd = bestInd.SubArray(validInds);
         }
 

@@ -189,10 +189,10 @@ namespace ObdaLio.Aif
 		}
 
         /// <summary>
-        /// Returns the indices of spectrum peaks that have no theoretical fragment mass within
-        /// aifMsmsTol ppm. A peak whose closest query mass lies within tolerance is left out. For
+        /// Returns the indices of spectrum peaks that have a theoretical fragment mass within
+        /// aifMsmsTol ppm. A peak whose closest query mass lies outside tolerance is left out. For
         /// example, with a 20 ppm tolerance, a peak at 500.000 and a fragment at 500.005 (10 ppm
-        /// apart) is left out.
+        /// apart) is kept.
         /// </summary>
         private static int[] GetMatches(IDictionary<char, ushort> fmods, string sequence,
             AndromedaParams sp, PeptideModificationState varMods, int charge, DorleRaParams ap, IList<double> specMasses,
@@ -210,7 +210,7 @@ namespace ObdaLio.Aif
             for (int i = 0; i < specMasses.Count; i++)
             {
                 int j = ArrayUtils.ClosestIndex(queryMasses, specMasses[i]);
-                if (tol.Matches(specMasses[i], queryMasses[j]))
+                if (!tol.Matches(specMasses[i], queryMasses[j]))
                     continue;
                 indMatch.Add(i);
             }

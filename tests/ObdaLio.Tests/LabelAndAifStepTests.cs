@@ -115,19 +115,21 @@ namespace ObdaLio.Tests
 
         /// <summary>
         /// All-ion fragmentation: each MS1 scan is followed by one MS2 scan without isolation that
-        /// holds the b and y ions (and four unexplained fragments) of every eluting peptide, each
-        /// following its peptide's elution profile. An AIF group must identify the peptides from these
-        /// scans and list them in aifMsms.txt.
+        /// holds the b and y ions (and four unexplained fragments, as strong or 50 times weaker) of
+        /// every eluting peptide, each following its peptide's elution profile. An AIF group must
+        /// identify the peptides from these scans and list them in aifMsms.txt.
         /// </summary>
-        [Fact]
-        public void AifScansIdentifyTheCoElutingPeptides()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0.02)]
+        public void AifScansIdentifyTheCoElutingPeptides(double unexplainedShare)
         {
             SimPeptide[] peptides = RawFileWriter.ExamplePeptides.Where(p => p.Ratio != 1).Take(6).Select((p, k) => new SimPeptide
                 {Sequence = p.Sequence, Charge = p.Charge, ApexRt = 10 + 0.5 * k, Intensity = p.Intensity, NoMs2 = true}).ToArray();
             var random = new Random(3);
             double[][] fragments = peptides.Select(p => RawFileWriter.Fragments(p.Sequence, p.Charge, false).Select(x => Math.Round(x, 4))
                 .Concat(Enumerable.Range(0, 4).Select(k => Math.Round(150 + random.NextDouble() * 1000, 4))).ToArray()).ToArray();
-            double[][] shares = fragments.Select(f => f.Select(x => 0.05 + 0.1 * random.NextDouble()).ToArray()).ToArray();
+            double[][] shares = fragments.Select(f => f.Select((x, j) => (0.05 + 0.1 * random.NextDouble()) * (j < f.Length - 4 ? 1 : unexplainedShare)).ToArray()).ToArray();
             var scans = new List<SimScan>();
             foreach (SimScan ms1 in RawFileWriter.Simulate(peptides, 9.5, 10.5 + 0.5 * peptides.Length, 0.05, 1))
             {
