@@ -409,9 +409,11 @@ namespace ObdaLio.Common {
                 parameterGroupIndex = gind;
                 MainPanel.Children.Add(groupParameterPanels[parameterGroupIndex][groupHeadingsIndex]);
             };
-            // Creating a button also makes gind the current parameter group, so adding a group
-            // switches the current group index to it.
-            parameterGroupIndex = gind;
+            // Creating a selected button also makes gind the current parameter group. An
+            // unselected one leaves the current group, and the panel shown for it, unchanged.
+            if (selected) {
+                parameterGroupIndex = gind;
+            }
             return gb;
         }
 
@@ -1356,11 +1358,11 @@ namespace ObdaLio.Common {
                     string file1 = Path.Combine(newPath, Path.GetFileName(file0));
                     DataRow2 row = tabl.GetRow(i);
                     row["File"] = file1;
-                    // Unlike AddRawFile, only a regular file counts as existing here, so a
-                    // folder-type raw file is marked missing after a move.
-                    bool exists = File.Exists(file1);
+                    // As in AddRawFile, a file or a directory counts as existing, and size is
+                    // shown only for files.
+                    bool exists = File.Exists(file1) || Directory.Exists(file1);
                     row["Exists"] = exists;
-                    row["Size"] = exists ? file1.GetFileSizeString() : "";
+                    row["Size"] = File.Exists(file1) ? file1.GetFileSizeString() : "";
                 }
             }
             fileTableView.Invalidate(true);
@@ -1698,7 +1700,7 @@ namespace ObdaLio.Common {
             SetExecutionDetails(bmodelParams1.numThreads, bmodelParams1.sendEmail, bmodelParams1.emailAddress, bmodelParams1.smtpHost, bmodelParams1.emailFromAddress);
             fileName = bmodelParams1.name;
             // Index 4 is the viewer tab when one exists.
-            if (Ribbon1.SelectedIndex == 4) {
+            if (viewerPanel != null && Ribbon1.SelectedIndex == 4) {
                 LoadIntoViewer();
             }
         }
@@ -1724,15 +1726,15 @@ namespace ObdaLio.Common {
         }
 
         /// <summary>
-        /// Adds rows from loaded parameters. Null experiments or fractions fall back to null and
-        /// short.MaxValue per row. groupIndices must have an entry for every file.
+        /// Adds rows from loaded parameters. Null experiments or fractions fall back to an empty
+        /// experiment and short.MaxValue per row. groupIndices must have an entry for every file.
         /// </summary>
         internal void AddRawFiles(IList<string> fileNames, string[] experiments, short[] fractions, int[] groupIndices) {
             if (fileNames == null) {
                 return;
             }
             for (int i = 0; i < fileNames.Count; i++) {
-                AddRawFile(fileNames[i], groupIndices[i], experiments != null ? experiments[i] : null, fractions != null ? fractions[i] : short.MaxValue);
+                AddRawFile(fileNames[i], groupIndices[i], experiments != null ? experiments[i] : "", fractions != null ? fractions[i] : short.MaxValue);
             }
             const string groupHeader = "Parameter group";
             int columnindex = fileTableView.TableModel.GetColumnIndex(groupHeader);
