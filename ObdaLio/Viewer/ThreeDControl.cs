@@ -261,7 +261,7 @@ namespace ObdaLio.Viewer
         public static System.Windows.Media.Imaging.BitmapSource ToBitmapSource(System.Drawing.Bitmap source)
         {
             System.Windows.Media.Imaging.BitmapSource bitSrc;
-            // GetHbitmap creates a GDI bitmap handle.
+            // GetHbitmap creates a GDI bitmap handle, deleted once the conversion has copied it.
             var hBitmap = source.GetHbitmap();
             try
             {
@@ -275,8 +275,15 @@ namespace ObdaLio.Viewer
             {
                 bitSrc = null;
             }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
             return bitSrc;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(System.IntPtr hObject);
 
         /// <summary>
         /// Each quad is added twice with opposite winding so both sides of the surface render; the

@@ -2,8 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BaseLib.Mol;
+using MsLib.Analyzer;
+using MsLib.Annot;
+using MsLib.Data.Peptide;
+using MsLib.Fragment;
 using MsLib.Search;
+using MsLib.Util;
 using ObdaLio.Data;
 using ObdaLio.Forms;
 using ObdaLio.Masses;
@@ -94,6 +100,42 @@ namespace ObdaLio.Tests
             Assert.Equal(grid(false), grid(true));
             run.Dispose();
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// Expert annotation of the viewer's MS/MS panel (the internal WorkingMemory it runs).
+        /// </summary>
+        private static string[] ExpertAnnotation(string sequence, FragmentationTypeEnum fragmentation, params double[] observed)
+        {
+            Type type = typeof(ObdaLio.Viewer.Msms.Ms2SpectrumPanel).Assembly.GetType("ObdaLio.Viewer.Msms.WorkingMemory");
+            object memory = Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] {new PeptideHit(sequence, 2), observed, MsmsMassAnalyzerEnum.Ftms, fragmentation, sequence, new Tolerance(20, Unit.Ppm)}, null);
+            type.GetMethod("Clear", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(memory, null);
+            type.GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(memory, null);
+            var results = (HashSet<PeakAnnotation>) type.GetProperty("Results", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(memory);
+            return results.Select(a => a.ToString()).ToArray();
+        }
+
+        private static double YMz(string sequence, int index)
+        {
+            IonType.GetSeries(IonType.Y, sequence, new PeptideModificationState(sequence.Length), new PeptideModificationState(sequence.Length), false, out PeakAnnotation[] ys);
+            return ys[index].Mz;
+        }
+
+        [Fact]
+        public void ExpertAnnotationOfACidSpectrumFindsItsYIons()
+        {
+            Assert.Contains("y3", ExpertAnnotation("GLDEK", FragmentationTypeEnum.cid, YMz("GLDEK", 3)));
+        }
+
+        [Fact]
+        public void ExpertAnnotationTakesARepeatedLossFromAResidueOnlyAsOftenAsItOccurs()
+        {
+            double co2 = Molecule.massC + 2 * Molecule.massO;
+            double y = YMz("GDDDK", 4);
+            Assert.Contains("y4-2CO2", ExpertAnnotation("GDDDK", FragmentationTypeEnum.hcd, y, y - co2, y - 2 * co2));
+            y = YMz("GADEK", 4);
+            Assert.DoesNotContain("y4-2CO2", ExpertAnnotation("GADEK", FragmentationTypeEnum.hcd, y, y - co2, y - 2 * co2));
         }
     }
 }

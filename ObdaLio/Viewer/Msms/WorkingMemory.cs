@@ -383,8 +383,8 @@ namespace ObdaLio.Viewer.Msms
         }
 
         /// <summary>
-        /// Rejects a loss of the second level or deeper when the residue it comes from appears in
-        /// the peptide more often than the loss's count; single losses always pass.
+        /// Rejects a loss of the second level or deeper when it is taken from a residue more often
+        /// than that residue appears in the peptide; single losses always pass.
         /// </summary>
         private bool CheckNeutralLoss(PeakAnnotation a)
         {
@@ -395,7 +395,7 @@ namespace ObdaLio.Viewer.Msms
                 {
                     char c;
                     if (char.TryParse(losss.By, out c))
-                        if (PeptideSequence.OccurenceCount(c) > losss.Count)
+                        if (losss.Count > PeptideSequence.OccurenceCount(c))
                             return false;
                 }
             }
@@ -812,8 +812,6 @@ namespace ObdaLio.Viewer.Msms
 
         private void ApplySimpleSeriesRule(IonType ionType)
         {
-            // For CID spectra no A, B, C, X, Y or parent series are generated at all.
-            if (FragmentationType == FragmentationTypeEnum.cid) return;
             #region A B C X Y Z
             GetSeries(Peptide.Sequence, ionType, true);
             #endregion
