@@ -328,7 +328,7 @@ namespace ObdaLio.ProteinTasks
                                 var hit2 = ev.GetBestDeltaScoreMsmsHit();
                                 var hit3 = ev.GetBestPepMsmsHit();
                                 var sc0 = hit.Score;
-                                var sc2 = hit2.Score;
+                                var sc2 = hit2.DeltaScore;
                                 var pr = hit.GetPositionalProbability(modIndex, posInPep[i]);
                                 var dist = hit.GetScoreDiff(modIndex, posInPep[i]);
                                 // Every choice uses >=, so among ties the last evidence visited
@@ -345,8 +345,8 @@ namespace ObdaLio.ProteinTasks
                                     bestScore = sc0;
                                     bestScoreEvidenceIndex = ev.Id;
                                 }
-                                // Delta-score ranking compares the Score of the best-delta-score
-                                // hit, not its delta value.
+                                // Delta-score ranking compares the delta score of the
+                                // best-delta-score hit.
                                 if (sc2 >= bestDelta && dist >= -0.0001)
                                 {
                                     bestDelta = sc2;

@@ -24,13 +24,13 @@ namespace ObdaLio.Realtime
         //construct a SILAC cluster from a single label pair
         public RealTimeSilacCluster(ObdaLio.Features.LabelPair pair)
         {
-            // Only the second slot of _aaCountsAll is filled from a single pair; the other slots
-            // stay null.
+            // A single pair links channels 0 and 1, so only the first slot of _aaCountsAll is
+            // filled, as pair01 fills it in the constructor below; the other slots stay null.
             _aaCountsAll = new int[3][];
             isotopeClusterIndex1 = pair.Index1;
             isotopeClusterIndex2 = pair.Index2;
             aaCounts = pair.LabelCounts;
-            _aaCountsAll[1] = pair.LabelCounts;
+            _aaCountsAll[0] = pair.LabelCounts;
             silacTimeCorr = (float)pair.TimeCorrelation;
         }
 

@@ -210,6 +210,7 @@ namespace ObdaLio.Table
 				row["Intensities"] = StringUtils.Concat(";", intensities);
 				row["Mass Deviations"] = StringUtils.Concat(";", hit.MassDiffs);
 				row["Masses"] = StringUtils.Concat(";", hit.Masses);
+				row["Charges"] = StringUtils.Concat(";", Array.ConvertAll(hit.Annotation, a => a.Charge));
 				row["Correlations"] = StringUtils.Concat(";", hit.Correlations);
 				// The match count follows the annotation strings, one per matched peak.
 				row["Number of Matches"] = annotationStr.Length;

@@ -522,10 +522,9 @@ namespace ObdaLio.Table
                 {
                     int ms2 = peakList.Ms2ScanNumbers[msmsIds[i]];
                     ms2Sn[i] = ms2;
-                    // Every MS/MS scan of an ISO row gets the cluster's own index as its isotope
-                    // index, unlike the multiplet path, which takes it from the scan's multiplet
-                    // info.
-                    iso[i] = pepIndex;
+                    // As in the multiplet path, the isotope index is the position of the scan's
+                    // matched peak in the cluster, counted from the cluster's isotope pattern start.
+                    iso[i] = ic.IsotopePatternStart + Array.IndexOf(ic.Members, peakList.GetPeakIndexForMsmsScanNumber(ms2));
                 }
                 row["MS/MS Count"] = msmsIds.Count;
                 row["MSMS Scan Numbers"] = StringUtils.Concat(";", ms2Sn);

@@ -382,8 +382,8 @@ namespace ObdaLio.Table
         }
 
         /// <summary>
-        /// For hybrid experiments an unlabelled LFQ column is added in front of the
-        /// multiplicity-dependent block.
+        /// Hybrid experiments get only the unlabelled LFQ column, the one value per experiment
+        /// that FillLfq writes for them; the multiplicity-dependent block is skipped.
         /// </summary>
         private static void AddLfqColumns(DorleRaParams mqpar, ITable table, string exp)
         {
@@ -392,6 +392,7 @@ namespace ObdaLio.Table
             if (hybrid)
             {
                 AddSingletLfqColumns(table, exp);
+                return;
             }
             switch (mult)
             {

@@ -153,6 +153,8 @@ namespace ObdaLio.Tests
             Assert.All(aifMsms, r => Assert.Contains(r["Sequence"], peptides.Select(p => p.Sequence)));
             // fragments within half the 100 Da top-x window of the spectrum's low end (e.g. b1, y1) are kept and matched
             Assert.Contains(aifMsms, r => r["Masses"].Split(';').Any(m => D(m) < 200));
+            // every matched fragment has its charge
+            Assert.All(aifMsms, r => Assert.Equal(r["Masses"].Split(';').Length, r["Charges"].Split(';').Count(c => int.Parse(c) >= 1)));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace ObdaLio.Tests
     /// its FDR and a library file on, over two runs of six cytochrome c (1.5e7) and six myoglobin
     /// (1e7) peptides; run B has no MS2 of LFTGHPETLEK, which only matching can identify there.
     /// </summary>
-    public class QuantAndMatchingStepTests : IClassFixture<QuantAndMatchingStepTests.Workflow>
+    public class QuantAndMatchingStepTests : IClassFixture<QuantAndMatchingStepTests.Workflow>, IClassFixture<QuantAndMatchingStepTests.SilacWorkflow>
     {
         private static readonly string[] cytc = {"TGQAPGFTYTDANK", "TGPNLHGLFGR", "EDLIAYLK", "EETLMEYLENPK", "MIFAGIK", "CAQCHTVEK"};
         private static readonly string[] myo = {"VEADIAGHGQEVLIR", "LFTGHPETLEK", "HGTVVLTALGGILK", "GHHEAELK", "PLAQSHATK", "YLEFISDAIIHVLHSK"};
@@ -62,11 +62,56 @@ namespace ObdaLio.Tests
             }
         }
 
-        private readonly Workflow wf;
+        /// <summary>
+        /// The same two runs with SILAC (Arg10, Lys8) pairs of the cytochrome c peptides (H/L 2 in run A,
+        /// 1 in run B) and hybrid LFQ; the myoglobin peptides have no heavy partner.
+        /// </summary>
+        public class SilacWorkflow : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "QuantAndMatchingStepTests" + Guid.NewGuid().ToString("N"));
 
-        public QuantAndMatchingStepTests(Workflow wf)
+            public SilacWorkflow()
+            {
+                Directory.CreateDirectory(Dir);
+                for (int run = 0; run < 2; run++)
+                {
+                    var sim = new List<SimPeptide>();
+                    for (int k = 0; k < cytc.Length + myo.Length; k++)
+                    {
+                        string s = k < cytc.Length ? cytc[k] : myo[k - cytc.Length];
+                        sim.Add(new SimPeptide {Sequence = s, Charge = s.Length > 14 ? 3 : 2, ApexRt = 10 + 0.45 * k, Intensity = 1e7});
+                        if (k < cytc.Length)
+                        {
+                            sim.Add(new SimPeptide {Sequence = s, Charge = s.Length > 14 ? 3 : 2, ApexRt = 10 + 0.45 * k, Intensity = 1e7 * (2 - run),
+                                Heavy = true, NoMs2 = true});
+                        }
+                    }
+                    RawFileWriter.WriteThermo(Path.Combine(Dir, run == 0 ? "sampleA.raw" : "sampleB.raw"),
+                        RawFileWriter.Simulate(sim.ToArray(), 9.5, 10.5 + 0.45 * (cytc.Length + myo.Length), 0.05, run + 1));
+                }
+                DorleRaParams mqpar = WorkflowRun.Params(Dir, "sampleA.raw", "sampleB.raw");
+                mqpar.matchBetweenRuns = mqpar.ibaq = mqpar.secondPeptide = false;
+                GroupParams g = mqpar.groups[0];
+                g.lfqMode = Lfq.LfqMode.Hybrid;
+                g.multiplicity = 2;
+                g.maxLabeledAa = 3;
+                g.Labels = new[] {new string[0], new[] {"Arg10", "Lys8"}};
+                WorkflowRun.Run(Dir, mqpar);
+            }
+
+            public void Dispose()
+            {
+                Directory.Delete(Dir, true);
+            }
+        }
+
+        private readonly Workflow wf;
+        private readonly SilacWorkflow silac;
+
+        public QuantAndMatchingStepTests(Workflow wf, SilacWorkflow silac)
         {
             this.wf = wf;
+            this.silac = silac;
         }
 
         private static double D(string s)
@@ -99,6 +144,30 @@ namespace ObdaLio.Tests
             double c = D(Group("P00004")["AVALON"]), m = D(Group("P68082")["AVALON"]);
             Assert.InRange(c + m, 2.999e9, 3.001e9);
             Assert.InRange(c / m, 1.3, 2.2);
+        }
+
+        /// <summary>
+        /// Hybrid LFQ gives one unlabelled value per experiment, so every LFQ column of the protein
+        /// groups is filled.
+        /// </summary>
+        [Fact]
+        public void HybridLfqColumnsAreFilled()
+        {
+            List<Dictionary<string, string>> groups = WorkflowRun.Table(silac.Dir, "proteinGroups.txt");
+            Assert.Contains("LFQ intensity A", groups[0].Keys);
+            Assert.All(groups, g => Assert.All(g.Where(c => c.Key.StartsWith("LFQ intensity")), c => Assert.NotEqual("", c.Value)));
+        }
+
+        /// <summary>
+        /// The MS/MS scans of a myoglobin peptide without a heavy partner (an ISO row of allPeptides.txt)
+        /// are taken on its monoisotopic peak, isotope index 0.
+        /// </summary>
+        [Fact]
+        public void IsoRowsGiveTheIsotopeIndexOfEachScan()
+        {
+            List<Dictionary<string, string>> iso = WorkflowRun.Table(silac.Dir, "allPeptides.txt").Where(r => r["Type"] == "ISO" && r["MS/MS Count"] != "0").ToList();
+            Assert.NotEmpty(iso);
+            Assert.All(iso, r => Assert.All(r["MSMS Isotope Indices"].Split(';'), i => Assert.Equal("0", i)));
         }
 
         /// <summary>The FDR step gives the feature matched into run B a q-value.</summary>
