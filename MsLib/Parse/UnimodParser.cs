@@ -13,6 +13,7 @@ namespace MsLib.Parse {
     public class UnimodComposition {
         private readonly StringBuilder minus = new StringBuilder();
         private readonly StringBuilder plus = new StringBuilder();
+        private bool unknownAtom;
 
         /// <summary>
         /// Each call builds a new Molecule from the current text.
@@ -25,8 +26,15 @@ namespace MsLib.Parse {
         }
 
         /// <summary>
+        /// True once an atom not listed in Add was met, so the formulas are incomplete.
+        /// </summary>
+        public bool HasUnknownAtom {
+            get { return unknownAtom; }
+        }
+
+        /// <summary>
         /// Isotope labels map to their element symbol with an "x" suffix, such as "13C" to "Cx". An
-        /// atom not listed throws and aborts the whole parse.
+        /// atom not listed, such as a sugar unit, is not added and marks the composition unknown.
         /// </summary>
         public void Add(int n, string atom) {
             switch (atom) {
@@ -94,7 +102,8 @@ namespace MsLib.Parse {
                     AddSymbol("Mo", n);
                     break;
                 default:
-                    throw new Exception("Unknown atom: " + atom);
+                    unknownAtom = true;
+                    break;
             }
         }
 
@@ -250,10 +259,12 @@ namespace MsLib.Parse {
         private void EndElement(IEquatable<string> qName, HandleUnimodEntry handle) {
             if (qName.Equals("umod:mod")) {
                 // The composition is set before the handler runs, so the handler sees a complete
-                // entry.
-                entry.SetComposition(deltaComposition);
+                // entry. An entry whose delta has an unknown atom is skipped, and the parse goes on.
+                if (!deltaComposition.HasUnknownAtom) {
+                    entry.SetComposition(deltaComposition);
+                    handle(entry);
+                }
                 deltaComposition = null;
-                handle(entry);
                 entry = null;
             } else if (qName.Equals("umod:specificity")) {
                 entry.AddSpecificity(specificity);

@@ -1727,9 +1727,8 @@ namespace MsLib.Search
 		{
 			var position = mod.Position;
 			incomplete = false;
-			// A count of zero yields no placements, not the unchanged peptide. Callers must pass
-			// only modifications with positive counts, or the whole list becomes empty.
-			if (n == 0) return new PeptideModificationState[0];
+			// A count of zero places nothing and leaves the peptide as it is.
+			if (n == 0) return new[] { peptide };
 			if (position == ModificationPosition.AnyNterm || position == ModificationPosition.ProteinNterm)
 			{
 				// A terminal modification can be placed at most once, and only on a free terminus.

@@ -130,6 +130,15 @@ namespace MsLib.Tests
         }
 
         [Fact]
+        public void ZeroModificationCountKeepsThePlacementsOfTheOthers()
+        {
+            Modification[] mods = {Tables.Modifications["Acetyl (K)"], Tables.Modifications["Oxidation (M)"]};
+            PeptideModificationState[] states = AndromedaScorePositioning.ApplyVariableModificationsFixedNumbers("PEPMMK", mods, new[] {0, 1}, out bool incomplete, 100);
+            Assert.Equal(2, states.Length);
+            Assert.All(states, s => Assert.Equal(1, s.CountNonlabel));
+        }
+
+        [Fact]
         public void AdditionalModificationsStayWithTheirProteins()
         {
             string fasta = Path.Combine(folder, "test.fasta");

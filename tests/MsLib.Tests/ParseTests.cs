@@ -94,6 +94,16 @@ namespace MsLib.Tests
             Assert.Equal(ModificationPosition.ProteinCterm, entries[2].Specificities[1][0].Position);
         }
 
+        [Fact]
+        public void UnimodParserSkipsAnEntryWithAnUnknownAtomAndReadsTheRest()
+        {
+            string file = Path.Combine(folder, "unimod.xml");
+            File.WriteAllText(file, unimod.Replace("<umod:element symbol=\"H\" number=\"2\"/>", "<umod:element symbol=\"Hex\" number=\"1\"/>"));
+            List<UnimodEntry> entries = new List<UnimodEntry>();
+            new UnimodParser(file, entries.Add);
+            Assert.Equal(new[] {"Oxidation", "Amidated"}, entries.ConvertAll(e => e.Title));
+        }
+
         private static string Zlib(double[] values)
         {
             byte[] raw = new byte[values.Length * 8];
