@@ -11,9 +11,10 @@ using Xunit;
 namespace ObdaLio.Tests
 {
     /// <summary>
-    /// One workflow run (each step in a DorleRaTask child) with iBAQ, AVALON, match between runs with
-    /// its FDR and a library file on, over two runs of six cytochrome c (1.5e7) and six myoglobin
-    /// (1e7) peptides; run B has no MS2 of LFTGHPETLEK, which only matching can identify there.
+    /// Two workflow runs (each step in a DorleRaTask child). Workflow has iBAQ, AVALON, match between
+    /// runs with its FDR and a library file on, over two runs of six cytochrome c (1.5e7) and six
+    /// myoglobin (1e7) peptides; run B has no MS2 of LFTGHPETLEK, which only matching can identify
+    /// there. SilacWorkflow labels the same peptides.
     /// </summary>
     public class QuantAndMatchingStepTests : IClassFixture<QuantAndMatchingStepTests.Workflow>, IClassFixture<QuantAndMatchingStepTests.SilacWorkflow>
     {
